@@ -1,0 +1,11 @@
+using Pellara.Office365.SharePoint.CSOM.Business;
+
+namespace Pellara.Office365.Concurrent
+{
+    public abstract class Contractor
+    {
+        protected ITaskManager _taskManager;
+
+        public abstract void DoProject();
+    }
+}

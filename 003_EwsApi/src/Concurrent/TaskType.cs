@@ -1,0 +1,8 @@
+namespace Pellara.Office365.Concurrent
+{
+    public enum TaskType
+    {
+        Normal,
+        Download
+    }
+}

@@ -1,0 +1,9 @@
+namespace SharePointDll.Pellara.Office365.SharePoint.Flows
+{
+    internal class IncrementBackup
+    {
+        public IncrementBackup()
+        {
+        }
+    }
+}

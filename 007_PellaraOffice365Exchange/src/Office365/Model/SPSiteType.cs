@@ -1,0 +1,9 @@
+namespace Pellara.Office365.SharePoint.Model
+{
+    public enum  SPSiteType:byte
+    {
+        PUBLIC = 0,
+        PERSONAL=1,
+        ALL=2
+    }
+}

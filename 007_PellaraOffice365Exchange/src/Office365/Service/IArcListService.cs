@@ -1,0 +1,14 @@
+using Pellara.Office365.SharePoint.Model;
+using Pellara.Office365.SharePoint.Util;
+using Pellara.Office365.Util;
+using System;
+using System.Collections.Generic;
+
+namespace Pellara.Office365.SharePoint.Service
+{
+    public interface IArcListService
+    {
+        void DoForList(Model.IArcWeb parentWeb, SelectType webSelectType, Model.IArcList list, SelectType listSelectType);
+        IEnumerable<IArcListItem> LoadListItems(UriEx siteUrl, IArcWeb parentWeb, IArcList parentList, SelectType parentListSelectType, Func<IEnumerable<IArcListItem>, IArcWeb, IArcList, SelectType, int, int, IEnumerable<IArcListItem>> DoForListItems);
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Pellara.Office365.SharePoint.Util
+{
+    public enum TaskType : int
+    {
+        EnumSiteTree = 0,
+        Site = 1,
+        List = 2,
+        ListItem = 3,
+        DocumentDownloading = 4
+    }
+}

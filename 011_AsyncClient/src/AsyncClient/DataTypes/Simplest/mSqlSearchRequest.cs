@@ -1,0 +1,16 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace AsyncClient.DataTypes.Simplest
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct mSqlSearchRequest
+    {
+        public mObjID objId;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string sqlRequest;
+        public Int32 sqlRequestId;
+        public IntPtr sqlSearchСriterions;
+        public Int32 count;
+    }
+}

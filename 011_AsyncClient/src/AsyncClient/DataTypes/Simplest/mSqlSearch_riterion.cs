@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace AsyncClient.DataTypes.Simplest
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct mSqlSearchСriterion
+    {
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string fieldId; 
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string condition;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string value;
+    };
+}

@@ -1,0 +1,7 @@
+namespace AsyncClient.DataTypes.Enums
+{
+    public enum NotifyType
+    {
+        Default, Error, Warning, Info
+    }
+}

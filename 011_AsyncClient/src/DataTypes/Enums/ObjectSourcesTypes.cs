@@ -1,0 +1,10 @@
+namespace AsyncClient.DataTypes.Enums
+{
+    public enum ObjectSourcesTypes
+    {
+        Dll,
+        EsWrapper,
+        SqlWrapper,
+        O365Wrapper
+    }
+}

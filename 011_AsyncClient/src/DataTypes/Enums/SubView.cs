@@ -1,0 +1,4 @@
+namespace AsyncClient.DataTypes.Enums
+{
+    public enum SubView { None, SubNodes, Items }
+}

@@ -1,0 +1,14 @@
+namespace AsyncClient.DataTypes.Enums
+{
+    public enum UserForms
+    {
+        Ok,
+        YesNo,
+        MsvCustom,
+        MsvOversize,
+        MsvDemoAdvice,
+        OpenFile,
+        ListOptions,
+        MhxPartitions
+    }
+}

@@ -1,0 +1,6 @@
+namespace Pellara.Office365.Log.Impl
+{
+    internal class LogToBlob: DefaultLog
+    {
+    }
+}

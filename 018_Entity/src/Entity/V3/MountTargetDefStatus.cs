@@ -1,0 +1,12 @@
+namespace NutanixPlugin.V3.Objects
+{
+    using Newtonsoft.Json;
+
+    public class MountTargetDefStatus
+    {
+        public string state { get; set; }
+        public string name { get; set; }
+        public MountTargetDetails resources { get; set; }
+        public string description { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace NutanixPlugin.V3.Objects
+{
+    using Newtonsoft.Json;
+
+    public class MountTargetSnapshotIntentResponse
+    {
+        public MountTargetSnapshotDefStatus status { get; set; }
+        public MountTargetSnapshot spec { get; set; }
+        public string api_version { get; set; }
+        public MountTargetSnapshotMetadata metadata { get; set; }
+    }
+}

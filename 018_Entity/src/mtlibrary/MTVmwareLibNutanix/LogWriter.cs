@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Diagnostics;
+ 
+namespace NutanixPlugin
+{
+    public class LogWriter
+    {
+        private string m_exePath = string.Empty;
+        private string logFormat = "{0} [pid :{1}] [{2}] {3}";
+        public LogWriter()
+        {
+        }
+
+        public void info(string logMessage)
+        {
+            StackTrace stackTrace = new StackTrace();           // get call stack
+            string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
+            LogWrite(2,logentry);
+        }
+
+        public void error(string logMessage)
+        {
+            StackTrace stackTrace = new StackTrace();           // get call stack
+            string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
+            LogWrite(0, logentry);
+        }
+
+        public void warning(string logMessage)
+        {
+            StackTrace stackTrace = new StackTrace();           // get call stack
+            string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
+            LogWrite(1, logentry);
+        }
+
+        public void debug(string logMessage)
+        {
+            StackTrace stackTrace = new StackTrace();           // get call stack
+            string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
+            LogWrite(3, logentry);
+        }
+        public void LogWrite(int loglevel, string logMessage)
+        {
+            m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            if (m_exePath[m_exePath.Length-1]== '\\')
+            {
+                m_exePath = m_exePath.Substring(0, m_exePath.Length - 1);
+            }
+            int step = 0 ;
+            for (int i = 1; m_exePath[m_exePath.Length - i] != '\\'; i++)
+            {
+                step++;
+            }
+            if (step>1)
+            {
+                m_exePath = m_exePath.Substring(0, m_exePath.Length - step);
+            }
+            if(!File.Exists(m_exePath + "Logs\\NutanixPlugin.log"))
+                File.Create(m_exePath + "Logs\\NutanixPlugin.log").Dispose();
+            try
+            {
+                using (StreamWriter w = File.AppendText(m_exePath + "Logs\\NutanixPlugin.log"))
+                {
+                    Log(logMessage, loglevel, w);
+                }
+            }
+            catch (Exception ex)
+            {
+                string t = ex.Message;
+                Console.WriteLine(t);
+            }
+        }
+
+        public void Log(string logMessage, int loglevel, TextWriter txtWriter)
+        {
+            try
+            {
+                txtWriter.WriteLine(logFormat,
+           DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")
+         , Process.GetCurrentProcess().Id
+         , Enum.GetName(typeof(LogLevel), loglevel)
+         , logMessage);
+            }
+            catch (Exception)
+            { }
+        }
+    }
+}
