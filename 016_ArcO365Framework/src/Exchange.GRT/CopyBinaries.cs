@@ -8,13 +8,13 @@ namespace Pellara.Office365
 {
     public class CopyBinaries
     {
-        public static void Main()
+        public static void Main(string[] args)
         {
             UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
             string path = Uri.UnescapeDataString(uri.Path);
             path = Path.GetDirectoryName(path);
             Console.WriteLine("Directy:{0}", path);
-            path = @"D:\05DevGit\UDP\PellaRa\D2D\Native\Exchange.GRT";
+            path = args.Length > 0 ? args[0] : @"D:\05DevGit\UDP\PellaRa\D2D\Native\Exchange.GRT";
             Console.WriteLine("Is copy pdb(0/1):");
             ConsoleKeyInfo supsertKey = Console.ReadKey();
             bool copyPdbFile = true;

@@ -1,0 +1,57 @@
+using System.IO;
+using Xunit;
+
+namespace Backend.Tests.Programs
+{
+    public class CopyBinariesTests
+    {
+        private static readonly string CopyBinaries = ProgramRunner.Beside("CopyBinaries.exe");
+
+        private static string NewRootWithTwoProjects()
+        {
+            string root = ProgramRunner.NewTempFolder();
+            Directory.CreateDirectory(Path.Combine(root, "Pellara.A", "bin", "Debug"));
+            Directory.CreateDirectory(Path.Combine(root, "Pellara.B", "bin", "Debug", "sub"));
+            Directory.CreateDirectory(Path.Combine(root, "Other", "bin", "Debug"));
+            File.WriteAllText(Path.Combine(root, "Pellara.A", "bin", "Debug", "a.dll"), "a");
+            File.WriteAllText(Path.Combine(root, "Pellara.A", "bin", "Debug", "a.pdb"), "a");
+            File.WriteAllText(Path.Combine(root, "Pellara.B", "bin", "Debug", "sub", "b.dll"), "b");
+            File.WriteAllText(Path.Combine(root, "Other", "bin", "Debug", "o.dll"), "o");
+            return root;
+        }
+
+        [Fact]
+        public void CopiesDebugOutputOfPellaraProjectsIntoDllsWithoutPdb()
+        {
+            string root = NewRootWithTwoProjects();
+            // no pdb, Debug, skip the SharePointCom folder that is not there, then the closing key
+            ProgramRunner.Run(CopyBinaries, "\"" + root + "\"", out string output, keys: "011x");
+
+            Assert.Contains("Copy successfully, file count [2].", output);
+            Assert.True(File.Exists(Path.Combine(root, "Dlls", "a.dll")));
+            Assert.True(File.Exists(Path.Combine(root, "Dlls", "sub", "b.dll")));
+            Assert.False(File.Exists(Path.Combine(root, "Dlls", "a.pdb")));
+            Assert.False(File.Exists(Path.Combine(root, "Dlls", "o.dll")));
+        }
+
+        [Fact]
+        public void StopsWithoutCopyingWhenTheChosenConfigurationIsNotBuilt()
+        {
+            string root = NewRootWithTwoProjects();
+            // with pdb, Release (not built), do not skip
+            ProgramRunner.Run(CopyBinaries, "\"" + root + "\"", out string output, keys: "100");
+
+            Assert.Contains("Please compile Release first.", output);
+            Assert.False(Directory.Exists(Path.Combine(root, "Dlls")));
+        }
+
+        [Fact]
+        public void SaysSoWhenTheRootHoldsNoPellaraProject()
+        {
+            string root = ProgramRunner.NewTempFolder();
+            ProgramRunner.Run(CopyBinaries, "\"" + root + "\"", out string output, keys: "11x");
+
+            Assert.Contains("no dirs.", output);
+        }
+    }
+}
