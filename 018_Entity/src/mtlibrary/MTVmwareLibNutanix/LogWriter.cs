@@ -48,7 +48,7 @@ namespace NutanixPlugin
                 m_exePath = m_exePath.Substring(0, m_exePath.Length - 1);
             }
             int step = 0 ;
-            for (int i = 1; m_exePath[m_exePath.Length - i] != '\\'; i++)
+            for (int i = 1; m_exePath[m_exePath.Length - i] != Path.DirectorySeparatorChar; i++)
             {
                 step++;
             }

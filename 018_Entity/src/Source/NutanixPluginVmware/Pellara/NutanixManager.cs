@@ -18,8 +18,12 @@ namespace NutanixPlugin
 
             mm.InitContext();
 
-            mm.connectAFS("10.60.23.72", "sample_user", "<password>", "https", "9440");
-            mm.createMountTargetSanpshot("2420217e-d1ff-40e2-a6bb-b94435d66d83");
+            // command line: address user password protocol port mount-target-uuid
+            string[] settings = { "10.60.23.72", "sample_user", "<password>", "https", "9440", "2420217e-d1ff-40e2-a6bb-b94435d66d83" };
+            Array.Copy(args, settings, Math.Min(args.Length, settings.Length));
+            Console.WriteLine("connected: {0}", mm.connectAFS(settings[0], settings[1], settings[2], settings[3], settings[4]));
+            helpers.CSnapshotInfo snp = mm.createMountTargetSanpshot(settings[5]);
+            Console.WriteLine("snapshot: {0} {1} {2}", snp.snapUUID, snp.snapName, snp.state);
         }
         public void InitContext()
         {
