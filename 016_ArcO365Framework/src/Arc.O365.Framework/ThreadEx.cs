@@ -1,6 +1,4 @@
 using Pellara.Office365.Log;
-using Pellara.Office365.Exchange.Common;
-using Pellara.Office365.Exchange.Util.ExceptionEx;
 
 namespace Pellara.Office365.ThreadEx
 {
@@ -10,5 +8,8 @@ namespace Pellara.Office365.ThreadEx
         Canceled = 1,
         Abort = 2,
         Dispose = 3,
+        Normal = NoTerminate,
+        Close = Dispose,
+        KillProcess = Abort,
     }
 }

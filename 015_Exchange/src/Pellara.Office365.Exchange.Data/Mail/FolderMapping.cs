@@ -1,8 +1,4 @@
 using Pellara.Office365.Exchange.Data.Increment.Com;
-using Pellara.Office365.Exchange.Util.MiscHandling;
-using Pellara.Office365.Exchange.Util.Utility;
-using Pellara.Office365.Exchange.Data.Increment.FolderDataHandle;
-using Pellara.Office365.Exchange.Data.Increment.Mail;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;
 using System;

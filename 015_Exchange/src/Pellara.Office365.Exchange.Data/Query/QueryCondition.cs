@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.Data.Increment.Parameter;
 
 namespace Pellara.Office365.Exchange.Data.Query
 {

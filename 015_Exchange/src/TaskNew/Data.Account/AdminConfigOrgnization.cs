@@ -1,4 +1,3 @@
-using NP.DAL;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;

@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.Common;
 
 namespace Pellara.Office365.Exchange.Util.Setting
 {

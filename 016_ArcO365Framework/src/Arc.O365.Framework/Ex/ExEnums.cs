@@ -5,13 +5,19 @@ namespace Pellara.Office365.Exchange.Ex
         UserNotExist,
         PasswordError,
         UserOrPasswordError,
+        InvalidAdminCred = UserOrPasswordError,
     }
 
     public enum RetryStatus
     {
         No,
         Yes,
-        DontKnow
+        DontKnow,
+        NoNeedRetry = No, NonRetriable = No, Nothing = No, Disabled = No, Finished = No, NoRetryReturnUnknown = No,
+        Retry = Yes, NeedRetry = Yes, RetryImmediate = Yes,
+        None = DontKnow, Normal = DontKnow,
+        NeedSuspend = 3,
+        CatchExceptionList = 4,
     }
 
     public enum MailboxExistReason
@@ -27,6 +33,12 @@ namespace Pellara.Office365.Exchange.Ex
         DiskIsDismount,
         MailboxExceedQuota,
         DiskWriteFailed,
-        Other
+        Other,
+        NONE = None,
+        DiskIsFull = DiskNotEnough, DiskFull = DiskNotEnough, OutOfDiskSpace = DiskNotEnough,
+        VolumeDismount = DiskIsDismount, DiskDismount = DiskIsDismount, Dismount = DiskIsDismount,
+        RunException = Other, UnknownRestoreError = Other,
+        OutOfMemory = 6,
+        ItemBreak = 7,
     }
 }

@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.Common;
 using Pellara.Office365.Exchange.Util;
 using System;
 
@@ -118,6 +117,14 @@ namespace Pellara.Office365.Log
         /// designed for Web Console and CLI UIs. No need to consider the language issue!
         /// </summary>
         ForProgrammer = 0x63,
+
+        // Other names the callers use for the levels above.
+        C = COM,
+        E = ERR, Error = ERR, ERROR = ERR, LOG_ERROR = ERR, Fatal = ERR, Critical = ERR, Chief = ERR,
+        W = WARN, Warning = WARN, Warn = WARN, LOG_WARNING = WARN,
+        I = INFO, Info = INFO, Information = INFO, INFORMATION = INFO, GRENERAL = INFO,
+        D = DEBUG, Debug = DEBUG, Verbose = DEBUG, Raw = DEBUG, LL_DETAIL = DEBUG, LL_ALLINFO = DEBUG,
+        P = ForProgrammer, Progress = ForProgrammer, PROGRESS = ForProgrammer,
     }
 
 }

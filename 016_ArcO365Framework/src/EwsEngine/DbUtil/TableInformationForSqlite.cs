@@ -306,7 +306,7 @@ namespace Pellara.Office365.Exchange.DbUtil
             {
                 foreach (DbParameter parameter in command.Parameters)
                 {
-                    if (updateFields == null || updateFields.Contains(parameter.ParameterName.Substring(ParamterPrefix.Length)))
+                    if (updateFields == null || updateFields.Contains(parameter.ParameterName.Substring(ParamterPrefix.Length)) || _tableHelper._pkFieldParameterName.Contains(parameter.ParameterName))
                     {
                         parameter.Value = _tableHelper._parameter2PropertyInfo[parameter.ParameterName].GetValue(data);
                     }

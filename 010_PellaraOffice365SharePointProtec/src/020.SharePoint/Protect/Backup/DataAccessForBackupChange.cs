@@ -1,4 +1,3 @@
-using Pellara.Office365.CollectionUtil;
 using Pellara.Office365.Exchange.DbUtil;
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.Db;

@@ -47,6 +47,8 @@ namespace Pellara.Office365.Exchange.Data.Increment
     {
         Original = 0,
         Alternate = 1,
-        Dump = 2
+        Dump = 2,
+        OriginalServer = Original, OriginalPath = Original,
+        AlternateServer = Alternate, AlterantePath = Alternate,
     }
 }

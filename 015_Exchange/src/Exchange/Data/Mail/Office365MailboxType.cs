@@ -16,6 +16,12 @@ namespace Pellara.Office365.Exchange.Data.Mail
         GroupMember = 3,
         GroupMailbox = 4,
         RoomMailbox = 5,
-        EquipmentMailbox = 6
+        EquipmentMailbox = 6,
+        Mailbox = User,
+        Archive = UserAchive,
+        Public = PublicFolder,
+        Group = GroupMailbox, Office365Group = GroupMailbox,
+        Room = RoomMailbox,
+        Equipment = EquipmentMailbox,
     }
 }

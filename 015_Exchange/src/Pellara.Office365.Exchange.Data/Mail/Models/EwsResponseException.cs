@@ -28,7 +28,7 @@ namespace Pellara.Office365.Exchange.Data.Increment
 
     public class EwsExportImportResult<T>
     {
-        public EwsExportImportResult(System.Collections.Generic.List<T> errorItems, ulong totalByteLength, System.Func<T, Exchange.Topaz.ExceptionHandleData> isNeedRetry, System.Func<T, Exchange.Topaz.ExceptionHandleData> isNeedSuspend)
+        public EwsExportImportResult(System.Collections.Generic.List<T> errorItems, ulong totalByteLength, System.Func<T, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedRetry, System.Func<T, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedSuspend)
         {
             var needSuspend = true;
             TotalReadWriteBytes = totalByteLength;
@@ -150,7 +150,7 @@ namespace Pellara.Office365.Exchange.Data.Increment
 
     public class EwsExportResult : EwsExportImportResult<EwsResponseException>
     {
-        public EwsExportResult(System.Collections.Generic.List<EwsResponseException> errorItems, System.Collections.Generic.List<IItemDataSync> successItems, ulong totalByteLength, System.Func<EwsResponseException, Exchange.Topaz.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.Topaz.ExceptionHandleData> isNeedSuspend)
+        public EwsExportResult(System.Collections.Generic.List<EwsResponseException> errorItems, System.Collections.Generic.List<IItemDataSync> successItems, ulong totalByteLength, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedSuspend)
             : base(errorItems, totalByteLength, IsNeedRetry, isNeedSuspend)
         {
             SuccessItems = successItems == null
@@ -158,11 +158,11 @@ namespace Pellara.Office365.Exchange.Data.Increment
               : successItems;
         }
 
-        private EwsExportResult(ulong maybeSize, System.Func<EwsResponseException, Exchange.Topaz.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.Topaz.ExceptionHandleData> isNeedSuspend) : base(new System.Collections.Generic.List<EwsResponseException>(0), maybeSize, IsNeedRetry, isNeedSuspend)
+        private EwsExportResult(ulong maybeSize, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedSuspend) : base(new System.Collections.Generic.List<EwsResponseException>(0), maybeSize, IsNeedRetry, isNeedSuspend)
         {
         }
 
-        public static EwsExportResult NewTestResult(ulong maybeSize, System.Func<EwsResponseException, Exchange.Topaz.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.Topaz.ExceptionHandleData> isNeedSuspend)
+        public static EwsExportResult NewTestResult(ulong maybeSize, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedSuspend)
         {
             return new EwsExportResult(maybeSize, IsNeedRetry, isNeedSuspend);
         }
@@ -239,7 +239,7 @@ namespace Pellara.Office365.Exchange.Data.Increment
 
     public class EwsImportResult : EwsExportImportResult<EwsImportResponseException>
     {
-        public EwsImportResult(System.Collections.Generic.List<EwsImportResponseException> errorItems, ulong totalByteLength, System.Func<EwsImportResponseException, Exchange.Topaz.ExceptionHandleData> isNeedRetry, System.Func<EwsImportResponseException, Exchange.Topaz.ExceptionHandleData> isNeedSuspend)
+        public EwsImportResult(System.Collections.Generic.List<EwsImportResponseException> errorItems, ulong totalByteLength, System.Func<EwsImportResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedRetry, System.Func<EwsImportResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedSuspend)
             : base(errorItems, totalByteLength, isNeedRetry, isNeedSuspend)
         {
         }

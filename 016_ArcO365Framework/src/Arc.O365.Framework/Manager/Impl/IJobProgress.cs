@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.Common;
 using Pellara.Office365.Log;
 using System;
 using System.Threading;

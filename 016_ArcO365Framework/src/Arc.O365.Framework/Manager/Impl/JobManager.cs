@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Pellara.Office365.Exchange.Common;
 using Pellara.Office365.Exchange.Manager.IF;
 
 namespace Pellara.Office365.Exchange.Manager.Impl

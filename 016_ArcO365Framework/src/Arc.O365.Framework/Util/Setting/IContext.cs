@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using Pellara.Office365.Exchange.Common;
 using Pellara.Office365.Log;
 
 namespace Pellara.Office365.Exchange.Util

@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.Common;
 using System.Collections.Generic;
 using System.IO;
 
@@ -75,5 +74,8 @@ namespace Pellara.Office365.Exchange.Util
         OpenOrCreate = 4,
         Truncate = 5,
         Append = 6,
+        CreateNew_Write = CreateNew,
+        Open_for_Read = Open,
+        OpenExisting_ReadOnly = Open,
     }
 }

@@ -39,6 +39,18 @@ namespace Pellara.Office365.Exchange.Data.Increment.Com
         EX_ITEM_GUI_RECOVERY_DELETIONS = 9041,
         EX_ITEM_GUI_RECOVERY_PURGES = 9042,
         EX_ITEM_GUI_RECOVERY_VERSIONS = 9043,
-        EX_ITEM_GUI_RECOVERY_DiscoveryHolds = 9044
+        EX_ITEM_GUI_RECOVERY_DiscoveryHolds = 9044,
+
+        // Names by the well-known folder.
+        TopDeleteItemsFolder = EX_ITEM_GUI_DELETED_ITEMS,
+        RecoverableItemsRoot = EX_ITEM_GUI_RECOVERY_ROOT,
+        RecoverableItemsDeletions = EX_ITEM_GUI_RECOVERY_DELETIONS,
+        RecoverableItemsPurges = EX_ITEM_GUI_RECOVERY_PURGES,
+        RecoverableItemsVersions = EX_ITEM_GUI_RECOVERY_VERSIONS,
+        RecoverableItemsDiscoveryHolds = EX_ITEM_GUI_RECOVERY_DiscoveryHolds,
+        RecoverableItemsLitigationHolds = 9045,
+        RecoverableItemsSubstrateHolds = 9046,
+        RecoverableItemsVoiceMail = 9047,
+        RecoverableItemsAudits = 9048,
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using NP.DAL;
 using System.Collections;
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.EWS;
 using System.Collections.Concurrent;
 using Pellara.Office365.Exchange.Data.Mail;
 using Pellara.Office365.Exchange.Data.Increment;

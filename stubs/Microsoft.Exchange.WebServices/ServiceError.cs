@@ -1,0 +1,14 @@
+// Stand-in for the EWS Managed API: the error codes an Exchange Web Services response carries
+// (only those the project names).
+namespace Microsoft.Exchange.WebServices.Data
+{
+    public enum ServiceError
+    {
+        NoError,
+        ErrorFolderNotFound,
+        ErrorImpersonateUserDenied,
+        ErrorInvalidName,
+        ErrorItemNotFound,
+        ErrorParentFolderNotFound,
+    }
+}
