@@ -1,5 +1,5 @@
 // Stand-in for the EWS Managed API: the error codes an Exchange Web Services response carries
-// (only those the project names).
+// (only those the project names, and ErrorServerBusy, the code of a ServerBusyException).
 namespace Microsoft.Exchange.WebServices.Data
 {
     public enum ServiceError
@@ -10,5 +10,6 @@ namespace Microsoft.Exchange.WebServices.Data
         ErrorInvalidName,
         ErrorItemNotFound,
         ErrorParentFolderNotFound,
+        ErrorServerBusy,
     }
 }

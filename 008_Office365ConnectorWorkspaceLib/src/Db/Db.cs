@@ -12,7 +12,7 @@ namespace Pellara.Office365.SharePoint.DbModel
 	public class ArcFileIncomplete
     {
         [Index]
-        public int ListPId { get; set; }
+        public long ListPId { get; set; }
 
         [Key]
         [Column(Order = 0)]
@@ -22,7 +22,7 @@ namespace Pellara.Office365.SharePoint.DbModel
         [Column(Order = 1)]
         public int ListItemId { get; set; }
 
-        public int FilePId { get; set; }
+        public long FilePId { get; set; }
 
         public Guid FileId { get; set; }
 
@@ -54,7 +54,7 @@ namespace Pellara.Office365.SharePoint.Db
 
     public class ArcSharePointDbContextInternal : ArcSharePointDbContextBaseInternal
     {
-        internal ArcSharePointDbContextInternal(string folderName, Guid listId): base(folderName, listId)
+        internal ArcSharePointDbContextInternal(string folderName, Guid listId): base(folderName, listId, true)
         {
 
         }

@@ -11,7 +11,7 @@ namespace Pellara.Office365.SharePoint.Db
 {
     public class DataAccessForIncrement
     {
-        public void DeleteWebMetaData(int webPID ,bool isDeleteChildren = true)
+        public void DeleteWebMetaData(long webPID ,bool isDeleteChildren = true)
         {
             DeleteWebSelf(webPID); // delete web only
             DeleteWebContentType(webPID);
@@ -33,7 +33,7 @@ namespace Pellara.Office365.SharePoint.Db
 
         }
 
-        private void DeleteWebAvailableField(int webPID)
+        private void DeleteWebAvailableField(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -67,25 +67,25 @@ namespace Pellara.Office365.SharePoint.Db
 
         public IEnumerable<ArcWeb> QueryAllWebs()
         {
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
                     tran.IsSuccess = true;
-                    return dbContext.WebContext.ArcWebs.Select(m => m).ToList<ArcWeb>();
+                    return dbContext.SiteContext.ArcWebs.Select(m => m).ToList<ArcWeb>();
                 }
             }
         }
-        private void DeleteWebSubWebs(int webPID)
+        private void DeleteWebSubWebs(long webPID)
         {
             IEnumerable<ArcWeb> ret = null;
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
                     try
                     {
-                        ret = dbContext.WebContext.ArcWebs.Where(m => m.ParentWebPId == webPID).ToList<ArcWeb>();
+                        ret = dbContext.SiteContext.ArcWebs.Where(m => m.ParentWebPId == webPID).ToList<ArcWeb>();
                         tran.IsSuccess = true;
                     }
                     catch (Exception)
@@ -105,7 +105,7 @@ namespace Pellara.Office365.SharePoint.Db
            
         }
 
-        private void DeleteWebLists(int webPID)
+        private void DeleteWebLists(long webPID)
         {
             IEnumerable<ArcList> ret = null;
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
@@ -135,13 +135,13 @@ namespace Pellara.Office365.SharePoint.Db
 
        
 
-        public void DeleteListItem(Guid listId,int listPID,int listItemId)
+        public void DeleteListItem(Guid listId,long listPID,int listItemId)
         {
             DeleteListItemData(listId,listPID,listItemId);
             DeleteListItemAttachment(listId,listPID,listItemId);
             DeleteListItemFiles(listId, listPID, listItemId);
         }
-        private void DeleteListItemFiles(Guid listId, int listPID,int listItemId)
+        private void DeleteListItemFiles(Guid listId, long listPID,int listItemId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -162,7 +162,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteListItemAttachment(Guid listId,int listPID,int listItemId)
+        private void DeleteListItemAttachment(Guid listId,long listPID,int listItemId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -182,7 +182,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteListItemData(Guid listId, int listPID, int listItemId)
+        private void DeleteListItemData(Guid listId, long listPID, int listItemId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -203,13 +203,13 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        public void DeleteListItems(Guid listId, int listPID)
+        public void DeleteListItems(Guid listId, long listPID)
         {
             DeleteListItemsDatas(listId, listPID);
             DeleteListItemsAttachments(listId, listPID);
             DeleteListItemsFiles(listId, listPID);
         }
-        private void DeleteListItemsFiles(Guid listId, int listPID)
+        private void DeleteListItemsFiles(Guid listId, long listPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -230,7 +230,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteListItemsAttachments(Guid listId, int listPID)
+        private void DeleteListItemsAttachments(Guid listId, long listPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -250,7 +250,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteListItemsDatas(Guid listId, int listPID)
+        private void DeleteListItemsDatas(Guid listId, long listPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -271,7 +271,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        public void DeleteListMetaData(Guid listId,int listPID,bool isDeleteChildren =true)
+        public void DeleteListMetaData(Guid listId,long listPID,bool isDeleteChildren =true)
         {
             DeleteListSelf(listId, listPID);
             DeleteListChange(listId, listPID);
@@ -284,11 +284,11 @@ namespace Pellara.Office365.SharePoint.Db
         }
        
 
-        private void DeleteListRoleAssignment(Guid listId, int listPID)
+        private void DeleteListRoleAssignment(Guid listId, long listPID)
         {
         }
 
-        private void DeleteListView(Guid listId, int listPID)
+        private void DeleteListView(Guid listId, long listPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -308,7 +308,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteListContentTypes(Guid listId, int listPID)
+        private void DeleteListContentTypes(Guid listId, long listPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -328,7 +328,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteListFields(Guid listId, int listPID)
+        private void DeleteListFields(Guid listId, long listPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -348,11 +348,11 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteListChange(Guid listId, int listPID)
+        private void DeleteListChange(Guid listId, long listPID)
         {
         }
 
-        private void DeleteListSelf(Guid listId, int listPID)
+        private void DeleteListSelf(Guid listId, long listPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -371,15 +371,15 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        public void DeleteWebSelf(int webPID)
+        public void DeleteWebSelf(long webPID)
         {
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
             {
                 using(var tran = dbContext.UsingTransaction())
                 {
                     try
                     {
-                        dbContext.WebContext.ArcWebs.RemoveRange(dbContext.WebContext.ArcWebs.Where(m => m.PID == webPID));
+                        dbContext.SiteContext.ArcWebs.RemoveRange(dbContext.SiteContext.ArcWebs.Where(m => m.PID == webPID));
                        tran.IsSuccess = true;
                     }
                     catch(Exception)
@@ -391,7 +391,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        public IEnumerable<ArcFileVersion> QueryFileVersions(Guid listId,int listPId,int listItemId)
+        public IEnumerable<ArcFileVersion> QueryFileVersions(Guid listId,long listPId,int listItemId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -399,12 +399,12 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebRoleAssignment(int pID)
+        private void DeleteWebRoleAssignment(long pID)
         {
             
         }
 
-        private void DeleteWebRoleDefinition(int webPID)
+        private void DeleteWebRoleDefinition(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -424,7 +424,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebChangeToken(int webPID)
+        private void DeleteWebChangeToken(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -444,7 +444,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebGroups(int webPID)
+        private void DeleteWebGroups(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -464,7 +464,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebUsers(int webPID)
+        private void DeleteWebUsers(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -484,7 +484,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebFolders(int webPID)
+        private void DeleteWebFolders(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -504,7 +504,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebAvailableContentType(int webPID)
+        private void DeleteWebAvailableContentType(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -524,7 +524,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebFields(int webPID)
+        private void DeleteWebFields(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -544,7 +544,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void DeleteWebContentType(int webPID)
+        private void DeleteWebContentType(long webPID)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -583,44 +583,47 @@ namespace Pellara.Office365.SharePoint.Db
                 using (var tran = dbContext.UsingTransaction())
                 {
                     tran.IsSuccess = true;
-                    return dbContext.WebContext.ArcListIncomplete.Select(m => m).ToList<ArcListIncomplete>();
+                    return dbContext.WebContext.ArcListFailed.Select(m => m).ToList<ArcListIncomplete>();
                 }
             }
         }
 
         public IEnumerable<ArcListItemIncomplete> QueryListItemIncompleted()
         {
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            var ret = new List<ArcListItemIncomplete>();
+            foreach (var list in QueryAllLists())
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(list.Id))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
                     tran.IsSuccess = true;
-                    return dbContext.WebContext.ArcListItemIncomplete.Select(m => m).ToList<ArcListItemIncomplete>();
+                    ret.AddRange(dbContext.ListContext.ArcListItemFailed.Select(m => m).ToList<ArcListItemIncomplete>());
                 }
             }
+            return ret;
         }
 
         public ArcWeb QueryWeb(UriEx rootSite)
         {
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
                     tran.IsSuccess = true;
                     string site = rootSite.ToString();
-                    return dbContext.WebContext.ArcWebs.Where(m => m.Url == site).FirstOrDefault<ArcWeb>();
+                    return dbContext.SiteContext.ArcWebs.Where(m => m.Url == site).FirstOrDefault<ArcWeb>();
                 }
             }
         }
 
         public ArcWeb QueryWeb(Guid webId)
         {
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
                     tran.IsSuccess = true;
-                    return dbContext.WebContext.ArcWebs.Where(m => m.Id == webId).FirstOrDefault<ArcWeb>();
+                    return dbContext.SiteContext.ArcWebs.Where(m => m.Id == webId).FirstOrDefault<ArcWeb>();
                 }
             }
         }
@@ -639,12 +642,12 @@ namespace Pellara.Office365.SharePoint.Db
 
         public IEnumerable<ArcWebIncomplete> QueryWebIncompleted()
         {
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
                     tran.IsSuccess = true;
-                    return dbContext.WebContext.ArcWebIncomplete.Select(m => m).ToList<ArcWebIncomplete>();
+                    return dbContext.SiteContext.ArcWebFailed.Select(m => m).ToList<ArcWebIncomplete>();
                 }
             }
         }
@@ -760,7 +763,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        public IEnumerable<ArcAttachment> QueryAttachments(Guid listId, int listPId, int id)
+        public IEnumerable<ArcAttachment> QueryAttachments(Guid listId, long listPId, int id)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -781,7 +784,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        public IEnumerable<ArcFile> QueryFiles(Guid listId, int listPId, int id)
+        public IEnumerable<ArcFile> QueryFiles(Guid listId, long listPId, int id)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -801,7 +804,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        public ArcWeb UpdateWebChild(IArcWeb web, int webOldPId)
+        public ArcWeb UpdateWebChild(IArcWeb web, long webOldPId)
         {
             ArcWeb webInDb = QueryWeb(web.Id);
             if (webInDb != null)
@@ -826,10 +829,10 @@ namespace Pellara.Office365.SharePoint.Db
             return webInDb;
         }
         // update web pid for common retlation
-        private int UpdateWebPid(string tableName, string columnName, int newPId, int oldPId)
+        private int UpdateWebPid(string tableName, string columnName, long newPId, long oldPId)
         {
             int ret = 0;
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = tableName == "ArcWebIncomplete" ? (ArcSharePointDbContextBase)SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId) : SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
@@ -857,67 +860,67 @@ namespace Pellara.Office365.SharePoint.Db
             }
             return ret;
         }
-        private void UpdateArcWebIncomplete(int pID, int webOldPId)
+        private void UpdateArcWebIncomplete(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebIncomplete", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcChangeToken(int pID, int webOldPId)
+        private void UpdateArcChangeToken(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebChangeToken", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcLists(int pID, int webOldPId)
+        private void UpdateArcLists(long pID, long webOldPId)
         {
             UpdateWebPid("ArcList", "ParentWebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebUserCollection(int pID, int webOldPId)
+        private void UpdateArcWebUserCollection(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebUserCollection", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebRoleDefinition(int pID, int webOldPId)
+        private void UpdateArcWebRoleDefinition(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebRoleDefinitionCollection", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebGroup(int pID, int webOldPId)
+        private void UpdateArcWebGroup(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebGroupCollection", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebFolder(int pID, int webOldPId)
+        private void UpdateArcWebFolder(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebFolderCollection", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebFields(int pID, int webOldPId)
+        private void UpdateArcWebFields(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebFieldsCollection", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebContentTypeCollection(int pID, int webOldPId)
+        private void UpdateArcWebContentTypeCollection(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebContentTypeCollection", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebAvailableField(int pID, int webOldPId)
+        private void UpdateArcWebAvailableField(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebAvailableFieldCollection", "WebPId", pID, webOldPId);
         }
 
-        private void UpdateArcWebAvailableContentType(int pID, int webOldPId)
+        private void UpdateArcWebAvailableContentType(long pID, long webOldPId)
         {
             UpdateWebPid("ArcWebAvailableContentTypeCollection", "WebPId", pID, webOldPId);
         }
 
-        public ArcList UpdateListChildrenPid(Guid listId, int listOldPId)
+        public ArcList UpdateListChildrenPid(Guid listId, long listOldPId)
         {
             ArcList listInDb = QueryList(listId);
             if (listInDb.PID == listOldPId)
                 return listInDb;
-            int newPId = listInDb.PID;
+            long newPId = listInDb.PID;
             UpdateListPIdForListItem(listId, newPId, listOldPId);
             UpdateListPIdForListItemData(listId, newPId, listOldPId);
             UpdateListPIdForAttachment(listId, newPId, listOldPId);
@@ -927,7 +930,7 @@ namespace Pellara.Office365.SharePoint.Db
             return listInDb;
         }
 
-        private void UpdateListPIdForListIncomplete(Guid listId, int newListPId, int listOldPId)
+        private void UpdateListPIdForListIncomplete(Guid listId, long newListPId, long listOldPId)
         {
             using (var dbContext =  SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
             {
@@ -948,7 +951,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void UpdateListPIdForFileVersion(Guid listId, int newListPId, int listOldPId)
+        private void UpdateListPIdForFileVersion(Guid listId, long newListPId, long listOldPId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -969,7 +972,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private int ExcuteWithCommand(System.Data.Entity.Database database, string sql, int newListPId, int listOldPId)
+        private int ExcuteWithCommand(System.Data.Entity.Database database, string sql, long newListPId, long listOldPId)
         {
             using (System.Data.SQLite.SQLiteCommand cmd = new SQLiteCommand(database.Connection as SQLiteConnection))
             {
@@ -983,7 +986,7 @@ namespace Pellara.Office365.SharePoint.Db
                 return res;
             }
         }
-        private void UpdateListPIdForFile(Guid listId, int newListPId, int listOldPId)
+        private void UpdateListPIdForFile(Guid listId, long newListPId, long listOldPId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -1004,7 +1007,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void UpdateListPIdForAttachment(Guid listId, int newListPId, int listOldPId)
+        private void UpdateListPIdForAttachment(Guid listId, long newListPId, long listOldPId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -1025,7 +1028,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void UpdateListPIdForListItemData(Guid listId, int newListPId, int listOldPId)
+        private void UpdateListPIdForListItemData(Guid listId, long newListPId, long listOldPId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -1046,7 +1049,7 @@ namespace Pellara.Office365.SharePoint.Db
             }
         }
 
-        private void UpdateListPIdForListItem(Guid listId, int newListPId, int listOldPId)
+        private void UpdateListPIdForListItem(Guid listId, long newListPId, long listOldPId)
         {
             using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
@@ -1069,13 +1072,13 @@ namespace Pellara.Office365.SharePoint.Db
 
         public void DeleteWebIncomplete(string webUrl)
         {
-            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
-                    ArcWebIncomplete webInDb = dbContext.WebContext.ArcWebIncomplete.Where(m => m.SiteUrl == webUrl).FirstOrDefault();
+                    ArcWebIncomplete webInDb = dbContext.SiteContext.ArcWebFailed.Where(m => m.SiteUrl == webUrl).FirstOrDefault();
                     if (webInDb !=null)
-                        dbContext.WebContext.ArcWebIncomplete.Remove(webInDb);
+                        dbContext.SiteContext.ArcWebFailed.Remove(webInDb);
                     dbContext.SaveChanges(true);
                     tran.IsSuccess = true;
                    
@@ -1089,13 +1092,17 @@ namespace Pellara.Office365.SharePoint.Db
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
-                    ArcListIncomplete listInDb = dbContext.WebContext.ArcListIncomplete.Where(m => m.ListId == id).FirstOrDefault();
+                    ArcListIncomplete listInDb = dbContext.WebContext.ArcListFailed.Where(m => m.ListId == id).FirstOrDefault();
                     if (listInDb !=null)
-                         dbContext.WebContext.ArcListIncomplete.Remove(listInDb); 
+                         dbContext.WebContext.ArcListFailed.Remove(listInDb); 
                     if (isDeleteListItemIncomplete)
                     {
-                        var listItemsInDb = dbContext.WebContext.ArcListItemIncomplete.Where(m => m.ListId == id);
-                        dbContext.WebContext.ArcListItemIncomplete.RemoveRange(listItemsInDb);
+                        using (var listDbContext = SharePointDbContextPool.Instance.GetDbContextForList(id))
+                        {
+                            var listItemsInDb = listDbContext.ListContext.ArcListItemFailed.Where(m => m.ListId == id);
+                            listDbContext.ListContext.ArcListItemFailed.RemoveRange(listItemsInDb);
+                            listDbContext.SaveChanges(true);
+                        }
                     }
                     dbContext.SaveChanges(true);
                     tran.IsSuccess = true;
@@ -1122,13 +1129,13 @@ namespace Pellara.Office365.SharePoint.Db
 
         public void DeleteListItemInCompleted(Guid listId,int listItemId)
         {
-            using (var dbContext=SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var dbContext=SharePointDbContextPool.Instance.GetDbContextForList(listId))
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
-                    var listInDb = dbContext.WebContext.ArcListItemIncomplete.Where(m => m.ListId == listId &&m.ListItemId == listItemId).FirstOrDefault();
+                    var listInDb = dbContext.ListContext.ArcListItemFailed.Where(m => m.ListId == listId &&m.ListItemId == listItemId).FirstOrDefault();
                     if (listInDb !=null)
-                        dbContext.WebContext.ArcListItemIncomplete.Remove(listInDb);
+                        dbContext.ListContext.ArcListItemFailed.Remove(listInDb);
                     dbContext.SaveChanges(true);
                     tran.IsSuccess = true;
                 }
@@ -1156,7 +1163,7 @@ namespace Pellara.Office365.SharePoint.Db
                 using (var tran = dbContext.UsingTransaction())
                 {
                     string siteUrl = rootSiteUrl.ToString();
-                    ArcWeb webInDb = dbContext.WebContext.ArcWebs.Where(m => m.Url == siteUrl).FirstOrDefault();
+                    ArcWeb webInDb = QueryWeb(rootSiteUrl);
                     if (webInDb != null)
                     {
                         ArcWebChangeToken changeTInDb = dbContext.WebContext.ArcWebChanges.Where(m => m.WebPId == webInDb.PID).FirstOrDefault();

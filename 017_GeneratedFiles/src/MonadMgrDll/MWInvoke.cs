@@ -608,7 +608,7 @@ namespace MonadMgrDlls
 				ErrorCode = 13;
 				trc.Trace(TraceLog.LEVEL_ERROR, "FullMBItems is NULL");
 			}
-			else if( MBList != null)
+			else if( (object)MBList != null)
 			{
               
 				MBList.imbItemCount = (this.FullMBItems.GetLength(0) - this.iCurrentMBPage*this.MblPageSize)>this.MblPageSize?this.MblPageSize:(this.FullMBItems.GetLength(0) - this.iCurrentMBPage*this.MblPageSize);

@@ -47,6 +47,13 @@ namespace Backend.Tests.Core
     [Collection("IncrementPid")]
     public class CatalogTableTests
     {
+        static CatalogTableTests()
+        {
+            // a plain DbContext is not in the library that holds the configuration: name it, as a program does at its start
+            try { DbConfiguration.SetConfiguration(new SQLiteDbConfiguration()); }
+            catch (InvalidOperationException) { } // already loaded by the library's own contexts
+        }
+
         private static SQLiteConnection NewCatalog(string sql)
         {
             string file = Path.Combine(Path.GetTempPath(), "catalog-" + Guid.NewGuid().ToString("N") + ".sqlite");

@@ -4,7 +4,6 @@ namespace Pellara.Office365.SharePoint.Util
 {
     using Pellara.Office365.Exchange.Ex;
     using Pellara.Office365.Log;
-    using Pellara.Office365.SharePoint.ClientContextEx;
     using Pellara.Office365.Util;
     using Microsoft.SharePoint.Client;
     using System.Threading;

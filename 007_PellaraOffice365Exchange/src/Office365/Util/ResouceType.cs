@@ -10,6 +10,11 @@ namespace Pellara.Office365.SharePoint.Util
         WebSubWebs,
         List,
         SiteProperties,//仅用于DownloadAsJson
-        O365Group
+        O365Group,
+        FOLDER,
+        FileSystem,
+        Status,
+        WEB = Web,
+        LIST = List, ListNode = List,
     }
 }

@@ -6,6 +6,12 @@ namespace Pellara.Office365.SharePoint.Util
         UnSelect=1,
         ItsChildSelected=2,
         ItsParentSelected=3,
-        DirectSelect=4
+        DirectSelect=4,
+        CURRENT_FOLDER=5,
+        NONE = None,
+        NotSelected = UnSelect, Unselected = UnSelect, Skipped = UnSelect, ParentSelectedClosely = UnSelect,
+        ChildenSelected = ItsChildSelected, SelectAll = ItsChildSelected, RestoreItemNoAttachmentFolder = ItsChildSelected,
+        AllSelected = ItsParentSelected, EACH_ITEM = ItsParentSelected, SelectOnlyFolder = ItsParentSelected,
+        Selected = DirectSelect, BackupYes = DirectSelect, ALL = DirectSelect, RestoreWhole = DirectSelect, SelectOnlyListItems = DirectSelect,
     }
 }

@@ -8,6 +8,8 @@ namespace Pellara.Office365.SharePoint.Util
         Site = 1,
         List = 2,
         ListItem = 3,
-        DocumentDownloading = 4
+        DocumentDownloading = 4,
+        BackupList = List,
+        Download = DocumentDownloading,
     }
 }

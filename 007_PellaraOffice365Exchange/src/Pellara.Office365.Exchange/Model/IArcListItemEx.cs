@@ -19,5 +19,10 @@ namespace Pellara.Office365.SharePoint.Model
             get;
             set;
         }
+
+        System.Guid FileId
+        {
+            get;
+        }
     }
 }

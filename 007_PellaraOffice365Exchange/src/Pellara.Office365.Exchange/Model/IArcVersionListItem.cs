@@ -23,5 +23,10 @@ namespace Pellara.Office365.SharePoint.Model
         }
         Guid FileId
         { get; set; }
+
+        IArcVersionListItem Version
+        {
+            get;
+        }
     }
 }

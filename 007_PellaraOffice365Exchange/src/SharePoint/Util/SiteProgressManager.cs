@@ -1,10 +1,8 @@
 using System;
-using Pellara.Office365.Exchange.Base;
 using Pellara.Office365.Log;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.Ex;
 using Pellara.Office365.Exchange.Manager;
-using Pellara.Office365.Exchange.Manager.Progress;
 
 namespace Pellara.Office365.SharePoint.Util
 {

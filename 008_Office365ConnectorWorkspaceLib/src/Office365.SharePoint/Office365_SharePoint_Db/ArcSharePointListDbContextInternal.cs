@@ -37,6 +37,10 @@ namespace Pellara.Office365.SharePoint.Db
         public DbSet<ArcListItemFileDisk> ArcFileDisks { get; set; }
         public DbSet<ArcFileVersion> ArcFileVersions { get; set; }
         public DbSet<ArcView> ArcViews { get; set; }
+        public DbSet<ArcListViewCollection> ArcListViews { get; set; }
+        public DbSet<ArcListContentTypeCollection> ArcListContentTypes { get; set; }
+        public DbSet<ArcListFieldCollection> ArcListFields { get; set; }
+        public DbSet<ArcFileVersionData> ArcFileVersionDatas { get; set; }
     }
 
     internal class ArcSharePointListDbInitialize : SqliteCreateDatabaseIfNotExists<ArcSharePointListDbContextInternal>

@@ -35,6 +35,10 @@ namespace Pellara.Office365.SharePoint.Db
         public DbSet<ArcWebContentTypeCollection> ArcWebContentTypes { get; set; }
         public DbSet<ArcWebAvailableFieldCollection> ArcWebAvailableFields { get; set; }
         public DbSet<ArcWebRoleDefinition> ArcWebRoleDefinitions { get; set; }
+        public DbSet<ArcWebFolderCollection> ArcWebFolders { get; set; }
+        public DbSet<ArcWebGroupCollection> ArcWebGroups { get; set; }
+        public DbSet<ArcWebUserCollection> ArcWebUsers { get; set; }
+        public DbSet<ArcFileIncomplete> ArcFileIncomplete { get; set; }
     }
 
     internal class ArcSharePointWebDbInitialize : SqliteCreateDatabaseIfNotExists<ArcSharePointWebDbContextInternal>

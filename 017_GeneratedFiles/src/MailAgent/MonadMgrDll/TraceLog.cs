@@ -19,6 +19,7 @@ namespace CTraceLog
             TRC_INFO = 2,
             TRC_DEBUG = 3
         };
+        public const int LEVEL_ERROR = (int)LogLevel.TRC_ERROR, LEVEL_WARN = (int)LogLevel.TRC_WARNING, LEVEL_DEBUG = (int)LogLevel.TRC_DEBUG;
 
         private const string sD2DInstallPathRegKey = @"SOFTWARE\CA\CA PellaRa D2D\InstallPath";
         private static bool m_bInitialzied = false;

@@ -63,6 +63,11 @@ namespace Pellara.Office365.SharePoint.Db
             get { return Context as ArcSharePointListDbContextInternal; }
         }
 
+        public ArcSharePointMetaDataDbContext MetaDataContext
+        {
+            get { return Context as ArcSharePointMetaDataDbContext; }
+        }
+
         public void AddRef()
         {
             Interlocked.Increment(ref _refCounter);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Linq;
-using Pellara.Office365.Exchange.Model;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.Db.DbModel.ADO;
@@ -62,11 +61,11 @@ namespace Pellara.Office365.SharePoint.Db
         {
             try
             {
-                using (var db = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+                using (var db = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
                 {
                     using (var tx = db.UsingTransaction())
                     {
-                        db.WebContext.ArcWebs.Add(arcWeb);
+                        db.SiteContext.ArcWebs.Add(arcWeb);
                         db.SaveChanges();
 
                         tx.IsSuccess = true;
@@ -89,7 +88,7 @@ namespace Pellara.Office365.SharePoint.Db
                 {
                     try
                     {
-                        db.Context.ArcContentTypes.AddRange(arcContentTypes);
+                        db.MetaDataContext.ArcContentTypes.AddRange(arcContentTypes);
                         db.SaveChanges();
 
                         tx.IsSuccess = true;
@@ -178,7 +177,7 @@ namespace Pellara.Office365.SharePoint.Db
                 {
                     try
                     {
-                        db.Context.ArcFields.AddRange(arcFields);
+                        db.MetaDataContext.ArcFields.AddRange(arcFields);
                         db.SaveChanges();
 
                         tx.IsSuccess = true;
@@ -258,7 +257,7 @@ namespace Pellara.Office365.SharePoint.Db
                 {
                     try
                     {
-                        db.Context.ArcFolders.AddRange(arcFolders);
+                        db.WebContext.ArcFolders.AddRange(arcFolders);
                         db.SaveChanges();
 
                         tx.IsSuccess = true;
@@ -343,7 +342,7 @@ namespace Pellara.Office365.SharePoint.Db
                 {
                     try
                     {
-                        db.Context.ArcGroups.AddRange(arcGroups);
+                        db.MetaDataContext.ArcGroups.AddRange(arcGroups);
                         db.SaveChanges();
 
                         tx.IsSuccess = true;
@@ -367,7 +366,7 @@ namespace Pellara.Office365.SharePoint.Db
                 {
                     try
                     {
-                        db.Context.ArcUsers.AddRange(arcUsers);
+                        db.MetaDataContext.ArcUsers.AddRange(arcUsers);
                         db.SaveChanges();
 
                         tx.IsSuccess = true;
@@ -701,6 +700,28 @@ namespace Pellara.Office365.SharePoint.Db
         #endregion
 
         #region SaveIncrementFailed
+        public void SaveOrUpdateSiteFailed(UriEx site, IArcWeb currentWeb)
+        {
+            using (var db = SharePointDbContextPool.Instance.GetDbContextForSite(SharePointDbContextPool.Instance.RootSiteId))
+            {
+                using (var tx = db.UsingTransaction())
+                {
+                    var webId = currentWeb == null ? Guid.Empty : currentWeb.Id;
+                    if (!db.SiteContext.ArcWebFailed.Any(m => m.WebId == webId))
+                    {
+                        db.SiteContext.ArcWebFailed.Add(new ArcWebIncomplete()
+                        {
+                            WebId = webId,
+                            WebPId = currentWeb == null ? 0 : currentWeb.PID,
+                            SiteUrl = site,
+                        });
+                        db.SaveChanges(true);
+                    }
+                    tx.IsSuccess = true;
+                }
+            }
+        }
+
         public void SaveOrUpdateListFailed(IArcWeb web, IArcList list)
         {
             using (var db = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
@@ -709,7 +730,7 @@ namespace Pellara.Office365.SharePoint.Db
                 {
                     try
                     {
-                        var failedList = db.WebContext.ArcListIncomplete
+                        var failedList = db.WebContext.ArcListFailed
                             .Where(m => m.ListId == list.Id)
                             .FirstOrDefault();
 
@@ -721,7 +742,7 @@ namespace Pellara.Office365.SharePoint.Db
                                 ListPId = list.PID,
                                 WebId = web.Id,
                             };
-                            db.WebContext.ArcListIncomplete.Add(newFailedItem);
+                            db.WebContext.ArcListFailed.Add(newFailedItem);
                             db.SaveChanges(true);
                         }
                         tx.IsSuccess = true;
@@ -740,7 +761,7 @@ namespace Pellara.Office365.SharePoint.Db
 
         public void SaveOrUpdateListItemFailed(IArcWeb parentWeb, IArcList parentList, IArcListItem listItem)
         {
-            using (var db = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            using (var db = SharePointDbContextPool.Instance.GetDbContextForList(parentList.Id))
             {
                 using (var tx = db.UsingTransaction())
                 {
@@ -753,13 +774,13 @@ namespace Pellara.Office365.SharePoint.Db
                             ListPId = parentList.PID,
                             ListItemId = listItem.Id
                         };
-                        var failedList = db.WebContext.ArcListItemIncomplete
+                        var failedList = db.ListContext.ArcListItemFailed
                             .Where(m => m.ListId == parentList.Id && m.ListItemId == listItem.Id)
                             .FirstOrDefault();
 
                         if (failedList == null)
                         {
-                            db.WebContext.ArcListItemIncomplete.Add(itemFailed);
+                            db.ListContext.ArcListItemFailed.Add(itemFailed);
                             db.SaveChanges(true);
                         }
                         tx.IsSuccess = true;
@@ -837,7 +858,7 @@ namespace Pellara.Office365.SharePoint.Db
                                 ShowInDisplayForm = fieldLink.ShowInDisplayForm,
                             };
 
-                            db.Context.ArcContentTypeFieldLinks.Add(contentTypeFieldLink);
+                            db.MetaDataContext.ArcContentTypeFieldLinks.Add(contentTypeFieldLink);
                         }
                         db.SaveChanges();
 
@@ -882,7 +903,7 @@ namespace Pellara.Office365.SharePoint.Db
                     try
                     {
                         string siteUrl = rootSiteUrl.ToString();
-                        var web = db.WebContext.ArcWebs.Where(m => m.Url == siteUrl).FirstOrDefault();
+                        var web = new DataAccessForIncrement().QueryWeb(rootSiteUrl);
                         if (web != null)
                         {
                             var changtoken = db.WebContext.ArcWebChanges.Where(m => m.WebPId == web.PID).FirstOrDefault();
@@ -936,6 +957,7 @@ namespace Pellara.Office365.SharePoint.Db
                         }
 
                         SQLiteConnection sqliteConn = db.ListContext.Database.Connection as SQLiteConnection;
+                        TableInformationForSqlite.InitIncrementPID(db);
                         TableInformationForSqlite.BatchInsert(sqliteConn, "ArcFile", parentList.Id, arcFileVersions);
 
                         foreach (var kv in files)
@@ -950,6 +972,8 @@ namespace Pellara.Office365.SharePoint.Db
                                     var listItem = itemIdToListItem[kv.Key];
 
                                     fileVersion.FilePId = file.PID;
+                                    fileVersion.ListId = parentList.Id;
+                                    fileVersion.ListPId = parentList.PID;
                                     fileVersion.FileId = file.UniqueId;
                                     fileVersion.ListItemId = listItem.Id;
 

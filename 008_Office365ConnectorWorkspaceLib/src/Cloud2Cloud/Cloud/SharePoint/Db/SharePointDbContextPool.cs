@@ -1,5 +1,4 @@
 using Pellara.Office365.Exchange;
-using Pellara.Office365.Exchange.Engine.StateEvents;
 using Pellara.Office365.Exchange.Manager;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.SharePoint.Db.DbModel;
@@ -46,6 +45,8 @@ namespace Pellara.Office365.SharePoint.Db
         }
 
         public static readonly Guid SitePublicId = Guid.Empty;
+        // the web catalog that holds the web-level data of the whole site (webs, lists, their metadata and failures)
+        public static readonly Guid ListIdForWeb = Guid.Empty;
         private static LockObject _lock = new LockObject();
 
         public static SharePointDbContextPool Instance;
@@ -118,6 +119,11 @@ namespace Pellara.Office365.SharePoint.Db
         public ArcSharePointListDbContext GetDbContextForList(Guid listId)
         {
             return GetDbContext(listId, false) as ArcSharePointListDbContext;
+        }
+
+        public ISharePointDbAccessForBackup GetDbAccess()
+        {
+            return new SharePointDbAccessForBackup();
         }
 
         public ArcSharePointDbContextBase GetDbContext(Guid dbId, bool isWeb = true, bool isRootSite = false)

@@ -104,7 +104,7 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
                 if (!string.IsNullOrEmpty(parameterName) && p.ParameterName == parameterName)
                 {
                     p.Value = GetTableIncrementPID(listId, tableName);
-                    _parameter2PropertyInfo[p.ParameterName].SetValue(data, Convert.ToInt32(p.Value));
+                    _parameter2PropertyInfo[p.ParameterName].SetValue(data, Convert.ToInt64(p.Value));
                 }
                 else
                     p.Value = _parameter2PropertyInfo[p.ParameterName].GetValue(data);
@@ -223,7 +223,7 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
                     if (_DbTableIncrmentPid == null)
                     {
                         Dictionary<UListIdType, Dictionary<string, TableIncrementPid>> cache = new Dictionary<UListIdType, Dictionary<string, TableIncrementPid>>();
-                        var webPIds = from m in context.WebContext.ArcListChanges select m;
+                        var webPIds = from m in context.ListContext.ArcListChanges select m;
                         JavaScriptSerializer objJsSeria = new JavaScriptSerializer();
                         foreach (var tokenInDb in webPIds)
                         {
@@ -240,7 +240,7 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
 
         public static void UpdateIncrementPID(ArcSharePointDbContextBase context)
         {
-            var webPIds = from m in context.WebContext.ArcListChanges select m;
+            var webPIds = from m in context.ListContext.ArcListChanges select m;
             List<ArcListChangeToken> needDel = new List<ArcListChangeToken>();
             JavaScriptSerializer objJsSeria = new JavaScriptSerializer();
             foreach (var tokenInDb in webPIds)
@@ -260,9 +260,9 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
                     ListId = pid.Key,
                     StringValue = objJsSeria.Serialize(tableList)
                 };
-                context.WebContext.ArcListChanges.Add(token);
+                context.ListContext.ArcListChanges.Add(token);
             }
-            context.WebContext.SaveChanges();
+            context.ListContext.SaveChanges();
         }
 
         public static long GetTableIncrementPID(UListIdType listId, string tableName)
