@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text.RegularExpressions;
 using Microsoft.SharePoint.Client.StandIn;
 
 namespace Microsoft.SharePoint.Client
@@ -194,7 +193,7 @@ namespace Microsoft.SharePoint.Client
         public static FileInformation OpenBinaryDirect(ClientContext context, string serverRelativeUrl)
         {
             if (context == null) throw new ArgumentNullException("context");
-            if (context.HasPendingRequest) throw new ClientRequestException("The request uses too many resources.");
+            if (context.HasPendingRequest) throw new ClientRequestException("The context has requests that were not executed; execute them before opening a file directly.");
             byte[] bytes = null;
             string decoded = Uri.UnescapeDataString(serverRelativeUrl ?? "");
             context.AddAction(scope =>

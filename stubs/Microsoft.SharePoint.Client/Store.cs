@@ -29,7 +29,7 @@
 //          "Choice", "MultiChoice", "URL", "Calculated", ...), "typeAsString" (default from type; "LookupMulti",
 //          "UserMulti", "TaxonomyFieldType" ...), "allowMultipleValues", "lookupList": "list guid", "lookupField": "Title",
 //          "choices": [ ... ], "outputType": "Number" (Calculated), "hidden", "readOnly", "required", "indexed",
-//          "group", "description", "defaultValue", "created", "modified", "deleted" }
+//          "group", "description", "defaultValue", "formula", "created", "modified", "deleted" }
 // view:  { "id", "title", "defaultView", "hidden", "personalView", "viewFields": [ "LinkTitle" ], "viewQuery", "rowLimit",
 //          "paged", "viewType": "HTML", "scope", "created", "modified", "deleted" }
 // contentType: { "id": "0x0100...", "name", "group", "description", "hidden", "readOnly", "sealed",
@@ -49,6 +49,13 @@
 //
 // Change tokens and GetChanges are computed from the created, modified and deleted times: every such time is an
 // event (add, update, delete) and a token "1;<scope>;<id>;<ticks>;<n>" names the n-th event of the site, at <ticks>.
+// Writes stamp the current time (later than any time in the file); deleted webs, lists, fields, views and items stay
+// in the file with their "deleted" time. Content written by uploads is kept inline up to 1 MB, larger content goes
+// to <site file name>.files/ beside the site file. Ids left out get stable values made from the urls and names.
+//
+// Sign-in: a user of tenant.json (enabled, with that password) may open a site when tenant.json marks the user
+// "isAdmin" or the site's "users" name the user (login name ending in |<user principal name>); the tenant admin site
+// https://<tenant>-admin.sharepoint.com needs a tenant admin.
 using System;
 using System.Collections;
 using System.Collections.Generic;
