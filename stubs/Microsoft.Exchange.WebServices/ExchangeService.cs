@@ -114,7 +114,7 @@ namespace Microsoft.Exchange.WebServices.Data
         }
     }
 
-    public sealed class ExchangeService
+    public sealed partial class ExchangeService
     {
         private const string ExchangeOnlineEwsUrl = "https://outlook.office365.com/EWS/Exchange.asmx";
         private const string ExchangeOnlineAutodiscoverUrl = "https://autodiscover-s.outlook.com/autodiscover/autodiscover.xml";

@@ -82,4 +82,16 @@ namespace Microsoft.Exchange.WebServices.Data
         public static readonly PropertyDefinition Status = new PropertyDefinition("Status", typeof(TaskStatus));
         public static readonly PropertyDefinition Owner = new PropertyDefinition("Owner", typeof(string));
     }
+
+    public class AppointmentSchema : ItemSchema
+    {
+        internal AppointmentSchema()
+        {
+        }
+
+        public static readonly PropertyDefinition Start = new PropertyDefinition("Start", typeof(DateTime));
+        public static readonly PropertyDefinition End = new PropertyDefinition("End", typeof(DateTime));
+        public static readonly PropertyDefinition Location = new PropertyDefinition("Location", typeof(string));
+        public static readonly PropertyDefinition Organizer = new PropertyDefinition("Organizer", typeof(EmailAddress));
+    }
 }

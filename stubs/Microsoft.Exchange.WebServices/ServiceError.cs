@@ -11,5 +11,6 @@ namespace Microsoft.Exchange.WebServices.Data
         ErrorItemNotFound,
         ErrorParentFolderNotFound,
         ErrorServerBusy,
+        ErrorInvalidIdMalformed,
     }
 }

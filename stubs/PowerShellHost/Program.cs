@@ -27,6 +27,9 @@
 // ErrorRecord: "s", "fqid", "cat", "exc"). Exceptions: {"types":[most derived first],"msg","inner","err"}.
 // Enums travel as their names. Messages say what Windows PowerShell 5.1 says where PowerShell 7 words it
 // differently (the 'not recognized as the name of a cmdlet' text that callers look for).
+// The machine this host stands in for is Windows with the .NET Framework 4.8: Get-ItemProperty answers the
+// .NET Framework's setup key (HKLM:\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full, which a prerequisite
+// check reads) from the values in WindowsRegistry below; every other path goes to the real cmdlet.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -161,6 +164,7 @@ namespace PowerShellHost
                 Environment.SetEnvironmentVariable("PSModulePath", string.IsNullOrEmpty(current) ? modulePath : modulePath + Path.PathSeparator + current);
             }
             var iss = InitialSessionState.CreateDefault();
+            iss.Commands.Add(new SessionStateFunctionEntry("Get-ItemProperty", WindowsRegistry.GetItemPropertyFunction));
             var modules = request["modules"] as JArray;
             if (modules != null && modules.Count > 0) iss.ImportPSModule(modules.Select(m => (string)m).ToArray());
 
@@ -251,6 +255,60 @@ namespace PowerShellHost
     }
 
     /// <summary>The PSHost of a runspace whose caller gave one: it reports the caller's host and forwards the UI.</summary>
+    /// <summary>
+    /// The registry values of the Windows machine this host stands in for, which PowerShell 7 on Linux has no
+    /// HKLM: drive for: the .NET Framework 4.8 setup key. A Get-ItemProperty function in front of the cmdlet answers
+    /// that key (-Path or -LiteralPath, as HKLM:\..., HKEY_LOCAL_MACHINE\... or Registry::..., optional -Name) as
+    /// Windows does, and passes every other call to Microsoft.PowerShell.Management\Get-ItemProperty.
+    /// </summary>
+    internal static class WindowsRegistry
+    {
+        internal const string GetItemPropertyFunction = @"
+[CmdletBinding(DefaultParameterSetName = 'Path')]
+param(
+    [Parameter(ParameterSetName = 'Path', Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string[]]$Path,
+    [Parameter(ParameterSetName = 'LiteralPath', Mandatory = $true, ValueFromPipelineByPropertyName = $true)][Alias('PSPath', 'LP')][string[]]$LiteralPath,
+    [Parameter(Position = 1)][Alias('PSProperty')][string[]]$Name,
+    [string]$Filter, [string[]]$Include, [string[]]$Exclude, [pscredential]$Credential
+)
+process {
+    $keys = @{
+        'HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full' = [ordered]@{
+            CBS = 1; Install = 1; InstallPath = 'C:\Windows\Microsoft.NET\Framework64\v4.0.30319\'; Release = 528040
+            Servicing = 0; TargetVersion = '4.0.0'; Version = '4.8.03761' }
+    }
+    $literal = $PSCmdlet.ParameterSetName -eq 'LiteralPath'
+    foreach ($item in @(if ($literal) { $LiteralPath } else { $Path })) {
+        $key = $item -replace '^(Microsoft\.PowerShell\.Core\\)?Registry::', '' -replace '^HKLM:\\?', 'HKEY_LOCAL_MACHINE\' -replace '\\+$', ''
+        if (-not $keys.Contains($key)) {
+            $forward = @{} + $PSBoundParameters
+            [void]$forward.Remove('Path'); [void]$forward.Remove('LiteralPath')
+            if ($literal) { $forward['LiteralPath'] = $item } else { $forward['Path'] = $item }
+            Microsoft.PowerShell.Management\Get-ItemProperty @forward
+            continue
+        }
+        $values = $keys[$key]
+        $result = [ordered]@{}
+        foreach ($valueName in @(if ($Name) { $Name } else { $values.Keys })) {
+            if (-not $values.Contains($valueName)) {
+                $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new(
+                    [System.Management.Automation.PSArgumentException]::new(""Property $valueName does not exist at path $key.""),
+                    'System.Management.Automation.PSArgumentException,Microsoft.PowerShell.Commands.GetItemPropertyCommand', 'InvalidArgument', $valueName))
+                continue
+            }
+            $result[$valueName] = $values[$valueName]
+        }
+        if ($result.Count -eq 0) { continue }
+        $result['PSPath'] = 'Microsoft.PowerShell.Core\Registry::' + $key
+        $result['PSParentPath'] = 'Microsoft.PowerShell.Core\Registry::' + $key.Substring(0, $key.LastIndexOf('\'))
+        $result['PSChildName'] = $key.Substring($key.LastIndexOf('\') + 1)
+        $result['PSProvider'] = 'Microsoft.PowerShell.Core\Registry'
+        [pscustomobject]$result
+    }
+}
+";
+    }
+
     internal sealed class ForwardingHost : PSHost
     {
         private readonly string _name;

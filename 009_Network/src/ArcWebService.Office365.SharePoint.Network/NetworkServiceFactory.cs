@@ -15,15 +15,15 @@ using System.Diagnostics;
 using Pellara.Office365.Log;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Exchange.Manager;
-using Pellara.Office365.Exchange.Util.Extention;
 using Microsoft.Identity.Client;
+using LogLevel = Pellara.Office365.Log.LogLevel;
 using System.Threading;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.SharePoint.Network;
 
 namespace Pellara.Office365.SharePoint.Network
 {
-    public class NetworkServiceFactory
+    public partial class NetworkServiceFactory
     {
         public static IArcWebService NewWebServiceForTree(UriEx rootUrl)
         {

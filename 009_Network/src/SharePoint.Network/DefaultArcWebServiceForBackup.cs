@@ -6,13 +6,12 @@ using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.SharePoint.Network.Model;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.Util;
-using Pellara.Office365.SharePoint.Network.Extensions;
 using Pellara.Office365.SharePoint.Service;
 using Pellara.Office365.SharePoint.Network.Utils;
 
 namespace Pellara.Office365.SharePoint.Network
 {
-	internal class DefaultArcWebServiceForBackup : DefaultArcWebServiceForTree, IArcWebServiceForClientData, IArcWebServiceForMetaData
+	internal partial class DefaultArcWebServiceForBackup : DefaultArcWebServiceForTree, IArcWebServiceForClientData, IArcWebServiceForMetaData
 	{
 		#region Constructor
 
@@ -82,7 +81,7 @@ namespace Pellara.Office365.SharePoint.Network
 				var context = SharePointContextPool.GetInstance(this.RootUrl);
 				context.ExecuteQuery(parentWeb.Url, (clientContext) =>
 				{
-					clientContext.Load(clientContext.Web, LoadQueryExpression.RoleAssignmentsProperties);
+					clientContext.Load(clientContext.Web, w => w.RoleAssignments.Include(LoadQueryExpression.RoleAssignmentsProperties));
 					clientContext.ExecuteQuery();
 
 					result = this.DataConvertToArc.Convert(web.ClientObject.RoleAssignments);

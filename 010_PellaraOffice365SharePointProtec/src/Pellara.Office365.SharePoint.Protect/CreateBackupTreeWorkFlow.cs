@@ -1,10 +1,7 @@
-using Pellara.Office365.ExceptionUtil;
-using Pellara.Office365.Exchange.metaTree;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.Db;
 using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Model.Base;
 using Pellara.Office365.SharePoint.Network;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.SharePoint.Util.Tree;
@@ -30,7 +27,7 @@ namespace Pellara.Office365.SharePoint.Protect
             password)
         {
             ArcWebService = NetworkServiceFactory.NewWebServiceForTree(rootUrl);
-            TaskManager = TaskManagerFactory.NewEnumSiteTreeTaskManager((uint)CloudConfig.Instance.SharepointEnumSiteForTreeThreadCount, null);
+            TaskManager = TaskManagerFactory.NewEnumSiteTreeTaskManager(CloudConfig.Instance.SharepointEnumSiteForTreeThreadCount, null);
         }
 
         #region SharePointTreeTaskManager callback

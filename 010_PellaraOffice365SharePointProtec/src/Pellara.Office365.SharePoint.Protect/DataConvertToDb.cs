@@ -40,7 +40,6 @@ namespace Pellara.Office365.SharePoint.Protect
     using Pellara.Office365.Exchange.Util.Setting;
     using Pellara.Office365.SharePoint.Network.Utils;
     using Pellara.Office365.SharePoint.Db.DbModel.Site;using Pellara.Office365.Log;
-    using DesignerPackage = Microsoft.Online.SharePoint.TenantAdministration.DesignPackageInfo;
     using SiteProperties = Microsoft.Online.SharePoint.TenantAdministration.SiteProperties;
     #endregion
     public class DataConvertToDb : IDataConvertToDb

@@ -19,5 +19,8 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
         /// 备份结果：成功 
         /// </summary>
         Success,
+
+        Fail = Failed,
+        Complete = Success, Succeeded = Success, SUCCESS = Success, PartialSucceeded = CompletedWithWarning, PARTIAL = CompletedWithWarning, FAILURE = Failed,
     }
 }

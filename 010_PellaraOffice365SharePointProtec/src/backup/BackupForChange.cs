@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using Pellara.Office365.SharePoint.Util;
-using Pellara.Office365.Exchange.DbModel;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.Util;
 using System.IO;
@@ -10,8 +9,6 @@ using Microsoft.Online.SharePoint.TenantAdministration;
 using SPWeb = Microsoft.SharePoint.Client.Web;
 using SPList = Microsoft.SharePoint.Client.List;
 using SPField = Microsoft.SharePoint.Client.Field;
-using SPListItemVersion = Microsoft.SharePoint.Client.ListItemVersion;
-using SPListItemVersionCollection = Microsoft.SharePoint.Client.ListItemVersionCollection;
 using SPFileVersion = Microsoft.SharePoint.Client.FileVersion;
 using SPListItemCollection = Microsoft.SharePoint.Client.ListItemCollection;
 using SPListItem = Microsoft.SharePoint.Client.ListItem;
@@ -22,7 +19,6 @@ using SPFolder = Microsoft.SharePoint.Client.Folder;
 using SPFieldCollection = Microsoft.SharePoint.Client.FieldCollection;
 using Attachment = Microsoft.SharePoint.Client.Attachment;
 using View = Microsoft.SharePoint.Client.View;
-using ViewField = Microsoft.SharePoint.Client.ViewField;
 using SPSite = Microsoft.SharePoint.Client.Site;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
@@ -211,7 +207,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             set;
         }
 
-        public ChangeReason ChangeReason { get; set; }
+        public Model.ChangeReason ChangeReason { get; set; }
         public DateTime ChangeTime { get; set; }
         public string ListItemDisplayName { get; set; }
 
@@ -265,7 +261,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
         public void SetChangeResult(bool isAdd)
         {
-            ChangeReason = isAdd ? ChangeReason.Add : ChangeReason.Update;
+            ChangeReason = isAdd ? Model.ChangeReason.Add : Model.ChangeReason.Update;
         }
 
         public void SetLatestFile(IArcFileVersionForDownloading arcFile)

@@ -126,7 +126,7 @@ namespace SharePointCom
 				}
 
 				certficatePath = Path.Combine(CloudConfig.Instance.TempFolder, Guid.NewGuid().ToString() + ".pfx");
-				System.IO.File.WriteAllBytes(certficatePath, Convert.FromBase64String(certificateData));
+				System.IO.File.WriteAllBytes(certficatePath, System.Convert.FromBase64String(certificateData));
 				bool LoggedOn = LogonUser(muser, mdomain, mpassword, 2, 0, out SafeAccessTokenHandle safeAccessTokenHandle);
 				using (safeAccessTokenHandle)
 				{
@@ -364,7 +364,7 @@ namespace SharePointCom
 			var certficatePath = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid().ToString() + ".pfx");
 			try
 			{
-				System.IO.File.WriteAllBytes(certficatePath, Convert.FromBase64String(certificateData));
+				System.IO.File.WriteAllBytes(certficatePath, System.Convert.FromBase64String(certificateData));
 				var token = SharePointContextPool.GetAccessToken(certficatePath, certificatePassword, clientId, sharePointTenant, sharePointAdminUrl);
 
 				// Display Tenants Sites as per siteType

@@ -310,7 +310,7 @@ namespace SharePointCom
             string tenantId = split[1].ToString();
             string authType = "ClientCertificate";
             string certificatePath = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid() + ".pfx");
-            File.WriteAllBytes(certificatePath, Convert.FromBase64String(certificateData));
+            System.IO.File.WriteAllBytes(certificatePath, System.Convert.FromBase64String(certificateData));
            
             int backupItemCount = backupItems.GetCount();
 

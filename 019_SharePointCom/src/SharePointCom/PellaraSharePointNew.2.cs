@@ -18,6 +18,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using File = System.IO.File;
 
 namespace SharePointCom
 {

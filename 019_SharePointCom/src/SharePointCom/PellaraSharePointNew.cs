@@ -12,6 +12,7 @@ namespace SharePointCom
     using System.Management.Automation;
     using Microsoft.SharePoint.Client;
     using Microsoft.Online.SharePoint.TenantAdministration;
+    using SPListItemFileSystemObjectType = Microsoft.SharePoint.Client.FileSystemObjectType;
 
     using Pellara.Office365.SharePoint;
     using Pellara.Office365.SharePoint.Model;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Microsoft.Win32.SafeHandles;
 
@@ -277,12 +278,23 @@ namespace Pellara.Office365.Exchange.Util
             return handle;
         }
 
+        /// <summary>
+        /// the streams of the handles CreateFileStream gave out: SafeHandleDisposal of such a handle closes its stream.
+        /// </summary>
+        private static readonly ConditionalWeakTable<SafeFileHandle, FileStream> StreamOfHandle = new ConditionalWeakTable<SafeFileHandle, FileStream>();
+
+        /// <summary>
+        /// opens a file stream. fileHandle is the stream's file handle, but the stream owns the file: disposing the stream
+        /// closes it, and disposing fileHandle after that does nothing (the callers do both; Mono throws
+        /// ObjectDisposedException when a handle is released twice). SafeHandleDisposal(fileHandle) closes the stream.
+        /// </summary>
         /// <param name="read">true: read the file, false: write it.</param>
         public virtual FileStream CreateFileStream(string filePath, bool isWriteThrough,
             out SafeFileHandle fileHandle, IOExFileMode fileMode, bool read, bool isConvertDir = false)
         {
             FileStream stream = OpenFileStream(filePath, isWriteThrough, fileMode, read);
-            fileHandle = stream.SafeFileHandle;
+            fileHandle = new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), false);
+            StreamOfHandle.Add(fileHandle, stream);
             return stream;
         }
 
@@ -309,6 +321,12 @@ namespace Pellara.Office365.Exchange.Util
 
         public virtual void SafeHandleDisposal(SafeFileHandle fileHandle)
         {
+            FileStream stream;
+            if (fileHandle != null && StreamOfHandle.TryGetValue(fileHandle, out stream))
+            {
+                StreamOfHandle.Remove(fileHandle);
+                stream.Dispose();
+            }
             if (fileHandle != null && !fileHandle.IsClosed)
             {
                 fileHandle.Dispose();

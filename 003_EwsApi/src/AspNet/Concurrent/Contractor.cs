@@ -1,4 +1,5 @@
 using Pellara.Office365.SharePoint.CSOM.Business;
+using Pellara.Office365.SharePoint.Util;
 
 namespace Pellara.Office365.Concurrent
 {

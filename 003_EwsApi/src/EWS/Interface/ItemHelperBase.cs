@@ -22,7 +22,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
         public virtual void SetProperties(IItemDataSync itemDataSync, Item item, IFolderDataSync parentFolder)
         {
-            var emailItemData = (itemDataSync as IItemDataSync) as IItemData;
+            var emailItemData = itemDataSync;
             emailItemData.ItemId = item.Id.UniqueId;
             emailItemData.ChangeKey = item.Id.ChangeKey;
             emailItemData.CreateTime = ItemHelperBase.GetTime(item, ItemSchema.DateTimeCreated);

@@ -5,7 +5,7 @@ using System.Text;
 using Pellara.Office365.Log;
 using Microsoft.Exchange.WebServices.Data;
 using Pellara.Office365.Exchange.Ex;
-using Pellara.Office365.Exchange.Topaz;
+using Pellara.Office365.Exchange.EwsApi.Ex;
 
 namespace Pellara.Office365.Exchange.EwsApi.Ex
 {

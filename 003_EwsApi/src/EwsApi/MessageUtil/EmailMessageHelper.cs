@@ -4,6 +4,7 @@ using Microsoft.Exchange.WebServices.Data;
 using Pellara.Office365.Exchange.Data.Increment;
 using Pellara.Office365.Exchange.Data.Increment.Com;
 using Pellara.Office365.Exchange.Data;
+using Pellara.Office365.Exchange.EwsApi.Interface;
 
 namespace Pellara.Office365.Exchange.EwsApi.Impl.ItemUtil
 {

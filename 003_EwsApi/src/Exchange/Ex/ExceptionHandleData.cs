@@ -62,6 +62,24 @@ namespace Pellara.Office365.Exchange.EwsApi.Ex
         }
 
         public static ExceptionHandleData NewHandledData(string message, bool isToActivityLog, bool isRetry, bool isSuspend,
+            string messageName, int backOffMilliseconds)
+        {
+            var data = NewHandledData(message, isToActivityLog, isRetry, isSuspend, messageName);
+            data.BackOffMilliseconds = backOffMilliseconds;
+            return data;
+        }
+
+        public static ExceptionHandleData NewHandledData(string message, bool isToActivityLog, bool isRetry, bool isSuspend,
+            RetryExceptionElement xElement)
+        {
+            string messageName = string.IsNullOrEmpty(xElement.ResMessageKey) ? "Unknow_message_2" : xElement.ResMessageKey;
+            return NewHandledData(message, isToActivityLog, isRetry, isSuspend, xElement, messageName);
+        }
+
+        /// <summary>How long the server asked to wait before a retry (server busy), in milliseconds; 0 when it did not say.</summary>
+        internal int BackOffMilliseconds { get; private set; }
+
+        public static ExceptionHandleData NewHandledData(string message, bool isToActivityLog, bool isRetry, bool isSuspend,
             RetryExceptionElement xElement, string messageName)
         {
             return new ExceptionInConfig(xElement)

@@ -6,6 +6,7 @@ using Pellara.Office365.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.CSOM.DataStruct;
 using System.Collections.Generic;
+using Pellara.Office365.SharePoint.Util;
 
 namespace Pellara.Office365.SharePoint.CSOM.Business
 {

@@ -3,10 +3,8 @@ using Pellara.Office365.Log;
 using Pellara.Office365.Exchange.Util.Setting;
 using Microsoft.Graph;
 using Azure.Identity;
-using Pellara.Office365.Exchange.Context;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.EwsApi;
-using Pellara.Office365.Exchange.Provider;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Pellara.Office365.Exchange.EwsApi.Impl.Common

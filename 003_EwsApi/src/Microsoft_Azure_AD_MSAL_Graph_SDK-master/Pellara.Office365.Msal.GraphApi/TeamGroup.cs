@@ -4,11 +4,9 @@ using Pellara.Office365.Log;
 using Pellara.Office365.Exchange.Util.Setting;
 using Microsoft.Graph;
 using Azure.Identity;
-using Pellara.Office365.Exchange.Context;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.EwsApi;
 using System.Collections;
-using Pellara.Office365.Exchange.Provider;
 using System.Security.Cryptography.X509Certificates;
 using System.Linq;
 

@@ -388,7 +388,7 @@ namespace Pellara.Office365.SharePoint.Context
         {
             var context = this.GetSharePointClientContext(siteUrl);
 
-            using (RetryTimeOutHelper.DoAction(() =>
+            using (Pellara.Office365.SharePoint.Util.RetryTimeOutHelper.DoAction((isRetry, lastRetryEx) =>
             {
                 action.Invoke(context);
             }, "", null))
@@ -574,6 +574,8 @@ namespace Pellara.Office365.SharePoint.Context
                     dicKeyValue.Value.CheckAndDisposeObj();                    
                 });
             });
+            noThreadIdSiteUrl2Context.Clear();
+            _threadId2SiteContext.Clear();
         }
         #endregion
     }

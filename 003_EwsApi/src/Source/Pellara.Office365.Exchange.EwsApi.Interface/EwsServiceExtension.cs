@@ -1210,7 +1210,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                                 }
                                 else
                                 {
-                                    throw Office365Exception.CatchOffice365Exception(exper, "Can't get public folder", Ex.RetryStatus.Retry);
+                                    throw Office365Exception.CatchOffice365Exception(exper, "Can't get public folder", RetryStatus.Retry);
                                 }
                             }
                         }
@@ -1220,7 +1220,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                             {
                                 LogFactory.LogInstance.WriteLog(LogLevel.Warning, string.Format("user {0} doesn't have query public folder right.", adminName));
                             }
-                            else throw Office365Exception.ThrowOffice365Exception(() => new Office365Exception(ex), Ex.RetryStatus.NoNeedRetry);
+                            else throw Office365Exception.ThrowOffice365Exception(() => new Office365Exception(ex), RetryStatus.NoNeedRetry);
                         }
                     }
                 }
@@ -1461,7 +1461,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                                 }
                                 else
                                 {
-                                    throw Office365Exception.CatchOffice365Exception(exper, "Can't get public folder", Ex.RetryStatus.Retry);
+                                    throw Office365Exception.CatchOffice365Exception(exper, "Can't get public folder", RetryStatus.Retry);
                                 }
                             }
                         }
@@ -1471,7 +1471,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                             {
                                 LogFactory.LogInstance.WriteLog(LogLevel.Warning, string.Format("user {0} doesn't have query public folder right.", adminName));
                             }
-                            else throw Office365Exception.ThrowOffice365Exception(() => new Office365Exception(ex), Ex.RetryStatus.NoNeedRetry);
+                            else throw Office365Exception.ThrowOffice365Exception(() => new Office365Exception(ex), RetryStatus.NoNeedRetry);
                         }
                     }
                 }
@@ -2023,8 +2023,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     else if (p.Name == "FolderPath")
                     {
                         List<string> paths = new List<string>(4);
-                        foreach (object folder in (System.Collections.ArrayList)((PSObject)p.Value).BaseObject)                        
-                            paths.Add(folder.ToString());
+                        foreach (object folderName in (System.Collections.ArrayList)((PSObject)p.Value).BaseObject)                        
+                            paths.Add(folderName.ToString());
                             
                         folderPath = string.Join("\\", paths);
                     }

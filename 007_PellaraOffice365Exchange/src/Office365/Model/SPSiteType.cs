@@ -4,6 +4,6 @@ namespace Pellara.Office365.SharePoint.Model
     {
         PUBLIC = 0,
         PERSONAL=1,
-        ALL=2
+        ALL=2, SharePoint = PUBLIC, PersonalSite = PERSONAL, SharePointTeamSite = ALL
     }
 }

@@ -53,6 +53,6 @@ namespace Pellara.Office365.SharePoint.Util
 
         bool IsFileNotFound(Exception e);
 
-        MessageInfo GetActivityLogInfo(Exception e, string rootUrl, ResouceType resourceType, string messageID, params object[] args);
+        MessageInfo GetActivityLogInfo(Exception e, string rootUrl, ResouceType resourceType, string messageID = "", params object[] args);
     }
 }

@@ -16,5 +16,7 @@ namespace Pellara.Office365.SharePoint.Model
         Rename = 32 | 16,
 
         Restore = 64,
+
+        ListItemFileNotExist = Update | 128,
     }
 }

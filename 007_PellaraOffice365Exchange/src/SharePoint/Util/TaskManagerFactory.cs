@@ -12,6 +12,11 @@ namespace Pellara.Office365.SharePoint.Util
             return new EnumSiteForTreeTaskManager(maxThreadCount, "SiteTree");
         }
 
+        public static ITaskManager NewEnumSiteTreeTaskManager(int maxThreadCount, string name, string managerDescription)
+        {
+            return new EnumSiteForTreeTaskManager(maxThreadCount, name);
+        }
+
         #region v2API
 
         public static ITaskManager NewBackupSiteTaskManager(int maxThreadCount, string manageDescription = "")

@@ -5,7 +5,7 @@ using Microsoft.SharePoint.Client;
 using STP = Pellara.Office365.SharePoint.Model;
 namespace Pellara.Office365.SharePoint.Network
 {
-    public interface IDataConvertToArc
+    public partial interface IDataConvertToArc
     {
         /// <summary>
         /// Convert Web to ArcWeb

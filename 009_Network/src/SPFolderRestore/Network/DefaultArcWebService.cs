@@ -115,7 +115,7 @@ namespace Pellara.Office365.SharePoint.Network
                 {
                     Web web1 = context.Web;
                     tempWebs = web1.Webs;
-                    context.Load(tempWebs, LoadQueryExpression.SubWebProperties_ForTree);
+                    context.Load(web1, LoadQueryExpression.SubWebProperties_ForTree);
                     context.ExecuteQuery();
                 }, "load web [{0}] sub webs Id and Url for tree", url);
             }
@@ -224,7 +224,7 @@ namespace Pellara.Office365.SharePoint.Network
         public IArcSite LoadSite(UriEx site) { return null; }
         #endregion
     }
-    internal class DataConvertToArc : IDataConvertToArc
+    internal partial class DataConvertToArc : IDataConvertToArc
     {
         public IArcWeb Convert(Web web)
         {

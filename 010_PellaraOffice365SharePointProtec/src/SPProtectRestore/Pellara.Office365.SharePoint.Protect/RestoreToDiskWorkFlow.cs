@@ -1,14 +1,9 @@
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Log;
-using Pellara.Office365.SharePoint.Backup;
-using Pellara.Office365.SharePoint.Data;
 using Pellara.Office365.SharePoint.Db;
 using Pellara.Office365.SharePoint.DbModel;
-using Pellara.Office365.SharePoint.DbModel.Backup;
 using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Network.RequestProxy;
 using Pellara.Office365.SharePoint.Protect.Restore;
-using Pellara.Office365.SharePoint.Service;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.Util;
 using Microsoft.SharePoint.Client;
@@ -131,7 +126,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
                     LogFactory.LogInstance.WriteInfo(string.Format("Copy file start, {0}", copyFileInfo.m_From));
                     var bSuccess = IOEx.FileCopy(copyFileInfo.m_From, copyFileInfo.m_To, false);
-                    if (!bSuccess)
+                    if (bSuccess == -1)
                     {
                         this.isHasErrorWhenCopyFile = true;
                     }
@@ -200,7 +195,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
         private void GetFileInItem(Guid listId, long listItemPid)
         {
-            IEnumerable<ArcListItem> listItems = this.DbAccess.GetListItemsByItemPid(listId, listItemPid);
+            IEnumerable<ArcListItem> listItems = new[] { this.DbAccess.GetListItemsByItemPid(listId, listItemPid) }.Where(m => m != null);
             foreach (var listItem in listItems)
             {
                 if (listItem.FileSystemObjectType == 1)

@@ -632,6 +632,7 @@ namespace Pellara.Office365.SharePoint.Network
 
         private static void InitRoleAssignmentsProperties(bool isLocalServer)
         {
+            RoleAssignmentsProperties = expression_RoleAssignments.ToArray();
         }
 
         #region tree

@@ -3,7 +3,6 @@ using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.Db;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.StringUtil;
 using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;

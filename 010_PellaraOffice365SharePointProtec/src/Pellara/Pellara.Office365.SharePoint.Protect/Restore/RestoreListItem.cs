@@ -1,13 +1,11 @@
 using Pellara.Office365.Log;
-using Pellara.Office365.Model;
 using Pellara.Office365.SharePoint.Db;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Network;
 using Pellara.Office365.SharePoint.Network.Model;
 using Pellara.Office365.SharePoint.Network.Utils.File;
 using Pellara.Office365.SharePoint.Protect.Browser;
-using Pellara.Office365.SharePoint.Protect.RestoreWorkFlow;
-using Pellara.Office365.SharePoint.Protect.Util;
+using static Pellara.Office365.SharePoint.Protect.RestoreWorkFlow;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.Util;
 using Microsoft.SharePoint.Client;
@@ -18,6 +16,7 @@ using System.Collections.Generic;
 using System.IO;
 using Pellara.Office365.Exchange.Util;
 using System.Linq;
+using CompareUtil = Pellara.Office365.Util.CompareUtil;
 
 namespace Pellara.Office365.SharePoint.Protect.Restore
 {

@@ -10,21 +10,14 @@ using Pellara.Office365.SharePoint.Network.Utils;
 using Pellara.Office365.SharePoint.Network.Utils.File;
 using Pellara.Office365.SharePoint.Protect;
 using Pellara.Office365.SharePoint.Protect.Backup;
-using Pellara.Office365.NETSDK;
-using Pellara.Office365.SharePoint.API;
 using Pellara.Office365.SharePoint.Protect.Backup.Util;
 using Pellara.Office365.SharePoint.Util.Tree;
 using Microsoft.SharePoint.Client;
 using Microsoft.Online.SharePoint.TenantAdministration;
 
-using Prop = Pellara.Office365.Exchange.Resource.Office365SharePointBackupPropertyResource;
-using DataAccess = Pellara.Office365.SharePoint.Db.DataAccess;
-using IDataAccess = Pellara.Office365.SharePoint.Db.IDataAccess;
-using DataAccessForBackup = Pellara.Office365.SharePoint.Db.DataAccessForBackup;
-using DataAccessForBackupChange = Pellara.Office365.SharePoint.Db.DataAccessForBackupChange;
+using DataAccessForBackupChange = Pellara.Office365.SharePoint.Protect.Backup.DataAccessForBackupChange;
 using SharePointContextPool = Pellara.Office365.SharePoint.Network.SharePointContextPool;
 using ContextManager = Pellara.Office365.SharePoint.Db.ContextManager;
-using IDbAccess = Pellara.Office365.SharePoint.Db.IDbAccess;
 using Pellara.Office365.Log;
 
 using System.Data.SQLite;
@@ -35,17 +28,18 @@ using System.Runtime;
 using System.IO;
 using System.Threading.Tasks;
 using System.Linq;
-using Pellara.Office365.SharePoint.Protect.Backup.Tree;
 using System.Text;
 using System;
 using System.Collections.Generic;
-using Pellara.Office365.SharePoint.ProtectionPlan;
 using Pellara.Office365.SharePoint.Db.DbModel.Site;
 using Pellara.Office365.SharePoint.Model;
 #endregion
 
 namespace Pellara.Office365.SharePoint.Protect.Backup
 {
+    using ChangeWithReason = Pellara.Office365.SharePoint.Protect.Backup.Util.ChangeWithReason;
+    using ChangeUtils = Pellara.Office365.SharePoint.Protect.Backup.Util.ChangeUtils;
+
     public class BackupForChange : IDisposable
     {
         public SiteInfo _siteInfo;
@@ -1807,7 +1801,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 return;
 
             ArcListItemIncomplete listItemIncompleted = null;
-            if (fileCollection.ChangeReason != ChangeReason.NoChange)
+            if (fileCollection.ChangeReason != Model.ChangeReason.Ignore)
             {
                 listItemIncompleted = new ArcListItemIncomplete() { ListItemId = listItemId };
                 listItemIncompleted.SetChangeHistory(new List<ChangeDetail>(1) { new ChangeDetail(fileCollection.ChangeReason, fileCollection.ChangeTime) });

@@ -47,8 +47,8 @@ namespace Pellara.Office365.SharePoint.Protect.Upgrade
 
         private void InsertDiskData(ContextForUpgrade context)
         {
-            var items = TableInformationForSqlite.Query<ArcListItem>(context.SqlConnect, SharePointTableInformation.ArcListItemTableName, SharePointTableInformation.DbName);
-            var item2 = TableInformationForSqlite.Query<ArcListItemIncomplete>(context.SqlConnect, SharePointTableInformation.ArcListItemIncompleteTableName, SharePointTableInformation.DbName);
+            var items = TableInformationForSqlite.Query<ArcListItem>(context.SqlConnect, SharePointTableInformation.ArcListItemTableName, SharePointTableInformation.DbName, null, null);
+            var item2 = TableInformationForSqlite.Query<ArcListItemIncomplete>(context.SqlConnect, SharePointTableInformation.ArcListItemIncompleteTableName, SharePointTableInformation.DbName, null, null);
             var inccompleted = CollectionUtil.Dic_ConvertToDictionary<int, ArcListItemIncomplete>(item2, m => m.ListItemId);
 
             string rootFolder = RootDataFolder;
@@ -89,7 +89,7 @@ namespace Pellara.Office365.SharePoint.Protect.Upgrade
 
         private void InsertAttachmentDisk(ContextForUpgrade context, IEnumerable<ArcListItem> listItems, string rootFolder, Dictionary<int, ArcListItem> notexitFileItems)
         {
-            var attachments = TableInformationForSqlite.Query<ArcAttachment>(context.SqlConnect, SharePointTableInformation.ArcAttachmentTableName, SharePointTableInformation.DbName);
+            var attachments = TableInformationForSqlite.Query<ArcAttachment>(context.SqlConnect, SharePointTableInformation.ArcAttachmentTableName, SharePointTableInformation.DbName, null, null);
             var dicAttachments = CollectionUtil.Dic_ConvertToDictionaryList<int, ArcAttachment>(attachments, m => m.ListItemId);
 
             List<ArcListItemAttachmentDisk> diskAttachmentInfos = new List<ArcListItemAttachmentDisk>(listItems.Count() * 2);
@@ -127,10 +127,10 @@ namespace Pellara.Office365.SharePoint.Protect.Upgrade
 
         private static void InsertFileDisk(ContextForUpgrade context, IEnumerable<ArcListItem> listItems, string rootFolder, Dictionary<int, ArcListItem> notexitFileItems)
         {
-            var iterms1 = TableInformationForSqlite.Query<ArcFile>(context.SqlConnect, SharePointTableInformation.ArcFileTableName, SharePointTableInformation.DbName);
+            var iterms1 = TableInformationForSqlite.Query<ArcFile>(context.SqlConnect, SharePointTableInformation.ArcFileTableName, SharePointTableInformation.DbName, null, null);
             var arcFileDic = CollectionUtil.Dic_ConvertToDictionary<int, ArcFile>(iterms1, m => m.ListItemId);
 
-            var iterms2 = TableInformationForSqlite.Query<ArcFileVersion>(context.SqlConnect, SharePointTableInformation.ArcFileVersionTableName, SharePointTableInformation.DbName);
+            var iterms2 = TableInformationForSqlite.Query<ArcFileVersion>(context.SqlConnect, SharePointTableInformation.ArcFileVersionTableName, SharePointTableInformation.DbName, null, null);
             var arcFileVersionDic = CollectionUtil.Dic_ConvertToDictionaryList<int, ArcFileVersion>(iterms2, m => m.ListItemId);
 
             List<ArcListItemFileDisk> diskFileinfos = new List<ArcListItemFileDisk>(listItems.Count() * 3);

@@ -193,7 +193,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
 
         public void AddWebFields(IEnumerable<IArcField> fields, IArcWeb web)
         {
-            AddClientObjectMetaDatas
+            AddClientObjectMetaDatas<IArcWeb, DbModel.ArcWeb, Guid, IArcField, DbModel.ArcField, Guid>
                     (
             fields, web,
             SetIArcFieldPID,
@@ -207,7 +207,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
         }
         public void AddWebFolders(IEnumerable<IArcFolder> folders, IArcWeb web)
         {
-            AddClientObjectMetaDatas
+            AddClientObjectMetaDatas<IArcWeb, DbModel.ArcWeb, Guid, IArcFolder, DbModel.ArcFolder, Guid>
                        (
             folders, web,
             SetIArcGroupPID,
@@ -216,7 +216,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
         }
         public void AddWebGroups(IEnumerable<IArcGroup> groups, IArcWeb web)
         {
-            AddClientObjectMetaDatas
+            AddClientObjectMetaDatas<IArcWeb, DbModel.ArcWeb, Guid, IArcGroup, DbModel.ArcGroup, int>
                                  (
             groups, web,
             (iArcGroup, arcGroup) =>
@@ -244,7 +244,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
 
         public void AddWebUsers(IEnumerable<IArcUser> users, IArcWeb web)
         {
-            AddClientObjectMetaDatas
+            AddClientObjectMetaDatas<IArcWeb, DbModel.ArcWeb, Guid, IArcUser, DbModel.ArcUser, int>
                                      (
                users, web,
                (iArcUser, arcUser) =>
@@ -263,7 +263,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
 
         public void AddListFields(IEnumerable<IArcField> fields, IArcList list)
         {
-            AddClientObjectMetaDatas
+            AddClientObjectMetaDatas<IArcList, DbModel.ArcList, Guid, IArcField, DbModel.ArcField, Guid>
                     (
             fields, list,
             SetIArcFieldPID,
@@ -328,7 +328,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
         }
         public void AddListViews(IEnumerable<IArcView> views, IArcList list)
         {
-            AddClientObjectMetaDatas
+            AddClientObjectMetaDatas<IArcList, DbModel.ArcList, Guid, IArcView, DbModel.ArcView, Guid>
                                   (
             views, list,
             SetIArcViewPID,

@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.Serialize;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.Db;

@@ -107,6 +107,7 @@ namespace Pellara.Office365.Exchange.Progress
         Restore = 1,
         RestoreBrowser,
         GetUser,
+        JobBackup = Backup, BackupJob = Backup, BACKUP = Backup,
     }
 
     /// <summary>

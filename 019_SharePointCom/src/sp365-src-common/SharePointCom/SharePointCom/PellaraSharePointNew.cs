@@ -250,7 +250,7 @@ namespace SharePointCom
             foreach (System.Management.ManagementObject obj in processList)
             {
                 string[] argList = new string[] { string.Empty, string.Empty };
-                int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", argList));
+                int returnVal = System.Convert.ToInt32(obj.InvokeMethod("GetOwner", argList));
                 if (returnVal == 0)
                 {
                     return argList[1] + "\\" + argList[0];
@@ -282,7 +282,7 @@ namespace SharePointCom
                         //com obj can be call by iroute or mmc, one call use same thread id, so we need dispose whole memory data after a call done
                         InitDisposeStaticObject.DisposeObject();
                         string tempFolder = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid().ToString() + ".pfx");
-                        System.IO.File.WriteAllBytes(tempFolder, Convert.FromBase64String(certificateData));
+                        System.IO.File.WriteAllBytes(tempFolder, System.Convert.FromBase64String(certificateData));
                         InitContext();
                         //create for load
                         LoadQueryExpression.InitProperties();
@@ -346,7 +346,7 @@ namespace SharePointCom
 
         private static void CheckAndRegisterCertificate(string certificateData, string certificatePassword, out string thumbprint)
         {
-            var cert = new X509Certificate2(Convert.FromBase64String(certificateData), certificatePassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.EphemeralKeySet);
+            var cert = new X509Certificate2(System.Convert.FromBase64String(certificateData), certificatePassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.EphemeralKeySet);
             thumbprint = cert.Thumbprint;
             if (cert.NotAfter < DateTime.Now)
             {

@@ -8,6 +8,7 @@ using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Pellara.Office365.SharePoint.Util;
 
 namespace Pellara.Office365.SharePoint.CSOM.Business
 {

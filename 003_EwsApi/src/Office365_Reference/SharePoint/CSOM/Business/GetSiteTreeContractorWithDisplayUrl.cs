@@ -2,7 +2,6 @@ using Pellara.Office365.Concurrent;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.SharePoint.Context;
 using Pellara.Office365.SharePoint.CSOM.DataStruct;
-using Pellara.Office365.SharePoint.CSOM.Util;
 using Pellara.Office365.Util;
 using Microsoft.SharePoint.Client;
 using System;

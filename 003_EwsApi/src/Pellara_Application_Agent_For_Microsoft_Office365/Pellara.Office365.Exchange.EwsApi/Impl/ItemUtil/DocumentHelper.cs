@@ -4,6 +4,7 @@ using Pellara.Office365.Exchange.EwsApi.Interface;
 using Pellara.Office365.Exchange.Data;
 using Pellara.Office365.Exchange.Data.Increment;
 using Pellara.Office365.Exchange.Data.Increment.Com;
+using Com = Pellara.Office365.Exchange.Data.Increment.Com;
 using System.Net.Http;
 
 namespace Pellara.Office365.Exchange.EwsApi.Impl.ItemUtil

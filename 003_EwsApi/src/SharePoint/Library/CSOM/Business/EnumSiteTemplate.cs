@@ -6,6 +6,7 @@ using Microsoft.SharePoint.Client;
 using Pellara.Office365.SharePoint.Context;
 using Pellara.Office365.Log;
 using Pellara.Office365.Util;
+using Pellara.Office365.SharePoint.Util;
 
 namespace Pellara.Office365.SharePoint.CSOM.Business
 {
@@ -16,9 +17,18 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
             : base(userName, password, taskManager)
         { }
 
+        public EnumSiteTemplate(string userName, string password)
+            : this(userName, password, TaskManagerFactory.NewEnumSiteTreeTaskManager(Pellara.Office365.Exchange.Util.Setting.CloudConfig.Instance.SharepointEnumSiteForTreeThreadCount, "EnumSite", ""))
+        { }
+
         public EnumSiteTemplate(string userName, string password, ITaskManager taskManager, string clientid, string tenantid, string certificatepath, string certificatepassword, string authtype)
             : base(userName, password, taskManager, clientid, tenantid, certificatepath, certificatepassword, authtype)
         { }
+
+        public void InsertTask(Action action)
+        {
+            InsertTask(action, TaskType.Site, string.Empty);
+        }
 
         public Func<UriEx, Web> FuncLoadWeb { get; set; }
         public Action<Web> ActionForWeb { get; set; }

@@ -8,19 +8,15 @@ using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.Exchange.Util.Structure;
-using Pellara.Office365.Exchange.Network.Check;
 using Pellara.Office365.SharePoint.Util;
 using Microsoft.Win32.SafeHandles;
 using Pellara.Office365.SharePoint.Ex;
-using Pellara.Office365.Exchange.Util.Engine;
 using Pellara.Office365.Exchange.Util.Setting;
 using System.Collections.Generic;
-using Pellara.Office365.Exchange.Util.Common;
 
 namespace Pellara.Office365.SharePoint.Network.Utils.File
 {
-    public class FileUploadAndDownloadService
+    public partial class FileUploadAndDownloadService
     {
 
         private const int mb = 1048576;

@@ -6,7 +6,6 @@ using Pellara.Office365.SharePoint.DbModel;
 using Microsoft.SharePoint.Client;
 using Pellara.Office365.SharePoint.Network;
 using Pellara.Office365.SharePoint.Network.Utils;
-using Microsoft.SharePoint.Client.WebParts;
 using Microsoft.Online.SharePoint.TenantAdministration;
 using System.Net;
 using SPList = Microsoft.SharePoint.Client.List;

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using field = Microsoft.SharePoint.Client.Field;
+using Setting = Pellara.Office365.Exchange.Util.Setting;
 namespace Pellara.Office365.SharePoint.Protect.Restore
 {
     public class RestoreListContentType

@@ -1,4 +1,3 @@
-using Pellara.Common.Common;
 using System;
 
 namespace Pellara.Office365.SharePoint.Network.Utils.File

@@ -10,6 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using File = Microsoft.SharePoint.Client.File;
+using Pellara.Office365.SharePoint.Util;
+using TaskType = Pellara.Office365.SharePoint.Util.TaskType;
 
 namespace Pellara.Office365.SharePoint.CSOM.Business
 {

@@ -12,9 +12,7 @@ using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Exchange.DbUtil;
-using Pellara.Office365.Exchange.SpecificFolder;
 using Pellara.Office365.SharePoint.Network.Utils.File;
-using Pellara.Office365.SharePoint.ObjectModel.Schema;
 using DbModel = Pellara.Office365.SharePoint.DbModel;
 
 namespace Pellara.Office365.SharePoint.Protect.Backup
@@ -139,9 +137,9 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 {
                     var parameters = new Dictionary<string, object>() { { "ListItemId", deleteListItem.Id } };
 
-                    var attachments = TableInformationForSqlite.Query<ArcAttachment>(itemKeyDbContext.Context.Database, SharePointTableInformation.ArcAttachmentTableName, SharePointTableInformation.DbName, parameters);
-                    var files = TableInformationForSqlite.Query<ArcFile>(itemKeyDbContext.Context.Database, SharePointTableInformation.ArcFileTableName, SharePointTableInformation.DbName, parameters);
-                    var fileVersions = TableInformationForSqlite.Query<ArcFileVersion>(itemKeyDbContext.Context.Database, SharePointTableInformation.ArcFileVersionTableName, SharePointTableInformation.DbName, parameters);
+                    var attachments = TableInformationForSqlite.Query<ArcAttachment>(itemKeyDbContext.Context.Database, SharePointTableInformation.ArcAttachmentTableName, SharePointTableInformation.DbName, parameters, null);
+                    var files = TableInformationForSqlite.Query<ArcFile>(itemKeyDbContext.Context.Database, SharePointTableInformation.ArcFileTableName, SharePointTableInformation.DbName, parameters, null);
+                    var fileVersions = TableInformationForSqlite.Query<ArcFileVersion>(itemKeyDbContext.Context.Database, SharePointTableInformation.ArcFileVersionTableName, SharePointTableInformation.DbName, parameters, null);
 
                     //Delete Disk File
                     foreach (var attachment in attachments)

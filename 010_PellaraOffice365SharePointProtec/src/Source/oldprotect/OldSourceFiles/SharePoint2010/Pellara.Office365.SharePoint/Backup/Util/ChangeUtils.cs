@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint.Client;
-using Pellara.Office365.SharePoint.Resource;
 using Pellara.Office365.SharePoint.Network;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Data;
 using Pellara.Office365.Util;
-using Pellara.Office365.SharePoint.Backup.Util;
 using Pellara.Office365.Log;
 
 namespace Pellara.Office365.SharePoint.Protect.Backup.Util

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint.Client;
-using Pellara.Office365.SharePoint.Resource;
 using Pellara.Office365.SharePoint.Network;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Data;
 using Pellara.Office365.Util;
-using Pellara.Office365.SharePoint.Backup.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365.Exchange.Resource;
 namespace Pellara.Office365.SharePoint.Protect.Backup.Util
