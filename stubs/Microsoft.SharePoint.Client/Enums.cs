@@ -108,6 +108,80 @@ namespace Microsoft.SharePoint.Client
         None = 2,
     }
 
+    public enum CheckinType
+    {
+        MinorCheckIn = 0,
+        MajorCheckIn = 1,
+        OverwriteCheckIn = 2,
+    }
+
+    public enum FileLevel
+    {
+        Published = 1,
+        Draft = 2,
+        Checkout = 255,
+    }
+
+    public enum CustomizedPageStatus
+    {
+        None = 0,
+        Uncustomized = 1,
+        Customized = 2,
+    }
+
+    [System.Flags]
+    public enum AddFieldOptions
+    {
+        DefaultValue = 0,
+        AddToDefaultContentType = 1,
+        AddToNoContentType = 2,
+        AddToAllContentTypes = 4,
+        AddFieldInternalNameHint = 8,
+        AddFieldToDefaultView = 16,
+        AddFieldCheckDisplayName = 32,
+    }
+
+    public enum ShowInFiltersPaneStatus
+    {
+        Auto = 0,
+        Pinned = 1,
+        Removed = 2,
+    }
+
+    public enum QuickLaunchOptions
+    {
+        Off = 0,
+        On = 1,
+        DefaultValue = 2,
+    }
+
+    public enum DraftVisibilityType
+    {
+        Reader = 0,
+        Author = 1,
+        Approver = 2,
+    }
+
+    public enum ListExperience
+    {
+        Auto = 0,
+        NewExperience = 1,
+        ClassicExperience = 2,
+    }
+
+    public enum BrowserFileHandling
+    {
+        Permissive = 0,
+        Strict = 1,
+    }
+
+    public enum CommentsDisabledScope
+    {
+        None = 0,
+        Item = 1,
+        Tenant = 2,
+    }
+
     public enum ChangeType
     {
         NoChange = 0,

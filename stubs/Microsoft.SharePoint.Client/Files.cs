@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Online's client object model (CSOM): folders, files, file versions and attachments, their
 // content (File.OpenBinaryStream, FileVersion.OpenBinaryStream, File.OpenBinaryDirect), uploads
-// (FileCollection.AddUsingPath, chunked StartUpload/ContinueUpload/FinishUpload) and deletes; and the service's file
+// (FileCollection.AddUsingPath, chunked StartUpload/ContinueUpload/FinishUpload), check-out and check-in (which makes
+// the file's next major or minor version), new folders, attachments and deletes; and the service's file
 // download urls that callers read with WebClient ({web}/_api/web/GetFileByServerRelativePath(decodedurl='...')
 // [/versions(id)]/$value, {web}/_vti_history/{id}/{path} and a file's own url), answered from the stand-in tenant's
 // files through a WebRequest prefix registered for the tenant's host.
@@ -74,7 +75,60 @@ namespace Microsoft.SharePoint.Client
             if (n.List == null) return Model.LiveLists(n.Web).Select(l => new Folder(Context, null, new FolderNode(n.Web, l, null)));
             return Model.LiveItems(n.List).Where(i => i.IsFolder && string.Equals(i.Folder, n.Path, StringComparison.OrdinalIgnoreCase))
                 .Select(i => new Folder(Context, null, new FolderNode(n.Web, n.List, i)));
-        }));
+        }, this));
+
+        /// <summary>The order of the content types offered in the folder: its own (or its list's) order when one was set,
+        /// else the list's visible content types but Folder.</summary>
+        public IList<ContentTypeId> ContentTypeOrder
+        {
+            get
+            {
+                var n = N;
+                if (n.List == null) return new List<ContentTypeId>();
+                var order = (n.Item != null ? n.Item.ContentTypeOrder : null) ?? n.List.ContentTypeOrder;
+                if (order != null) return order.Select(id => new ContentTypeId(id)).ToList();
+                return Model.ContentTypes(n.List).Where(c => !c.Hidden && !c.Id.StartsWith("0x0120", StringComparison.OrdinalIgnoreCase)).Select(c => new ContentTypeId(c.Id)).ToList();
+            }
+        }
+
+        /// <summary>The content type order set on this folder (null when it has none of its own); written by the folder's
+        /// Update, or by its list's Update for a list's root folder.</summary>
+        public IList<ContentTypeId> UniqueContentTypeOrder
+        {
+            get
+            {
+                return Read<IList<ContentTypeId>>("UniqueContentTypeOrder", () =>
+                {
+                    var n = N;
+                    var order = n.Item != null ? n.Item.ContentTypeOrder : n.List != null ? n.List.ContentTypeOrder : null;
+                    return order == null ? null : order.Select(id => new ContentTypeId(id)).ToList();
+                });
+            }
+            set { Write("UniqueContentTypeOrder", value); }
+        }
+
+        internal static void Apply(FolderNode n, string name, object value)
+        {
+            if (name != "UniqueContentTypeOrder" || n.List == null) return;
+            var ids = value == null ? null : ((IEnumerable<ContentTypeId>)value).Select(c => c.StringValue).ToList();
+            if (n.Item != null) n.Item.ContentTypeOrder = ids;
+            else n.List.ContentTypeOrder = ids;
+        }
+
+        /// <summary>Writes the properties set on the folder when the query is executed.</summary>
+        public void Update()
+        {
+            var values = Written();
+            Context.AddAction(scope =>
+            {
+                var n = N;
+                if (values.Count == 0) return;
+                foreach (var p in values) Apply(n, p.Key, p.Value);
+                if (n.Item != null) n.Item.Modified = scope.Store.NextTime();
+                scope.Changed(scope.Store);
+                Sent(values);
+            });
+        }
 
         public FileCollection Files => Child("Files", () => new FileCollection(Context, this, () => NodeOrNull, c =>
         {
@@ -84,13 +138,15 @@ namespace Microsoft.SharePoint.Client
                 .Select(i => { var id = i.Id; var list = n.List; return new File(Context, () => FileNode.OfItem(S, list, id), new FileNode(n.Web, n.List, i, null)); });
         }));
 
+        /// <summary>The folder's list item (found when it is used, so that a folder still to be created has one).</summary>
         public ListItem ListItemAllFields => Child("ListItemAllFields", () =>
         {
-            var n = NodeOrNull as FolderNode;
-            if (n == null || n.Item == null) return new ListItem(Context, null, () => null);
-            var list = new List(Context, () => n.List, n.List);
-            int id = n.Item.Id;
-            return new ListItem(Context, list, () => n.List.Items.FirstOrDefault(i => i.Id == id && !i.IsDeleted));
+            var list = new List(Context, () => { var n = NodeOrNull as FolderNode; return n == null ? null : n.List; });
+            return new ListItem(Context, list, () =>
+            {
+                var n = NodeOrNull as FolderNode;
+                return n == null || n.Item == null ? null : n.List.Items.FirstOrDefault(i => i.Id == n.Item.Id && !i.IsDeleted);
+            });
         });
 
         public PropertyValues Properties => Child("Properties", () => new PropertyValues(Context, () => NodeOrNull, () => new Dictionary<string, object>
@@ -105,9 +161,60 @@ namespace Microsoft.SharePoint.Client
 
     public class FolderCollection : ClientObjectCollection<Folder>
     {
-        internal FolderCollection(ClientRuntimeContext context, Func<object> resolver, Func<ClientObjectCollection<Folder>, IEnumerable<Folder>> items)
+        readonly Folder _parent;
+
+        /// <param name="parent">the folder whose sub-folders these are (null: folders cannot be added)</param>
+        internal FolderCollection(ClientRuntimeContext context, Func<object> resolver, Func<ClientObjectCollection<Folder>, IEnumerable<Folder>> items, Folder parent = null)
             : base(context, resolver, items)
         {
+            _parent = parent;
+        }
+
+        /// <summary>Adds a folder (a name in this folder, or a server-relative url) to a list or library; a folder that
+        /// exists already is the folder returned.</summary>
+        public Folder Add(string url)
+        {
+            if (string.IsNullOrEmpty(url)) throw new ArgumentNullException("url");
+            string target = null;
+            var folder = new Folder(Context, () => target == null ? null : Model.ResolveUrl(Context.RequireStore(), target) as FolderNode);
+            Context.AddAction(scope =>
+            {
+                var store = scope.Store;
+                if (_parent == null) throw new ServerException("Folders cannot be added here.", -2147024809, "System.ArgumentException");
+                var n = _parent.FolderNode;
+                if (n.List == null) throw new ServerException("Access denied.", -2147024891, "System.UnauthorizedAccessException");
+                string full = "/" + (url.StartsWith("/") ? url : UrlUtil.Combine(n.Url, url)).Trim('/');
+                string parentUrl = full.Substring(0, full.LastIndexOf('/'));
+                string name = full.Substring(full.LastIndexOf('/') + 1);
+                var parent = Model.ResolveUrl(store, parentUrl) as FolderNode;
+                if (parent == null || parent.List == null) throw ServerException.FileNotFound(full);
+                var existing = Model.LiveItems(parent.List).FirstOrDefault(i => (i.IsFolder || i.IsFile) && string.Equals(i.Folder, parent.Path, StringComparison.OrdinalIgnoreCase) && string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (existing != null && existing.IsFile)
+                    throw new ServerException("A file or folder with the name " + full.TrimStart('/') + " already exists.", -2130575257, "Microsoft.SharePoint.SPException");
+                if (existing == null)
+                {
+                    var user = Context.CurrentSiteUser(store);
+                    DateTime now = store.NextTime();
+                    parent.List.Items.Add(new ItemData
+                    {
+                        Id = parent.List.Items.Select(i => i.Id).DefaultIfEmpty(0).Max() + 1,
+                        Type = "Folder",
+                        Folder = parent.Path,
+                        Name = name,
+                        UniqueId = Guid.NewGuid(),
+                        Created = now,
+                        Modified = now,
+                        Author = user.Id,
+                        Editor = user.Id,
+                        Values = new Dictionary<string, Newtonsoft.Json.Linq.JToken>(),
+                        Attachments = new List<AttachmentData>(),
+                    });
+                    scope.Changed(store);
+                }
+                target = full;
+            });
+            AddCreated(folder);
+            return folder;
         }
     }
 
@@ -151,16 +258,99 @@ namespace Microsoft.SharePoint.Client
         public int MinorVersion => UIVersion % 512;
         public string CheckInComment => N.Attachment != null ? "" : N.Item.File.CheckInComment ?? "";
         public CheckOutType CheckOutType => N.Attachment == null && N.Item.File.CheckedOutBy != 0 ? CheckOutType.Online : CheckOutType.None;
+        public Guid SiteId => S.Data.Id;
+        public bool IrmEnabled => false;
+        public CustomizedPageStatus CustomizedPageStatus => CustomizedPageStatus.None;
+        public ListPageRenderType PageRenderType => ListPageRenderType.Undefined;
+
+        /// <summary>Published, Draft (a minor version) or Checkout.</summary>
+        public FileLevel Level
+        {
+            get
+            {
+                if (CheckOutType != CheckOutType.None) return FileLevel.Checkout;
+                return MinorVersion != 0 ? FileLevel.Draft : FileLevel.Published;
+            }
+        }
+
+        /// <summary>"{unique id},{n}": n counts the file's versions (changes with every new version).</summary>
+        public string ETag => "\"{" + UniqueId.ToString().ToUpperInvariant() + "}," + Revision + "\"";
+
+        /// <summary>"{unique id},{n},{n}", the content's tag (changes with the content).</summary>
+        public string ContentTag => "{" + UniqueId.ToString().ToUpperInvariant() + "}," + Revision + "," + Revision;
+
+        int Revision => N.Attachment != null ? 1 : N.Item.File.Versions.Count + 1;
+
+        /// <summary>Checks the file out to the signed-in user; a file checked out already is refused.</summary>
+        public void CheckOut()
+        {
+            Context.AddAction(scope =>
+            {
+                var n = N;
+                if (n.Attachment != null) throw new ServerException("An attachment cannot be checked out.", -2147024809, "System.ArgumentException");
+                var store = scope.Store;
+                var file = n.Item.File;
+                var user = Context.CurrentSiteUser(store);
+                if (file.CheckedOutBy != 0)
+                {
+                    var by = store.FindUser(file.CheckedOutBy);
+                    throw new ServerException("The file \"" + n.Url.TrimStart('/') + "\" is checked out for editing by " + (by == null ? "another user" : by.LoginName) + ".",
+                        -2130575306, "Microsoft.SharePoint.SPFileCheckOutException");
+                }
+                file.CheckedOutBy = user.Id;
+                file.CheckedOutFrom = new VersionData
+                {
+                    Label = file.UiVersionLabel,
+                    Created = n.Item.Modified,
+                    CreatedBy = n.Item.Editor,
+                    CheckInComment = file.CheckInComment,
+                    Content = file.Content,
+                    ContentPath = file.ContentPath,
+                };
+                scope.Changed(store);
+            });
+        }
+
+        /// <summary>Checks the file in: the content written while it was checked out becomes a new major or minor version
+        /// (the version it was checked out from is kept when the list keeps versions), or replaces the current version
+        /// (OverwriteCheckIn). A file that is not checked out is refused.</summary>
+        public void CheckIn(string comment, CheckinType checkInType)
+        {
+            Context.AddAction(scope =>
+            {
+                var n = N;
+                var file = n.Attachment == null ? n.Item.File : null;
+                if (file == null || file.CheckedOutBy == 0)
+                    throw new ServerException("The file \"" + n.Url.TrimStart('/') + "\" is not checked out.", -2130575305, "Microsoft.SharePoint.SPFileCheckOutException");
+                var from = file.CheckedOutFrom;
+                int fromId = from == null ? 0 : SiteStore.VersionId(from.Label);
+                bool minor = checkInType == CheckinType.MinorCheckIn && n.List.EnableMinorVersions;
+                string label;
+                if (!n.List.EnableVersioning) label = from == null ? "1.0" : from.Label;
+                else if (checkInType == CheckinType.OverwriteCheckIn) label = from == null ? "1.0" : from.Label;
+                else if (minor) label = (fromId / 512) + "." + (fromId % 512 + 1);
+                else label = (fromId / 512 + 1) + ".0";
+                if (n.List.EnableVersioning && checkInType != CheckinType.OverwriteCheckIn && from != null) file.Versions.Add(from);
+                file.UiVersionLabel = label;
+                file.CheckInComment = string.IsNullOrEmpty(comment) ? null : comment;
+                file.CheckedOutBy = 0;
+                file.CheckedOutFrom = null;
+                scope.Changed(scope.Store);
+            });
+        }
 
         public User Author => Child("Author", () => { var id = N.Item.Author; return new User(Context, () => S.FindUser(id)); });
         public User ModifiedBy => Child("ModifiedBy", () => { var id = N.Item.Editor; return new User(Context, () => S.FindUser(id)); });
 
+        /// <summary>The file's list item (found when it is used, so that a file still to be uploaded has one).</summary>
         public ListItem ListItemAllFields => Child("ListItemAllFields", () =>
         {
-            var n = N;
-            var list = new List(Context, () => n.List, n.List);
-            int id = n.Item.Id;
-            return new ListItem(Context, list, () => n.List.Items.FirstOrDefault(i => i.Id == id && !i.IsDeleted));
+            var list = new List(Context, () => { var n = NodeOrNull as FileNode; return n == null ? null : n.List; });
+            return new ListItem(Context, list, () =>
+            {
+                var n = NodeOrNull as FileNode;
+                return n == null || n.Attachment != null ? null : n.List.Items.FirstOrDefault(i => i.Id == n.Item.Id && !i.IsDeleted);
+            });
         });
 
         public FileVersionCollection Versions => Child("Versions", () => new FileVersionCollection(Context, () => NodeOrNull, c =>
@@ -353,6 +543,12 @@ namespace Microsoft.SharePoint.Client
                             Attachments = new List<AttachmentData>(),
                             File = new FileData { UiVersionLabel = "1.0", Versions = new List<VersionData>() },
                         };
+                        if (parent.List.ForceCheckout == true)
+                        {
+                            // a library that forces check-out keeps a new file checked out to its author until its first check-in
+                            item.File.UiVersionLabel = "0.1";
+                            item.File.CheckedOutBy = user.Id;
+                        }
                         store.WriteContent(item.File, bytes);
                         parent.List.Items.Add(item);
                         created = new FileNode(parent.Web, parent.List, item, null);
@@ -445,6 +641,10 @@ namespace Microsoft.SharePoint.Client
         {
         }
 
+        internal Attachment(ClientRuntimeContext context, Func<object> resolver) : base(context, resolver)
+        {
+        }
+
         FileNode N => Node<FileNode>();
 
         public string FileName => N.Attachment.FileName;
@@ -453,11 +653,55 @@ namespace Microsoft.SharePoint.Client
         public ResourcePath ServerRelativePath => ResourcePath.FromDecodedUrl(N.Url);
     }
 
+    public sealed class AttachmentCreationInformation
+    {
+        public string FileName { get; set; }
+
+        public Stream ContentStream { get; set; }
+    }
+
     public class AttachmentCollection : ClientObjectCollection<Attachment>
     {
-        internal AttachmentCollection(ClientRuntimeContext context, Func<object> resolver, Func<ClientObjectCollection<Attachment>, IEnumerable<Attachment>> items)
+        readonly ListItem _item;
+
+        internal AttachmentCollection(ClientRuntimeContext context, Func<object> resolver, Func<ClientObjectCollection<Attachment>, IEnumerable<Attachment>> items, ListItem item = null)
             : base(context, resolver, items)
         {
+            _item = item;
+        }
+
+        /// <summary>Attaches a file to the list item (the stream is read now); a name the item has already is refused,
+        /// and so are items of libraries.</summary>
+        public Attachment Add(AttachmentCreationInformation attachmentCreationInfo)
+        {
+            if (attachmentCreationInfo == null || string.IsNullOrEmpty(attachmentCreationInfo.FileName)) throw new ArgumentNullException("attachmentCreationInfo");
+            string name = attachmentCreationInfo.FileName;
+            byte[] bytes = File.ReadAll(attachmentCreationInfo.ContentStream);
+            var item = _item;
+            var attachment = new Attachment(Context, () =>
+            {
+                var d = item.NodeOrNull as ItemData;
+                var a = d == null ? null : d.Attachments.FirstOrDefault(x => string.Equals(x.FileName, name, StringComparison.OrdinalIgnoreCase));
+                return a == null ? null : new FileNode(item.ParentList.W, item.ParentList.D, d, a);
+            });
+            Context.AddAction(scope =>
+            {
+                var store = scope.Store;
+                var d = item.D;
+                var list = item.ParentList.D;
+                if (Model.IsLibrary(list)) throw new ServerException("Attachments are not supported in a document library.", -2147024809, "System.ArgumentException");
+                if (d.Attachments.Any(a => string.Equals(a.FileName, name, StringComparison.OrdinalIgnoreCase)))
+                    throw new ServerException("The specified name is already in use.", -2130575257, "Microsoft.SharePoint.SPException");
+                DateTime now = store.NextTime();
+                var data = new AttachmentData { FileName = name, Created = now };
+                store.WriteContent(data, bytes);
+                d.Attachments.Add(data);
+                d.Modified = now;
+                d.Editor = Context.CurrentSiteUser(store).Id;
+                scope.Changed(store);
+            });
+            AddCreated(attachment);
+            return attachment;
         }
     }
 
@@ -565,12 +809,13 @@ namespace Microsoft.SharePoint.Client.StandIn
 
     internal static class Uploads
     {
-        /// <summary>Gives a file new content: a new version when the list keeps versions (or replaces the current one).</summary>
+        /// <summary>Gives a file new content: a new version when the list keeps versions (or replaces the current one); a
+        /// checked-out file gets the content of its check-in to come.</summary>
         public static void SetContent(SiteStore store, ListData list, ItemData item, byte[] bytes, int userId, bool newVersion)
         {
             DateTime now = store.NextTime();
             var file = item.File ?? (item.File = new FileData { UiVersionLabel = "1.0", Versions = new List<VersionData>() });
-            if (newVersion && list.EnableVersioning)
+            if (newVersion && list.EnableVersioning && file.CheckedOutBy == 0)
             {
                 var old = new VersionData
                 {

@@ -194,7 +194,9 @@ namespace Microsoft.SharePoint.Client.StandIn
 
         public static string DefaultItemContentTypeId(ListData list)
         {
-            return ContentTypes(list).First().Id;
+            var contentTypes = ContentTypes(list);
+            var first = contentTypes.FirstOrDefault(c => !c.Id.StartsWith("0x0120", StringComparison.OrdinalIgnoreCase)) ?? contentTypes.FirstOrDefault();
+            return first == null ? (IsLibrary(list) ? "0x0101" : "0x01") : first.Id;
         }
 
         public static string FolderContentTypeId(ListData list)
@@ -215,7 +217,7 @@ namespace Microsoft.SharePoint.Client.StandIn
                     new ContentTypeData { Id = "0x0120" + suffix, Name = "Folder", Group = "Folder Content Types", FieldLinks = new List<FieldLinkData> { new FieldLinkData { Id = StandInRoot.NameGuid("builtin:FileLeafRef"), Name = "FileLeafRef", Required = true } } },
                 };
             var links = new List<FieldLinkData> { title };
-            links.AddRange(list.Fields.Where(f => !f.IsDeleted && !f.Hidden).Select(f => new FieldLinkData { Id = f.Id, Name = f.InternalName, Required = f.Required }));
+            links.AddRange(list.Fields.Where(f => !f.IsDeleted && !f.Hidden && !f.BuiltIn).Select(f => new FieldLinkData { Id = f.Id, Name = f.InternalName, Required = f.Required }));
             return new List<ContentTypeData>
             {
                 new ContentTypeData { Id = "0x0100" + suffix, Name = "Item", Group = "List Content Types", FieldLinks = links },
@@ -230,7 +232,7 @@ namespace Microsoft.SharePoint.Client.StandIn
             bool library = IsLibrary(list);
             var fields = new List<string> { library ? "DocIcon" : "LinkTitle" };
             if (library) fields.Add("LinkFilename");
-            fields.AddRange(list.Fields.Where(f => !f.IsDeleted && !f.Hidden).Select(f => f.InternalName));
+            fields.AddRange(list.Fields.Where(f => !f.IsDeleted && !f.Hidden && !f.BuiltIn).Select(f => f.InternalName));
             fields.Add("Modified");
             fields.Add("Editor");
             return new List<ViewData>
@@ -249,6 +251,76 @@ namespace Microsoft.SharePoint.Client.StandIn
                     Modified = list.Created,
                 },
             };
+        }
+
+        /// <summary>The list's views as the file stores them: the generated "All Items" view is stored before a view is
+        /// changed, added or deleted.</summary>
+        public static List<ViewData> StoredViews(ListData list)
+        {
+            if (list.Views.Count == 0) list.Views.AddRange(Views(list));
+            return list.Views;
+        }
+
+        /// <summary>The list's content types as the file stores them: the generated ones are stored before one is changed.</summary>
+        public static List<ContentTypeData> StoredContentTypes(ListData list)
+        {
+            if (list.ContentTypes.Count == 0) list.ContentTypes.AddRange(ContentTypes(list));
+            return list.ContentTypes;
+        }
+
+        /// <summary>The stored field of a list field (a built-in column is stored once it is changed).</summary>
+        public static FieldData StoredField(ListData list, FieldData field)
+        {
+            var stored = list.Fields.FirstOrDefault(f => f.Id == field.Id);
+            if (stored != null) return stored;
+            list.Fields.Add(field);
+            return field;
+        }
+
+        /// <summary>The service's name of a list in its REST entities: the root folder's name, encoded, with "List" for lists.</summary>
+        public static string EntityTypeName(ListData list)
+        {
+            string url = list.Url.TrimEnd('/');
+            string name = url.Substring(url.LastIndexOf('/') + 1);
+            var sb = new System.Text.StringBuilder();
+            foreach (char c in name)
+            {
+                if (char.IsLetterOrDigit(c) || c == '_') sb.Append(c);
+                else sb.Append("_x").Append(((int)c).ToString("x4")).Append('_');
+            }
+            return IsLibrary(list) ? sb.ToString() : sb + "List";
+        }
+
+        /// <summary>The feature id of a list template (the same for the list and the web's ListTemplate).</summary>
+        public static Guid TemplateFeatureId(int template)
+        {
+            return StandInRoot.NameGuid("listtemplate:" + template);
+        }
+
+        /// <summary>The url a new list gets in its web: its title without the characters urls cannot hold ("Lists/" before
+        /// it for lists), made unique with a number.</summary>
+        public static string NewListUrl(WebData web, string title, int template)
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (char c in title ?? "")
+                if ("~\"#%&*:<>?/\\{|}.".IndexOf(c) < 0) sb.Append(c);
+            string name = sb.ToString().Trim();
+            if (name.Length == 0) name = "List";
+            string prefix = BaseTypeOf(template) == BaseType.DocumentLibrary ? "" : "Lists/";
+            string url = prefix + name;
+            for (int n = 1; LiveLists(web).Any(l => string.Equals(l.Url.Trim('/'), url, StringComparison.OrdinalIgnoreCase)); n++) url = prefix + name + n;
+            return url;
+        }
+
+        /// <summary>The view type name a view stores (HTML, GRID, CALENDAR ...) for a ViewType.</summary>
+        public static string ViewTypeName(ViewType type)
+        {
+            if ((type & ViewType.Calendar) == ViewType.Calendar) return "CALENDAR";
+            if ((type & ViewType.Gantt) == ViewType.Gantt) return "GANTT";
+            if ((type & ViewType.Chart) == ViewType.Chart) return "CHART";
+            if ((type & ViewType.Grid) == ViewType.Grid) return "GRID";
+            if (type == ViewType.Recurrence) return "RECURRENCE";
+            return "HTML";
         }
 
         public static string ViewUrl(WebData web, ListData list, ViewData view)

@@ -22,30 +22,50 @@
 // list: { "id", "title", "description", "url": "Shared Documents" or "Lists/Tasks" (root folder, relative to the web),
 //         "baseTemplate": 101, "hidden", "enableAttachments", "enableVersioning", "enableMinorVersions", "enableModeration",
 //         "created", "modified", "deleted", "hasUniqueRoleAssignments", "roleAssignments",
-//         "fields": [ field ], "views": [ view ], "contentTypes": [ contentType ], "items": [ item ] }
+//         "fields": [ field ], "views": [ view ], "contentTypes": [ contentType ], "items": [ item ],
+//         and the settings List.Update writes (left out: the service's defaults): "forceCheckout", "enableFolderCreation",
+//         "contentTypesEnabled", "onQuickLaunch", "direction", "imagePath", "draftVersionVisibility" (a
+//         DraftVisibilityType name), "listExperienceOptions" (a ListExperience name), "validationFormula",
+//         "validationMessage", "isApplicationList", "parserDisabled", "noCrawl", "multipleDataList",
+//         "crawlNonDefaultViews", "enableAssignToEmail", "allowDeletion", "writeSecurity",
+//         "defaultContentApprovalWorkflowId", "lastItemModifiedDate", "lastItemUserModifiedDate",
+//         "contentTypeOrder": [ "0x0100..." ] (its root folder's), "dataSource": { "name": "value" } (an external list) }
 //   The usual built-in columns (ID, Title, Created, Modified, Author, Editor, FileRef, ...), an "Item"/"Document" and a
-//   "Folder" content type and an "All Items" view are added when a list does not name them.
+//   "Folder" content type and an "All Items" view are added when a list does not name them; a built-in column
+//   ("builtIn": true), the generated content types and the generated view are written into the list once one is changed.
 // field: { "id", "internalName", "title", "type": a FieldType name ("Text", "DateTime", "Lookup", "User", "Number",
 //          "Choice", "MultiChoice", "URL", "Calculated", ...), "typeAsString" (default from type; "LookupMulti",
 //          "UserMulti", "TaxonomyFieldType" ...), "allowMultipleValues", "lookupList": "list guid", "lookupField": "Title",
 //          "choices": [ ... ], "outputType": "Number" (Calculated), "hidden", "readOnly", "required", "indexed",
-//          "group", "description", "defaultValue", "formula", "created", "modified", "deleted" }
+//          "group", "description", "defaultValue", "formula", "validationFormula", "validationMessage", "staticName",
+//          "jsLink", "direction", "enforceUniqueValues", "noCrawl", "pinnedToFiltersPane", "showInFiltersPane" (a
+//          ShowInFiltersPaneStatus name), "clientSideComponentProperties", "clientSideComponentId", "customFormatter",
+//          "defaultFormula", "builtIn", "created", "modified", "deleted" }
 // view:  { "id", "title", "defaultView", "hidden", "personalView", "viewFields": [ "LinkTitle" ], "viewQuery", "rowLimit",
-//          "paged", "viewType": "HTML", "scope", "created", "modified", "deleted" }
-// contentType: { "id": "0x0100...", "name", "group", "description", "hidden", "readOnly", "sealed",
-//                "fieldLinks": [ { "id": "field guid", "name": "Title", "required": false, "hidden": false } ] }
+//          "paged", "viewType": "HTML", "scope", "viewProjectedFields", "viewJoins", "viewData", "toolbar", "method",
+//          "aggregations", "aggregationsStatus", "formats", "jsLink", "contentTypeId", "mobileView", "mobileDefaultView",
+//          "editorModified", "defaultViewForContentType", "includeRootFolder", "tabularView",
+//          "created", "modified", "deleted" }
+// contentType: { "id": "0x0100...", "name", "group", "description", "hidden", "readOnly", "sealed", "jsLink",
+//                "fieldLinks": [ { "id": "field guid", "name": "Title", "required": false, "hidden": false,
+//                                  "displayName", "readOnly", "showInDisplayForm" } ] }
 // item: { "id": 1, "type": "Item" | "File" | "Folder", "folder": "Plans/2024" (folder path under the list's root folder,
 //         "" for the root), "name": "budget.txt" (files and folders), "uniqueId", "contentTypeId", "created", "modified",
 //         "deleted", "author": 7, "editor": 7, "values": { "InternalName": value },
-//         "file": { "uiVersionLabel": "2.0", "checkInComment", "content" | "contentPath", "versions": [ version ] },
-//         "attachments": [ { "fileName": "notes.txt", "content" | "contentPath", "created" } ] }
+//         "file": { "uiVersionLabel": "2.0", "checkInComment", "content" | "contentPath", "versions": [ version ],
+//                   "checkedOutBy": 7, "checkedOutFrom": version (the version a check-out started from) },
+//         "attachments": [ { "fileName": "notes.txt", "content" | "contentPath", "created" } ],
+//         "contentTypeOrder": [ ... ] (a folder's own) }
 //   values are typed by their field: text as strings, numbers, booleans, times as ISO strings, lookups and users as the
 //   id (or { "lookupId": 1, "lookupValue": "x" }), multi-value lookups/users/choices as arrays, URL as
 //   { "url", "description" }, geolocation as { "latitude", "longitude", "altitude", "measure" }, taxonomy as
 //   { "label", "termGuid", "wssId" }.
 // version: { "label": "1.0", "created", "createdBy": 7, "checkInComment", "content" | "contentPath" }
 //   "content" is base64; "contentPath" names a file relative to the sharepoint folder. A file's "versions" are its
-//   earlier versions; the item's file content is the current one. Version ids are major * 512 + minor.
+//   earlier versions; the item's file content is the current one. Version ids are major * 512 + minor. Content written
+//   to a checked-out file replaces its current content; the check-in keeps the version it was checked out from (when the
+//   list keeps versions) and makes the next major or minor version. A new file of a list with "forceCheckout" is
+//   checked out to its author (version 0.1) until its first check-in.
 //
 // Change tokens and GetChanges are computed from the created, modified and deleted times: every such time is an
 // event (add, update, delete) and a token "1;<scope>;<id>;<ticks>;<n>" names the n-th event of the site, at <ticks>.
@@ -94,6 +114,12 @@ namespace Microsoft.SharePoint.Client.StandIn
             {
                 return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(name.ToLowerInvariant())));
             }
+        }
+
+        /// <summary>A copy of a node of the files (as the files store it).</summary>
+        public static T Clone<T>(T node)
+        {
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(node, JsonSettings), JsonSettings);
         }
 
         internal static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
@@ -262,6 +288,33 @@ namespace Microsoft.SharePoint.Client.StandIn
         public List<ViewData> Views { get; set; }
         public List<ContentTypeData> ContentTypes { get; set; }
         public List<ItemData> Items { get; set; }
+
+        // Settings written by List.Update (left out: the service's defaults).
+        public bool? ForceCheckout { get; set; }
+        public bool? EnableFolderCreation { get; set; }
+        public bool? ContentTypesEnabled { get; set; }
+        public bool? OnQuickLaunch { get; set; }
+        public string Direction { get; set; }
+        public string ImagePath { get; set; }
+        public string DraftVersionVisibility { get; set; }
+        public string ListExperienceOptions { get; set; }
+        public string ValidationFormula { get; set; }
+        public string ValidationMessage { get; set; }
+        public bool? IsApplicationList { get; set; }
+        public bool? ParserDisabled { get; set; }
+        public bool? NoCrawl { get; set; }
+        public bool? MultipleDataList { get; set; }
+        public bool? CrawlNonDefaultViews { get; set; }
+        public bool? EnableAssignToEmail { get; set; }
+        public bool? AllowDeletion { get; set; }
+        public int? WriteSecurity { get; set; }
+        public Guid? DefaultContentApprovalWorkflowId { get; set; }
+        public DateTime? LastItemModifiedDate { get; set; }
+        public DateTime? LastItemUserModifiedDate { get; set; }
+        /// <summary>The root folder's content type order (ids), when set.</summary>
+        public List<string> ContentTypeOrder { get; set; }
+        /// <summary>The properties of an external list's data source.</summary>
+        public Dictionary<string, string> DataSource { get; set; }
     }
 
     internal class FieldData : TimedData
@@ -285,9 +338,21 @@ namespace Microsoft.SharePoint.Client.StandIn
         public string Description { get; set; }
         public string DefaultValue { get; set; }
         public string Formula { get; set; }
+        public string ValidationFormula { get; set; }
+        public string ValidationMessage { get; set; }
+        public string StaticName { get; set; }
+        public string JSLink { get; set; }
+        public string Direction { get; set; }
+        public bool EnforceUniqueValues { get; set; }
+        public bool NoCrawl { get; set; }
+        public bool PinnedToFiltersPane { get; set; }
+        public string ShowInFiltersPane { get; set; }
+        public string ClientSideComponentProperties { get; set; }
+        public Guid? ClientSideComponentId { get; set; }
+        public string CustomFormatter { get; set; }
+        public string DefaultFormula { get; set; }
 
-        /// <summary>Added by the stand-in (a built-in column), not stored.</summary>
-        [JsonIgnore]
+        /// <summary>A built-in column: added by the stand-in when a list does not name it, stored once it is changed.</summary>
         public bool BuiltIn { get; set; }
     }
 
@@ -304,6 +369,23 @@ namespace Microsoft.SharePoint.Client.StandIn
         public bool? Paged { get; set; }
         public string ViewType { get; set; }
         public string Scope { get; set; }
+        public string ViewProjectedFields { get; set; }
+        public string ViewJoins { get; set; }
+        [JsonProperty("viewData")]
+        public string ViewDataXml { get; set; }
+        public string Toolbar { get; set; }
+        public string Method { get; set; }
+        public string Aggregations { get; set; }
+        public string AggregationsStatus { get; set; }
+        public string Formats { get; set; }
+        public string JSLink { get; set; }
+        public string ContentTypeId { get; set; }
+        public bool MobileView { get; set; }
+        public bool MobileDefaultView { get; set; }
+        public bool EditorModified { get; set; }
+        public bool DefaultViewForContentType { get; set; }
+        public bool IncludeRootFolder { get; set; }
+        public bool? TabularView { get; set; }
     }
 
     internal class ContentTypeData
@@ -315,6 +397,7 @@ namespace Microsoft.SharePoint.Client.StandIn
         public bool Hidden { get; set; }
         public bool ReadOnly { get; set; }
         public bool Sealed { get; set; }
+        public string JSLink { get; set; }
         public List<FieldLinkData> FieldLinks { get; set; }
     }
 
@@ -324,6 +407,9 @@ namespace Microsoft.SharePoint.Client.StandIn
         public string Name { get; set; }
         public bool Required { get; set; }
         public bool Hidden { get; set; }
+        public string DisplayName { get; set; }
+        public bool ReadOnly { get; set; }
+        public bool? ShowInDisplayForm { get; set; }
     }
 
     internal class ItemData : TimedData
@@ -339,6 +425,8 @@ namespace Microsoft.SharePoint.Client.StandIn
         public Dictionary<string, JToken> Values { get; set; }
         public FileData File { get; set; }
         public List<AttachmentData> Attachments { get; set; }
+        /// <summary>A folder's own content type order (ids), when set.</summary>
+        public List<string> ContentTypeOrder { get; set; }
 
         public bool ShouldSerializeFolder()
         {
@@ -364,6 +452,8 @@ namespace Microsoft.SharePoint.Client.StandIn
         public string CheckInComment { get; set; }
         public string Title { get; set; }
         public int CheckedOutBy { get; set; }
+        /// <summary>The version a check-out started from (null for a file added checked out), until the check-in.</summary>
+        public VersionData CheckedOutFrom { get; set; }
         public List<VersionData> Versions { get; set; }
     }
 

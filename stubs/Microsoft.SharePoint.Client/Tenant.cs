@@ -1,8 +1,9 @@
 // Stand-in for SharePoint Online's tenant administration (Microsoft.Online.SharePoint.TenantAdministration): the
 // tenant's site collections (by filter and template, paged), one site by url, the deleted sites (the tenant's recycle
-// bin) and their restore, site creation and removal. Site collections are the stand-in tenant's sharepoint/*.json
-// files (see Store.cs); a site with a "deleted" time is in the recycle bin. Used on the tenant admin site's context
-// (https://<tenant>-admin.sharepoint.com), whose user must be a tenant admin.
+// bin) and their restore, site creation (a new site file with its owner, groups and Documents library) and removal.
+// Site collections are the stand-in tenant's sharepoint/*.json files (see Store.cs); a site with a "deleted" time is in
+// the recycle bin. Used on the tenant admin site's context (https://<tenant>-admin.sharepoint.com), whose user must be
+// a tenant admin.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -152,6 +153,8 @@ namespace Microsoft.Online.SharePoint.TenantAdministration
                         Created = now,
                         Modified = now,
                         HasUniqueRoleAssignments = true,
+                        // a new site has its Documents library, as the service makes it
+                        Lists = new List<ListData> { new ListData { Title = "Documents", Url = "Shared Documents", BaseTemplate = 101, EnableVersioning = true, Created = now, Modified = now } },
                     },
                 };
                 if (owner != null)

@@ -1,5 +1,6 @@
 // Stand-in for SharePoint Online's client object model (CSOM): site collections, webs, lists, users, groups, role
-// definitions and role assignments, read from the stand-in tenant's site collection files (see Store.cs).
+// definitions and role assignments, read from the stand-in tenant's site collection files (see Store.cs); lists are
+// created (Web.Lists.Add), changed (their settings, List.Update), deleted, and given items and folders (List.AddItem).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -160,7 +161,7 @@ namespace Microsoft.SharePoint.Client
 
         public WebCollection Webs => Child("Webs", () => new WebCollection(Context, () => NodeOrNull, c => D.Webs.Where(w => !w.IsDeleted).Select(w => { var id = w.Id; return new Web(Context, () => S.FindWeb(id), w); })));
 
-        public FieldCollection Fields => Child("Fields", () => new FieldCollection(Context, () => NodeOrNull, c => D.Fields.Where(f => !f.IsDeleted).Select(f => Field.Create(Context, f, null))));
+        public FieldCollection Fields => Child("Fields", () => new FieldCollection(Context, () => NodeOrNull, c => D.Fields.Where(f => !f.IsDeleted).Select(f => Field.Create(Context, f, null)), this));
 
         public FieldCollection AvailableFields => Child("AvailableFields", () => new FieldCollection(Context, () => NodeOrNull, c => WebAndParents().SelectMany(w => w.Fields.Where(f => !f.IsDeleted)).Select(f => Field.Create(Context, f, null))));
 
@@ -307,41 +308,269 @@ namespace Microsoft.SharePoint.Client
         }
 
         public Guid Id => D.Id;
-        public string Title => D.Title;
-        public string Description => D.Description ?? "";
         public int BaseTemplate => D.BaseTemplate;
         public BaseType BaseType => Model.BaseTypeOf(D.BaseTemplate);
-        public bool Hidden => D.Hidden;
         public int ItemCount => Model.LiveItems(D).Count();
-        public bool EnableAttachments => D.EnableAttachments ?? !Model.IsLibrary(D);
-        public bool EnableVersioning => D.EnableVersioning;
-        public bool EnableMinorVersions => D.EnableMinorVersions;
-        public bool EnableModeration => D.EnableModeration;
-        public bool EnableAssignToEmail => false;
         public bool AllowMultiResponses => false;
-        public bool EnableFolderCreation => true;
-        public bool ForceCheckout => false;
         public DateTime Created => Web.Utc(D.Created);
-        public DateTime LastItemModifiedDate => Web.Utc(D.Items.Select(i => i.Deleted ?? i.Modified).Concat(new[] { D.Modified }).Max());
-        public DateTime LastItemUserModifiedDate => Web.Utc(D.Items.Where(i => !i.IsDeleted).Select(i => i.Modified).Concat(new[] { D.Modified }).Max());
         public DateTime LastItemDeletedDate => Web.Utc(D.Items.Select(i => i.Deleted).Concat(new[] { D.Created }).Max());
         public string ParentWebUrl => W.ServerRelativeUrl;
         public ResourcePath ParentWebPath => ResourcePath.FromDecodedUrl(W.ServerRelativeUrl);
         public string DefaultViewUrl => Model.ViewUrl(W, D, Model.Views(D).FirstOrDefault(v => v.DefaultView) ?? Model.Views(D).First());
+        public ResourcePath DefaultViewPath => ResourcePath.FromDecodedUrl(DefaultViewUrl);
         public string DefaultDisplayFormUrl => Model.ListRootUrl(W, D) + (Model.IsLibrary(D) ? "/Forms/DispForm.aspx" : "/DispForm.aspx");
         public string DefaultEditFormUrl => Model.ListRootUrl(W, D) + (Model.IsLibrary(D) ? "/Forms/EditForm.aspx" : "/EditForm.aspx");
+        public string DefaultNewFormUrl => Model.ListRootUrl(W, D) + (Model.IsLibrary(D) ? "/Forms/Upload.aspx" : "/NewForm.aspx");
+        public bool DefaultItemOpenUseListSetting => false;
+        public string DocumentTemplateUrl => Model.IsLibrary(D) ? Model.ListRootUrl(W, D) + "/Forms/template.dotx" : null;
         public override bool HasUniqueRoleAssignments => D.HasUniqueRoleAssignments ?? false;
         public ChangeToken CurrentChangeToken => ChangeLog.Current(S, ChangeLog.ListScope, D.Id);
+        public Guid TemplateFeatureId => Model.TemplateFeatureId(D.BaseTemplate);
+        public string EntityTypeName => Model.EntityTypeName(D);
+        public string ListItemEntityTypeFullName => "SP.Data." + Model.EntityTypeName(D) + "Item";
+        public string ImageUrl => Model.IsLibrary(D) ? "/_layouts/15/images/itdl.png?rev=47" : "/_layouts/15/images/itgen.png?rev=47";
+        public bool IrmEnabled => false;
+        public bool IrmExpire => false;
+        public bool IrmReject => false;
+        public bool IsPrivate => false;
+        public bool IsCatalog => new[] { 113, 114, 116, 121, 122, 123, 124 }.Contains(D.BaseTemplate);
+        public bool IsSiteAssetsLibrary => string.Equals(D.Url.Trim('/'), "SiteAssets", StringComparison.OrdinalIgnoreCase);
+        public bool IsSystemList => IsCatalog || D.Url.StartsWith("_catalogs/", StringComparison.OrdinalIgnoreCase);
+        public bool ServerTemplateCanCreateFolders => D.BaseTemplate != 102;
+        public bool FileSavePostProcessingEnabled => false;
+        public bool ExemptFromBlockDownloadOfNonViewableFiles => false;
+        public bool AllowContentTypes => true;
+        public BrowserFileHandling BrowserFileHandling => BrowserFileHandling.Permissive;
+        public ListPageRenderType PageRenderType => ListPageRenderType.Modern;
+        public int ReadSecurity => 1;
+        public int MajorVersionLimit => D.EnableVersioning ? 500 : 0;
+        public int MajorWithMinorVersionsLimit => D.EnableMinorVersions ? 500 : 0;
+        public bool HasExternalDataSource => D.DataSource != null && D.DataSource.Count > 0;
+
+        /// <summary>The data source of an external list; null for the others.</summary>
+        public ListDataSource DataSource => HasExternalDataSource ? new ListDataSource(D.DataSource) : null;
+
+        /// <summary>The list's schema: its settings and its fields.</summary>
+        public string SchemaXml
+        {
+            get
+            {
+                var d = D;
+                return new System.Xml.Linq.XElement("List",
+                    new System.Xml.Linq.XAttribute("ID", "{" + d.Id.ToString().ToUpperInvariant() + "}"),
+                    new System.Xml.Linq.XAttribute("Title", d.Title ?? ""),
+                    new System.Xml.Linq.XAttribute("Description", d.Description ?? ""),
+                    new System.Xml.Linq.XAttribute("Url", Model.ListRootUrl(W, d)),
+                    new System.Xml.Linq.XAttribute("BaseType", (int)Model.BaseTypeOf(d.BaseTemplate)),
+                    new System.Xml.Linq.XAttribute("ServerTemplate", d.BaseTemplate),
+                    new System.Xml.Linq.XAttribute("FeatureId", "{" + TemplateFeatureId + "}"),
+                    new System.Xml.Linq.XAttribute("DefaultViewUrl", DefaultViewUrl),
+                    new System.Xml.Linq.XAttribute("Direction", Direction),
+                    new System.Xml.Linq.XAttribute("EnableVersioning", d.EnableVersioning ? "TRUE" : "FALSE"),
+                    new System.Xml.Linq.XAttribute("Hidden", d.Hidden ? "TRUE" : "FALSE"),
+                    new System.Xml.Linq.XElement("Fields", Model.Fields(d).Select(f => System.Xml.Linq.XElement.Parse(Field.SchemaXmlOf(f)))))
+                    .ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+            }
+        }
+
+        // Settings that List.Update writes.
+        public string Title { get { return Read("Title", () => D.Title); } set { Write("Title", value); } }
+        public string Description { get { return Read("Description", () => D.Description ?? ""); } set { Write("Description", value); } }
+        public bool Hidden { get { return Read("Hidden", () => D.Hidden); } set { Write("Hidden", value); } }
+        public string Direction { get { return Read("Direction", () => D.Direction ?? "none"); } set { Write("Direction", value); } }
+        public ResourcePath ImagePath { get { return Read("ImagePath", () => ResourcePath.FromDecodedUrl(D.ImagePath ?? ImageUrl)); } set { Write("ImagePath", value); } }
+        public bool OnQuickLaunch { get { return Read("OnQuickLaunch", () => D.OnQuickLaunch ?? !D.Hidden); } set { Write("OnQuickLaunch", value); } }
+        public bool EnableAttachments { get { return Read("EnableAttachments", () => D.EnableAttachments ?? !Model.IsLibrary(D)); } set { Write("EnableAttachments", value); } }
+        public bool EnableVersioning { get { return Read("EnableVersioning", () => D.EnableVersioning); } set { Write("EnableVersioning", value); } }
+        public bool EnableMinorVersions { get { return Read("EnableMinorVersions", () => D.EnableMinorVersions); } set { Write("EnableMinorVersions", value); } }
+        public bool EnableModeration { get { return Read("EnableModeration", () => D.EnableModeration); } set { Write("EnableModeration", value); } }
+        public bool EnableFolderCreation { get { return Read("EnableFolderCreation", () => D.EnableFolderCreation ?? true); } set { Write("EnableFolderCreation", value); } }
+        public bool EnableAssignToEmail { get { return Read("EnableAssignToEmail", () => D.EnableAssignToEmail ?? false); } set { Write("EnableAssignToEmail", value); } }
+        public bool ForceCheckout { get { return Read("ForceCheckout", () => D.ForceCheckout ?? false); } set { Write("ForceCheckout", value); } }
+        public bool ContentTypesEnabled { get { return Read("ContentTypesEnabled", () => D.ContentTypesEnabled ?? D.ContentTypes.Count > 0); } set { Write("ContentTypesEnabled", value); } }
+        public bool IsApplicationList { get { return Read("IsApplicationList", () => D.IsApplicationList ?? false); } set { Write("IsApplicationList", value); } }
+        public bool ParserDisabled { get { return Read("ParserDisabled", () => D.ParserDisabled ?? false); } set { Write("ParserDisabled", value); } }
+        public bool NoCrawl { get { return Read("NoCrawl", () => D.NoCrawl ?? false); } set { Write("NoCrawl", value); } }
+        public bool MultipleDataList { get { return Read("MultipleDataList", () => D.MultipleDataList ?? false); } set { Write("MultipleDataList", value); } }
+        public bool CrawlNonDefaultViews { get { return Read("CrawlNonDefaultViews", () => D.CrawlNonDefaultViews ?? false); } set { Write("CrawlNonDefaultViews", value); } }
+        public bool AllowDeletion { get { return Read("AllowDeletion", () => D.AllowDeletion ?? true); } set { Write("AllowDeletion", value); } }
+        public int WriteSecurity { get { return Read("WriteSecurity", () => D.WriteSecurity ?? 1); } set { Write("WriteSecurity", value); } }
+        public string ValidationFormula { get { return Read("ValidationFormula", () => D.ValidationFormula ?? ""); } set { Write("ValidationFormula", value); } }
+        public string ValidationMessage { get { return Read("ValidationMessage", () => D.ValidationMessage ?? ""); } set { Write("ValidationMessage", value); } }
+        public Guid DefaultContentApprovalWorkflowId { get { return Read("DefaultContentApprovalWorkflowId", () => D.DefaultContentApprovalWorkflowId ?? Guid.Empty); } set { Write("DefaultContentApprovalWorkflowId", value); } }
+
+        public DraftVisibilityType DraftVersionVisibility
+        {
+            get
+            {
+                return Read("DraftVersionVisibility", () =>
+                {
+                    DraftVisibilityType t;
+                    return D.DraftVersionVisibility != null && Enum.TryParse(D.DraftVersionVisibility, true, out t) ? t : DraftVisibilityType.Reader;
+                });
+            }
+            set { Write("DraftVersionVisibility", value); }
+        }
+
+        public ListExperience ListExperienceOptions
+        {
+            get
+            {
+                return Read("ListExperienceOptions", () =>
+                {
+                    ListExperience e;
+                    return D.ListExperienceOptions != null && Enum.TryParse(D.ListExperienceOptions, true, out e) ? e : ListExperience.Auto;
+                });
+            }
+            set { Write("ListExperienceOptions", value); }
+        }
+
+        /// <summary>The time of the last change of an item; a time set on the list counts as such a change.</summary>
+        public DateTime LastItemModifiedDate
+        {
+            get { return Read("LastItemModifiedDate", () => Web.Utc(D.Items.Select(i => i.Deleted ?? i.Modified).Concat(new[] { D.Modified, D.LastItemModifiedDate }).Max())); }
+            set { Write("LastItemModifiedDate", value); }
+        }
+
+        public DateTime LastItemUserModifiedDate
+        {
+            get { return Read("LastItemUserModifiedDate", () => Web.Utc(D.Items.Where(i => !i.IsDeleted).Select(i => i.Modified).Concat(new[] { D.Modified, D.LastItemUserModifiedDate }).Max())); }
+            set { Write("LastItemUserModifiedDate", value); }
+        }
+
+        /// <summary>Writes the settings set on the list (and the content type order set on its root folder) when the query
+        /// is executed. Another list of the web with the same title refuses the title.</summary>
+        public void Update()
+        {
+            var values = Written();
+            var root = RootFolder;
+            var rootValues = root.Written();
+            Context.AddAction(scope =>
+            {
+                var d = D;
+                foreach (var p in values)
+                {
+                    switch (p.Key)
+                    {
+                        case "Title":
+                            string title = (string)p.Value;
+                            if (string.IsNullOrWhiteSpace(title)) throw new ServerException("The list needs a title.", -2147024809, "System.ArgumentException");
+                            if (Model.LiveLists(W).Any(l => l != d && string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase))) throw ListTitleTaken();
+                            d.Title = title;
+                            break;
+                        case "Description": d.Description = (string)p.Value; break;
+                        case "Hidden": d.Hidden = (bool)p.Value; break;
+                        case "Direction": d.Direction = (string)p.Value; break;
+                        case "ImagePath": d.ImagePath = p.Value == null ? null : ((ResourcePath)p.Value).DecodedUrl; break;
+                        case "OnQuickLaunch": d.OnQuickLaunch = (bool)p.Value; break;
+                        case "EnableAttachments": d.EnableAttachments = (bool)p.Value; break;
+                        case "EnableVersioning": d.EnableVersioning = (bool)p.Value; break;
+                        case "EnableMinorVersions": d.EnableMinorVersions = (bool)p.Value; break;
+                        case "EnableModeration": d.EnableModeration = (bool)p.Value; break;
+                        case "EnableFolderCreation": d.EnableFolderCreation = (bool)p.Value; break;
+                        case "EnableAssignToEmail": d.EnableAssignToEmail = (bool)p.Value; break;
+                        case "ForceCheckout": d.ForceCheckout = (bool)p.Value; break;
+                        case "ContentTypesEnabled": d.ContentTypesEnabled = (bool)p.Value; break;
+                        case "IsApplicationList": d.IsApplicationList = (bool)p.Value; break;
+                        case "ParserDisabled": d.ParserDisabled = (bool)p.Value; break;
+                        case "NoCrawl": d.NoCrawl = (bool)p.Value; break;
+                        case "MultipleDataList": d.MultipleDataList = (bool)p.Value; break;
+                        case "CrawlNonDefaultViews": d.CrawlNonDefaultViews = (bool)p.Value; break;
+                        case "AllowDeletion": d.AllowDeletion = (bool)p.Value; break;
+                        case "WriteSecurity": d.WriteSecurity = (int)p.Value; break;
+                        case "ValidationFormula": d.ValidationFormula = string.IsNullOrEmpty((string)p.Value) ? null : (string)p.Value; break;
+                        case "ValidationMessage": d.ValidationMessage = string.IsNullOrEmpty((string)p.Value) ? null : (string)p.Value; break;
+                        case "DefaultContentApprovalWorkflowId": d.DefaultContentApprovalWorkflowId = (Guid)p.Value == Guid.Empty ? (Guid?)null : (Guid)p.Value; break;
+                        case "DraftVersionVisibility": d.DraftVersionVisibility = (DraftVisibilityType)p.Value == DraftVisibilityType.Reader ? null : p.Value.ToString(); break;
+                        case "ListExperienceOptions": d.ListExperienceOptions = (ListExperience)p.Value == ListExperience.Auto ? null : p.Value.ToString(); break;
+                        case "LastItemModifiedDate": d.LastItemModifiedDate = ((DateTime)p.Value).ToUniversalTime(); break;
+                        case "LastItemUserModifiedDate": d.LastItemUserModifiedDate = ((DateTime)p.Value).ToUniversalTime(); break;
+                    }
+                }
+                foreach (var p in rootValues) Folder.Apply(new FolderNode(W, d, null), p.Key, p.Value);
+                d.Modified = scope.Store.NextTime();
+                scope.Changed(scope.Store);
+                Sent(values);
+                root.Sent(rootValues);
+            });
+        }
+
+        internal static ServerException ListTitleTaken()
+        {
+            return new ServerException("A list, survey, discussion board, or document library with the specified title already exists in this Web site.  Please choose another title.",
+                -2130575342, "Microsoft.SharePoint.SPException");
+        }
+
+        /// <summary>Deletes the list (kept in the file with its deletion time, for the change log).</summary>
+        public void DeleteObject()
+        {
+            Context.AddAction(scope =>
+            {
+                D.Deleted = scope.Store.NextTime();
+                scope.Changed(scope.Store);
+            });
+        }
+
+        /// <summary>Adds a list item or a folder (UnderlyingObjectType Folder, named by LeafName) in the folder FolderUrl;
+        /// its values are set with item[...] and Update. A library takes folders only (files are added to its folders'
+        /// Files); a name its folder already has is refused.</summary>
+        public ListItem AddItem(ListItemCreationInformation parameters)
+        {
+            var p = parameters ?? new ListItemCreationInformation();
+            bool isFolder = p.UnderlyingObjectType == FileSystemObjectType.Folder;
+            string folderUrl = p.FolderUrl;
+            var data = new ItemData
+            {
+                Type = isFolder ? "Folder" : "Item",
+                Name = isFolder ? p.LeafName : null,
+                Folder = "",
+                Values = new Dictionary<string, JToken>(),
+                Attachments = new List<AttachmentData>(),
+            };
+            var item = new ListItem(Context, this, () => NodeOrNull != null && D.Items.Contains(data) && !data.IsDeleted ? data : null);
+            Context.AddAction(scope =>
+            {
+                var store = scope.Store;
+                var l = D;
+                if (!isFolder && Model.IsLibrary(l))
+                    throw new ServerException("To add an item to a document library, use SPFileCollection.Add()", -2130575257, "Microsoft.SharePoint.SPException");
+                string path = "";
+                if (!string.IsNullOrEmpty(folderUrl))
+                {
+                    var folder = Model.ResolveUrl(store, folderUrl) as FolderNode;
+                    if (folder == null || folder.List != l) throw ServerException.FileNotFound(folderUrl);
+                    path = folder.Path;
+                }
+                if (isFolder)
+                {
+                    if (string.IsNullOrEmpty(data.Name)) throw new ServerException("The folder needs a name.", -2147024809, "System.ArgumentException");
+                    if (Model.LiveItems(l).Any(i => (i.IsFolder || i.IsFile) && string.Equals(i.Folder, path, StringComparison.OrdinalIgnoreCase) && string.Equals(i.Name, data.Name, StringComparison.OrdinalIgnoreCase)))
+                        throw new ServerException("A file or folder with the name " + (Model.FolderUrl(W, l, path) + "/" + data.Name).TrimStart('/') + " already exists.", -2130575257, "Microsoft.SharePoint.SPException");
+                }
+                var user = Context.CurrentSiteUser(store);
+                DateTime now = store.NextTime();
+                data.Id = l.Items.Select(i => i.Id).DefaultIfEmpty(0).Max() + 1;
+                data.Folder = path;
+                data.UniqueId = Guid.NewGuid();
+                data.Created = data.Modified = now;
+                data.Author = data.Editor = user.Id;
+                l.Items.Add(data);
+                scope.Changed(store);
+            });
+            return item;
+        }
+
+        public View DefaultView => Child("DefaultView", () => new View(Context, null, this, () => NodeOrNull == null ? null : Model.Views(D).FirstOrDefault(v => v.DefaultView)));
 
         public Web ParentWeb => Child("ParentWeb", () => new Web(Context, () => NodeOrNull == null ? null : S.WebOfList(D)));
 
         public Folder RootFolder => Child("RootFolder", () => new Folder(Context, () => new FolderNode(W, D, null)));
 
-        public FieldCollection Fields => Child("Fields", () => new FieldCollection(Context, () => NodeOrNull, c => Model.Fields(D).Select(f => Field.Create(Context, f, this))));
+        public FieldCollection Fields => Child("Fields", () => new FieldCollection(Context, () => NodeOrNull, c => Model.Fields(D).Select(f => Field.Create(Context, f, this)), this));
 
-        public ViewCollection Views => Child("Views", () => new ViewCollection(Context, () => NodeOrNull, c => Model.Views(D).Select(v => new View(Context, v, this))));
+        public ViewCollection Views => Child("Views", () => new ViewCollection(Context, () => NodeOrNull, c => Model.Views(D).Select(v => new View(Context, v, this)), this));
 
-        public ContentTypeCollection ContentTypes => Child("ContentTypes", () => new ContentTypeCollection(Context, () => NodeOrNull, c => Model.ContentTypes(D).Select(ct => new ContentType(Context, ct, this))));
+        public ContentTypeCollection ContentTypes => Child("ContentTypes", () => new ContentTypeCollection(Context, () => NodeOrNull, c => Model.ContentTypes(D).Select(ct => new ContentType(Context, ct, this)), this));
 
         public ListItemCollection GetItems(CamlQuery query)
         {
@@ -376,6 +605,27 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
+    public sealed class ListCreationInformation
+    {
+        public string Title { get; set; }
+        public string Description { get; set; }
+        public int TemplateType { get; set; }
+        public Guid TemplateFeatureId { get; set; }
+        public QuickLaunchOptions QuickLaunchOption { get; set; }
+        public IDictionary<string, string> DataSourceProperties { get; set; }
+    }
+
+    /// <summary>The data source of an external list.</summary>
+    public class ListDataSource : ClientValueObject
+    {
+        internal ListDataSource(Dictionary<string, string> properties)
+        {
+            Properties = new Dictionary<string, string>(properties);
+        }
+
+        public Dictionary<string, string> Properties { get; private set; }
+    }
+
     public class ListCollection : ClientObjectCollection<List>
     {
         readonly Web _web;
@@ -399,6 +649,57 @@ namespace Microsoft.SharePoint.Client
         public List GetByTitle(string title)
         {
             return new List(Context, () => _web.NodeOrNull == null ? null : _web.D.Lists.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        /// <summary>Creates a list of a template (TemplateType, else the template of TemplateFeatureId) with its default
+        /// view and content types: its url is made from its title; libraries keep versions. A title the web already has
+        /// is refused.</summary>
+        public List Add(ListCreationInformation parameters)
+        {
+            if (parameters == null) throw new ArgumentNullException("parameters");
+            int template = parameters.TemplateType;
+            if (template == 0 && parameters.TemplateFeatureId != Guid.Empty)
+            {
+                var known = ListTemplate.Standard.FirstOrDefault(t => Model.TemplateFeatureId(t.Item1) == parameters.TemplateFeatureId);
+                if (known != null) template = known.Item1;
+            }
+            var data = new ListData
+            {
+                Id = Guid.NewGuid(),
+                Title = parameters.Title,
+                Description = parameters.Description,
+                BaseTemplate = template == 0 ? 100 : template,
+                EnableVersioning = Model.BaseTypeOf(template) == BaseType.DocumentLibrary,
+                OnQuickLaunch = parameters.QuickLaunchOption == QuickLaunchOptions.On ? true : parameters.QuickLaunchOption == QuickLaunchOptions.Off ? false : (bool?)null,
+                DataSource = parameters.DataSourceProperties != null && parameters.DataSourceProperties.Count > 0 ? new Dictionary<string, string>(parameters.DataSourceProperties) : null,
+                RoleAssignments = new List<RoleAssignmentData>(),
+                Fields = new List<FieldData>(),
+                Views = new List<ViewData>(),
+                ContentTypes = new List<ContentTypeData>(),
+                Items = new List<ItemData>(),
+            };
+            var web = _web;
+            var list = new List(Context, () =>
+            {
+                var w = web.NodeOrNull as WebData;
+                return w != null && w.Lists.Contains(data) && !data.IsDeleted ? data : null;
+            });
+            Context.AddAction(scope =>
+            {
+                var w = web.D;
+                if (string.IsNullOrWhiteSpace(data.Title)) throw new ServerException("The list needs a title.", -2147024809, "System.ArgumentException");
+                if (Model.LiveLists(w).Any(l => string.Equals(l.Title, data.Title, StringComparison.OrdinalIgnoreCase))) throw List.ListTitleTaken();
+                data.Url = Model.NewListUrl(w, data.Title, data.BaseTemplate);
+                data.Created = data.Modified = scope.Store.NextTime();
+                // the new list's default view and content types are written with it (fields added later go into its
+                // default content type, and into its default view when asked)
+                Model.StoredViews(data);
+                Model.StoredContentTypes(data);
+                w.Lists.Add(data);
+                scope.Changed(scope.Store);
+            });
+            AddCreated(list);
+            return list;
         }
     }
 
@@ -555,6 +856,34 @@ namespace Microsoft.SharePoint.Client
         public bool OnlyAllowMembersViewMembership => D.OnlyAllowMembersViewMembership;
         public string RequestToJoinLeaveEmailSetting => D.RequestToJoinLeaveEmailSetting ?? "";
         public bool IsShareByEmailGuestUsersGroup => false;
+        public bool CanCurrentUserManageGroup => CurrentUserOwns();
+        public bool CanCurrentUserEditMembership => CurrentUserOwns() || (D.AllowMembersEditMembership && CurrentUserIsMember());
+        public bool CanCurrentUserViewMembership => !D.OnlyAllowMembersViewMembership || CurrentUserOwns() || CurrentUserIsMember();
+
+        UserData CurrentSiteUser()
+        {
+            var signedIn = Context.SignedInUser;
+            return signedIn == null ? null : Context.RequireStore().FindUserByUpn(signedIn.UserPrincipalName);
+        }
+
+        /// <summary>Whether the signed-in user manages the group: an app, a tenant or site administrator, or a member of
+        /// the group's owner group.</summary>
+        bool CurrentUserOwns()
+        {
+            var signedIn = Context.SignedInUser;
+            if (signedIn == null || signedIn.IsAdmin) return true;
+            var user = CurrentSiteUser();
+            if (user == null) return false;
+            if (user.IsSiteAdmin) return true;
+            var owner = Context.RequireStore().Data.Groups.FirstOrDefault(g => string.Equals(g.Title, OwnerTitle, StringComparison.OrdinalIgnoreCase));
+            return owner != null && owner.Members.Contains(user.Id);
+        }
+
+        bool CurrentUserIsMember()
+        {
+            var user = CurrentSiteUser();
+            return user != null && D.Members.Contains(user.Id);
+        }
 
         public UserCollection Users => Child("Users", () => new UserCollection(Context, () => NodeOrNull, c =>
         {

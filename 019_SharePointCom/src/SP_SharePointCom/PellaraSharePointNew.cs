@@ -3,7 +3,6 @@ using Microsoft.SharePoint.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pellara.Office365.SharePoint.SiteProp;
 using System.IO;
 using System.Security;
 using Pellara.Office365.Exchange.Util.Setting;
@@ -12,8 +11,6 @@ using Pellara.Office365.SharePoint.Util;
 using System.Threading.Tasks;
 using System.Net;
 using Pellara.Office365.SharePoint.Network;
-using Pellara.Office365.SharePoint.Site;
-using Pellara.Office365.Exchange.Util.Authentication;
 using Newtonsoft.Json;
 using Pellara.Office365.Exchange.Util;
 

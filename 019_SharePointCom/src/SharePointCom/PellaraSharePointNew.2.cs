@@ -108,6 +108,9 @@ namespace SharePointCom
                             {
                                 break;
                             }
+                            // without the memory-saving backup (IsUseMemoryFix), no list is left to continue in a next batch
+                            backup.g_list_GUID = backup.g_list_GUID ?? new Dictionary<Guid, ListItemCollectionPosition>();
+                            backup.g_listID_Lastpos = backup.g_listID_Lastpos ?? new Dictionary<Guid, int>();
                             oldAllArcWebs = new List<ArcWebWithChange>(backup.g_allArcWebs.Count());
                             foreach (ArcWebWithChange item in backup.g_allArcWebs)
                             {

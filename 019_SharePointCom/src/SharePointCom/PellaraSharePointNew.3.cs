@@ -4,31 +4,21 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Threading;
-using SPException = Pellara.Office365.SharePoint.Exception.SPException;
-using SPErrorInfo = Pellara.Office365.SharePoint.Exception.SPException.SPErrorInfo;
-using Pellara.Office365.SharePoint.Exception;
 using Pellara.Office365.SharePoint.Db;
-using Pellara.Office365.SharePoint.Db.DbOperation;
 using SharePointCom;
 
 using Pellara.Office365.SharePoint;
 using Microsoft.SharePoint.Client;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.SharePoint.Network;
-using Pellara.Office365.SharePoint.Network.SupportedOD4BFile;
 using SharePointContextPool = Pellara.Office365.SharePoint.Network.SharePointContextPool;
 using Pellara.Office365.SharePoint.Protect.Backup;
 using Pellara.Office365.SharePoint.Protect.Restore;
 using Pellara.Office365.SharePoint.Protect.Browser;
-using Pellara.Office365.SharePoint.Protect.Monitor;
 using Pellara.Office365.SharePoint.Protect;
 using System.Net.Http;
-using Pellara.Office365.Iterater;
 using Newtonsoft.Json;
-using Pellara.Office365.SharePoint.Browser;
-using Pellara.Office365.SharePoint.Network.Exception;
 using Tracer = Pellara.Office365.Log.LogFactory;
-using TrcLayer = Pellara.Office365.Log.MessageLayer;
 using TrcLevel = Pellara.Office365.Log.LogLevel;
 using Exception = System.Exception;
 
@@ -36,12 +26,10 @@ using Exception = System.Exception;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Exchange.EwsApi.Interface;
-using Pellara.Office365.Iterater.Context;
 
 using Pellara.Office365.Exchange.Progress;
 using Pellara.Office365.Exchange.Data;
 using System.Diagnostics.Eventing.Reader;
-using PellaraSharePointProtect.PluginBackupSPOnline;
 using Pellara.Office365.Exchange.Util;
 
 namespace SharePointCom
@@ -177,6 +165,8 @@ namespace SharePointCom
                     LoadQueryExpression.InitProperties();
                     ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction), Thread.CurrentThread.ManagedThreadId);
                     SharePointContextPoolForThread.NewSharePointPool(userName, password);
+                    // the site's pool (CheckSitePresent made one, DisposeObject dropped it): every query looks up its credentials there
+                    SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, password);
                     var selectedItem = ConvertForRestore(restoreItems);
 
                     var restoreOptionObj = Pellara.Office365.SharePoint.Protect.Restore.RestoreOption.GetFromString(restoreOptions);

@@ -17,11 +17,8 @@ namespace SharePointCom
     using Pellara.Office365.SharePoint;
     using Pellara.Office365.SharePoint.Model;
     using Pellara.Office365.SharePoint.Network;
-    using Pellara.Office365.SharePoint.Entity;
     using Pellara.Office365.SharePoint.Util;
     using Pellara.Office365.SharePoint.Protect.Backup;
-    using Pellara.Office365.SharePoint.Protect.DataRead;
-    using Pellara.Office365.SharePoint.Protect.Verify;
     using Pellara.Office365.SharePoint.Protect.Restore;
     using Pellara.Office365.SharePoint.DbModel;
 
@@ -29,15 +26,9 @@ namespace SharePointCom
     using Pellara.Office365.Log;
     using Pellara.Office365.Exchange.Util.Setting;
     using Pellara.Office365.Exchange.Util;
-    using Pellara.Office365.Exchange.MessageContract.Response;
-    using Pellara.Office365.Exchange.Database;
-    using Pellara.Office365.Exchange.Database.Model;
-    using Pellara.Office365.Exchange.Jsonable;
-    using Pellara.Office365.Exchange.TsfDataAccess;
     using Pellara.Office365.Exchange.Data;
     using Pellara.Office365.SharePoint.Db;
     using Pellara.Office365.Exchange.Progress;
-    using Pellara.Office365.Exchange.Client;
     using Pellara.Office365.SharePoint.Protect.Upgrade;
 
     partial class PellaraSharePointNew : IPellaraSharePointBase, ISharePoint, ISPEventSink
@@ -318,6 +309,9 @@ namespace SharePointCom
                             {
                                 break;
                             }
+                            // without the memory-saving backup (IsUseMemoryFix), no list is left to continue in a next batch
+                            backup.g_list_GUID = backup.g_list_GUID ?? new Dictionary<Guid, ListItemCollectionPosition>();
+                            backup.g_listID_Lastpos = backup.g_listID_Lastpos ?? new Dictionary<Guid, int>();
 
                             //back up the data returned by Backup() for creating new one when continue
                             backupArcWebsHaveNotCompleted = new List<ArcWebWithChange>(backup.g_allArcWebs.Count());

@@ -6,18 +6,11 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Pellara.Office365;
-using Pellara.Office365.Exchange.CBTCommon;
-using Pellara.Office365.Exchange.CBTCommon.Data;
 using Pellara.Office365.Exchange.Data;
 using Pellara.Office365.Exchange.EwsApi;
-using Pellara.Office365.Exchange.Exchange2007;
-using Pellara.Office365.Exchange.MailManager;
-using Pellara.Office365.Exchange.MailManager.Object;
-using Pellara.Office365.Exchange.MailManager.Util;
 using Pellara.Office365.Exchange.Progress;
 using Pellara.Office365.Exchange.Resource;
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.Exchange.Work;
 using Pellara.Office365.SharePoint.Protect;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Db;
@@ -27,13 +20,13 @@ using Pellara.Office365.SharePoint.Protect.Utils;
 using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.Log;
-using Pellara.Office365.SharePoint.Tenant;
 using Pellara.Office365.Util;
 
 using Microsoft.SharePoint.Client;
 
-using Microsoft.SharePoint.Client.Sharing;
 using Newtonsoft.Json;
+using LockObject = Pellara.Office365.SharePoint.Util.LockObject;
+using RestoreToDiskWorkFlow = Pellara.Office365.SharePoint.Protect.RestoreToDiskWorkFlow;
 
 namespace SharePointCom
 {
@@ -578,7 +571,7 @@ namespace SharePointCom
 
 
 
-                    TypeAndPID url = new TypeAndPID(getItemType, arcListItem.ParentListId, arcListItem.PID,
+                    TypeAndPID url = new TypeAndPID(getItemType, arcListItem.ParentListId, arcListItem.Id,
                         rootSiteDefine, string.Empty);
                     sharePointObject.SetUrl_RB(url);
                     List<TypeAndPID> parentPids = new List<TypeAndPID>();

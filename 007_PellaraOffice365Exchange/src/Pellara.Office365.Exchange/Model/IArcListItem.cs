@@ -33,5 +33,9 @@ namespace Pellara.Office365.SharePoint.Model
         {
             get;
         }
+
+        string RelativeUrl { get; }
+
+        string RelativeDirUrl { get; }
     }
 }

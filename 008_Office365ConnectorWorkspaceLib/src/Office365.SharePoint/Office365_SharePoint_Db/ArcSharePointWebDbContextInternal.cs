@@ -39,6 +39,7 @@ namespace Pellara.Office365.SharePoint.Db
         public DbSet<ArcWebGroupCollection> ArcWebGroups { get; set; }
         public DbSet<ArcWebUserCollection> ArcWebUsers { get; set; }
         public DbSet<ArcFileIncomplete> ArcFileIncomplete { get; set; }
+        public DbSet<ArcListChangeToken> ArcListChanges { get; set; }
     }
 
     internal class ArcSharePointWebDbInitialize : SqliteCreateDatabaseIfNotExists<ArcSharePointWebDbContextInternal>

@@ -7,15 +7,11 @@ using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.SharePoint.Db;
 using System.Data.SQLite;
 using Pellara.Office365.Log;
-using Pellara.Office365.UIModel;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.SharePoint.Util.Tree;
-using Pellara.Office365.SharePoint.Exception;
 using Pellara.Office365.Util;
-using Pellara.Office365.ArcWebService;
 using Pellara.Office365.Exchange;
 using System.Threading;
-using Pellara.Office365.Exchange.Exception;
 using Pellara.Office365.Exchange.DbUtil;
 using Pellara.Office365.SharePoint.Network.Model;
 using Pellara.Office365.SharePoint.Network.Utils;
@@ -130,7 +126,7 @@ namespace Pellara.Office365.SharePoint.Protect
                     {
                         return dbContext.WebContext.ArcListChanges.Select(m => m).ToList();
 
-                    }, (IEnumerable<Office365.Exchange.DbUtil.IIncrementalPid> newItems) =>
+                    }, (IEnumerable<Office365.Exchange.DbUtil.IIncrementalPid> newItems, IEnumerable<Office365.Exchange.DbUtil.IIncrementalPid> updatedItems) =>
                      {
                          foreach (Office365.Exchange.DbUtil.IIncrementalPid newItem in newItems)
                          {

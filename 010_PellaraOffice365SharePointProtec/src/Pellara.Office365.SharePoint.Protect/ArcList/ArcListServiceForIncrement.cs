@@ -1,4 +1,3 @@
-using Pellara.Office365.SharePoint.DbAccess;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Db;
 using Pellara.Office365.SharePoint.Model;

@@ -1,12 +1,8 @@
-using Pellara.Exchange.Resource;
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.SharePoint.Constant;
 using Pellara.Office365.SharePoint.Db;
-using Pellara.Office365.SharePoint.DbAccess;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.SharePoint.Network.Model;
-using Pellara.Office365.SharePoint.Network.Util;
 using Pellara.Office365.SharePoint.Network.Utils;
 using Pellara.Office365.SharePoint.Protect.Utils;
 using Pellara.Office365.SharePoint.Util;

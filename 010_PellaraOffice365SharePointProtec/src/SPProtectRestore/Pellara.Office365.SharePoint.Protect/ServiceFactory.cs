@@ -1,4 +1,3 @@
-using Pellara.Office365.SharePoint.DbModel.Backup;
 using Pellara.Office365.SharePoint.Service;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.Util;

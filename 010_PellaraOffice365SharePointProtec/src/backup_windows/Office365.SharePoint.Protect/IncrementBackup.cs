@@ -2,8 +2,6 @@ using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.Db;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Model.Meta;
-using Pellara.Office365.SharePoint.ObjectsTree;
 using Pellara.Office365.SharePoint.Service;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.SharePoint.Util.Tree;
@@ -273,7 +271,7 @@ namespace Pellara.Office365.SharePoint.Protect
             {
                 DbAccessForIncrement.DeleteWebIncomplete(webInDb.Url);
                 DbAccessForIncrement.DeleteListOfWebIncomplete(webInDb.Id, true);
-                DbAccessForIncrement.DeleteWebMetaData(webInDb.Url, true);
+                DbAccessForIncrement.DeleteWebMetaData(webInDb.PID, true);
             }
             catch (Exception e)
             {

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.Resource;
 using Microsoft.SharePoint.Client;
+using Util = Pellara.Office365.Exchange.Util;
 
 namespace SharePointCom
 {

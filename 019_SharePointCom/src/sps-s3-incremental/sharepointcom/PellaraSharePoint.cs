@@ -9,7 +9,6 @@ using Pellara.Office365.SharePoint.Protect.Backup;
 using System.Collections.Generic;
 using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.SharePoint.Protect.Restore;
-using Pellara.Office365.SharePoint.Item;
 using Microsoft.SharePoint.Client;
 
 namespace SharePointCom

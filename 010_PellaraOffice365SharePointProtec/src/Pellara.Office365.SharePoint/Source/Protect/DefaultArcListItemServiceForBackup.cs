@@ -8,15 +8,13 @@ namespace Pellara.Office365.SharePoint.Protect
     using Network;
     using Network.Model;
     using Network.Utils;
-    using Network.Utils.ValueType;
     using System;
     using System.Linq;
     using System.Collections.Generic;
     using Log;
     using Service;
     using Util;
-    using Util.Local;
-    using Network.ValueType;
+    using Pellara.Office365.Util;
 
     public class DefaultArcListItemServiceForBackup : IArcListItemServiceForBackup, IArcListItemService
     {

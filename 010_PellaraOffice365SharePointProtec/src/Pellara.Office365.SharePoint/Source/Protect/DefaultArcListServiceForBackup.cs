@@ -7,6 +7,7 @@ namespace Pellara.Office365.SharePoint.Protect
     using Network.Utils;
     using Service;
     using Util;
+    using Pellara.Office365.Util;
     using Utils;
 
     internal class DefaultArcListServiceForBackup : IArcListService, IArcListServiceForBackup
@@ -17,8 +18,8 @@ namespace Pellara.Office365.SharePoint.Protect
 
         public DefaultArcListServiceForBackup(UriEx rootUri)
         {
-            ListServiceForMetaData = NetworkServiceFactory.NewArcListServiceForBackupClientdata(rootUri);
-            ListServiceForClientData = NetworkServiceFactory.NewArcListServiceForBackupMetadata(rootUri);
+            ListServiceForMetaData = NetworkServiceFactory.NewArcListServiceForBackupMetadata(rootUri);
+            ListServiceForClientData = NetworkServiceFactory.NewArcListServiceForBackupClientdata(rootUri);
             this.DataCache = Utils.DataCache.Instance;
             this.RootUri = rootUri;
         }

@@ -6,6 +6,7 @@ namespace Pellara.Office365.SharePoint.Protect
     using Network.Utils;
     using Service;
     using Util;
+    using Pellara.Office365.Util;
     using Utils;
 
     internal class DefaultArcWebServiceForBackup : IArcWebService, IArcWebServiceForBackup

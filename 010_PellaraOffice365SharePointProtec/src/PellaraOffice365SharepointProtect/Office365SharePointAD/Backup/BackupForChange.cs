@@ -1766,6 +1766,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 newChangeToken = changeTokenArcList.CurrentChangeToken;
                 Office365.SharePoint.Protect.Backup.Util.ChangeQueryUtilFactory.ListChangeUtil.m_bTokenChangeFromSP = false;
             }
+            if (listItemChangeUtil.needFull)
+            {
+                listItemChanges = listItemChangeUtil.GetChangeForNew(this._rootUrl, url, webId, list.ClientObject.Id, null, null);
+            }
             return listItemChanges;
         }
 

@@ -1,6 +1,5 @@
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.Network;
-using Pellara.Office365.SharePoint.Network.Interface;
 using Pellara.Office365.SharePoint.Util.Tree;
 using Pellara.Office365.Util;
 using Microsoft.SharePoint.Client;

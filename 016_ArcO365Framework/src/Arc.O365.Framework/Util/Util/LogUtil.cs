@@ -74,7 +74,7 @@ namespace Pellara.Office365.Exchange.Util
         OpenOrCreate = 4,
         Truncate = 5,
         Append = 6,
-        CreateNew_Write = CreateNew,
+        CreateNew_Write = Create,
         Open_for_Read = Open,
         OpenExisting_ReadOnly = Open,
     }

@@ -1,7 +1,6 @@
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.SharePoint;
-using Pellara.Office365.SharePoint.Db.Service;
 using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.SharePoint.Network;
 using Pellara.Office365.SharePoint.Protect;

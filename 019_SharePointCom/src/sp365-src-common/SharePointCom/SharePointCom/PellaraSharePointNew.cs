@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using Pellara.Office365.Exchange.Progress;
 using System.IO;
 using Pellara.Office365.SharePoint.Util;
-using Pellara.Office365.SharePoint.Converter;
 using System.Collections;
 using Pellara.Office365.SharePoint.Network;
 using Pellara_Office365_SharePoint_ProtectOld = Pellara.Office365.SharePoint.Protect;
@@ -28,7 +27,6 @@ using Pellara.Office365.SharePoint.Protect.Backup;
 using Pellara.Office365.Log;
 using Pellara.Office365.Exchange.Resource;
 using Pellara.Office365.Util;
-using Microsoft.Online.SharePoint.TenantManagement;
 using System.Reflection.Emit;
 using System.Security.Cryptography;
 

@@ -38,7 +38,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                 if ((!_SelectItems.IsValid(listItemUrlInDb)) || _CreatedFolders.Contains(listItemUrlInDb))
                     continue;
 
-                if (existListItemInDb.FileSystemObjectType != Network.Utils.Folder.FileSystemObjectType.File)
+                if (existListItemInDb.FileSystemObjectType != (int)Network.Model.FileSystemType.File)
                     continue;
 
                 //note : in OnePart_ListUri.GetListItemServerRelativeUrl(), if existListItemInDb.FileRef is URL encoded, the result maybe not expect value, so use GetListItemRelativeUrlWithoutList

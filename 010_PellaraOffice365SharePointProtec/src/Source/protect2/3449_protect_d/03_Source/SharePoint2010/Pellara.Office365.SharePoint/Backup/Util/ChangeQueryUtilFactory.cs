@@ -58,6 +58,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
         protected IEnumerable<ChangeWithReason> GetIncrementalChange(string rootUrl, string webUrl, Guid listId, string oldChangeToken, out string newChangeToken)
         {
             LogFactory.LogInstance.WriteDebug(string.Format(" oldChangeToken  " + oldChangeToken));
+            needFull = false;
             string changeStart = oldChangeToken;
             int changeCount = 0;
             bool isContinue = true;
@@ -121,6 +122,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
 
         protected IEnumerable<ChangeWithReason> GetIncrementalChangeEx(string rootUrl, string webUrl, Guid listId, string oldChangeToken, out string newChangeToken , ref ChangeCollection changeCollection)
         {
+            needFull = false;
             string changeStart = oldChangeToken;
             int changeCount = 0;
             List<Change> allChanges = new List<Change>();
