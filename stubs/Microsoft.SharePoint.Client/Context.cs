@@ -282,6 +282,8 @@ namespace Microsoft.SharePoint.Client
                     string sru = UrlUtil.ServerRelative(Url);
                     _web = new Web(this, () =>
                     {
+                        // the tenant admin site (the admin center) has a root web of its own and no site file
+                        if (IsAdminUrl(Url)) return AdminWeb ?? (AdminWeb = new WebData { Id = StandInRoot.NameGuid("web:" + Url), Title = "SharePoint admin center", ServerRelativeUrl = "/", WebTemplate = "TENANTADMIN", Lists = new List<ListData>(), Webs = new List<WebData>() });
                         var store = RequireStore();
                         var w = store.FindWebByServerRelativeUrl(sru);
                         if (w == null) throw WebError(HttpStatusCode.NotFound, "Not Found");
@@ -291,6 +293,8 @@ namespace Microsoft.SharePoint.Client
                 return _web;
             }
         }
+
+        WebData AdminWeb;
 
         public Site Site
         {

@@ -67,6 +67,7 @@ namespace Backend.Tests.SharePointCom
             Assert.Equal(new[] { ProjectUrl, TeamUrl }, SitesInfo(session));
             Assert.True(File.Exists(Path.Combine(session, "Site_" + ProjectSiteId + "_Catalog.sqlite")));
             Assert.NotEmpty(Directory.GetFiles(session, "List_*_" + ProjectSiteId + "_Catalog.sqlite"));
+            Assert.True(File.Exists(Path.Combine(session, "sites", "Project", "Shared Documents", "charter_1.0.txt")));
 
             // Project is deleted from the tenant; the next backup still lists it, and a url outside the tenant
             JObject project = Site("Project");
@@ -78,6 +79,7 @@ namespace Backend.Tests.SharePointCom
 
             Assert.Equal(new[] { TeamUrl }, SitesInfo(session));
             Assert.Empty(Directory.GetFiles(session, "*_" + ProjectSiteId + "_Catalog.sqlite"));
+            Assert.False(Directory.Exists(Path.Combine(session, "sites", "Project")));
             Assert.True(File.Exists(Path.Combine(session, "Site_" + TeamSiteId + "_Catalog.sqlite")));
             Assert.Contains(Observer.Messages, m => m.Item2 == "BackupSiteStart" && m.Item3.StartsWith("Project\t"));
         }

@@ -64,7 +64,7 @@ namespace Backend.Tests.SharePointCom
             Assert.Equal(new[] { AliceUrl, TeamUrl }, Items(notExcluded).Select(s => s.Url).OrderBy(u => u, StringComparer.Ordinal));
         }
 
-        [Fact(Skip = "The CSOM stand-in answers 404 for the web of the tenant admin site, which the call loads before it lists the sites.")]
+        [Fact]
         public void TenantBrowseListsTheSitesOfTheSiteType()
         {
             ISharePointObjectCollection all, personal;

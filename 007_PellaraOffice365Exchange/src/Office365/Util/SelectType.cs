@@ -9,8 +9,8 @@ namespace Pellara.Office365.SharePoint.Util
         DirectSelect=4,
         CURRENT_FOLDER=5,
         NONE = None,
-        NotSelected = UnSelect, Unselected = UnSelect, Skipped = UnSelect, ParentSelectedClosely = UnSelect,
-        ChildenSelected = ItsChildSelected, SelectAll = ItsChildSelected, RestoreItemNoAttachmentFolder = ItsChildSelected,
+        NotSelected = UnSelect, Skipped = UnSelect, ParentSelectedClosely = UnSelect,
+        ChildenSelected = ItsChildSelected, Unselected = ItsChildSelected, SelectAll = ItsChildSelected, RestoreItemNoAttachmentFolder = ItsChildSelected,
         AllSelected = ItsParentSelected, EACH_ITEM = ItsParentSelected, SelectOnlyFolder = ItsParentSelected,
         Selected = DirectSelect, BackupYes = DirectSelect, ALL = DirectSelect, RestoreWhole = DirectSelect, SelectOnlyListItems = DirectSelect,
     }

@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using Microsoft.SharePoint.Client;
-using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.SharePoint.Network.Model;
-using Pellara.Office365.SharePoint.Protect.Utils;
 
 namespace Pellara.Office365.SharePoint.Protect
 {
@@ -31,22 +28,6 @@ namespace Pellara.Office365.SharePoint.Protect
             if (arcObject is ClientObjectBase<RoleDefinition> roleDefinition && arcObject is IArcWebRoleDefinition webRole)
                 return c.ConvertToArcWebRoleDefinition(new ArcWeb { Id = webRole.WebId }, roleDefinition.ClientObject);
             throw new ArgumentException("No catalog row for " + (arcObject == null ? "null" : arcObject.GetType().FullName));
-        }
-    }
-}
-
-namespace Pellara.Office365.SharePoint.Protect.Utils
-{
-    /// <summary>
-    /// The catalog keeps no list templates (a restore reads them from the web it restores to): the tree backup
-    /// writes the templates of a web to the log only.
-    /// </summary>
-    internal static class DataCacheListTemplateExtension
-    {
-        public static void AddWebListTempates(this IDataCache cache, IEnumerable<IArcListTemplate> listTemplates, IArcWeb web)
-        {
-            foreach (var template in listTemplates)
-                LogFactory.LogInstance.WriteProg(string.Format("list template [{0}] [{1}] of web [{2}]", template.Name, template.Id, web.Url));
         }
     }
 }
