@@ -46,6 +46,19 @@ namespace Backend.Tests.SharePointCom
         }
 
         [Fact]
+        public void ASelectedListIsBackedUpWithoutTheRestOfItsSite()
+        {
+            string session = Directory.CreateDirectory(Path.Combine(Work, "tasks")).FullName;
+            var tree = BrowseForBackup(TeamUrl, out int browsed);
+
+            Assert.Equal(0, Com.RunBackup(TeamUrl, Admin, AdminPassword, true, session, Pick(tree, TeamUrl + "/Tasks")));
+
+            Assert.Single(Directory.GetFiles(session, "List_*_Catalog.sqlite"));
+            Assert.True(File.Exists(Path.Combine(session, "sites", "Team", "Lists", "Tasks", "Attachments", "1", "notes.txt")));
+            Assert.False(Directory.Exists(Path.Combine(session, "sites", "Team", "Shared Documents")));
+        }
+
+        [Fact]
         public void ABackupWithAWrongPasswordFailsAndTellsTheAgent()
         {
             string session = Directory.CreateDirectory(Path.Combine(Work, "team")).FullName;
