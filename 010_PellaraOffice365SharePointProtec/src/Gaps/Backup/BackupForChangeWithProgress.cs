@@ -173,51 +173,38 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
         protected override long DownloadAttachment(Guid webId, string webUrl, Guid listId, string listTitle, int listItem, string listItemTitle, IArcAttachmentForDownloading attachmentForDownloading, ArcListItemIncomplete incompleted)
         {
-            int index = Interlocked.Increment(ref this._fileIndex);
-            ProgressManager.Instance.FileDownloadStart(attachmentForDownloading.ServerFileName, index);
-            try
-            {
-                long length = base.DownloadAttachment(webId, webUrl, listId, listTitle, listItem, listItemTitle, attachmentForDownloading, incompleted);
-                ProgressManager.Instance.FileDownloadSuccess(listId, listItem, attachmentForDownloading.ServerFileName, string.Empty, length, ToFileSize(length), index);
-                return length;
-            }
-            catch (Exception ex) when (!IsJobStopping(ex))
-            {
-                DownloadFailed(webId, webUrl, listId, listTitle, listItem, listItemTitle, attachmentForDownloading.ServerUrl, attachmentForDownloading.ServerFileName, string.Empty, ex, index, incompleted);
-                return 0;
-            }
+            return TrackDownload(() => base.DownloadAttachment(webId, webUrl, listId, listTitle, listItem, listItemTitle, attachmentForDownloading, incompleted),
+                webId, webUrl, listId, listTitle, listItem, listItemTitle, attachmentForDownloading.ServerUrl, attachmentForDownloading.ServerFileName, string.Empty, incompleted);
         }
 
         protected override long DownloadFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading fileDownloading, ArcListItemIncomplete incompleted)
         {
-            int index = Interlocked.Increment(ref this._fileIndex);
-            ProgressManager.Instance.FileDownloadStart(fileDownloading.ServerFileName, index);
-            try
-            {
-                long length = base.DownloadFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, fileDownloading, incompleted);
-                ProgressManager.Instance.FileDownloadSuccess(listId, listItemId, fileDownloading.ServerFileName, fileDownloading.ServerVersionLable, length, ToFileSize(length), index);
-                return length;
-            }
-            catch (Exception ex) when (!IsJobStopping(ex))
-            {
-                DownloadFailed(webId, webUrl, listId, listTitle, listItemId, listItemTitle, fileDownloading.ServerUrl, fileDownloading.ServerFileName, fileDownloading.ServerVersionLable, ex, index, incompleted);
-                return 0;
-            }
+            return TrackDownload(() => base.DownloadFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, fileDownloading, incompleted),
+                webId, webUrl, listId, listTitle, listItemId, listItemTitle, fileDownloading.ServerUrl, fileDownloading.ServerFileName, fileDownloading.ServerVersionLable, incompleted);
         }
 
         protected override long DownloadLasterFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading listItemForDownloading, ArcListItemIncomplete incompleted)
         {
+            return TrackDownload(() => base.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, listItemForDownloading, incompleted),
+                webId, webUrl, listId, listTitle, listItemId, listItemTitle, listItemForDownloading.ServerUrl, listItemForDownloading.ServerFileName, listItemForDownloading.ServerVersionLable, incompleted);
+        }
+
+        /// <summary>
+        /// runs one download between its start and its success or failure report; a failed download is recorded and gives 0.
+        /// </summary>
+        private long TrackDownload(Func<long> download, Guid webId, string webUrl, Guid listId, string listTitle, int listItemId, string listItemTitle, string fileUrl, string fileName, string version, ArcListItemIncomplete incompleted)
+        {
             int index = Interlocked.Increment(ref this._fileIndex);
-            ProgressManager.Instance.FileDownloadStart(listItemForDownloading.ServerFileName, index);
+            ProgressManager.Instance.FileDownloadStart(fileName, index);
             try
             {
-                long length = base.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, listItemForDownloading, incompleted);
-                ProgressManager.Instance.FileDownloadSuccess(listId, listItemId, listItemForDownloading.ServerFileName, listItemForDownloading.ServerVersionLable, length, ToFileSize(length), index);
+                long length = download();
+                ProgressManager.Instance.FileDownloadSuccess(listId, listItemId, fileName, version, length, ToFileSize(length), index);
                 return length;
             }
             catch (Exception ex) when (!IsJobStopping(ex))
             {
-                DownloadFailed(webId, webUrl, listId, listTitle, listItemId, listItemTitle, listItemForDownloading.ServerUrl, listItemForDownloading.ServerFileName, listItemForDownloading.ServerVersionLable, ex, index, incompleted);
+                DownloadFailed(webId, webUrl, listId, listTitle, listItemId, listItemTitle, fileUrl, fileName, version, ex, index, incompleted);
                 return 0;
             }
         }
