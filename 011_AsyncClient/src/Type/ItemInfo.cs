@@ -72,6 +72,7 @@ namespace AsyncClient.DataTypes.Full
         public bool MarshalObject(ref mItemInfo marshal)
         {
             Description.MarshalObject(ref marshal.description);
+            marshal.name = Name;
 
             marshal.dataCount = Data.Count;
             marshal.data = MarshalHelper.SetFieldList(MarshalDataConvert.ToList(Data));
