@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
@@ -22,5 +24,25 @@ namespace WizardLayout
         public static frm4 f4 = new frm4();
         public static frm5 f5 = new frm5();
         public static frm6 f6 = new frm6();
+    }
+
+    public partial class frm5 : Form
+    {
+        public frm5()
+        {
+            InitializeComponent();
+        }
+
+        private void createAppInAzure_Click(object sender, EventArgs e)
+        {
+            string command = Frm1Global.CreateCert ? "NewCertificate:" + Frm3Global.password1 : "ExistingCertificate:" + Frm4Global.pubCertPath;
+            Frm5Global.isClicked = GlobalParent.mAuth.ExecuteCommandForAutoCreate(command) == 0;
+            if (Frm5Global.isClicked && Frm1Global.CreateCert)
+            {
+                // The script leaves the new certificate beside itself, named after the tenant of the account that signed in.
+                string tenant = GlobalModernAuth.UserName.Substring(GlobalModernAuth.UserName.IndexOf('@') + 1);
+                GlobalParent.mAuth.setCertificatepath(Path.Combine(Directory.GetCurrentDirectory(), tenant + ".pfx"));
+            }
+        }
     }
 }

@@ -9,21 +9,26 @@
 #     per module (Name, Version as a string, Type, Description, Author, CompanyName, Repository,
 #     InstalledLocation); a name with no match writes PowerShellGet's "No match was found ..." error.
 #   Install-Module -Name [-RequiredVersion] [-MinimumVersion] [-MaximumVersion] [-Force] [-Scope] ...: succeeds
-#     without output when such a module is already there, else writes the gallery's "No match was found for the
-#     specified search criteria and module name ..." error.
+#     without output when such a module is already there. Else it installs the module from the gallery: the module
+#     folders of $env:O365_STANDIN_GALLERY (separated like PATH), else <stand-in root>/modules. The gallery holds its
+#     modules in every version: the module's files are copied to <first installed module folder>/<Name>/<version>/,
+#     the version being -RequiredVersion, else the manifest's, and the copy's manifest states that version. A module
+#     the gallery lacks writes the gallery's "No match was found for the specified search criteria and module
+#     name ..." error.
 
 Set-StrictMode -Off
 
-function Get-StandInModuleFolders {
-    if ($env:O365_STANDIN_MODULES) {
-        return @($env:O365_STANDIN_MODULES -split [regex]::Escape([string][System.IO.Path]::PathSeparator) | Where-Object { $_ })
+function Get-StandInModuleFolders([string]$Variable = 'O365_STANDIN_MODULES') {
+    $folders = [System.Environment]::GetEnvironmentVariable($Variable)
+    if ($folders) {
+        return @($folders -split [regex]::Escape([string][System.IO.Path]::PathSeparator) | Where-Object { $_ })
     }
     $root = if ($env:O365_STANDIN_ROOT) { $env:O365_STANDIN_ROOT } else { [System.IO.Path]::GetFullPath((Join-Path $PSScriptRoot '../..')) }
     return @(Join-Path $root 'modules')
 }
 
-function Get-StandInModules {
-    foreach ($folder in Get-StandInModuleFolders) {
+function Get-StandInModules([string[]]$Folders = (Get-StandInModuleFolders)) {
+    foreach ($folder in $Folders) {
         if (-not (Test-Path -LiteralPath $folder -PathType Container)) { continue }
         foreach ($moduleFolder in Get-ChildItem -LiteralPath $folder -Directory) {
             $name = $moduleFolder.Name
@@ -106,9 +111,20 @@ function Install-Module {
     foreach ($moduleName in $Name) {
         $found = @($modules | Where-Object { $_.Name -ieq $moduleName -and (Test-ModuleVersion $_ $RequiredVersion $MinimumVersion $MaximumVersion) })
         if ($found.Count -eq 0) {
-            $exception = [System.Exception]::new("No match was found for the specified search criteria and module name '$moduleName'. Try Get-PSRepository to see all available registered module repositories.")
-            $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new($exception, 'NoMatchFoundForCriteria,Microsoft.PowerShell.PackageManagement.Cmdlets.InstallPackage', 'ObjectNotFound', $moduleName))
-            continue
+            $source = @(Get-StandInModules (Get-StandInModuleFolders 'O365_STANDIN_GALLERY') | Where-Object { $_.Name -ieq $moduleName })
+            if ($source.Count -eq 0) {
+                $exception = [System.Exception]::new("No match was found for the specified search criteria and module name '$moduleName'. Try Get-PSRepository to see all available registered module repositories.")
+                $PSCmdlet.WriteError([System.Management.Automation.ErrorRecord]::new($exception, 'NoMatchFoundForCriteria,Microsoft.PowerShell.PackageManagement.Cmdlets.InstallPackage', 'ObjectNotFound', $moduleName))
+                continue
+            }
+            $version = if ($RequiredVersion) { $RequiredVersion } else { $source[0].Version }
+            $target = Join-Path (Join-Path @(Get-StandInModuleFolders)[0] $source[0].Name) $version
+            New-Item -ItemType Directory -Path $target -Force | Out-Null
+            Get-ChildItem -LiteralPath $source[0].InstalledLocation -File | Copy-Item -Destination $target -Force
+            $manifest = Join-Path $target "$($source[0].Name).psd1"
+            $text = (Get-Content -LiteralPath $manifest -Raw) -replace "(?m)^(\s*ModuleVersion\s*=\s*)'[^']*'", "`${1}'$version'"
+            [System.IO.File]::WriteAllText($manifest, $text)
+            $found = @(Get-StandInModules | Where-Object { $_.Name -ieq $moduleName -and $_.Version -eq $version })
         }
         if ($PassThru) { $found[0] }
     }

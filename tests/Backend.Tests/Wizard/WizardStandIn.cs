@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using WizardLayout;
+using Xunit;
+
+namespace Backend.Tests.Wizard
+{
+    /// <summary>The wizard's tests run alone: they set the process's display, registry, current folder and stand-in variables.</summary>
+    [CollectionDefinition("Wizard", DisableParallelization = true)]
+    public class WizardCollection : ICollectionFixture<WizardStandIn>
+    {
+    }
+
+    /// <summary>
+    /// What the wizard finds on a machine where the product is installed: an X display (Xvfb, started here when DISPLAY is not
+    /// set), HKLM's Language and the Engine and Console install paths holding BIN/Office365/ModernAuthenticationConfiguration.xml,
+    /// the program folder with its two scripts as the current folder, powershell.exe (the stand-in) in PATH, and the stand-in
+    /// tenant with its modules: the gallery (the sample modules) and the installed modules (PSModulePath) with AzureAD and
+    /// ExchangeOnlineManagement 2.0.3.
+    /// </summary>
+    public sealed class WizardStandIn : IDisposable
+    {
+        private const string UdpKey = @"SOFTWARE\Pellara\Unified Data Protection";
+        private static readonly string[] Variables = { "DISPLAY", "O365_STANDIN_ROOT", "O365_STANDIN_MODULES", "PSModulePath", "PATH" };
+        private static readonly string[] RegistryValues = { UdpKey + "|Language", UdpKey + @"\Engine\InstallPath|Path", UdpKey + @"\Management\Console|Path" };
+        private readonly Dictionary<string, string> oldVariables = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+        private readonly Dictionary<string, object> oldValues = new Dictionary<string, object>();
+        private readonly string oldFolder = Environment.CurrentDirectory;
+        private readonly Process xvfb;
+
+        public WizardStandIn()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            {
+                xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+                Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+            }
+            Root = Path.Combine(Path.GetTempPath(), "wizard-tests-" + Guid.NewGuid().ToString("N"));
+            string source = Path.Combine(RepoFolder(), "stubs", "standin");
+            Directory.CreateDirectory(Root);
+            File.Copy(Path.Combine(source, "tenant.json"), TenantFile);
+            CopyFolder(Path.Combine(source, "modules"), Path.Combine(Root, "modules"));
+            foreach (string module in new[] { "PowerShellGet", "AzureAD" })
+            {
+                CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Installed, module));
+            }
+            string exchange = Path.Combine(Installed, "ExchangeOnlineManagement", "2.0.3");
+            CopyFolder(Path.Combine(source, "modules", "ExchangeOnlineManagement"), exchange);
+            string manifest = Path.Combine(exchange, "ExchangeOnlineManagement.psd1");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("'2.0.5'", "'2.0.3'"));
+
+            string program = Path.Combine(Root, "program");
+            Directory.CreateDirectory(program);
+            foreach (string script in new[] { "InstallPrerequisite.ps1" })
+            {
+                File.Copy(Beside(script), Path.Combine(program, script));
+            }
+            Environment.CurrentDirectory = program;
+            Environment.SetEnvironmentVariable("O365_STANDIN_ROOT", Root);
+            Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", Installed);
+            Environment.SetEnvironmentVariable("PSModulePath", Installed);
+            Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + oldVariables["PATH"]);
+
+            foreach (string entry in RegistryValues)
+            {
+                string[] parts = entry.Split('|');
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(parts[0]))
+                {
+                    oldValues[entry] = key.GetValue(parts[1]);
+                }
+            }
+            SetRegistry(UdpKey, "Language", "en");
+            SetRegistry(UdpKey + @"\Engine\InstallPath", "Path", InstallPath("Engine"));
+            SetRegistry(UdpKey + @"\Management\Console", "Path", InstallPath("Console"));
+        }
+
+        public string Root { get; }
+
+        public string Installed => Path.Combine(Root, "installed");
+
+        public string TenantFile => Path.Combine(Root, "tenant.json");
+
+        /// <summary>The install path that the registry names (with its trailing separator, as the installer writes it).</summary>
+        public string InstallPath(string part) => Path.Combine(Root, part) + Path.DirectorySeparatorChar;
+
+        public string ConfigurationFile(string part) => Path.Combine(InstallPath(part), "BIN", "Office365", "ModernAuthenticationConfiguration.xml");
+
+        public string CertificateFolder(string part) => Path.Combine(InstallPath(part), "BIN", "Office365", "Certificate");
+
+        /// <summary>Fresh install folders: the shipped configuration file in both, no certificates.</summary>
+        public void ResetInstallFolders()
+        {
+            foreach (string part in new[] { "Engine", "Console" })
+            {
+                if (Directory.Exists(InstallPath(part))) Directory.Delete(InstallPath(part), true);
+                Directory.CreateDirectory(Path.GetDirectoryName(ConfigurationFile(part)));
+                File.Copy(Beside("ModernAuthenticationConfiguration.xml"), ConfigurationFile(part));
+            }
+        }
+
+        public static void SetRegistry(string keyName, string name, object value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyName))
+            {
+                if (value == null) key.DeleteValue(name, false); else key.SetValue(name, value);
+                key.Flush();
+            }
+        }
+
+        private static string Beside(string fileName) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
+
+        private static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        private static string RepoFolder()
+        {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
+            }
+            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        public void Dispose()
+        {
+            foreach (KeyValuePair<string, object> old in oldValues)
+            {
+                string[] parts = old.Key.Split('|');
+                SetRegistry(parts[0], parts[1], old.Value);
+            }
+            Environment.CurrentDirectory = oldFolder;
+            foreach (KeyValuePair<string, string> old in oldVariables) Environment.SetEnvironmentVariable(old.Key, old.Value);
+            if (xvfb != null)
+            {
+                xvfb.Kill();
+                xvfb.Dispose();
+            }
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// The wizard's window (Program.Main's frmParent on fresh pages), driven through its controls on the test's thread. The
+    /// message boxes it shows are read and closed by a timer of the same thread, which ticks while a box waits.
+    /// </summary>
+    internal sealed class WizardWindow : IDisposable
+    {
+        private static readonly FieldInfo MessageText = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic)
+            .GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+        private readonly Timer timer = new Timer { Interval = 100 };
+
+        public WizardWindow()
+        {
+            FrmObjects.f1 = new frm1();
+            FrmObjects.f2 = new frm2();
+            FrmObjects.f3 = new frm3();
+            FrmObjects.f4 = new frm4();
+            FrmObjects.f5 = new frm5();
+            FrmObjects.f6 = new frm6();
+            Frm5Global.isClicked = false;
+            GlobalModernAuth.tenantExists = false;
+            Window = new frmParent();
+            typeof(frmParent).Assembly.GetType("WizardLayout.Program").GetField("fm").SetValue(null, Window);
+            Window.Show();
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType() == MessageText.DeclaringType).ToList())
+                {
+                    Messages.Add((string)MessageText.GetValue(box));
+                    box.Close();
+                }
+            };
+            timer.Start();
+        }
+
+        public frmParent Window { get; }
+
+        public List<string> Messages { get; } = new List<string>();
+
+        /// <summary>The page shown.</summary>
+        public Form Page => (Form)Find<Panel>("pagePanel").Controls[0];
+
+        /// <summary>A control of the window or of the page shown, by its name.</summary>
+        public T Find<T>(string name) where T : Control => (T)Window.Controls.Find(name, true).Single();
+
+        public void Click(string button) => Find<Button>(button).PerformClick();
+
+        public void Check(string radioButton) => Find<RadioButton>(radioButton).Checked = true;
+
+        public void Type(string textBox, string text) => Find<TextBox>(textBox).Text = text;
+
+        /// <summary>The messages shown since the last call.</summary>
+        public List<string> TakeMessages()
+        {
+            var shown = Messages.ToList();
+            Messages.Clear();
+            return shown;
+        }
+
+        public void Dispose()
+        {
+            timer.Dispose();
+            Window.Dispose();
+        }
+    }
+}
