@@ -82,8 +82,15 @@ namespace AsyncClientHost
                 Wait("GetItemsCnt");
                 client.GetItems(folder.Description.obj_id);
                 Wait("GetItems");
-                client.GetDataItem(items[0].Description.obj_id);
-                Wait("GetDataItem");
+                if (items.Count == 0)
+                {
+                    Console.WriteLine("No item in {0}", folder.Name);
+                }
+                else
+                {
+                    client.GetDataItem(items[0].Description.obj_id);
+                    Wait("GetDataItem");
+                }
 
                 client.StartSearch();
                 Wait("StartSearch");

@@ -646,9 +646,17 @@ namespace Microsoft.SharePoint.Client
             return GetById(new Guid(id));
         }
 
+        /// <summary>The list of a title; the service looks it up when the query runs, and refuses a title the web does not have.</summary>
         public List GetByTitle(string title)
         {
-            return new List(Context, () => _web.NodeOrNull == null ? null : _web.D.Lists.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)));
+            var web = _web;
+            var list = new List(Context, () => web.NodeOrNull == null ? null : web.D.Lists.FirstOrDefault(l => !l.IsDeleted && string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)));
+            Context.AddAction(scope =>
+            {
+                if (web.NodeOrNull != null && list.NodeOrNull == null)
+                    throw new ServerException(string.Format("List '{0}' does not exist at site with URL '{1}'.", title, web.Url), -2130575322, "System.ArgumentException");
+            });
+            return list;
         }
 
         /// <summary>Creates a list of a template (TemplateType, else the template of TemplateFeatureId) with its default

@@ -39,7 +39,7 @@ namespace Pellara.Office365
                 return;
             }
 
-            string sharepointComPath = Path.Combine(path, @"..\SharePointGRT\SharePointCom");
+            string sharepointComPath = Path.Combine(path, "..", "SharePointGRT", "SharePointCom");
             List<string> allDirs = new List<string>(dirs.Length + 1);
             allDirs.AddRange(dirs);
             allDirs.Add(sharepointComPath);

@@ -598,7 +598,11 @@ namespace MonadMgrDlls
 
 					this.FullMBItems[i].sDisplayName = result.Members["DisplayName"].Value.ToString();
 					this.FullMBItems[i].sGuid = result.Members["MailboxGuid"].Value.ToString();
-					this.FullMBItems[i].ExtendedSize = HelpClass.StringToInt64(result.Members["TotalItemSize"].Value.ToString(), 10);
+					string size = result.Members["TotalItemSize"].Value.ToString();
+					// Exchange 2010 and later write "2.861 MB (3,000,000 bytes)": the byte count is in the brackets
+					if( size.Contains("("))
+						size = size.Substring(size.IndexOf('(') + 1).Replace(",", "");
+					this.FullMBItems[i].ExtendedSize = HelpClass.StringToInt64(size, 10);
 					i++;
 				}
 			}
@@ -862,6 +866,8 @@ namespace MonadMgrDlls
 			catch (ThreadAbortException tae)
 			{
 				ErrorCode=55;
+				// the restore was cancelled: the abort ends here, so that the code is kept
+				Thread.ResetAbort();
 				trc.Trace(TraceLog.LEVEL_WARN, " caught ThreadAbortException ");
 				trc.Trace(TraceLog.LEVEL_WARN, tae.Message);
 			}
@@ -1288,12 +1294,12 @@ namespace MonadMgrDlls
 							DBStatus.LastFullBackupTime = info.ToFileTime();
 						}
 					}
-					if( result.Members["lastincrmentalbackup"] != null && result.Members["lastincrmentalbackup"].Value!=null)
+					if( result.Members["lastincrementalbackup"] != null && result.Members["lastincrementalbackup"].Value!=null)
 					{
-						trc.Trace(TraceLog.LEVEL_DEBUG, "lastincrmentalbackup:{0}", result.Members["lastincrmentalbackup"].Value.ToString());
-						if(result.Members["lastincrmentalbackup"].Value.ToString()!="")
+						trc.Trace(TraceLog.LEVEL_DEBUG, "lastincrementalbackup:{0}", result.Members["lastincrementalbackup"].Value.ToString());
+						if(result.Members["lastincrementalbackup"].Value.ToString()!="")
 						{
-							DateTime info = Convert.ToDateTime(result.Members["lastincrmentalbackup"].Value.ToString());
+							DateTime info = Convert.ToDateTime(result.Members["lastincrementalbackup"].Value.ToString());
 							DBStatus.LastIncrBackupTime = info.ToFileTime();
 
 						}

@@ -84,6 +84,7 @@ namespace Backend.Tests.MonadMgr
             Assert.True(status.Mounted);
             Assert.False(status.BackupInProgress);
             Assert.Equal(new DateTime(2024, 5, 1, 22, 0, 0).ToFileTime(), status.LastFullBackupTime);
+            Assert.Equal(new DateTime(2024, 5, 2, 22, 0, 0).ToFileTime(), status.LastIncrBackupTime);
 
             Assert.Equal(0, e2007.GetAllDatabaseInfo("EXCH07", out DatabaseInfoArray all));
             DatabaseInfo[] dbs = all.DBInfo_Array.Take(all.DBCount).ToArray();
@@ -136,6 +137,7 @@ namespace Backend.Tests.MonadMgr
             Assert.Equal((int)CM_Error_Codes.CM_MOREMAILBOXES, e2010.GetMailboxTable("Rooms", out CMMailboxList page, 60));
             Assert.Equal(1000, page.imbItemCount);
             Assert.Equal("Meeting Room 0001", page.cmmbItem[0].sDisplayName);
+            Assert.Equal(3072, page.cmmbItem[0].ExtendedSize);
             Assert.Equal(0, e2010.GetMailboxTable("", out page, 60));
             Assert.Equal(40, page.imbItemCount);
             Assert.Equal("Meeting Room 1040", page.cmmbItem[39].sDisplayName);
@@ -162,14 +164,15 @@ namespace Backend.Tests.MonadMgr
                 Assert.Equal(55, e2007.RestoreMailbox("alice", "Archive Database", 60));
 
                 // Bob's "Budget questions" would take 10 s to copy; the restore is cancelled after 1.5 s and copies nothing.
-                // (MWInvoke returns 0 for it: the abort skips the line that keeps the routine's error code.)
                 exchange.SetState("restoreMillisecondsPerItem", 10000);
                 var watch = Stopwatch.StartNew();
-                Thread restore = new Thread(() => e2007.RestoreMailbox("bob", Rdb, 60));
+                int cancelled = 0;
+                Thread restore = new Thread(() => cancelled = e2007.RestoreMailbox("bob", Rdb, 60));
                 restore.Start();
                 Thread.Sleep(1500);
                 e2007.CancelRestoreMailbox();
                 Assert.True(restore.Join(20000));
+                Assert.Equal(55, cancelled);
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(8), "took " + watch.Elapsed);
                 Assert.Equal(new[] { "Team meeting notes" }, Subjects(exchange.Mailbox("Bob Baker", "Mailbox Database"), "Inbox"));
             }

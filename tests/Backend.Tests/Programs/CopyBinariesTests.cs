@@ -7,9 +7,13 @@ namespace Backend.Tests.Programs
     {
         private static readonly string CopyBinaries = ProgramRunner.Beside("CopyBinaries.exe");
 
+        /// <summary>Exchange.GRT with two Pellara projects and another, beside SharePointGRT/SharePointCom.</summary>
         private static string NewRootWithTwoProjects()
         {
-            string root = ProgramRunner.NewTempFolder();
+            string grt = ProgramRunner.NewTempFolder();
+            Directory.CreateDirectory(Path.Combine(grt, "SharePointGRT", "SharePointCom", "bin", "Debug"));
+            File.WriteAllText(Path.Combine(grt, "SharePointGRT", "SharePointCom", "bin", "Debug", "SharePointCom.dll"), "s");
+            string root = Path.Combine(grt, "Exchange.GRT");
             Directory.CreateDirectory(Path.Combine(root, "Pellara.A", "bin", "Debug"));
             Directory.CreateDirectory(Path.Combine(root, "Pellara.B", "bin", "Debug", "sub"));
             Directory.CreateDirectory(Path.Combine(root, "Other", "bin", "Debug"));
@@ -24,10 +28,11 @@ namespace Backend.Tests.Programs
         public void CopiesDebugOutputOfPellaraProjectsIntoDllsWithoutPdb()
         {
             string root = NewRootWithTwoProjects();
-            // no pdb, Debug, skip the SharePointCom folder that is not there, then the closing key
-            ProgramRunner.Run(CopyBinaries, "\"" + root + "\"", out string output, keys: "011x");
+            // no pdb, Debug, then the closing key
+            ProgramRunner.Run(CopyBinaries, "\"" + root + "\"", out string output, keys: "01x");
 
-            Assert.Contains("Copy successfully, file count [2].", output);
+            Assert.Contains("Copy successfully, file count [3].", output);
+            Assert.True(File.Exists(Path.Combine(root, "Dlls", "SharePointCom.dll")));
             Assert.True(File.Exists(Path.Combine(root, "Dlls", "a.dll")));
             Assert.True(File.Exists(Path.Combine(root, "Dlls", "sub", "b.dll")));
             Assert.False(File.Exists(Path.Combine(root, "Dlls", "a.pdb")));

@@ -96,6 +96,23 @@ namespace Backend.Tests.SharePointCom
         }
 
         [Fact]
+        public void RestoreToTheOriginalSiteBringsBackADeletedLibraryWithItsFiles()
+        {
+            string session = BackupTeam();
+            var tree = BrowseForRestore(session);
+            JObject team = Site("Team");
+            team["rootWeb"]["lists"].First(l => (string)l["title"] == "Documents")["deleted"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            SaveSite("Team", team);
+
+            Assert.Equal(0, Com.RunRestoreToOriginal(TeamUrl, Admin, AdminPassword, session, Options, Pick(tree, TeamUrl + "/Documents")));
+
+            JToken library = Site("Team")["rootWeb"]["lists"].Single(l => (string)l["title"] == "Documents" && IsLive(l));
+            var files = library["items"].Where(i => (string)i["type"] == "File").ToList();
+            Assert.Equal(new[] { "budget.txt", "readme.txt" }, files.Select(i => (string)i["name"]).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal("2.0", (string)files.Single(i => (string)i["name"] == "budget.txt")["file"]["uiVersionLabel"]);
+        }
+
+        [Fact]
         public void RestoreToTheOriginalSiteWithAWrongPasswordFails()
         {
             string session = BackupTeam();

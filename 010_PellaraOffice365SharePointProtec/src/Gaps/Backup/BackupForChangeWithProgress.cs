@@ -1,5 +1,6 @@
 using Pellara.Office365.Exchange.Ex;
 using Pellara.Office365.Exchange.Util.Setting;
+using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint.DbModel;
 using Pellara.Office365.SharePoint.Model;
@@ -32,10 +33,12 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
         private int _fileFailedCount;
         private int _fileIndex;
         private int _downloadPhaseStarted;
+        private readonly string _sessionFolder;
 
         protected internal BackupForChangeWithProgress(string rootFolder, string userName, string password, string rootUrl, bool isFull, string tempCatalogPath)
             : base(rootFolder, userName, password, rootUrl, isFull, tempCatalogPath)
         {
+            this._sessionFolder = rootFolder;
         }
 
         public override void Backup()
@@ -179,7 +182,9 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
         protected override long DownloadFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading fileDownloading, ArcListItemIncomplete incompleted)
         {
-            return TrackDownload(() => base.DownloadFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, fileDownloading, incompleted),
+            // the versions of a changed file are all planned again, but a version never changes: one already in the session is kept
+            bool inSession = IOEx.FileExist(IOEx.PathCombine(this._sessionFolder, fileDownloading.LocalFilePath));
+            return TrackDownload(() => inSession ? 0 : base.DownloadFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, fileDownloading, incompleted),
                 webId, webUrl, listId, listTitle, listItemId, listItemTitle, fileDownloading.ServerUrl, fileDownloading.ServerFileName, fileDownloading.ServerVersionLable, incompleted);
         }
 

@@ -514,7 +514,7 @@ namespace Pellara.Office365.Exchange.Util.Setting
             get { return (bool)this["SharePointTestDownloadFile"]; }
         }
 
-        [ConfigurationProperty("EnableCanceleJob", DefaultValue = true)]
+        [ConfigurationProperty("EnableCanceleJob", DefaultValue = false)]
         public bool EnableCanceleJob
         {
             get { return (bool)this["EnableCanceleJob"]; }

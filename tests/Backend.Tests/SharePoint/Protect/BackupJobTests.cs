@@ -24,6 +24,14 @@ namespace Backend.Tests.SharePoint.Protect
         [Fact]
         public void AFullBackupKeepsTheSiteInItsCatalogsAndDownloadsTheFiles()
         {
+            // readme.txt gets two earlier versions: six files to download, more than a switch for tests once let through
+            ChangeTeam(site =>
+            {
+                var readme = (JObject)Item(site, "Documents", 3)["file"];
+                readme["versions"] = JArray.Parse("[ { 'label': '1.0', 'created': '2024-01-13T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("Readme one") + "' }, { 'label': '2.0', 'created': '2024-01-14T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("Readme two") + "' } ]");
+                readme["uiVersionLabel"] = "3.0";
+            });
+
             Assert.Equal(BackupResult.Success, RunBackup(true));
 
             Assert.Equal(new[] { "Engineering", "Team" }, Column(SiteCatalog, "select Title from ArcWeb order by Title"));
@@ -43,7 +51,8 @@ namespace Backend.Tests.SharePoint.Protect
             Assert.Equal("1.0", Column(documents, "select VersionLabel from ArcFileVersion where ListItemId = 2").Single());
             Assert.Equal("Budget 2024\nDraft: 10000\n", File.ReadAllText(BackupFile("sites/Team/Shared Documents/Plans/budget_1.0.txt")));
             Assert.Equal("Budget 2024\nApproved: 12500\n", File.ReadAllText(BackupFile("sites/Team/Shared Documents/Plans/budget_2.0.txt")));
-            Assert.True(File.Exists(BackupFile("sites/Team/Shared Documents/readme_1.0.txt")));
+            Assert.Equal("Readme two", File.ReadAllText(BackupFile("sites/Team/Shared Documents/readme_2.0.txt")));
+            Assert.True(File.Exists(BackupFile("sites/Team/Shared Documents/readme_3.0.txt")));
             Assert.True(File.Exists(BackupFile("sites/Team/Lists/Tasks/Attachments/1/notes.txt")));
         }
 
@@ -69,8 +78,14 @@ namespace Backend.Tests.SharePoint.Protect
                 budget["modified"] = now;
             });
 
+            // the versions 1.0 and 2.0 are in the session already: they are not downloaded again
+            var keptVersions = new[] { "budget_1.0.txt", "budget_2.0.txt" }.Select(f => BackupFile("sites/Team/Shared Documents/Plans/" + f)).ToList();
+            var longAgo = new System.DateTime(2001, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+            keptVersions.ForEach(f => File.SetLastWriteTimeUtc(f, longAgo));
+
             Assert.Equal(BackupResult.Success, RunBackup(false));
 
+            Assert.All(keptVersions, f => Assert.Equal(longAgo, File.GetLastWriteTimeUtc(f)));
             Assert.Equal("Design review (moved)", TasksTitle(2));
             Assert.Equal("Retrospective", TasksTitle(4));
             Assert.Equal(unchangedTask, ModifiedTime(TasksId, 1));

@@ -116,7 +116,8 @@ namespace Backend.Tests.SharePoint.Protect
             Restore(WebSelection(), "ConflictOption:append\nRestoreVersion:all");
             var lists = Team()["rootWeb"]["lists"].Cast<JObject>().ToList();
             Assert.Equal(new[] { "budget.txt", "readme.txt" }, Live(lists.Single(l => (string)l["title"] == "Documents")).Where(i => (string)i["type"] == "File").Select(i => (string)i["name"]).OrderBy(n => n));
-            Assert.Single(lists, l => ((string)l["title"]).StartsWith("Restore_Tasks_"));
+            // the lists the new site does not have are created under their own titles
+            Assert.Equal(new[] { "Kickoff", "Design review", "Release" }, Live(lists.Single(l => (string)l["title"] == "Tasks")).Select(i => (string)i["values"]["Title"]));
         }
     }
 }

@@ -588,7 +588,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
             UpdateListField();
 
-            if (isNew && RestoreOptions.ConflictOption == RestoreConflictOption.OverWrite)
+            if (isNew && RestoreOptions.ConflictOption == RestoreConflictOption.OverWrite && listTitle == this.GetListTitleforOverwrite(listFromTree.ListInDb.Title))
             {
                 if (status == _RestoreListStatus.Success)
                 {
