@@ -16,6 +16,19 @@
 //   RunRestoreToOriginal <site> <user> <password> <session> <options> <url>...
 //   RunRestoreToOriginalMultiSite <user> <password> <session> <options> <url>...
 //   RunRestoreToNewSite <new site> <user> <password> <session> <options> <url>...
+// The certificate (MFA) variants sign the application in: <user> <app id> <pfx file> <pfx password> stand where the
+// others have <user> <password> (the host hands the file's bytes in base64, as the agent does; RunRestoreToNewSiteMFA
+// takes the file's path and the authentication method ClientCertificate). The two browses that log a machine account on
+// take it last; where the host browses the tenant's sites itself (a selection), it logs on the account it runs as.
+//   BeginBrowseForBackupMFA <site> <sign-in> <machine user> <machine password> <machine domain>
+//   BeginBrowseForBackupMultipleSiteMFA <sign-in> <site type> <machine user> <machine password> <machine domain>
+//   AutoProtectBrowseForBackupMultipleSiteMFA <sign-in> <site type> [<excluded site>...]
+//   CheckMultipleSiteUserAccessMFA <sign-in> <site type> <item index> <page size> <site>...
+//   RunBackupMFA <site> <sign-in> full|incremental <destination> [<url>...]
+//   RunBackupMultipleSiteMFA <sign-in> full|incremental <destination> <site type> selected|auto [<site>...]
+//   RunRestoreToOriginalMFA <site> <sign-in> <session> <options> <url>...
+//   RunRestoreToOriginalMultiSiteMFA <sign-in> <session> <options> <url>...
+//   RunRestoreToNewSiteMFA <new site> <sign-in> <session> <options> <url>...
 //
 // The selection is a list of urls. The agent hands back the objects its browse returned: the host browses the way the
 // agent does (the site's tree for a backup, the backup's tree for a restore, the tenant's sites for the site lists) and
@@ -25,6 +38,7 @@
 // only (a site the agent had saved). Restore options are option lines separated by ';' (ConflictOption:replace;RestoreVersion:all).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Pellara.Office365.SharePoint.Util;
 using SharePointCom;
@@ -34,6 +48,8 @@ namespace SharePointComHost
     public static class Program
     {
         private static readonly string Other = DisplayItemType.Other.GetTypeString();
+
+        private delegate int BeginBrowse(out SharePointObject root);
 
         public static int Main(string[] args)
         {
@@ -71,8 +87,39 @@ namespace SharePointComHost
             switch (method)
             {
                 case "BeginBrowseForBackup":
-                    BrowseForBackup(com, a[0], a[1], a[2], null);
+                    BrowseForBackup(com, a[0], null, "BeginBrowseForBackup", (out SharePointObject r) => com.BeginBrowseForBackup(a[0], a[1], a[2], out r));
                     return 0;
+                case "BeginBrowseForBackupMFA":
+                    BrowseForBackup(com, a[0], null, method, (out SharePointObject r) => com.BeginBrowseForBackupMFA(a[0], a[1], a[2], Pfx(a[3]), a[4], out r, a[5], a[6], a[7]));
+                    return 0;
+                case "BeginBrowseForBackupMultipleSiteMFA":
+                    rc = com.BeginBrowseForBackupMultipleSiteMFA(a[0], a[1], Pfx(a[2]), a[3], out found, a[4], a[5], a[6], a[7]);
+                    return Result(method, rc, found);
+                case "AutoProtectBrowseForBackupMultipleSiteMFA":
+                    rc = com.AutoProtectBrowseForBackupMultipleSiteMFA(a[0], a[1], Pfx(a[2]), a[3], a[4], out found, TenantSitesMFA(com, a, a[4], urls(5)));
+                    return Result(method, rc, found);
+                case "CheckMultipleSiteUserAccessMFA":
+                    rc = com.CheckMultipleSiteUserAccessMFA(a[0], a[1], Pfx(a[2]), a[3], TenantSitesMFA(com, a, a[4], urls(7)), long.Parse(a[5]), long.Parse(a[6]), out found);
+                    return Result(method, rc, found);
+                case "RunBackupMFA":
+                    ISharePointObjectCollection picked = urls(7).Length == 0 ? new SharePointObjectCollection()
+                        : Pick(BrowseForBackup(com, a[0], urls(7), "BeginBrowseForBackupMFA", (out SharePointObject r) => com.BeginBrowseForBackupMFA(a[0], a[1], a[2], Pfx(a[3]), a[4], out r, Environment.UserName, "", ".")), urls(7));
+                    return Result(method, com.RunBackupMFA(a[0], a[1], a[2], Pfx(a[3]), a[4], a[5] == "full", a[6], picked), null);
+                case "RunBackupMultipleSiteMFA":
+                    bool autoMFA = a[7] == "auto";
+                    var sitesMFA = new RootSiteUrlCollection();
+                    foreach (string site in autoMFA ? new string[0] : urls(8))
+                    {
+                        sitesMFA.AddItem(new RootSiteUrlObject { RootSiteUrl = site, SharePointObjectCollection = new SharePointObjectCollection() });
+                    }
+                    var excludedMFA = autoMFA ? TenantSitesMFA(com, a, a[6], urls(8)) : new SharePointObjectCollection();
+                    return Result(method, com.RunBackupMultipleSiteMFA(a[0], a[1], Pfx(a[2]), a[3], a[4] == "full", a[5], sitesMFA, autoMFA, excludedMFA, a[6]), null);
+                case "RunRestoreToOriginalMFA":
+                    return Result(method, com.RunRestoreToOriginalMFA(a[0], a[1], a[2], Pfx(a[3]), a[4], a[5], Options(a[6]), Pick(BrowseForRestore(com, a[5], urls(7)), urls(7))), null);
+                case "RunRestoreToOriginalMultiSiteMFA":
+                    return Result(method, com.RunRestoreToOriginalMultiSiteMFA(a[0], a[1], Pfx(a[2]), a[3], a[4], Options(a[5]), PickPerSite(BrowseForRestore(com, a[4], urls(6)), urls(6))), null);
+                case "RunRestoreToNewSiteMFA":
+                    return Result(method, com.RunRestoreToNewSiteMFA(a[0], a[1], a[2], Path.GetFullPath(a[3]), a[4], a[5], Options(a[6]), Pick(BrowseForRestore(com, a[5], urls(7)), urls(7)), "ClientCertificate"), null);
                 case "BeginBrowseForRestore":
                     SharePointObject root;
                     Console.WriteLine("BeginBrowseForRestore returned {0}", com.BeginBrowseForRestore(a[0], a[1], a[2], out root));
@@ -89,7 +136,8 @@ namespace SharePointComHost
                     rc = com.CheckMultipleSiteUserAccess(a[0], a[1], TenantSites(com, a[0], a[1], a[2], urls(5)), long.Parse(a[3]), long.Parse(a[4]), out found);
                     return Result(method, rc, found);
                 case "RunBackup":
-                    ISharePointObjectCollection items = urls(5).Length == 0 ? new SharePointObjectCollection() : Pick(BrowseForBackup(com, a[0], a[1], a[2], urls(5)), urls(5));
+                    ISharePointObjectCollection items = urls(5).Length == 0 ? new SharePointObjectCollection()
+                        : Pick(BrowseForBackup(com, a[0], urls(5), "BeginBrowseForBackup", (out SharePointObject r) => com.BeginBrowseForBackup(a[0], a[1], a[2], out r)), urls(5));
                     return Result(method, com.RunBackup(a[0], a[1], a[2], a[3] == "full", a[4], items), null);
                 case "RunBackupMultipleSite":
                     bool auto = a[5] == "auto";
@@ -117,11 +165,11 @@ namespace SharePointComHost
         }
 
         /// <summary>The site's tree as the backup browser shows it: the site, then the children of every site in it, then the end of the browse.</summary>
-        private static List<KeyValuePair<string, SharePointObject>> BrowseForBackup(PellaraSharePoint com, string site, string user, string password, string[] wanted)
+        private static List<KeyValuePair<string, SharePointObject>> BrowseForBackup(PellaraSharePoint com, string site, string[] wanted, string method, BeginBrowse begin)
         {
             SharePointObject root;
-            int rc = com.BeginBrowseForBackup(site, user, password, out root);
-            Console.WriteLine("BeginBrowseForBackup returned {0}", rc);
+            int rc = begin(out root);
+            Console.WriteLine("{0} returned {1}", method, rc);
             var tree = new List<KeyValuePair<string, SharePointObject>>();
             if (rc == 0)
             {
@@ -205,14 +253,34 @@ namespace SharePointComHost
         /// <summary>The tenant's sites of the type whose url is given; a url the tenant does not list is passed with its url only.</summary>
         private static SharePointObjectCollection TenantSites(PellaraSharePoint com, string user, string password, string siteType, string[] urls)
         {
+            return TenantSites(urls, siteType, () =>
+            {
+                ISharePointObjectCollection all;
+                Console.WriteLine("BeginBrowseForBackupMultipleSite returned {0}", com.BeginBrowseForBackupMultipleSite(user, password, out all, siteType));
+                return all;
+            });
+        }
+
+        /// <summary>The same with the application's sign-in (a[0..3]), logging on the account the host runs as.</summary>
+        private static SharePointObjectCollection TenantSitesMFA(PellaraSharePoint com, string[] a, string siteType, string[] urls)
+        {
+            return TenantSites(urls, siteType, () =>
+            {
+                ISharePointObjectCollection all;
+                Console.WriteLine("BeginBrowseForBackupMultipleSiteMFA returned {0}",
+                    com.BeginBrowseForBackupMultipleSiteMFA(a[0], a[1], Pfx(a[2]), a[3], out all, siteType, Environment.UserName, "", "."));
+                return all;
+            });
+        }
+
+        private static SharePointObjectCollection TenantSites(string[] urls, string siteType, Func<ISharePointObjectCollection> browse)
+        {
             var picked = new SharePointObjectCollection();
             if (urls.Length == 0)
             {
                 return picked;
             }
-            ISharePointObjectCollection all;
-            Console.WriteLine("BeginBrowseForBackupMultipleSite returned {0}", com.BeginBrowseForBackupMultipleSite(user, password, out all, siteType));
-            List<SharePointObject> sites = Items(all);
+            List<SharePointObject> sites = Items(browse());
             foreach (string url in urls)
             {
                 SharePointObject site = sites.FirstOrDefault(s => string.Equals(s.Url, url, StringComparison.OrdinalIgnoreCase));
@@ -223,6 +291,12 @@ namespace SharePointComHost
                 picked.AddItem(site ?? new SharePointObject { Url = url, SiteUrlType = siteType });
             }
             return picked;
+        }
+
+        /// <summary>The certificate data the agent hands over: the .pfx file's bytes in base64.</summary>
+        private static string Pfx(string file)
+        {
+            return Convert.ToBase64String(File.ReadAllBytes(file));
         }
 
         private static string Options(string options)

@@ -1,13 +1,20 @@
 // Stand-in for the Microsoft Graph .NET client 4.x: the client, its request builders (Domains, Groups and their
 // Members, Directory.DeletedItems and Restore, Organization, SubscribedSkus, Users and their LicenseDetails,
 // ServicePrincipals) and the requests they make (.Request(), .Filter(), .Select(), .Top(), GetAsync(), PostAsync(),
-// paging through NextPageRequest/CurrentPage). Microsoft Graph cannot be reached here: a request that is sent
-// fails, as with no route to graph.microsoft.com, with a ServiceException whose Error.Code is "generalException"
-// and whose inner exception is an HttpRequestException. Building the client and the requests sends nothing.
+// paging through NextPageRequest/CurrentPage). A request is sent as the real client sends it: to
+// https://graph.microsoft.com/v1.0/... with a bearer token that the client's Azure.Identity credential gets for its
+// scopes (so through the proxy of the process, https_proxy; here the sign-in stand-in stubs/SignInService answers it
+// from the stand-in tenant). The JSON answer becomes the model objects (a directory object by its @odata.type), a
+// page's @odata.nextLink its NextPageRequest; an error answer throws a ServiceException with Graph's error code and
+// message and the status, and a request that cannot be sent one whose Error.Code is "generalException".
 using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Linq;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Azure.Core;
@@ -68,14 +75,69 @@ namespace Microsoft.Graph
             get { return new CollectionRequestBuilder<ServicePrincipal>(this, BaseUrl + "/servicePrincipals"); }
         }
 
-        /// <summary>Sends a request: Microsoft Graph cannot be reached from here.</summary>
-        internal Task<T> SendAsync<T>(HttpMethod method, string requestUrl, CancellationToken cancellationToken)
+        static readonly HttpClient Http = new HttpClient();
+
+        static readonly JsonSerializerOptions Options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+
+        static readonly Dictionary<string, Type> ODataTypes = new Dictionary<string, Type>
         {
-            var inner = new HttpRequestException(string.Format("No such host is known. ({0})", new Uri(requestUrl).Host));
-            var error = new Error { Code = "generalException", Message = "An error occurred sending the request." };
-            var tcs = new TaskCompletionSource<T>();
-            tcs.SetException(new ServiceException(error, inner) { RequestUrl = method + " " + requestUrl });
-            return tcs.Task;
+            { "#microsoft.graph.user", typeof(User) },
+            { "#microsoft.graph.group", typeof(Group) },
+            { "#microsoft.graph.servicePrincipal", typeof(ServicePrincipal) },
+        };
+
+        /// <summary>Sends a request with the credential's token and reads Graph's answer as a T.</summary>
+        internal async Task<T> SendAsync<T>(HttpMethod method, string requestUrl, CancellationToken cancellationToken)
+        {
+            HttpResponseMessage response;
+            string body;
+            try
+            {
+                AccessToken token = await TokenCredential.GetTokenAsync(new TokenRequestContext(Scopes.ToArray()), cancellationToken).ConfigureAwait(false);
+                var request = new HttpRequestMessage(method, requestUrl);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Token);
+                if (method == HttpMethod.Post) request.Content = new StringContent(string.Empty, Encoding.UTF8, "application/json");
+                response = await Http.SendAsync(request, cancellationToken).ConfigureAwait(false);
+                body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            }
+            catch (Exception e) when (!(e is OperationCanceledException))
+            {
+                throw new ServiceException(new Error { Code = "generalException", Message = "An error occurred sending the request." }, e) { RequestUrl = method + " " + requestUrl };
+            }
+            using (JsonDocument document = JsonDocument.Parse(body.Length == 0 ? "{}" : body))
+            {
+                JsonElement root = document.RootElement;
+                if (!response.IsSuccessStatusCode)
+                {
+                    JsonElement error;
+                    root.TryGetProperty("error", out error);
+                    throw new ServiceException(new Error
+                    {
+                        Code = error.ValueKind == JsonValueKind.Object ? error.GetProperty("code").GetString() : response.StatusCode.ToString(),
+                        Message = error.ValueKind == JsonValueKind.Object ? error.GetProperty("message").GetString() : body,
+                    }) { StatusCode = response.StatusCode, RequestUrl = method + " " + requestUrl };
+                }
+                return (T)Read(typeof(T), root);
+            }
+        }
+
+        object Read(Type type, JsonElement element)
+        {
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(CollectionPage<>))
+            {
+                Type item = type.GetGenericArguments()[0];
+                var page = (System.Collections.IList)Activator.CreateInstance(type);
+                foreach (JsonElement value in element.GetProperty("value").EnumerateArray()) page.Add(Read(item, value));
+                JsonElement next;
+                if (element.TryGetProperty("@odata.nextLink", out next))
+                    type.GetProperty("NextPageRequest").SetValue(page, Activator.CreateInstance(typeof(CollectionRequest<>).MakeGenericType(item),
+                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { this, next.GetString() }, null));
+                return page;
+            }
+            JsonElement odataType;
+            Type concrete;
+            if (element.TryGetProperty("@odata.type", out odataType) && ODataTypes.TryGetValue(odataType.GetString(), out concrete) && type.IsAssignableFrom(concrete)) type = concrete;
+            return JsonSerializer.Deserialize(element.GetRawText(), type, Options);
         }
     }
 

@@ -1,7 +1,8 @@
 // Stand-in for SharePoint Online's client object model (CSOM): the client context and its request cycle.
 // Load/LoadQuery queue work, ExecuteQuery runs the queue against the stand-in tenant's files (see Store.cs): it raises
 // ExecutingWebRequest (so the callers' header handlers run), signs in (SharePointOnlineCredentials against tenant.json,
-// a refused sign-in is an IdcrlException as the service's sign-in gives), checks that the site exists (else a 404
+// a refused sign-in is an IdcrlException as the service's sign-in gives; an application's bearer token must be one the
+// sign-in stand-in issued, TenantDirectory.CheckBearer), checks that the site exists (else a 404
 // WebException) and that the user may open it (else a 403 WebException), then loads and writes, and saves the site
 // collection file when something changed.
 using System;
@@ -171,9 +172,7 @@ namespace Microsoft.SharePoint.Client
             }
             else
             {
-                string auth = LastRequestExecutor == null ? null : LastRequestExecutor.RequestHeaders["Authorization"];
-                if (auth == null || !auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || auth.Trim().Length <= 7)
-                    throw WebError(HttpStatusCode.Forbidden, "Forbidden");
+                TenantDirectory.CheckBearer(LastRequestExecutor == null ? null : LastRequestExecutor.RequestHeaders["Authorization"], Url);
                 app = true;
                 _signedIn = null;
             }

@@ -5,7 +5,7 @@
 //   {web}/_vti_history/{id}/{path}   and a file's or an attachment's own url.
 // A ClientContext registers a WebRequest prefix for its host, so that requests to the tenant's SharePoint host are
 // answered from the stand-in tenant's files (signed in with the request's SharePointOnlineCredentials or
-// NetworkCredential, as the context is); other hosts are not touched.
+// NetworkCredential, as the context is, or its bearer token); other hosts are not touched.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,25 +35,37 @@ namespace Microsoft.SharePoint.Client.StandIn
         {
             public WebRequest Create(Uri uri)
             {
-                return new StandInWebRequest(uri);
+                return StandInWebRequest.Create(uri);
             }
         }
     }
 
-    internal class StandInWebRequest : WebRequest
+    /// <summary>
+    /// A request to the tenant's SharePoint host. It is an HttpWebRequest, as the service's requests are, because Mono's
+    /// WebClient hands its headers (the bearer token) only to an HttpWebRequest; HttpWebRequest has no constructor that
+    /// can be called here, so the object is made without one and its members are overridden.
+    /// </summary>
+    internal class StandInWebRequest : HttpWebRequest
     {
         static readonly Regex ApiFile = new Regex(
             @"/_api/web/GetFileByServerRelative(?:Path\(decodedurl=|Url\()'(?<url>.*)'\)(?:/versions\((?<version>\d+)\))?/\$value$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-        readonly Uri _uri;
-        WebHeaderCollection _headers = new WebHeaderCollection();
+        Uri _uri;
+        WebHeaderCollection _headers;
 
-        public StandInWebRequest(Uri uri)
+        StandInWebRequest() : base(null, new System.Runtime.Serialization.StreamingContext())
         {
-            _uri = uri;
-            Method = "GET";
-            Timeout = 100000;
+        }
+
+        public static new StandInWebRequest Create(Uri uri)
+        {
+            var request = (StandInWebRequest)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(StandInWebRequest));
+            request._uri = uri;
+            request._headers = new WebHeaderCollection();
+            request.Method = "GET";
+            request.Timeout = 100000;
+            return request;
         }
 
         public override Uri RequestUri => _uri;
@@ -154,9 +166,8 @@ namespace Microsoft.SharePoint.Client.StandIn
                 if (user == null) throw ClientRuntimeContext.WebError(HttpStatusCode.Unauthorized, "Unauthorized");
                 return user;
             }
-            string auth = _headers["Authorization"];
-            if (auth != null && auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth.Trim().Length > 7) return null;
-            throw ClientRuntimeContext.WebError(HttpStatusCode.Forbidden, "Forbidden");
+            TenantDirectory.CheckBearer(_headers["Authorization"], _uri.AbsoluteUri);
+            return null;
         }
     }
 }

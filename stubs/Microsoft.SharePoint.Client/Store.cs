@@ -81,6 +81,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -205,6 +206,32 @@ namespace Microsoft.SharePoint.Client.StandIn
         {
             if (string.IsNullOrEmpty(userPrincipalName)) return null;
             return Data.Users.FirstOrDefault(u => string.Equals(u.UserPrincipalName, userPrincipalName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Checks the bearer token of a request to a SharePoint host of the tenant, as SharePoint Online does: issued by the
+        /// sign-in stand-in for this tenant and one of its SharePoint hosts, not expired (AccessTokenCheck). No token is a
+        /// 403, a refused one a 401 that names the reason.
+        /// </summary>
+        public static void CheckBearer(string authorization, string url)
+        {
+            if (authorization == null || !authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || authorization.Trim().Length <= 7)
+                throw ClientRuntimeContext.WebError(HttpStatusCode.Forbidden, "Forbidden");
+            string reason = SignInStandIn.AccessTokenCheck.Check(authorization, Data.TenantId, aud => TenantOfHost(aud) != null && TenantOfHost(aud) == TenantOfHost(url));
+            if (reason != null) throw ClientRuntimeContext.WebError(HttpStatusCode.Unauthorized, "Unauthorized (" + reason.TrimEnd('.') + ")");
+        }
+
+        /// <summary>"contoso" for https://contoso.sharepoint.com, contoso-my... and contoso-admin...; null for another host.</summary>
+        static string TenantOfHost(string url)
+        {
+            Uri uri;
+            if (url == null || !Uri.TryCreate(url, UriKind.Absolute, out uri) || !uri.Host.EndsWith(".sharepoint.com", StringComparison.OrdinalIgnoreCase)) return null;
+            string name = uri.Host.Split('.')[0].ToLowerInvariant();
+            foreach (string suffix in new[] { "-my", "-admin" })
+            {
+                if (name.EndsWith(suffix)) return name.Substring(0, name.Length - suffix.Length);
+            }
+            return name;
         }
 
         /// <summary>The user when the name and password sign in (enabled, password equal), else null.</summary>

@@ -95,6 +95,8 @@ namespace SharePointCom
                     certPass,
                     authenticationMethod
                 );
+                // the new site's pool, which CreateNewSiteMFA reads the sign-in from (CheckSitePresentMFA makes it when it calls this)
+                SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, tenantNameFromUpn, certPath, certPass, authenticationMethod);
 
                 SelectedItemInUrlCollection selectedItem = ConvertForRestore(restoreItems);
 
@@ -233,6 +235,8 @@ namespace SharePointCom
 					LoadQueryExpression.InitProperties();
 					ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction), Thread.CurrentThread.ManagedThreadId);
 					SharePointContextPoolForThread.NewSharePointPool(userName, clientId, tenantNameFromUpn, tempCertFilePath, certificatePassword, authenticationMethod);
+					// the site's pool, as in RunRestoreToOriginal: every query looks up its sign-in there
+					SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, tenantNameFromUpn, tempCertFilePath, certificatePassword, authenticationMethod);
 					var selectedItem = ConvertForRestore(restoreItems);
 
 					var restoreOptionObj = Pellara.Office365.SharePoint.Protect.Restore.RestoreOption.GetFromString(restoreOptions);

@@ -70,6 +70,12 @@ namespace Backend.Tests.SharePointCom
             }
         }
 
+        /// <summary>Adds a stand-in PowerShell module of the sample tenant to the copy.</summary>
+        protected void CopyModule(string module)
+        {
+            CopyFolder(Path.Combine(RepoFolder(), "stubs", "standin", "modules", module), Path.Combine(Root, "modules", module));
+        }
+
         /// <summary>The file of a site collection in the stand-in tenant.</summary>
         protected JObject Site(string name)
         {

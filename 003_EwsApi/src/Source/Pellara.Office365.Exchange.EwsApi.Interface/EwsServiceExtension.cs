@@ -1319,7 +1319,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     IOEx.CreateDirectory(certFolderPath, false);
                 }
                 string certfilename = string.Format("Cert{0}.pfx", Guid.NewGuid());
-                certificateFilePath = string.Format("{0}\\{1}", certFolderPath, certfilename);
+                certificateFilePath = IOEx.PathCombine(certFolderPath, certfilename);
                 var cert = new X509Certificate2(Convert.FromBase64String(certificateData), certificatePassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable);
                 var bytes = cert.Export(X509ContentType.Pfx, certificatePassword);
                 System.IO.File.WriteAllBytes(certificateFilePath, bytes);

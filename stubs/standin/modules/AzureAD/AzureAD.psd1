@@ -13,7 +13,11 @@
         'Get-AzureADDomain', 'Get-AzureADTenantDetail',
         'Get-AzureADUser', 'Get-AzureADUserLicenseDetail', 'Get-AzureADSubscribedSku',
         'Get-AzureADGroup', 'Get-AzureADMSGroup', 'Get-AzureADGroupMember',
-        'Get-AzureADMSDeletedGroup', 'Restore-AzureADMSDeletedDirectoryObject'
+        'Get-AzureADMSDeletedGroup', 'Restore-AzureADMSDeletedDirectoryObject',
+        'Get-AzureADApplication', 'New-AzureADApplication', 'Set-AzureADApplication', 'Remove-AzureADApplication',
+        'Get-AzureADApplicationKeyCredential', 'New-AzureADApplicationKeyCredential',
+        'Get-AzureADServicePrincipal', 'New-AzureADServicePrincipal',
+        'New-AzureADServiceAppRoleAssignment', 'Get-AzureADServiceAppRoleAssignedTo'
     )
     CmdletsToExport   = @()
     AliasesToExport   = @()

@@ -7,9 +7,12 @@
 #     (`enabled: false`); otherwise the terminating error is the Azure AD one ("One or more errors occurred.:
 #     AADSTS50126: ... invalid_grant", AADSTS50034 for an unknown user, AADSTS50057 for a disabled one,
 #     "unknown_user_type" for a domain that is not the tenant's). -TenantId, when given, must name the tenant.
-#   -CertificateThumbprint with -ApplicationId and -TenantId: the tenant must be this one (a domain, its tenant
-#     id or <tenantName>.onmicrosoft.com), the application id a GUID and the thumbprint 40 hexadecimal digits;
-#     an application connects as an administrator. (tenant.json lists no applications.)
+#   -CertificateThumbprint with -ApplicationId and -TenantId: the certificate (with its private key) is taken from
+#     the CurrentUser\My store and the application signs in with it at the sign-in stand-in (stubs/SignInService,
+#     reached as login.microsoftonline.com through the proxy of the process): a client-credentials token request for
+#     https://graph.windows.net with a certificate assertion, which the stand-in checks against the `applications` of
+#     tenant.json (the tenant, the application, a certificate registered for it). Its refusal is the terminating error
+#     "One or more errors occurred.: <error>: AADSTS...". An application connects as an administrator.
 #   Access tokens (-AadAccessToken) cannot be checked here and are refused.
 # Every other cmdlet needs a connection first ("You must call the Connect-AzureAD cmdlet before calling any
 # other cmdlets."). Any signed-in user reads the directory; restoring a deleted group needs an administrator.
@@ -22,6 +25,16 @@
 # `collection/any(x:x eq 'value')` / `collection/any(x:x/property eq value)`, joined by and, or, not and
 # parentheses. Restore-AzureADMSDeletedDirectoryObject writes tenant.json (the group's `deleted` becomes false);
 # every other key is kept.
+#
+# Applications (the `applications` of tenant.json, README: the stand-in tenant): Get-/New-/Set-/Remove-AzureADApplication
+# (ObjectId is derived from the app id: MD5 of "application:<appId>"; RequiredResourceAccess is a list of objects with
+# ResourceAppId and ResourceAccess, each with the Id of an application role of the resource and Type "Role"; they are
+# kept as the application's apiPermissions, by role value), Get-/New-AzureADApplicationKeyCredential (a certificate:
+# -Type AsymmetricX509Cert -Usage Verify -Value <base64 of the certificate>), Get-/New-AzureADServicePrincipal (AppRoles
+# of Microsoft's resource applications), New-AzureADServiceAppRoleAssignment (grants an application role to a service
+# principal, as Graph's appRoleAssignments do) and Get-AzureADServiceAppRoleAssignedTo (the roles granted to a service
+# principal, with those of its apiPermissions once consent was granted). Creating and changing them needs an
+# administrator.
 
 Set-StrictMode -Off
 
@@ -44,7 +57,7 @@ function Read-Tenant {
     $path = Join-Path (Get-StandInRoot) 'tenant.json'
     if (-not (Test-Path -LiteralPath $path)) { throw "The stand-in tenant file '$path' does not exist." }
     $tenant = Get-Content -LiteralPath $path -Raw | ConvertFrom-Json -AsHashtable
-    foreach ($key in 'domains', 'users', 'groups', 'mailboxes', 'skus') {
+    foreach ($key in 'domains', 'users', 'groups', 'mailboxes', 'skus', 'applications') {
         if ($null -eq $tenant[$key]) { $tenant[$key] = @() }
     }
     return $tenant
@@ -137,6 +150,28 @@ function Get-SignInError([string]$Result, [string]$UserPrincipalName) {
         'Disabled' { return "One or more errors occurred.: AADSTS50057: The user account is disabled.`r`n${trace}: invalid_grant: Authentication failed" }
         default { return "One or more errors occurred.: AADSTS50126: Error validating credentials due to invalid username or password.`r`n${trace}: invalid_grant: Authentication failed" }
     }
+}
+
+# Signs an application in with its certificate at the sign-in stand-in (login.microsoftonline.com through the proxy
+# of the process), as MSAL does: a client-credentials token request with a certificate assertion (RS256). Gives the
+# access token; a refusal throws "<error>: <error_description>" (AADSTS...).
+function Request-AppToken($Certificate, [string]$AppId, [string]$Tenant, [string]$Resource) {
+    $base64Url = { param([byte[]]$Bytes) [Convert]::ToBase64String($Bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_') }
+    $endpoint = "https://login.microsoftonline.com/$Tenant/oauth2/v2.0/token"
+    $now = [DateTimeOffset]::UtcNow.ToUnixTimeSeconds()
+    $header = [ordered]@{ alg = 'RS256'; typ = 'JWT'; x5t = (& $base64Url $Certificate.GetCertHash()) } | ConvertTo-Json -Compress
+    $claims = [ordered]@{ aud = $endpoint; iss = $AppId; sub = $AppId; jti = [guid]::NewGuid().ToString(); nbf = $now; exp = $now + 600 } | ConvertTo-Json -Compress
+    $unsigned = (& $base64Url ([Text.Encoding]::UTF8.GetBytes($header))) + '.' + (& $base64Url ([Text.Encoding]::UTF8.GetBytes($claims)))
+    $key = [System.Security.Cryptography.X509Certificates.RSACertificateExtensions]::GetRSAPrivateKey($Certificate)
+    $signature = $key.SignData([Text.Encoding]::ASCII.GetBytes($unsigned), [System.Security.Cryptography.HashAlgorithmName]::SHA256, [System.Security.Cryptography.RSASignaturePadding]::Pkcs1)
+    $body = @{
+        grant_type = 'client_credentials'; client_id = $AppId; scope = "$Resource/.default"
+        client_assertion_type = 'urn:ietf:params:oauth:client-assertion-type:jwt-bearer'; client_assertion = $unsigned + '.' + (& $base64Url $signature)
+    }
+    $response = Invoke-WebRequest -Method Post -Uri $endpoint -Body $body -SkipHttpErrorCheck -UseBasicParsing
+    $answer = $response.Content | ConvertFrom-Json
+    if ($response.StatusCode -ne 200) { throw "$($answer.error): $($answer.error_description)" }
+    return $answer.access_token
 }
 
 #endregion
@@ -461,14 +496,17 @@ function Connect-AzureAD {
             if (-not $TenantId) {
                 $PSCmdlet.ThrowTerminatingError((New-ErrorRecord 'TenantId is required when signing in with a certificate.' 'Connect-AzureAD' 'InvalidArgument' $null 'System.ArgumentException'))
             }
-            $parsed = [guid]::Empty
-            if (-not [guid]::TryParse($ApplicationId, [ref]$parsed)) {
-                $message = "One or more errors occurred.: unauthorized_client: AADSTS700016: Application with identifier '$ApplicationId' was not found in the directory '$TenantId'."
-                $PSCmdlet.ThrowTerminatingError((New-ErrorRecord $message 'Connect-AzureAD' 'AuthenticationError' $ApplicationId 'System.UnauthorizedAccessException'))
-            }
-            if ($CertificateThumbprint -notmatch '^[0-9A-Fa-f]{40}$') {
+            $store = [System.Security.Cryptography.X509Certificates.X509Store]::new('My', 'CurrentUser')
+            $store.Open('ReadOnly')
+            $certificate = @($store.Certificates.Find('FindByThumbprint', $CertificateThumbprint, $false) | Where-Object { $_.HasPrivateKey })[0]
+            $store.Close()
+            if (-not $certificate) {
                 $message = "One or more errors occurred.: No certificate was found in the certificate store with thumbprint $CertificateThumbprint"
                 $PSCmdlet.ThrowTerminatingError((New-ErrorRecord $message 'Connect-AzureAD' 'AuthenticationError' $CertificateThumbprint 'System.UnauthorizedAccessException'))
+            }
+            try { $null = Request-AppToken $certificate $ApplicationId $TenantId 'https://graph.windows.net' }
+            catch {
+                $PSCmdlet.ThrowTerminatingError((New-ErrorRecord "One or more errors occurred.: $($_.Exception.Message)" 'Connect-AzureAD' 'AuthenticationError' $ApplicationId 'System.UnauthorizedAccessException'))
             }
             Set-Context ([pscustomobject]@{ Account = $ApplicationId; IsAdmin = $true; AccountType = 'ServicePrincipal' })
         }
@@ -745,9 +783,316 @@ function Restore-AzureADMSDeletedDirectoryObject {
 
 #endregion
 
+#region applications and service principals
+
+function Find-Application($Tenant, [string]$ObjectId) {
+    foreach ($a in $Tenant.applications) { if ((Get-ApplicationObjectId $a) -ieq $ObjectId) { return $a } }
+    return $null
+}
+
+function Get-ApplicationObjectId($Application) { return (New-DerivedGuid "application:$($Application.appId)").ToString() }
+
+function Find-ServicePrincipal($Tenant, [string]$ObjectId) {
+    foreach ($a in $Tenant.applications) { if ($a.servicePrincipal -and $a.servicePrincipal.id -ieq $ObjectId) { return $a } }
+    return $null
+}
+
+function Assert-Administrator($Cmdlet, [string]$Operation) {
+    Assert-Connected $Cmdlet
+    if (-not (Get-Context).IsAdmin) {
+        $message = Get-GraphError $Operation 'Authorization_RequestDenied' 'Insufficient privileges to complete the operation.' 'Forbidden' 'Forbidden'
+        $Cmdlet.ThrowTerminatingError((New-ErrorRecord $message 'Microsoft.Open.AzureAD16.Client.ApiException' 'NotSpecified' $null))
+    }
+}
+
+function Get-AppRoles($Tenant, [string]$ResourceAppId) {
+    foreach ($a in $Tenant.applications) { if ($a.appId -ieq $ResourceAppId) { return @($a.appRoles) } }
+    return @()
+}
+
+# RequiredResourceAccess objects (role ids) as apiPermissions (role values), and back.
+function ConvertTo-ApiPermissions($Cmdlet, $Tenant, $RequiredResourceAccess) {
+    foreach ($resource in @($RequiredResourceAccess)) {
+        $roles = Get-AppRoles $Tenant $resource.ResourceAppId
+        $values = foreach ($access in @($resource.ResourceAccess)) {
+            $role = $roles | Where-Object { $_.id -ieq [string]$access.Id } | Select-Object -First 1
+            if (-not $role) {
+                $message = Get-GraphError 'SetApplication' 'Request_BadRequest' 'Property requiredResourceAccess.resourceAccess is invalid.' 'BadRequest' 'Bad Request'
+                $Cmdlet.ThrowTerminatingError((New-ErrorRecord $message 'Microsoft.Open.AzureAD16.Client.ApiException' 'InvalidArgument' $access.Id))
+            }
+            $role.value
+        }
+        [ordered]@{ resourceAppId = [string]$resource.ResourceAppId; roles = @($values) }
+    }
+}
+
+function ConvertTo-AadApplication($Tenant, $Application) {
+    $access = foreach ($permission in @($Application.apiPermissions)) {
+        $roles = Get-AppRoles $Tenant $permission.resourceAppId
+        [pscustomobject]@{
+            ResourceAppId  = [string]$permission.resourceAppId
+            ResourceAccess = New-ObjectList @(foreach ($value in @($permission.roles)) {
+                    [pscustomobject]@{ Id = [string](($roles | Where-Object { $_.value -eq $value } | Select-Object -First 1).id); Type = 'Role' } })
+        }
+    }
+    [pscustomobject][ordered]@{
+        ObjectId               = Get-ApplicationObjectId $Application
+        ObjectType             = 'Application'
+        AppId                  = [string]$Application.appId
+        DisplayName            = [string]$Application.displayName
+        KeyCredentials         = New-ObjectList @(foreach ($c in @($Application.certificates)) { ConvertTo-AadKeyCredential $c })
+        RequiredResourceAccess = New-ObjectList $access
+    }
+}
+
+function ConvertTo-AadKeyCredential($Certificate) {
+    $x509 = [System.Security.Cryptography.X509Certificates.X509Certificate2]::new([Convert]::FromBase64String($Certificate.data))
+    [pscustomobject][ordered]@{
+        CustomKeyIdentifier = [Convert]::FromBase64String([Convert]::ToBase64String($x509.GetCertHash()))
+        KeyId               = [string]$Certificate.keyId
+        StartDate           = $x509.NotBefore.ToUniversalTime()
+        EndDate             = $x509.NotAfter.ToUniversalTime()
+        Type                = 'AsymmetricX509Cert'
+        Usage               = 'Verify'
+        Value               = $null
+    }
+}
+
+function ConvertTo-AadServicePrincipal($Application) {
+    [pscustomobject][ordered]@{
+        ObjectId             = [string]$Application.servicePrincipal.id
+        ObjectType           = 'ServicePrincipal'
+        AppId                = [string]$Application.appId
+        DisplayName          = [string]$Application.displayName
+        AccountEnabled       = $true
+        ServicePrincipalType = 'Application'
+        AppRoles             = New-ObjectList @(foreach ($r in @($Application.appRoles)) {
+                [pscustomobject][ordered]@{
+                    AllowedMemberTypes = New-StringList @('Application'); Description = [string]$(if ($r.description) { $r.description } else { $r.displayName })
+                    DisplayName = [string]$r.displayName; Id = [string]$r.id; IsEnabled = $true; Value = [string]$r.value
+                } })
+    }
+}
+
+function Get-AzureADApplication {
+    [CmdletBinding(DefaultParameterSetName = 'GetQuery')]
+    param(
+        [Parameter(ParameterSetName = 'GetById', Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string]$ObjectId,
+        [Parameter(ParameterSetName = 'GetQuery')][string]$Filter,
+        [Parameter(ParameterSetName = 'GetVague')][string]$SearchString,
+        [Parameter(ParameterSetName = 'GetQuery')][Parameter(ParameterSetName = 'GetVague')][bool]$All,
+        [Parameter(ParameterSetName = 'GetQuery')][Parameter(ParameterSetName = 'GetVague')][Nullable[int]]$Top
+    )
+    Assert-Connected $PSCmdlet
+    $tenant = Read-Tenant
+    if ($PSCmdlet.ParameterSetName -eq 'GetById') {
+        $application = Find-Application $tenant $ObjectId
+        if (-not $application) { Write-NotFound $PSCmdlet 'GetApplication' $ObjectId; return }
+        return ConvertTo-AadApplication $tenant $application
+    }
+    $applications = @(foreach ($a in $tenant.applications) { if ($a.Contains('certificates')) { ConvertTo-AadApplication $tenant $a } })
+    Select-Directory $PSCmdlet 'GetApplications' $applications $Filter $SearchString @('DisplayName') $All $Top
+}
+
+function New-AzureADApplication {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory = $true)][string]$DisplayName,
+        [object[]]$RequiredResourceAccess,
+        [string[]]$ReplyUrls,
+        [string[]]$IdentifierUris,
+        [Nullable[bool]]$AvailableToOtherTenants
+    )
+    Assert-Administrator $PSCmdlet 'NewApplication'
+    $tenant = Read-Tenant
+    $application = [ordered]@{
+        appId          = [guid]::NewGuid().ToString()
+        displayName    = $DisplayName
+        certificates   = @()
+        apiPermissions = @(ConvertTo-ApiPermissions $PSCmdlet $tenant $RequiredResourceAccess)
+        consentGranted = $false
+    }
+    $tenant.applications = @($tenant.applications) + $application
+    Save-Tenant $tenant
+    ConvertTo-AadApplication $tenant $application
+}
+
+function Set-AzureADApplication {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string]$ObjectId,
+        [string]$DisplayName,
+        [object[]]$RequiredResourceAccess
+    )
+    Assert-Administrator $PSCmdlet 'SetApplication'
+    $tenant = Read-Tenant
+    $application = Find-Application $tenant $ObjectId
+    if (-not $application) { Write-NotFound $PSCmdlet 'SetApplication' $ObjectId; return }
+    if ($DisplayName) { $application.displayName = $DisplayName }
+    if ($PSBoundParameters.ContainsKey('RequiredResourceAccess')) { $application.apiPermissions = @(ConvertTo-ApiPermissions $PSCmdlet $tenant $RequiredResourceAccess) }
+    Save-Tenant $tenant
+}
+
+function Remove-AzureADApplication {
+    [CmdletBinding()]
+    param([Parameter(Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string]$ObjectId)
+    process {
+        Assert-Administrator $PSCmdlet 'RemoveApplication'
+        $tenant = Read-Tenant
+        $application = Find-Application $tenant $ObjectId
+        if (-not $application) { Write-NotFound $PSCmdlet 'RemoveApplication' $ObjectId; return }
+        $tenant.applications = @($tenant.applications | Where-Object { $_.appId -ne $application.appId })
+        Save-Tenant $tenant
+    }
+}
+
+function Get-AzureADApplicationKeyCredential {
+    [CmdletBinding()]
+    param([Parameter(Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string]$ObjectId)
+    Assert-Connected $PSCmdlet
+    $application = Find-Application (Read-Tenant) $ObjectId
+    if (-not $application) { Write-NotFound $PSCmdlet 'GetApplicationKeyCredentials' $ObjectId; return }
+    foreach ($c in @($application.certificates)) { ConvertTo-AadKeyCredential $c }
+}
+
+function New-AzureADApplicationKeyCredential {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string]$ObjectId,
+        [string]$CustomKeyIdentifier,
+        [string]$Type = 'AsymmetricX509Cert',
+        [string]$Usage = 'Verify',
+        [Parameter(Mandatory = $true)][string]$Value,
+        [Nullable[datetime]]$StartDate,
+        [Nullable[datetime]]$EndDate
+    )
+    Assert-Administrator $PSCmdlet 'NewApplicationKeyCredential'
+    $tenant = Read-Tenant
+    $application = Find-Application $tenant $ObjectId
+    if (-not $application) { Write-NotFound $PSCmdlet 'NewApplicationKeyCredential' $ObjectId; return }
+    try {
+        if ($Type -ne 'AsymmetricX509Cert' -or $Usage -ne 'Verify') { throw 'Only a certificate (AsymmetricX509Cert, Verify) is kept.' }
+        $x509 = [System.Security.Cryptography.X509Certificates.X509Certificate2]::new([Convert]::FromBase64String($Value))
+    }
+    catch {
+        $message = Get-GraphError 'NewApplicationKeyCredential' 'Request_BadRequest' "Invalid value specified for property 'keyCredentials' of resource 'Application'." 'BadRequest' 'Bad Request'
+        $PSCmdlet.ThrowTerminatingError((New-ErrorRecord $message 'Microsoft.Open.AzureAD16.Client.ApiException' 'InvalidArgument' $ObjectId))
+    }
+    $certificate = [ordered]@{ keyId = [guid]::NewGuid().ToString(); thumbprint = $x509.Thumbprint; data = [Convert]::ToBase64String($x509.RawData) }
+    $application.certificates = @(@($application.certificates) | Where-Object { $_.thumbprint -ne $x509.Thumbprint }) + $certificate
+    Save-Tenant $tenant
+    ConvertTo-AadKeyCredential $certificate
+}
+
+function Get-AzureADServicePrincipal {
+    [CmdletBinding(DefaultParameterSetName = 'GetQuery')]
+    param(
+        [Parameter(ParameterSetName = 'GetById', Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string]$ObjectId,
+        [Parameter(ParameterSetName = 'GetQuery')][string]$Filter,
+        [Parameter(ParameterSetName = 'GetVague')][string]$SearchString,
+        [Parameter(ParameterSetName = 'GetQuery')][Parameter(ParameterSetName = 'GetVague')][bool]$All,
+        [Parameter(ParameterSetName = 'GetQuery')][Parameter(ParameterSetName = 'GetVague')][Nullable[int]]$Top
+    )
+    Assert-Connected $PSCmdlet
+    $tenant = Read-Tenant
+    if ($PSCmdlet.ParameterSetName -eq 'GetById') {
+        $application = Find-ServicePrincipal $tenant $ObjectId
+        if (-not $application) { Write-NotFound $PSCmdlet 'GetServicePrincipal' $ObjectId; return }
+        return ConvertTo-AadServicePrincipal $application
+    }
+    $principals = @(foreach ($a in $tenant.applications) { if ($a.servicePrincipal) { ConvertTo-AadServicePrincipal $a } })
+    Select-Directory $PSCmdlet 'GetServicePrincipals' $principals $Filter $SearchString @('DisplayName') $All $Top
+}
+
+function New-AzureADServicePrincipal {
+    [CmdletBinding()]
+    param([Parameter(Mandatory = $true)][string]$AppId, [string[]]$Tags)
+    Assert-Administrator $PSCmdlet 'NewServicePrincipal'
+    $tenant = Read-Tenant
+    $application = $tenant.applications | Where-Object { $_.appId -ieq $AppId } | Select-Object -First 1
+    if (-not $application -or $application.servicePrincipal) {
+        $reason = if ($application) { 'Another object with the same value for property servicePrincipalNames already exists.' } else { "The appId '$AppId' of the service principal does not reference a valid application object." }
+        $message = Get-GraphError 'NewServicePrincipal' 'Request_BadRequest' $reason 'BadRequest' 'Bad Request'
+        $PSCmdlet.ThrowTerminatingError((New-ErrorRecord $message 'Microsoft.Open.AzureAD16.Client.ApiException' 'InvalidArgument' $AppId))
+    }
+    $application.servicePrincipal = [ordered]@{ id = [guid]::NewGuid().ToString(); appRoleAssignments = @() }
+    Save-Tenant $tenant
+    ConvertTo-AadServicePrincipal $application
+}
+
+# -ObjectId and -PrincipalId: the service principal the role is granted to; -ResourceId: the resource's service
+# principal; -Id: the application role of the resource.
+function New-AzureADServiceAppRoleAssignment {
+    [CmdletBinding()]
+    param(
+        [Parameter(Mandatory = $true)][string]$ObjectId,
+        [Parameter(Mandatory = $true)][string]$PrincipalId,
+        [Parameter(Mandatory = $true)][string]$ResourceId,
+        [Parameter(Mandatory = $true)][string]$Id
+    )
+    Assert-Administrator $PSCmdlet 'NewServiceAppRoleAssignment'
+    $tenant = Read-Tenant
+    $application = Find-ServicePrincipal $tenant $PrincipalId
+    $resource = Find-ServicePrincipal $tenant $ResourceId
+    if (-not $application -or $ObjectId -ine $PrincipalId) { Write-NotFound $PSCmdlet 'NewServiceAppRoleAssignment' $ObjectId; return }
+    $role = @($resource.appRoles) | Where-Object { $_.id -ieq $Id } | Select-Object -First 1
+    $granted = Get-AzureADServiceAppRoleAssignedTo -ObjectId $PrincipalId
+    $reason = if (-not $role) { "Permission being assigned was not found on application '$ResourceId'." }
+    elseif (@($granted | Where-Object { $_.Id -ieq $Id -and $_.ResourceId -ieq $ResourceId }).Count -gt 0) { 'Permission being assigned already exists on the object' }
+    if ($reason) {
+        $message = Get-GraphError 'NewServiceAppRoleAssignment' 'Request_BadRequest' $reason 'BadRequest' 'Bad Request'
+        $PSCmdlet.ThrowTerminatingError((New-ErrorRecord $message 'Microsoft.Open.AzureAD16.Client.ApiException' 'InvalidArgument' $Id))
+    }
+    $assignment = [ordered]@{ id = [guid]::NewGuid().ToString(); appRoleId = $role.id; resourceId = $resource.servicePrincipal.id; createdDateTime = [DateTime]::UtcNow.ToString('o') }
+    $application.servicePrincipal.appRoleAssignments = @($application.servicePrincipal.appRoleAssignments) + $assignment
+    Save-Tenant $tenant
+    ConvertTo-AadAssignment $tenant $application $assignment
+}
+
+function ConvertTo-AadAssignment($Tenant, $Application, $Assignment) {
+    [pscustomobject][ordered]@{
+        ObjectId            = [string]$Assignment.id
+        ObjectType          = 'AppRoleAssignment'
+        CreationTimestamp   = $Assignment.createdDateTime
+        Id                  = [string]$Assignment.appRoleId
+        PrincipalDisplayName = [string]$Application.displayName
+        PrincipalId         = [string]$Application.servicePrincipal.id
+        PrincipalType       = 'ServicePrincipal'
+        ResourceDisplayName = [string](Find-ServicePrincipal $Tenant $Assignment.resourceId).displayName
+        ResourceId          = [string]$Assignment.resourceId
+    }
+}
+
+# The application roles granted to a service principal: its appRoleAssignments, and the roles of its application's
+# apiPermissions once consent was granted (as the sign-in stand-in puts them in its tokens).
+function Get-AzureADServiceAppRoleAssignedTo {
+    [CmdletBinding()]
+    param([Parameter(Mandatory = $true, Position = 0, ValueFromPipelineByPropertyName = $true)][string]$ObjectId, [bool]$All, [Nullable[int]]$Top)
+    Assert-Connected $PSCmdlet
+    $tenant = Read-Tenant
+    $application = Find-ServicePrincipal $tenant $ObjectId
+    if (-not $application) { Write-NotFound $PSCmdlet 'GetServiceAppRoleAssignedTo' $ObjectId; return }
+    foreach ($a in @($application.servicePrincipal.appRoleAssignments)) { ConvertTo-AadAssignment $tenant $application $a }
+    if ($application.consentGranted -ne $true) { return }
+    foreach ($permission in @($application.apiPermissions)) {
+        $resource = $tenant.applications | Where-Object { $_.appId -ieq $permission.resourceAppId } | Select-Object -First 1
+        foreach ($value in @($permission.roles)) {
+            $role = @($resource.appRoles) | Where-Object { $_.value -eq $value } | Select-Object -First 1
+            if (-not $role -or @($application.servicePrincipal.appRoleAssignments | Where-Object { $_.appRoleId -ieq $role.id -and $_.resourceId -ieq $resource.servicePrincipal.id }).Count -gt 0) { continue }
+            ConvertTo-AadAssignment $tenant $application ([ordered]@{ id = (New-DerivedGuid "consent:$($application.appId):$($role.id)").ToString(); appRoleId = $role.id; resourceId = $resource.servicePrincipal.id; createdDateTime = $null })
+        }
+    }
+}
+
+#endregion
+
 Export-ModuleMember -Function @(
     'Connect-AzureAD', 'Disconnect-AzureAD',
     'Get-AzureADDomain', 'Get-AzureADTenantDetail',
     'Get-AzureADUser', 'Get-AzureADUserLicenseDetail', 'Get-AzureADSubscribedSku',
     'Get-AzureADGroup', 'Get-AzureADMSGroup', 'Get-AzureADGroupMember',
-    'Get-AzureADMSDeletedGroup', 'Restore-AzureADMSDeletedDirectoryObject')
+    'Get-AzureADMSDeletedGroup', 'Restore-AzureADMSDeletedDirectoryObject',
+    'Get-AzureADApplication', 'New-AzureADApplication', 'Set-AzureADApplication', 'Remove-AzureADApplication',
+    'Get-AzureADApplicationKeyCredential', 'New-AzureADApplicationKeyCredential',
+    'Get-AzureADServicePrincipal', 'New-AzureADServicePrincipal',
+    'New-AzureADServiceAppRoleAssignment', 'Get-AzureADServiceAppRoleAssignedTo')

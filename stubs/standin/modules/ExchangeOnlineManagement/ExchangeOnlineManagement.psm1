@@ -8,11 +8,13 @@
 #     (`enabled: false`). With -ConnectionUri (the remote runspace that System.Management.Automation opens with
 #     WSManConnectionInfo) a refusal is "Access is denied.", as the WinRM endpoint answers Basic authentication;
 #     without it the refusal is the Azure AD sign-in error (AADSTS50126 and the like, with "invalid_grant").
-#   -AppId with -Certificate, -CertificateFilePath/-CertificatePassword or -CertificateThumbprint, and
-#     -Organization: the organization must name the tenant (one of its domains, its tenant id or
-#     <tenantName>.onmicrosoft.com), the application id must be a GUID, a certificate file must open with its
-#     password and a thumbprint must be 40 hexadecimal digits. An application connects as an administrator.
-#     (tenant.json lists no applications, so any application id is taken as registered.)
+#   -AppId with -Certificate, -CertificateFilePath/-CertificatePassword or -CertificateThumbprint (the CurrentUser\My
+#     store), and -Organization: the certificate must open (a wrong password is refused), then the application signs
+#     in with it at the sign-in stand-in (stubs/SignInService, reached as login.microsoftonline.com through the proxy
+#     of the process): a client-credentials token request for https://outlook.office365.com with a certificate
+#     assertion, which the stand-in checks against the `applications` of tenant.json (the organization names the
+#     tenant, the application is in it, the certificate is registered for it). Its refusal is the error
+#     "<error>: AADSTS...". An application connects as an administrator.
 # Until a connection is made, the service cmdlets do not exist, as in the real module: they fail with
 # CommandNotFoundException ("The term '<name>' is not recognized ..."). A user who is not an administrator
 # (`isAdmin` not true) sees only his own mailbox in Get-Mailbox/Get-MailboxStatistics, and the administrator
@@ -125,13 +127,6 @@ function Test-SignIn($Tenant, [string]$UserPrincipalName, [string]$Password) {
     return 'Ok'
 }
 
-function Test-Organization($Tenant, [string]$Organization) {
-    if ([string]::IsNullOrEmpty($Organization)) { return $false }
-    if ($Tenant.tenantId -and $Tenant.tenantId -ieq $Organization) { return $true }
-    if ($Tenant.tenantName -and ("$($Tenant.tenantName).onmicrosoft.com" -ieq $Organization)) { return $true }
-    return (Test-TenantDomain $Tenant $Organization)
-}
-
 #endregion
 
 #region errors and the connection
@@ -174,6 +169,28 @@ function Get-SignInMessage([string]$Result, [string]$UserPrincipalName) {
         'Disabled' { return "AADSTS50057: The user account is disabled.`r`n${trace}: invalid_grant" }
         default { return "AADSTS50126: Error validating credentials due to invalid username or password.`r`n${trace}: invalid_grant" }
     }
+}
+
+# Signs an application in with its certificate at the sign-in stand-in (login.microsoftonline.com through the proxy
+# of the process), as MSAL does: a client-credentials token request with a certificate assertion (RS256). Gives the
+# access token; a refusal throws "<error>: <error_description>" (AADSTS...).
+function Request-AppToken($Certificate, [string]$AppId, [string]$Tenant, [string]$Resource) {
+    $base64Url = { param([byte[]]$Bytes) [Convert]::ToBase64String($Bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_') }
+    $endpoint = "https://login.microsoftonline.com/$Tenant/oauth2/v2.0/token"
+    $now = [DateTimeOffset]::UtcNow.ToUnixTimeSeconds()
+    $header = [ordered]@{ alg = 'RS256'; typ = 'JWT'; x5t = (& $base64Url $Certificate.GetCertHash()) } | ConvertTo-Json -Compress
+    $claims = [ordered]@{ aud = $endpoint; iss = $AppId; sub = $AppId; jti = [guid]::NewGuid().ToString(); nbf = $now; exp = $now + 600 } | ConvertTo-Json -Compress
+    $unsigned = (& $base64Url ([Text.Encoding]::UTF8.GetBytes($header))) + '.' + (& $base64Url ([Text.Encoding]::UTF8.GetBytes($claims)))
+    $key = [System.Security.Cryptography.X509Certificates.RSACertificateExtensions]::GetRSAPrivateKey($Certificate)
+    $signature = $key.SignData([Text.Encoding]::ASCII.GetBytes($unsigned), [System.Security.Cryptography.HashAlgorithmName]::SHA256, [System.Security.Cryptography.RSASignaturePadding]::Pkcs1)
+    $body = @{
+        grant_type = 'client_credentials'; client_id = $AppId; scope = "$Resource/.default"
+        client_assertion_type = 'urn:ietf:params:oauth:client-assertion-type:jwt-bearer'; client_assertion = $unsigned + '.' + (& $base64Url $signature)
+    }
+    $response = Invoke-WebRequest -Method Post -Uri $endpoint -Body $body -SkipHttpErrorCheck -UseBasicParsing
+    $answer = $response.Content | ConvertFrom-Json
+    if ($response.StatusCode -ne 200) { throw "$($answer.error): $($answer.error_description)" }
+    return $answer.access_token
 }
 
 #endregion
@@ -600,26 +617,24 @@ function Connect-ExchangeOnline {
     if ($remote) { throw 'Access is denied.' }
     if ($AppId -or $Certificate -or $CertificateFilePath -or $CertificateThumbprint) {
         if (-not $AppId) { throw 'AppId is required when signing in with a certificate.' }
-        if (-not (Test-Organization $tenant $Organization)) {
-            Stop-SignIn "invalid_request: AADSTS90002: Tenant '$Organization' not found. This may happen if there are no active subscriptions for the tenant. Check to make sure you have the correct tenant ID. Check with your subscription administrator."
-        }
-        $parsed = [guid]::Empty
-        if (-not [guid]::TryParse($AppId, [ref]$parsed)) {
-            Stop-SignIn "unauthorized_client: AADSTS700016: Application with identifier '$AppId' was not found in the directory '$Organization'. This can happen if the application has not been installed by the administrator of the tenant or consented to by any user in the tenant."
-        }
+        $certificate = $Certificate
         if ($CertificateFilePath) {
             if (-not (Test-Path -LiteralPath $CertificateFilePath)) { throw "Could not find file '$CertificateFilePath'." }
-            try { $null = [System.Security.Cryptography.X509Certificates.X509Certificate2]::new($CertificateFilePath, $CertificatePassword) }
+            try { $certificate = [System.Security.Cryptography.X509Certificates.X509Certificate2]::new($CertificateFilePath, $CertificatePassword) }
             catch { throw 'The specified network password is not correct.' }
         }
         elseif ($CertificateThumbprint) {
-            if ($CertificateThumbprint -notmatch '^[0-9A-Fa-f]{40}$') {
-                throw "No certificate found for the given CertificateThumbprint '$CertificateThumbprint'."
-            }
+            $store = [System.Security.Cryptography.X509Certificates.X509Store]::new('My', 'CurrentUser')
+            $store.Open('ReadOnly')
+            $certificate = @($store.Certificates.Find('FindByThumbprint', $CertificateThumbprint, $false) | Where-Object { $_.HasPrivateKey })[0]
+            $store.Close()
+            if (-not $certificate) { throw "No certificate found for the given CertificateThumbprint '$CertificateThumbprint'." }
         }
         elseif (-not $Certificate) {
             throw 'Please provide a certificate (-Certificate, -CertificateFilePath or -CertificateThumbprint) with -AppId.'
         }
+        try { $null = Request-AppToken $certificate $AppId $Organization 'https://outlook.office365.com' }
+        catch { Stop-SignIn $_.Exception.Message }
         Set-Connection ([pscustomobject]@{
             UserPrincipalName = $null
             IsAdmin           = $true
