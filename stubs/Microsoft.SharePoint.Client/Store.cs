@@ -75,7 +75,8 @@
 //
 // Sign-in: a user of tenant.json (enabled, with that password) may open a site when tenant.json marks the user
 // "isAdmin" or the site's "users" name the user (login name ending in |<user principal name>); the tenant admin site
-// https://<tenant>-admin.sharepoint.com needs a tenant admin.
+// https://<tenant>-admin.sharepoint.com needs a tenant admin. An application's bearer token opens every site of the
+// tenant when the sign-in stand-in issued it for the tenant and its SharePoint hosts (TenantDirectory.CheckBearer).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -98,14 +98,15 @@ namespace SignInService
                     });
                 case "oauth2/v2.0/token":
                 case "oauth2/token":
-                    if (request.Method != "POST" || common) break;
+                    if (request.Method != "POST") return Error(400, "invalid_request", 900561, "The endpoint only accepts POST requests. Received a " + request.Method + " request.");
+                    if (common) break;
                     return Token(tenant, tenantName, Request.Form(request.Body), rest == "oauth2/token");
                 case "adminconsent":
                 case "v2.0/adminconsent":
                     if (common) break;
                     return Consent(tenantName, request.Query);
             }
-            return Error(404, "invalid_request", 900561, "The endpoint only accepts POST requests. Received a " + request.Method + " request.");
+            return new Response { Status = 404, ContentType = "text/plain", Body = string.Empty };
         }
 
         static Response Token(Tenant tenant, string tenantName, Dictionary<string, string> form, bool v1)

@@ -5,14 +5,15 @@
 // own certificate authority, and serves the requests inside: the sign-in endpoints in Login.cs, Graph in Graph.cs, both
 // from the stand-in tenant's tenant.json.
 //
-//   dotnet SignInService.dll [--port <port>] [--root <stand-in root>] [--home <folder>]
+//   dotnet SignInService.dll [--port <port>] [--root <stand-in root>] [--home <folder>] [--parent <process id>]
 //
 // --port: the port to listen on (0, the default, takes a free one); the first line written is
 //   "SignInService listening on 127.0.0.1:<port>". --root: the stand-in tenant's folder (else O365_STANDIN_ROOT, else
 //   a folder standin next to the program). --home: where the authority is kept (else SIGNIN_STANDIN_HOME, else the
 //   program's folder); at its first start the stand-in makes there, in authority/, its certificate authority, the TLS
 //   certificates of the two hosts and the key that signs tokens, and at every start it has Mono (cert-sync --user) and
-//   .NET (the CurrentUser Root store) trust the authority. It runs until it is stopped.
+//   .NET (the CurrentUser Root store) trust the authority. It runs until it is stopped, or until the process named by
+//   --parent (the program that started it for its own use) has ended.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,7 +39,8 @@ namespace SignInService
                     case "--port": port = int.Parse(args[i + 1]); break;
                     case "--root": root = args[i + 1]; break;
                     case "--home": home = args[i + 1]; break;
-                    default: Console.Error.WriteLine("usage: SignInService [--port <port>] [--root <stand-in root>] [--home <folder>]"); return 2;
+                    case "--parent": WatchParent(int.Parse(args[i + 1])); break;
+                    default: Console.Error.WriteLine("usage: SignInService [--port <port>] [--root <stand-in root>] [--home <folder>] [--parent <process id>]"); return 2;
                 }
             }
             string programFolder = AppContext.BaseDirectory;
@@ -59,6 +61,30 @@ namespace SignInService
         }
 
         static readonly string[] Hosts = { Login.Host, Graph.Host };
+
+        /// <summary>Ends this process once the parent process has ended.</summary>
+        static void WatchParent(int parent)
+        {
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        using (var process = System.Diagnostics.Process.GetProcessById(parent))
+                        {
+                            if (process.HasExited) break;
+                        }
+                    }
+                    catch (ArgumentException)
+                    {
+                        break;
+                    }
+                    await Task.Delay(1000);
+                }
+                Environment.Exit(0);
+            });
+        }
 
         /// <summary>One client connection: a CONNECT to one of the two hosts, then HTTP requests inside TLS.</summary>
         static void Serve(TcpClient client, Authority authority)

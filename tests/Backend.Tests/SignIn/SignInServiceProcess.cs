@@ -9,7 +9,7 @@ namespace Backend.Tests.SignIn
     /// The sign-in stand-in (stubs/SignInService) as this test process's proxy to Microsoft's sign-in service and Graph:
     /// started once on a free port with https_proxy pointed at it, as a deployment's proxy stays the same (MSAL and the
     /// Graph client keep their HttpClient, and with it the proxy, for the life of the process). Its stand-in root is a
-    /// link that each test points at its own copy of the tenant; it is stopped when the process exits.
+    /// link that each test points at its own copy of the tenant; it stops when this process ends.
     /// </summary>
     public sealed class SignInServiceProcess : IDisposable
     {
@@ -45,7 +45,7 @@ namespace Backend.Tests.SignIn
         private static void Start()
         {
             string program = new[] { "Debug", "Release" }.Select(c => Path.Combine(RepoFolder(), "stubs", "SignInService", "bin", c, "SignInService.dll")).First(File.Exists);
-            var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --port 0 --root \"{1}\"", program, RootLink))
+            var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --port 0 --root \"{1}\" --parent {2}", program, RootLink, Process.GetCurrentProcess().Id))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
