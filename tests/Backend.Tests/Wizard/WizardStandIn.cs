@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using WizardLayout;
@@ -57,7 +59,7 @@ namespace Backend.Tests.Wizard
 
             string program = Path.Combine(Root, "program");
             Directory.CreateDirectory(program);
-            foreach (string script in new[] { "InstallPrerequisite.ps1" })
+            foreach (string script in new[] { "InstallPrerequisite.ps1", "RegisterAppWithMFAUserAndCertAuth_Office365.ps1" })
             {
                 File.Copy(Beside(script), Path.Combine(program, script));
             }
@@ -81,6 +83,11 @@ namespace Backend.Tests.Wizard
         }
 
         public string Root { get; }
+
+        /// <summary>The sample tenant's application certificate (stubs/standin/sample-app.pfx) and its password.</summary>
+        public string SampleCertificate => Path.Combine(RepoFolder(), "stubs", "standin", "sample-app.pfx");
+
+        public const string SampleCertificatePassword = "SampleApp#2024";
 
         public string Installed => Path.Combine(Root, "installed");
 
@@ -150,7 +157,7 @@ namespace Backend.Tests.Wizard
     }
 
     /// <summary>
-    /// The wizard's window (Program.Main's frmParent on fresh pages), driven through its controls on the test's thread. The
+    /// The wizard's window (Program.Main's frmParent on fresh pages and globals, as a new process has them), driven through its controls on the test's thread. The
     /// message boxes it shows are read and closed by a timer of the same thread, which ticks while a box waits.
     /// </summary>
     internal sealed class WizardWindow : IDisposable
@@ -167,6 +174,8 @@ namespace Backend.Tests.Wizard
             FrmObjects.f4 = new frm4();
             FrmObjects.f5 = new frm5();
             FrmObjects.f6 = new frm6();
+            Frm1Global.BasicAuth = false;
+            Frm1Global.CreateCert = true;
             Frm5Global.isClicked = false;
             GlobalModernAuth.tenantExists = false;
             Window = new frmParent();
@@ -212,5 +221,49 @@ namespace Backend.Tests.Wizard
             timer.Dispose();
             Window.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Lines for the programs that the test process starts while it lives to read from their stdin: the process's stdin
+    /// (file descriptor 0, which they inherit) is a pipe holding them.
+    /// </summary>
+    internal sealed class ConsoleInput : IDisposable
+    {
+        private readonly int saved;
+
+        public ConsoleInput(params string[] lines)
+        {
+            var pipe = new int[2];
+            Check(Pipe(pipe));
+            byte[] bytes = Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n");
+            Write(pipe[1], bytes, (IntPtr)bytes.Length);
+            Close(pipe[1]);
+            saved = Check(Dup(0));
+            Check(Dup2(pipe[0], 0));
+            Close(pipe[0]);
+        }
+
+        public void Dispose()
+        {
+            Dup2(saved, 0);
+            Close(saved);
+        }
+
+        private static int Check(int result) => result >= 0 ? result : throw new IOException("stdin cannot be replaced: " + Marshal.GetLastWin32Error());
+
+        [DllImport("libc", EntryPoint = "pipe", SetLastError = true)]
+        private static extern int Pipe(int[] fds);
+
+        [DllImport("libc", EntryPoint = "dup", SetLastError = true)]
+        private static extern int Dup(int fd);
+
+        [DllImport("libc", EntryPoint = "dup2", SetLastError = true)]
+        private static extern int Dup2(int fd, int target);
+
+        [DllImport("libc", EntryPoint = "close")]
+        private static extern int Close(int fd);
+
+        [DllImport("libc", EntryPoint = "write")]
+        private static extern IntPtr Write(int fd, byte[] buffer, IntPtr count);
     }
 }
