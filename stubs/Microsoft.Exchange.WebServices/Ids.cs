@@ -22,14 +22,22 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public sealed class ItemId : ServiceId
     {
-        internal ItemId(string uniqueId, string changeKey = null) : base(uniqueId, changeKey)
+        public ItemId(string uniqueId) : this(uniqueId, null)
+        {
+        }
+
+        internal ItemId(string uniqueId, string changeKey) : base(uniqueId, changeKey)
         {
         }
     }
 
     public sealed class FolderId : ServiceId
     {
-        internal FolderId(string uniqueId, string changeKey = null) : base(uniqueId, changeKey)
+        public FolderId(string uniqueId) : this(uniqueId, null)
+        {
+        }
+
+        internal FolderId(string uniqueId, string changeKey) : base(uniqueId, changeKey)
         {
         }
     }

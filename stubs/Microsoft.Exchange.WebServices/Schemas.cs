@@ -26,6 +26,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public static readonly PropertyDefinition Importance = new PropertyDefinition("Importance", typeof(Importance));
         public static readonly PropertyDefinition DisplayTo = new PropertyDefinition("DisplayTo", typeof(string));
         public static readonly PropertyDefinition Body = new PropertyDefinition("Body", typeof(MessageBody));
+        public static readonly PropertyDefinition MimeContent = new PropertyDefinition("MimeContent", typeof(MimeContent));
     }
 
     public class EmailMessageSchema : ItemSchema

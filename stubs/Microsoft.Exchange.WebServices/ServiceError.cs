@@ -12,5 +12,8 @@ namespace Microsoft.Exchange.WebServices.Data
         ErrorParentFolderNotFound,
         ErrorServerBusy,
         ErrorInvalidIdMalformed,
+        ErrorNonExistentMailbox,
+        ErrorFolderExists,
+        ErrorMimeContentInvalid,
     }
 }

@@ -11,7 +11,6 @@ using Pellara.Office365.Exchange.EwsApi.Interface;
 using Pellara.Office365.Exchange.Progress;
 using Pellara.Office365.Exchange.Resource;
 using Pellara.Office365.Exchange.StorageAccess.MountSession.Restore;
-using Pellara.Office365.Exchange.Topaz;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;

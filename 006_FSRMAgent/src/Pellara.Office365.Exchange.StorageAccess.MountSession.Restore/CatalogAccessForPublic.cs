@@ -1,6 +1,5 @@
 using Pellara.Office365.Exchange.Data.Com;
 using Pellara.Office365.Exchange.Data.Increment;
-using Pellara.Office365.Exchange.Data.LanguageToolkit;
 using Pellara.Office365.Exchange.Data.Query;
 using Pellara.Office365.Exchange.Progress;
 using System;

@@ -15,7 +15,7 @@ namespace Backend.Tests.Programs
             string root = ProgramRunner.NewTempFolder();
             string bin = Path.Combine(root, "Engine", "BIN", "Office365");
             Directory.CreateDirectory(bin);
-            File.Copy(ProgramRunner.Beside("CopyBinaries.exe"), Path.Combine(bin, "Pellara.Office365.Exchange.Com.dll"));
+            File.Copy(ProgramRunner.Beside("Pellara.Office365.Exchange.Com.dll"), Path.Combine(bin, "Pellara.Office365.Exchange.Com.dll"));
             File.WriteAllText(Path.Combine(bin, "SharePointCom.dll"), "not an assembly");
 
             // %SystemRoot% with the regasm stand-in under the name the program checks and the path it starts.
@@ -46,13 +46,14 @@ namespace Backend.Tests.Programs
         public void RegistersThenUnregistersBothComLibrariesThroughRegasm()
         {
             Assert.Equal(0, RunWithInstallFolder("2", out string output));
-            Assert.Contains("Register Pellara.Office365.CopyBinaries", output);
+            Assert.Contains("Register Pellara.Office365.Exchange.Com.Impl.RestoreForCom {675F97FE-4172-4338-A226-2FB7C9093E85}", output);
+            Assert.Contains("Register Pellara.Office365.Exchange.Com.Impl.RestoreForComMFA {B0DAD3E4-EEA7-4F87-A3F5-7D02E35F4621}", output);
             Assert.Contains("Types registered successfully", output);
             Assert.Contains("SharePointCom.dll' because it is not a valid .NET assembly", output);
             Assert.EndsWith("success", output.Trim());
 
             Assert.Equal(0, RunWithInstallFolder("1", out output));
-            Assert.Contains("Unregister Pellara.Office365.CopyBinaries", output);
+            Assert.Contains("Unregister Pellara.Office365.Exchange.Com.Impl.RestoreForCom", output);
             Assert.Contains("Types un-registered successfully", output);
         }
 

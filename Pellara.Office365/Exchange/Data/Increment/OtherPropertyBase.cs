@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using Pellara.Office365.Exchange.Util;
 
 namespace Pellara.Office365.Exchange.Data.Increment
@@ -29,6 +30,7 @@ namespace Pellara.Office365.Exchange.Data.Increment
             }
         }
 
+        [NotMapped]
         public OtherPropertyValues OtherPropertyValue
         {
             get

@@ -24,7 +24,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Threading;
 using Pellara.Office365.Exchange;
-using Pellara.Office365.Exchange.Topaz;
 
 namespace Pellara.Office365.Exchange.Com.Impl
 {

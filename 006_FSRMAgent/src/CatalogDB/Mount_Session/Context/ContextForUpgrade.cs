@@ -1,10 +1,8 @@
-using Pellara.Office365.Exchange.ConnectDB;
 using Pellara.Office365.Exchange.Data.Increment;
 using Pellara.Office365.Exchange.DbUtil;
 using Pellara.Office365.Exchange.StorageAccess.MountSession.EF.Data;
 using Pellara.Office365.Exchange.StorageAccess.MountSession.EF.SqLite;
 using Pellara.Office365.Log;
-using Pellara.Office365.MiscUtil;
 using System;
 using System.Collections.Generic;
 using System.Data;

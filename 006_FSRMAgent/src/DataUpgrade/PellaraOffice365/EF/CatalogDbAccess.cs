@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.Constants;
 using Pellara.Office365.Exchange.Data.Increment;
 using Pellara.Office365.Exchange.DataProtect.Interface.Backup;
 using Pellara.Office365.Exchange.DbUtil;
@@ -17,7 +16,6 @@ using System.Linq;
 using Pellara.Office365.Exchange.Ex;
 using Pellara.Office365.Exchange.Resource;
 using Pellara.Office365.Exchange.Data.Mail;
-using Pellara.Office365.Exchange.Ee;
 using System.Threading;
 using System.Threading.Tasks;
 

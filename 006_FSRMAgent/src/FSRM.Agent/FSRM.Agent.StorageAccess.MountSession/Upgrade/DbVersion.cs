@@ -143,12 +143,12 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
 
         public bool IsPublicDbFile(string fileFullPath)
         {
-            return fileFullPath.IndexOf(PublicFileName) >= 0;
+            return fileFullPath.Replace(Path.DirectorySeparatorChar, '\\').IndexOf(PublicFileName) >= 0;
         }
 
         public bool IsOldDbFile(string fileFullPath)
         {
-            return fileFullPath.IndexOf(CatalogFileName) >= 0;
+            return fileFullPath.Replace(Path.DirectorySeparatorChar, '\\').IndexOf(CatalogFileName) >= 0;
         }
         /// <summary>
         /// 默认使用SQLiteTransaction，

@@ -1,12 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Exchange.WebServices.Data;
 using Pellara.Office365.Data.Account;
+using Pellara.Office365.Exchange.Data.Increment;
+using Pellara.Office365.Exchange.Data.Mail;
 using Pellara.Office365.Exchange.EwsApi.Interface;
 using Pellara.Office365.Exchange.EwsApi.TokenCache;
 using Pellara.Office365.Exchange.Progress;
+using Pellara.Office365.Exchange.StorageAccess.MountSession.EF.Data;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;
 
@@ -108,6 +113,20 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Increment
             if (_service == null) throw new InvalidOperationException("GetExchangeService must be called before the ids are converted.");
             var result = (AlternatePublicFolderId)_service.ConvertId(new AlternatePublicFolderId(IdFormat.HexEntryId, entryId), IdFormat.EwsId);
             return result.FolderId;
+        }
+
+        public Folder FolderBind(WellKnownFolderName folderName)
+        {
+            if (_service == null) throw new InvalidOperationException("GetExchangeService must be called before a folder is bound.");
+            return Folder.Bind(_service, folderName);
+        }
+
+        public IEnumerable<IMailboxDataSync> GetAllMailboxes(string adminName, string adminPassword, IEnumerable<string> selectedMailbox, bool includePublicFolder,
+            bool excludeShareMailbox, bool isGetMailboxSize)
+        {
+            return EwsServiceExtension.GetAllMailboxForExchange(adminName, adminPassword, selectedMailbox, this, includePublicFolder, excludeShareMailbox, isGetMailboxSize)
+                .Select(m => new MailboxSyncModel { Id = m.Id, Name = m.Name, DisplayName = m.DisplayName, MailAddress = m.MailAddress, MailboxSize = m.MailboxSize })
+                .ToList();
         }
     }
 }
