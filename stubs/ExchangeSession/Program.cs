@@ -66,7 +66,7 @@ namespace ExchangeSession
                 catalog.AddItemsToCatalog(items);
                 foreach (ItemSyncModel item in items)
                 {
-                    string file = item.GetFilePath(grtFolder).Replace('\\', Path.DirectorySeparatorChar);
+                    string file = item.GetFilePath(grtFolder);
                     Directory.CreateDirectory(Path.GetDirectoryName(file));
                     File.WriteAllBytes(file, (byte[])item.Data);
                 }

@@ -133,7 +133,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Restore
         public virtual int ReadDataFromStorage(IImportItem importItem, byte[] buffer, int offset, int length)
         {
             string file = importItem.GetLocation(WorkFolder);
-            using (var stream = new FileStream(IOEx.PathCombine(file, string.Empty), FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 stream.Position = offset;
                 int read = 0;
