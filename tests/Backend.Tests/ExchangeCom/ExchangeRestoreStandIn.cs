@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using Pellara.Office365.Exchange;
 using Pellara.Office365.Exchange.Com;
 using Pellara.Office365.Exchange.Com.Impl;
+using Pellara.Office365.Exchange.Util;
 
 namespace Backend.Tests.ExchangeCom
 {
@@ -51,6 +52,9 @@ namespace Backend.Tests.ExchangeCom
         public void Dispose()
         {
             InitDisposeStaticObject.DisposeObject();
+            // the job folder Restore remembers goes with the copy: later jobs of this process must not take it for a dismounted volume
+            string temp = Path.GetTempPath();
+            IOEx.SetMountVolPath(ref temp);
             Environment.SetEnvironmentVariable("O365_STANDIN_ROOT", _oldRoot);
             Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", _oldModules);
             try
