@@ -4,10 +4,10 @@ namespace Pellara.Office365.Exchange.Com
 {
     /// <summary>
     /// The COM interface of the restore classes (RestoreForCom, RestoreForComMFA): the agent adds its listener, calls
-    /// Restore, then reads the counters and CompleteStatus (0 failed, 1 success, 2 partial success).
+    /// Restore, then reads the counters and CompleteStatus (0 failed, 1 success, 2 partial success). The agent's interface
+    /// ids are not known here: regasm derives them from the names.
     /// </summary>
     [ComVisible(true)]
-    [Guid("3C1E5B7A-2D4F-4A86-9B0E-6F1A2C3D4E51")]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface IRestore
     {
@@ -35,7 +35,6 @@ namespace Pellara.Office365.Exchange.Com
 
     /// <summary>What the restore tells the agent while it runs (the COM source interface of the restore classes).</summary>
     [ComVisible(true)]
-    [Guid("3C1E5B7A-2D4F-4A86-9B0E-6F1A2C3D4E52")]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IProgressEvent
     {
