@@ -8,7 +8,9 @@
 // reads the file again and a change writes it back. The public folders (PublicFoldersRoot and the folders and items
 // below it) are those of the tenant's first PublicFolderMailbox.
 // A request is signed in as the EWS service does it: WebCredentials of a user of tenant.json (enabled, with that
-// password), else "(401) Unauthorized" (ServiceRequestException). It reaches the impersonated mailbox (an address or
+// password), or OAuthCredentials with an access token of the sign-in stand-in (stubs/SignInService) for the tenant and
+// Exchange Online (AccessTokenCheck, the check every receiving stand-in makes), else "(401) Unauthorized"
+// (ServiceRequestException). It reaches the impersonated mailbox (an address or
 // user principal name of tenant.json's mailboxes, else ErrorNonExistentMailbox), or the user's own; a user who is not
 // an administrator may not impersonate another mailbox (ErrorImpersonateUserDenied).
 using System;
@@ -70,7 +72,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             JObject tenant = JObject.Parse(File.ReadAllText(Path.Combine(Root, "tenant.json")));
             JObject user = SignIn(service, tenant);
-            string target = service.ImpersonatedUserId != null ? service.ImpersonatedUserId.Id : (string)user["userPrincipalName"];
+            string target = service.ImpersonatedUserId != null ? service.ImpersonatedUserId.Id : user == null ? null : (string)user["userPrincipalName"];
             JObject mailbox = FindMailbox(tenant, target);
             if (mailbox == null)
             {
@@ -140,8 +142,14 @@ namespace Microsoft.Exchange.WebServices.Data
             return Folders.Any(m => m.Id == id) || Items.Any(m => m.Id == id);
         }
 
+        /// <summary>The user of the request's password, or null for an application's token (it may reach every mailbox).</summary>
         private static JObject SignIn(ExchangeService service, JObject tenant)
         {
+            var oauth = service.Credentials as OAuthCredentials;
+            if (oauth != null && SignInStandIn.AccessTokenCheck.Check(oauth.Token, (string)tenant["tenantId"], IsExchangeOnline) == null)
+            {
+                return null;
+            }
             var web = service.Credentials as WebCredentials;
             if (web != null)
             {
@@ -154,6 +162,12 @@ namespace Microsoft.Exchange.WebServices.Data
                 }
             }
             throw new ServiceRequestException("The request failed. The remote server returned an error: (401) Unauthorized.");
+        }
+
+        private static bool IsExchangeOnline(string audience)
+        {
+            string resource = (audience ?? string.Empty).TrimEnd('/');
+            return resource == "https://outlook.office.com" || resource == "https://outlook.office365.com" || resource == "00000002-0000-0ff1-ce00-000000000000";
         }
 
         private static JObject FindMailbox(JObject tenant, string address)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Backend.Tests.SignIn;
 using Pellara.Office365.Exchange.Com.Impl;
 using Pellara.Office365.Exchange.StorageAccess.MountSession.Restore;
 using Xunit;
@@ -93,6 +94,32 @@ namespace Backend.Tests.ExchangeCom
             var folders = MailboxItems("pfmailbox1@contoso.onmicrosoft.com");
             Assert.Equal("IPM.Post", (string)folders["Projects"].Single()["itemClass"]);
             Assert.Equal("Holiday schedule", (string)folders["Projects/Announcements"].Single()["subject"]);
+        }
+
+        [Fact]
+        public void RestoreForComMFA_ChecksThePrerequisitesAndRestoresWithTheApplicationsToken()
+        {
+            using (var signIn = new SignInServiceProcess(Root))
+            {
+                string account = "<restoreaccount>" + Admin + "</restoreaccount><ApplicationId>" + SignInServiceProcess.AppId + "</ApplicationId><CertificateData>"
+                    + signIn.CertificateData + "</CertificateData><CertificatePassword>" + SignInServiceProcess.CertificatePassword
+                    + "</CertificatePassword><CertificateThumprint></CertificateThumprint>";
+                string xml = Xml("DestinationMFA", account, "original_server", "", "1", MailboxItem(Bob));
+                string modules = Environment.GetEnvironmentVariable("O365_STANDIN_MODULES");
+
+                Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", Path.Combine(Root, "modules", "AzureAD"));
+                var withoutModule = new RestoreForComMFA();
+                Restore(withoutModule, Session, Session, xml);
+                Assert.Equal(0, withoutModule.CompleteStatus);
+                Assert.Empty(MailboxItems("bob@contoso.com")["Inbox"]);
+
+                Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", modules);
+                var com = new RestoreForComMFA();
+                Restore(com, Session, Session, xml);
+                Assert.Equal(1, com.CompleteStatus);
+                Assert.Equal(new uint[] { 1, 2, 2 }, new[] { com.TotalMailboxCount, com.TotalFolderCount, com.TotalItemCount });
+                Assert.Equal("Invoice 42", (string)MailboxItems("bob@contoso.com")["Inbox"].Single()["subject"]);
+            }
         }
 
         [Fact]
