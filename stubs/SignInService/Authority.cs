@@ -70,7 +70,10 @@ namespace SignInService
             DateTimeOffset now = DateTimeOffset.UtcNow.AddDays(-1);
             using (RSA caKey = RSA.Create(2048))
             {
-                var request = new CertificateRequest("CN=Sign-in stand-in authority, O=Stand-in", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                // an authority of its own name: Mono keeps a trusted authority in a file named by the hash of its name,
+                // so the authorities of two stand-in folders on one machine must not share a name
+                string name = "CN=Sign-in stand-in authority " + Guid.NewGuid().ToString("N") + ", O=Stand-in";
+                var request = new CertificateRequest(name, caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
                 request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
                 request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
