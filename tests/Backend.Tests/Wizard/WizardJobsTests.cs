@@ -89,8 +89,6 @@ namespace Backend.Tests.Wizard
             finally
             {
                 WizardStandIn.SetRegistry(@"SOFTWARE\Pellara\Unified Data Protection", "Language", "en");
-                Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
-                CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = null;
             }
         }
 

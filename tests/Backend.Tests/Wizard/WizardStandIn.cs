@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using WizardLayout;
@@ -164,7 +166,12 @@ namespace Backend.Tests.Wizard
     {
         private static readonly FieldInfo MessageText = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic)
             .GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-        private readonly Timer timer = new Timer { Interval = 100 };
+        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+        private readonly CultureInfo[] cultures =
+        {
+            Thread.CurrentThread.CurrentCulture, Thread.CurrentThread.CurrentUICulture,
+            CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture,
+        };
 
         public WizardWindow()
         {
@@ -216,10 +223,15 @@ namespace Backend.Tests.Wizard
             return shown;
         }
 
+        /// <summary>Closes the window and gives back the cultures that ModernAuth set for the process.</summary>
         public void Dispose()
         {
             timer.Dispose();
             Window.Dispose();
+            Thread.CurrentThread.CurrentCulture = cultures[0];
+            Thread.CurrentThread.CurrentUICulture = cultures[1];
+            CultureInfo.DefaultThreadCurrentCulture = cultures[2];
+            CultureInfo.DefaultThreadCurrentUICulture = cultures[3];
         }
     }
 
