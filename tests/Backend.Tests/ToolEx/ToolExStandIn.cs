@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Xml.Linq;
+using Backend.Tests.Programs;
+
+namespace Backend.Tests.ToolEx
+{
+    /// <summary>
+    /// Runs the ToolEx program on its own copy of the sample stand-in tenant (tenant.json and the stand-in modules) and
+    /// parses the result XML it prints.
+    /// </summary>
+    public sealed class ToolExStandIn : IDisposable
+    {
+        public const string Admin = "admin@contoso.onmicrosoft.com";
+        private static readonly string Tool = ProgramRunner.Beside("Pellara.Office365.Exchange.DataProtect.ToolEx.exe");
+
+        public ToolExStandIn()
+        {
+            Root = ProgramRunner.NewTempFolder();
+            string source = Path.Combine(RepoFolder(), "stubs", "standin");
+            File.Copy(Path.Combine(source, "tenant.json"), TenantFile);
+            foreach (string module in new[] { "AzureAD", "ExchangeOnlineManagement", "PowerShellGet" })
+            {
+                CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Root, "modules", module));
+            }
+        }
+
+        public string Root { get; }
+
+        public string TenantFile => Path.Combine(Root, "tenant.json");
+
+        /// <summary>Runs the tool with -JobType:jobType and the arguments; the modules folder can be replaced.</summary>
+        public int Run(string jobType, string arguments, out XElement result, string modulesFolder = null)
+        {
+            var environment = new Dictionary<string, string>
+            {
+                { "O365_STANDIN_ROOT", Root },
+                { "O365_STANDIN_MODULES", modulesFolder ?? Path.Combine(Root, "modules") },
+            };
+            int exitCode = ProgramRunner.Run(Tool, "-JobType:" + jobType + " " + arguments, out string output, environment);
+            result = XElement.Parse(output);
+            return exitCode;
+        }
+
+        /// <summary>A modules folder without the module named.</summary>
+        public string ModulesWithout(string module)
+        {
+            string folder = Path.Combine(Root, "without-" + module);
+            foreach (string dir in Directory.GetDirectories(Path.Combine(Root, "modules")).Where(d => Path.GetFileName(d) != module))
+            {
+                CopyFolder(dir, Path.Combine(folder, Path.GetFileName(dir)));
+            }
+            return folder;
+        }
+
+        /// <summary>The certificates of the user's My store with this thumbprint (they are removed when remove is set).</summary>
+        public static X509Certificate2Collection FindInStore(string thumbprint, bool remove = false)
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            try
+            {
+                X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+                if (remove) store.RemoveRange(found);
+                return found;
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+        }
+
+        private static string RepoFolder()
+        {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
+            }
+            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+}
