@@ -96,6 +96,7 @@ namespace SignInService
                         ["id"] = DerivedId("consent:" + application["appId"] + ":" + role["id"]).ToString(),
                         ["appRoleId"] = (string)role["id"],
                         ["resourceId"] = resourceId,
+                        ["createdDateTime"] = DateTime.UtcNow.ToString("o"), // a consent keeps no time: the time of the read
                     });
                 }
             }

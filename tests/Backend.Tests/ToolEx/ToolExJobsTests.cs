@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
+using Backend.Tests.SignIn;
 using Pellara.Office365.Exchange.Resource;
 using Xunit;
 
@@ -37,6 +39,29 @@ namespace Backend.Tests.ToolEx
             finally
             {
                 ToolExStandIn.FindInStore(thumbprint, remove: true);
+            }
+        }
+
+        [Fact]
+        public void GenerateCertificate_WithData_PutsTheGivenPfxInTheUserStore_AndRefusesAWrongPassword()
+        {
+            string data = Convert.ToBase64String(File.ReadAllBytes(standIn.CertificateFile));
+            var certificate = new X509Certificate2(standIn.CertificateFile, SignInServiceProcess.CertificatePassword);
+            bool inStoreBefore = ToolExStandIn.FindInStore(certificate.Thumbprint).Count > 0;
+            try
+            {
+                Assert.Equal(0, standIn.Run("GenerateCertificate", "-CertificateData:" + data + " -CertificatePassword:" + SignInServiceProcess.CertificatePassword, out XElement result));
+                Assert.Equal(certificate.Thumbprint, (string)result.Element("Thumbprint"));
+                Assert.Equal(certificate.Subject.Replace("CN=", ""), (string)result.Element("CertificateName"));
+                Assert.Equal(data, (string)result.Element("CertificateData"));
+                Assert.Single(ToolExStandIn.FindInStore(certificate.Thumbprint));
+
+                Assert.Equal(1, standIn.Run("GenerateCertificate", "-CertificateData:" + data + " -CertificatePassword:wrong", out result));
+                Assert.Equal(Message.Certificate_Password_Not_Correct, (string)result.Element("Message"));
+            }
+            finally
+            {
+                if (!inStoreBefore) ToolExStandIn.FindInStore(certificate.Thumbprint, remove: true);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using Backend.Tests.Programs;
+using Newtonsoft.Json.Linq;
 
 namespace Backend.Tests.ToolEx
 {
@@ -22,6 +23,7 @@ namespace Backend.Tests.ToolEx
             Root = ProgramRunner.NewTempFolder();
             string source = Path.Combine(RepoFolder(), "stubs", "standin");
             File.Copy(Path.Combine(source, "tenant.json"), TenantFile);
+            File.Copy(Path.Combine(source, "sample-app.pfx"), CertificateFile);
             foreach (string module in new[] { "AzureAD", "ExchangeOnlineManagement", "PowerShellGet" })
             {
                 CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Root, "modules", module));
@@ -32,7 +34,19 @@ namespace Backend.Tests.ToolEx
 
         public string TenantFile => Path.Combine(Root, "tenant.json");
 
-        /// <summary>Runs the tool with -JobType:jobType and the arguments; the modules folder can be replaced.</summary>
+        /// <summary>The sample application's certificate with its key (password SignInServiceProcess.CertificatePassword).</summary>
+        public string CertificateFile => Path.Combine(Root, "sample-app.pfx");
+
+        public JObject Tenant
+        {
+            get { return JObject.Parse(File.ReadAllText(TenantFile)); }
+            set { File.WriteAllText(TenantFile, value.ToString()); }
+        }
+
+        /// <summary>
+        /// Runs the tool with -JobType:jobType and the arguments (the stand-in's https_proxy of this process goes with it);
+        /// the modules folder can be replaced.
+        /// </summary>
         public int Run(string jobType, string arguments, out XElement result, string modulesFolder = null)
         {
             var environment = new Dictionary<string, string>

@@ -1609,7 +1609,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 certificateStore.Open(OpenFlags.ReadWrite);
 
                 bool certExists = false;
-                foreach (X509Certificate2 foundCertificate in certificateStore.Certificates)
+                foreach (X509Certificate2 foundCertificate in new X509Certificate2Collection(certificateStore.Certificates))
                 {
                     if (foundCertificate.Thumbprint.ToLower() == certificate.Thumbprint.ToLower())
                     {
