@@ -10,7 +10,8 @@
 // --port: the port to listen on (0, the default, takes a free one); the first line written is
 //   "SignInService listening on 127.0.0.1:<port>". --root: the stand-in tenant's folder (else O365_STANDIN_ROOT, else
 //   a folder standin next to the program). --home: where the authority is kept (else SIGNIN_STANDIN_HOME, else the
-//   program's folder); at its first start the stand-in makes there, in authority/, its certificate authority, the TLS
+//   user's SignInStandIn folder under the local application data, so that the stand-ins of all checkouts on a machine
+//   share one authority: cert-sync drops from Mono's trust what the list it is given does not hold); at its first start the stand-in makes there, in authority/, its certificate authority, the TLS
 //   certificates of the two hosts and the key that signs tokens, and at every start it has Mono (cert-sync --user) and
 //   .NET (the CurrentUser Root store) trust the authority. It runs until it is stopped, or until the process named by
 //   --parent (the program that started it for its own use) has ended.
@@ -45,7 +46,8 @@ namespace SignInService
             }
             string programFolder = AppContext.BaseDirectory;
             Tenant.Root = string.IsNullOrEmpty(root) ? Path.Combine(programFolder, "standin") : root;
-            var authority = Authority.LoadOrCreate(Path.Combine(string.IsNullOrEmpty(home) ? programFolder : home, "authority"));
+            if (string.IsNullOrEmpty(home)) home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "SignInStandIn");
+            var authority = Authority.LoadOrCreate(Path.Combine(home, "authority"));
             authority.Trust();
             Login.Authority = authority;
 
