@@ -32,11 +32,11 @@ namespace Backend.Tests.Exchange
         public Office365StandIn()
         {
             Root = Path.Combine(Path.GetTempPath(), "office365-tests-" + Guid.NewGuid().ToString("N"));
-            string source = Path.Combine(RepoFolder(), "stubs", "standin");
-            CopyFolder(Path.Combine(source, "sharepoint"), Path.Combine(Root, "sharepoint"));
+            string source = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin");
+            StandInFolders.CopyFolder(Path.Combine(source, "sharepoint"), Path.Combine(Root, "sharepoint"));
             foreach (string module in Modules)
             {
-                CopyFolder(Path.Combine(source, "modules", module), Path.Combine(ModulesFolder, module));
+                StandInFolders.CopyFolder(Path.Combine(source, "modules", module), Path.Combine(ModulesFolder, module));
             }
             JObject tenant = JObject.Parse(File.ReadAllText(Path.Combine(source, "tenant.json")));
             ((JArray)tenant["users"]).Add(new JObject
@@ -70,26 +70,10 @@ namespace Backend.Tests.Exchange
             {
                 foreach (string name in Modules.Where(m => m != module))
                 {
-                    CopyFolder(Path.Combine(ModulesFolder, name), Path.Combine(folder, name));
+                    StandInFolders.CopyFolder(Path.Combine(ModulesFolder, name), Path.Combine(folder, name));
                 }
             }
             return folder;
-        }
-
-        private static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
-        }
-
-        private static string RepoFolder()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
-            }
-            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
 
         public void Dispose()

@@ -31,12 +31,12 @@ namespace Backend.Tests.ExchangeCom
         protected ExchangeRestoreStandIn()
         {
             Root = Path.Combine(Path.GetTempPath(), "exchange-restore-tests-" + Guid.NewGuid().ToString("N"));
-            string source = Path.Combine(RepoFolder(), "stubs", "standin");
-            CopyFolder(Path.Combine(source, "exchange"), Path.Combine(Root, "exchange"));
-            CopyFolder(Path.Combine(source, "exchange-backup"), Path.Combine(Root, "exchange-backup"));
+            string source = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin");
+            StandInFolders.CopyFolder(Path.Combine(source, "exchange"), Path.Combine(Root, "exchange"));
+            StandInFolders.CopyFolder(Path.Combine(source, "exchange-backup"), Path.Combine(Root, "exchange-backup"));
             foreach (string module in Modules)
             {
-                CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Root, "modules", module));
+                StandInFolders.CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Root, "modules", module));
             }
             File.Copy(Path.Combine(source, "tenant.json"), Path.Combine(Root, "tenant.json"));
             Environment.SetEnvironmentVariable("O365_STANDIN_ROOT", Root);
@@ -120,28 +120,6 @@ namespace Backend.Tests.ExchangeCom
         {
             return "<Item><ExchangeObjectIds>" + ConvertUtil.GetBase64(new Guid(mailbox), folder, item, (int)type) + "</ExchangeObjectIds><ItemName>x</ItemName><ItemType>"
                 + itemType + "</ItemType></Item>";
-        }
-
-        private static void CopyFolder(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-            }
-            foreach (string folder in Directory.GetDirectories(source))
-            {
-                CopyFolder(folder, Path.Combine(target, Path.GetFileName(folder)));
-            }
-        }
-
-        private static string RepoFolder()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
-            }
-            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
 
         /// <summary>A listener of the agent that keeps what it is told, and cancels from its cancelAt-th check on.</summary>

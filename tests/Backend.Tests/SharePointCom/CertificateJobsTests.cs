@@ -158,22 +158,5 @@ namespace Backend.Tests.SharePointCom
             return Directory.GetFiles(Path.Combine(session, "sites"), "*", SearchOption.AllDirectories)
                 .Select(f => f.Substring(session.Length + 1).Replace('\\', '/')).OrderBy(f => f, StringComparer.Ordinal).ToList();
         }
-
-        private void DeleteReadme()
-        {
-            JObject team = Site("Team");
-            Documents(team).First(i => (string)i["name"] == "readme.txt")["deleted"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            SaveSite("Team", team);
-        }
-
-        private static bool IsLive(JToken item)
-        {
-            return item["deleted"] == null || item["deleted"].Type == JTokenType.Null;
-        }
-
-        private static JArray Documents(JObject site)
-        {
-            return (JArray)site["rootWeb"]["lists"].First(l => (string)l["title"] == "Documents")["items"];
-        }
     }
 }

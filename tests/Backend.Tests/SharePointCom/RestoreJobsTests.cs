@@ -164,22 +164,5 @@ namespace Backend.Tests.SharePointCom
                 Sites(SiteWith(TeamUrl, null), SiteWith(ProjectUrl, null)), false, new SharePointObjectCollection(), "PUBLIC"));
             return session;
         }
-
-        private void DeleteReadme()
-        {
-            JObject team = Site("Team");
-            Documents(team).First(i => (string)i["name"] == "readme.txt")["deleted"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            SaveSite("Team", team);
-        }
-
-        private static bool IsLive(JToken item)
-        {
-            return item["deleted"] == null || item["deleted"].Type == JTokenType.Null;
-        }
-
-        private static JArray Documents(JObject site)
-        {
-            return (JArray)site["rootWeb"]["lists"].First(l => (string)l["title"] == "Documents")["items"];
-        }
     }
 }

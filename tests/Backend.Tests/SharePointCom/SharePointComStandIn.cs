@@ -33,9 +33,9 @@ namespace Backend.Tests.SharePointCom
         protected SharePointComStandIn()
         {
             Root = Path.Combine(Path.GetTempPath(), "sp-com-tests-" + Guid.NewGuid().ToString("N"));
-            string source = Path.Combine(RepoFolder(), "stubs", "standin");
-            CopyFolder(Path.Combine(source, "sharepoint"), Path.Combine(Root, "sharepoint"));
-            CopyFolder(Path.Combine(source, "modules", "AzureAD"), Path.Combine(Root, "modules", "AzureAD"));
+            string source = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin");
+            StandInFolders.CopyFolder(Path.Combine(source, "sharepoint"), Path.Combine(Root, "sharepoint"));
+            StandInFolders.CopyFolder(Path.Combine(source, "modules", "AzureAD"), Path.Combine(Root, "modules", "AzureAD"));
             File.Copy(Path.Combine(source, "tenant.json"), Path.Combine(Root, "tenant.json"));
             Directory.CreateDirectory(Work);
             Environment.SetEnvironmentVariable("O365_STANDIN_ROOT", Root);
@@ -73,7 +73,7 @@ namespace Backend.Tests.SharePointCom
         /// <summary>Adds a stand-in PowerShell module of the sample tenant to the copy.</summary>
         protected void CopyModule(string module)
         {
-            CopyFolder(Path.Combine(RepoFolder(), "stubs", "standin", "modules", module), Path.Combine(Root, "modules", module));
+            StandInFolders.CopyFolder(Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin", "modules", module), Path.Combine(Root, "modules", module));
         }
 
         /// <summary>The file of a site collection in the stand-in tenant.</summary>
@@ -85,6 +85,24 @@ namespace Backend.Tests.SharePointCom
         protected void SaveSite(string name, JObject site)
         {
             File.WriteAllText(Path.Combine(Root, "sharepoint", name + ".json"), site.ToString());
+        }
+
+        /// <summary>Deletes readme.txt of the Team site's Documents (to the recycle bin).</summary>
+        protected void DeleteReadme()
+        {
+            JObject team = Site("Team");
+            Documents(team).First(i => (string)i["name"] == "readme.txt")["deleted"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            SaveSite("Team", team);
+        }
+
+        protected static bool IsLive(JToken item)
+        {
+            return item["deleted"] == null || item["deleted"].Type == JTokenType.Null;
+        }
+
+        protected static JArray Documents(JObject site)
+        {
+            return (JArray)site["rootWeb"]["lists"].First(l => (string)l["title"] == "Documents")["items"];
         }
 
         /// <summary>The site's tree for a backup: BeginBrowseForBackup, BrowseChildrenForBackup on every site, EndBrowseForBackup.</summary>
@@ -184,28 +202,6 @@ namespace Backend.Tests.SharePointCom
         private static void Assert0(int result)
         {
             Xunit.Assert.Equal(0, result);
-        }
-
-        private static void CopyFolder(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-            }
-            foreach (string folder in Directory.GetDirectories(source))
-            {
-                CopyFolder(folder, Path.Combine(target, Path.GetFileName(folder)));
-            }
-        }
-
-        private static string RepoFolder()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
-            }
-            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
 
         /// <summary>An observer of the agent that keeps each message it is told.</summary>

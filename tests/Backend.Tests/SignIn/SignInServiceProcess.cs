@@ -29,7 +29,7 @@ namespace Backend.Tests.SignIn
                     Start();
                 }
             }
-            CertificateFile = Path.Combine(RepoFolder(), "stubs", "standin", "sample-app.pfx");
+            CertificateFile = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin", "sample-app.pfx");
         }
 
         /// <summary>The sample application's certificate with its private key (stubs/standin/sample-app.pfx).</summary>
@@ -44,7 +44,7 @@ namespace Backend.Tests.SignIn
 
         private static void Start()
         {
-            string program = new[] { "Debug", "Release" }.Select(c => Path.Combine(RepoFolder(), "stubs", "SignInService", "bin", c, "SignInService.dll")).First(File.Exists);
+            string program = new[] { "Debug", "Release" }.Select(c => Path.Combine(StandInFolders.RepoFolder(), "stubs", "SignInService", "bin", c, "SignInService.dll")).First(File.Exists);
             var start = new ProcessStartInfo("dotnet", string.Format("\"{0}\" --port 0 --root \"{1}\" --parent {2}", program, RootLink, Process.GetCurrentProcess().Id))
             {
                 UseShellExecute = false,
@@ -76,15 +76,6 @@ namespace Backend.Tests.SignIn
             {
                 process.WaitForExit();
             }
-        }
-
-        private static string RepoFolder()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
-            }
-            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
     }
 }

@@ -21,12 +21,12 @@ namespace Backend.Tests.ToolEx
         public ToolExStandIn()
         {
             Root = ProgramRunner.NewTempFolder();
-            string source = Path.Combine(RepoFolder(), "stubs", "standin");
+            string source = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin");
             File.Copy(Path.Combine(source, "tenant.json"), TenantFile);
             File.Copy(Path.Combine(source, "sample-app.pfx"), CertificateFile);
             foreach (string module in new[] { "AzureAD", "ExchangeOnlineManagement", "PowerShellGet" })
             {
-                CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Root, "modules", module));
+                StandInFolders.CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Root, "modules", module));
             }
         }
 
@@ -65,7 +65,7 @@ namespace Backend.Tests.ToolEx
             string folder = Path.Combine(Root, "without-" + module);
             foreach (string dir in Directory.GetDirectories(Path.Combine(Root, "modules")).Where(d => Path.GetFileName(d) != module))
             {
-                CopyFolder(dir, Path.Combine(folder, Path.GetFileName(dir)));
+                StandInFolders.CopyFolder(dir, Path.Combine(folder, Path.GetFileName(dir)));
             }
             return folder;
         }
@@ -85,22 +85,6 @@ namespace Backend.Tests.ToolEx
             {
                 store.Close();
             }
-        }
-
-        private static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
-        }
-
-        private static string RepoFolder()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
-            }
-            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
 
         public void Dispose()

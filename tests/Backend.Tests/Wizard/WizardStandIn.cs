@@ -46,16 +46,16 @@ namespace Backend.Tests.Wizard
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
             }
             Root = Path.Combine(Path.GetTempPath(), "wizard-tests-" + Guid.NewGuid().ToString("N"));
-            string source = Path.Combine(RepoFolder(), "stubs", "standin");
+            string source = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin");
             Directory.CreateDirectory(Root);
             File.Copy(Path.Combine(source, "tenant.json"), TenantFile);
-            CopyFolder(Path.Combine(source, "modules"), Path.Combine(Root, "modules"));
+            StandInFolders.CopyFolder(Path.Combine(source, "modules"), Path.Combine(Root, "modules"));
             foreach (string module in new[] { "PowerShellGet", "AzureAD" })
             {
-                CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Installed, module));
+                StandInFolders.CopyFolder(Path.Combine(source, "modules", module), Path.Combine(Installed, module));
             }
             string exchange = Path.Combine(Installed, "ExchangeOnlineManagement", "2.0.3");
-            CopyFolder(Path.Combine(source, "modules", "ExchangeOnlineManagement"), exchange);
+            StandInFolders.CopyFolder(Path.Combine(source, "modules", "ExchangeOnlineManagement"), exchange);
             string manifest = Path.Combine(exchange, "ExchangeOnlineManagement.psd1");
             File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("'2.0.5'", "'2.0.3'"));
 
@@ -87,7 +87,7 @@ namespace Backend.Tests.Wizard
         public string Root { get; }
 
         /// <summary>The sample tenant's application certificate (stubs/standin/sample-app.pfx) and its password.</summary>
-        public string SampleCertificate => Path.Combine(RepoFolder(), "stubs", "standin", "sample-app.pfx");
+        public string SampleCertificate => Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin", "sample-app.pfx");
 
         public const string SampleCertificatePassword = "SampleApp#2024";
 
@@ -123,22 +123,6 @@ namespace Backend.Tests.Wizard
         }
 
         private static string Beside(string fileName) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
-
-        private static void CopyFolder(string from, string to)
-        {
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
-        }
-
-        private static string RepoFolder()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
-            }
-            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
-        }
 
         public void Dispose()
         {

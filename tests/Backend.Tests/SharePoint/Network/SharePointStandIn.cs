@@ -28,10 +28,10 @@ namespace Backend.Tests.SharePoint.Network
         protected SharePointStandIn()
         {
             Root = Path.Combine(Path.GetTempPath(), "sp-network-tests-" + Guid.NewGuid().ToString("N"));
-            string source = Path.Combine(RepoFolder(), "stubs", "standin");
+            string source = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin");
             Directory.CreateDirectory(Root);
             File.Copy(Path.Combine(source, "tenant.json"), Path.Combine(Root, "tenant.json"));
-            CopyFolder(Path.Combine(source, "sharepoint"), Path.Combine(Root, "sharepoint"));
+            StandInFolders.CopyFolder(Path.Combine(source, "sharepoint"), Path.Combine(Root, "sharepoint"));
             Environment.SetEnvironmentVariable("O365_STANDIN_ROOT", Root);
 
             InitDisposeStaticObject.DisposeObject();
@@ -85,28 +85,6 @@ namespace Backend.Tests.SharePoint.Network
             return NetworkServiceFactory.NewArcListServiceForBackupClientdata(TeamUrl)
                 .LoadListItems(TeamUrl, web, list, SelectType.DirectSelect, (items, parentWeb, parentList, selectType, offset, count) => new List<IArcListItem>(0))
                 .Cast<IArcListItemEx>().OrderBy(m => m.Id).ToList();
-        }
-
-        private static void CopyFolder(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-            }
-            foreach (string folder in Directory.GetDirectories(source))
-            {
-                CopyFolder(folder, Path.Combine(target, Path.GetFileName(folder)));
-            }
-        }
-
-        private static string RepoFolder()
-        {
-            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                if (File.Exists(Path.Combine(dir.FullName, "stubs", "standin", "tenant.json"))) return dir.FullName;
-            }
-            throw new DirectoryNotFoundException("stubs/standin not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
     }
 }
