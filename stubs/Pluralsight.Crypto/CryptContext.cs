@@ -40,7 +40,14 @@ namespace Pluralsight.Crypto
         {
             if (!_opened) throw new InvalidOperationException("The context is not open.");
             var flags = properties.IsPrivateKeyExportable ? CspProviderFlags.NoFlags : CspProviderFlags.UseNonExportableKey;
-            var key = new RSACryptoServiceProvider(properties.KeyBitLength, new CspParameters { Flags = flags });
+            // Mono drops the private key that it attaches to a certificate when one of the key's numbers starts with a
+            // zero byte (about one key in fifty): such a key is made again
+            RSACryptoServiceProvider key;
+            do
+            {
+                key = new RSACryptoServiceProvider(properties.KeyBitLength, new CspParameters { Flags = flags });
+            }
+            while (StartsWithZero(key.ExportParameters(true)));
             RSAParameters publicKey = key.ExportParameters(false);
             var serial = new byte[8];
             using (var random = RandomNumberGenerator.Create()) random.GetBytes(serial);
@@ -66,6 +73,11 @@ namespace Pluralsight.Crypto
         public void Dispose()
         {
             _opened = false;
+        }
+
+        private static bool StartsWithZero(RSAParameters key)
+        {
+            return new[] { key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ }.Any(n => n[0] == 0);
         }
 
         private static byte[] Der(byte tag, params byte[][] contents)
