@@ -272,19 +272,20 @@ namespace Pellara.Office365.Exchange.DataProtect.Interface.Restore
         /// <returns>false when the item is in the mailbox already and is kept.</returns>
         private bool RestoreItem(ExchangeService service, IItemDataSync item, FolderId targetFolder)
         {
-            var importItem = (IImportItem)item;
-            byte[] content = ReadItemData(importItem);
+            Item existing = null;
             if (_restoreToPosition.RestoreLocationType == RestoreLocationType.Original && !string.IsNullOrEmpty(item.ItemId))
             {
-                Item existing = BindExistingItem(service, item.ItemId);
-                if (existing != null)
+                existing = BindExistingItem(service, item.ItemId);
+                if (existing != null && _restoreToPosition.ExistItemOperation == RestoreOperationForExistItem.Skip)
                 {
-                    if (_restoreToPosition.ExistItemOperation == RestoreOperationForExistItem.Skip)
-                    {
-                        return false;
-                    }
-                    existing.Delete(DeleteMode.HardDelete);
+                    return false;
                 }
+            }
+            // read before the existing item is deleted: an item whose data cannot be read stays as it is
+            byte[] content = ReadItemData((IImportItem)item);
+            if (existing != null)
+            {
+                existing.Delete(DeleteMode.HardDelete);
             }
             var message = new EmailMessage(service) { MimeContent = new MimeContent("utf-8", content), ItemClass = item.ItemClass };
             message.Save(targetFolder);
