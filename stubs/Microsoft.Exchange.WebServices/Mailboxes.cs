@@ -70,7 +70,11 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The mailbox a request of the service reaches (signed in, impersonation allowed).</summary>
         public static StandInMailbox Open(ExchangeService service)
         {
-            JObject tenant = JObject.Parse(File.ReadAllText(Path.Combine(Root, "tenant.json")));
+            return Open(service, ReadTenant());
+        }
+
+        private static StandInMailbox Open(ExchangeService service, JObject tenant)
+        {
             JObject user = SignIn(service, tenant);
             string target = service.ImpersonatedUserId != null ? service.ImpersonatedUserId.Id : user == null ? null : (string)user["userPrincipalName"];
             JObject mailbox = FindMailbox(tenant, target);
@@ -89,9 +93,9 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The public folders: the tenant's first public folder mailbox, for a signed-in request.</summary>
         public static StandInMailbox OpenPublicFolders(ExchangeService service)
         {
-            Open(service);
-            JObject tenant = JObject.Parse(File.ReadAllText(Path.Combine(Root, "tenant.json")));
-            JObject mailbox = tenant["mailboxes"].Children<JObject>().FirstOrDefault(m => (string)m["type"] == "PublicFolderMailbox");
+            JObject tenant = ReadTenant();
+            Open(service, tenant);
+            JObject mailbox = FindPublicFolderMailbox(tenant);
             if (mailbox == null)
             {
                 throw new ServiceResponseException(new ServiceResponse(ServiceError.ErrorFolderNotFound, "The organization has no public folders."));
@@ -102,16 +106,11 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>The mailbox of the request, or the public folders, whichever holds the folder or item of the id.</summary>
         public static StandInMailbox OpenHolding(ExchangeService service, string id, ServiceError notFound)
         {
-            StandInMailbox mailbox = Open(service);
+            JObject tenant = ReadTenant();
+            StandInMailbox mailbox = Open(service, tenant);
             if (mailbox.Holds(id)) return mailbox;
-            try
-            {
-                StandInMailbox publicFolders = OpenPublicFolders(service);
-                if (publicFolders.Holds(id)) return publicFolders;
-            }
-            catch (ServiceResponseException)
-            {
-            }
+            JObject publicFolders = FindPublicFolderMailbox(tenant);
+            if (publicFolders != null && (mailbox = Load(publicFolders)).Holds(id)) return mailbox;
             throw new ServiceResponseException(new ServiceResponse(notFound, notFound == ServiceError.ErrorItemNotFound
                 ? "The specified object was not found in the store." : "The specified folder could not be found in the store."));
         }
@@ -175,6 +174,16 @@ namespace Microsoft.Exchange.WebServices.Data
             return tenant["mailboxes"].Children<JObject>().FirstOrDefault(m =>
                 string.Equals((string)m["address"], address, StringComparison.OrdinalIgnoreCase)
                 || string.Equals((string)m["userPrincipalName"], address, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static JObject ReadTenant()
+        {
+            return JObject.Parse(File.ReadAllText(Path.Combine(Root, "tenant.json")));
+        }
+
+        private static JObject FindPublicFolderMailbox(JObject tenant)
+        {
+            return tenant["mailboxes"].Children<JObject>().FirstOrDefault(m => (string)m["type"] == "PublicFolderMailbox");
         }
 
         private static StandInMailbox Load(JObject mailbox)
