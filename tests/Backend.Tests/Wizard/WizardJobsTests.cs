@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using Backend.Tests.SignIn;
 using Newtonsoft.Json.Linq;
 using WizardLayout;
 using Xunit;
@@ -177,7 +178,7 @@ namespace Backend.Tests.Wizard
         {
             string pfx = standIn.SampleCertificate;
             string cer = Path.Combine(standIn.Root, "sample-app.cer");
-            var certificate = new X509Certificate2(pfx, WizardStandIn.SampleCertificatePassword);
+            var certificate = new X509Certificate2(pfx, SignInServiceProcess.CertificatePassword);
             File.WriteAllBytes(cer, certificate.Export(X509ContentType.Cert));
             string missing = Path.Combine(standIn.Root, "missing.pfx");
             using (var wizard = new WizardWindow())
@@ -195,7 +196,7 @@ namespace Backend.Tests.Wizard
                 wizard.Type("textBox1", pfx);
                 wizard.Click("nextButton");
                 Assert.Equal(new[] { Text("Error_incorrectpassword") }, wizard.TakeMessages());
-                wizard.Type("textBox3", WizardStandIn.SampleCertificatePassword);
+                wizard.Type("textBox3", SignInServiceProcess.CertificatePassword);
                 wizard.Click("nextButton");
                 Assert.Empty(wizard.TakeMessages());
                 Assert.Same(FrmObjects.f5, wizard.Page);
@@ -210,7 +211,7 @@ namespace Backend.Tests.Wizard
                 wizard.Click("nextButton");
                 Assert.Equal(certificate.Thumbprint, (string)RegisteredApplication(wizard)["certificates"].Single()["thumbprint"]);
             }
-            AssertPasswordStored(WizardStandIn.SampleCertificatePassword);
+            AssertPasswordStored(SignInServiceProcess.CertificatePassword);
         }
     }
 }

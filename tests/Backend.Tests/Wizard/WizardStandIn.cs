@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Backend.Tests.Programs;
 using Microsoft.Win32;
 using WizardLayout;
 using Xunit;
@@ -45,9 +46,8 @@ namespace Backend.Tests.Wizard
                 xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
             }
-            Root = Path.Combine(Path.GetTempPath(), "wizard-tests-" + Guid.NewGuid().ToString("N"));
+            Root = ProgramRunner.NewTempFolder();
             string source = Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin");
-            Directory.CreateDirectory(Root);
             File.Copy(Path.Combine(source, "tenant.json"), TenantFile);
             StandInFolders.CopyFolder(Path.Combine(source, "modules"), Path.Combine(Root, "modules"));
             foreach (string module in new[] { "PowerShellGet", "AzureAD" })
@@ -86,10 +86,8 @@ namespace Backend.Tests.Wizard
 
         public string Root { get; }
 
-        /// <summary>The sample tenant's application certificate (stubs/standin/sample-app.pfx) and its password.</summary>
+        /// <summary>The sample tenant's application certificate (stubs/standin/sample-app.pfx, password SignInServiceProcess.CertificatePassword).</summary>
         public string SampleCertificate => Path.Combine(StandInFolders.RepoFolder(), "stubs", "standin", "sample-app.pfx");
-
-        public const string SampleCertificatePassword = "SampleApp#2024";
 
         public string Installed => Path.Combine(Root, "installed");
 
