@@ -22,7 +22,8 @@
 //   "call":n and wait for {"reply":n,"value":..} or {"reply":n,"error":"message"}.
 // Values: null, strings and booleans as themselves, everything else as {"$t":tag,...}: i1 u1 i2 u2 i4 u4 i8
 // u8 f4 f8 dec char dt dto ts guid ver uri bytes (scalars in "v"), ss (SecureString, "v"), cred ("u","p"),
-// x509 (certificate bytes), list ("kind" array|list|arraylist|other, "elem", "items", "s"), dict ("items"
+// x509 (certificate bytes), list ("kind" array|list|arraylist|other, or deserialized for a collection that
+// came through PowerShell's serializer, "elem", "items", "s"), dict ("items"
 // as [key,value] pairs), obj ("types", "s" = ToString(), "props" as [name,value] pairs) and err (an
 // ErrorRecord: "s", "fqid", "cat", "exc"). Exceptions: {"types":[most derived first],"msg","inner","err"}.
 // Enums travel as their names. Messages say what Windows PowerShell 5.1 says where PowerShell 7 words it
@@ -450,8 +451,10 @@ process {
 
         public static JToken Encode(object value, int depth)
         {
+            PSObject deserialized = null;
             if (value is PSObject pso)
             {
+                if (pso.TypeNames.Count > 0 && pso.TypeNames[0].StartsWith("Deserialized.", StringComparison.Ordinal)) deserialized = pso;
                 object baseObject = pso.BaseObject;
                 if (baseObject is PSCustomObject) return EncodeObject(pso, depth);
                 value = baseObject;
@@ -497,7 +500,8 @@ process {
             if (value is IEnumerable enumerable)
             {
                 Type type = value.GetType();
-                string kind = type.IsArray ? "array"
+                string kind = deserialized != null ? "deserialized"
+                    : type.IsArray ? "array"
                     : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? "list"
                     : value is ArrayList ? "arraylist" : "other";
                 Type element = type.IsArray ? type.GetElementType()
@@ -508,7 +512,7 @@ process {
                     if (items.Count >= MaxItems) break;
                     items.Add(Encode(item, depth + 1));
                 }
-                return new JObject { ["$t"] = "list", ["kind"] = kind, ["elem"] = element?.FullName, ["items"] = items, ["s"] = SafeToString(value) };
+                return new JObject { ["$t"] = "list", ["kind"] = kind, ["elem"] = element?.FullName, ["items"] = items, ["s"] = SafeToString(deserialized ?? value) };
             }
             return EncodeObject(PSObject.AsPSObject(value), depth);
         }

@@ -5,8 +5,9 @@
 //   SecureString, PSCredential and certificates too; enums as their names;
 // - objects as PSObjects with their properties (nested objects likewise), hashtables as Hashtables;
 // - collections in a local runspace as T[] / List<T> when the element type is known here (else object[],
-//   List<object> or ArrayList); in a remote (WSMan) runspace as a PSObject over an ArrayList, which is what
-//   Windows PowerShell's deserializer gives;
+//   List<object> or ArrayList); in a remote (WSMan) runspace, and where the host's PowerShell deserialized
+//   it (what a module's remote session returns), as a PSObject over an ArrayList, which is what Windows
+//   PowerShell's deserializer gives;
 // - exceptions as the nearest stand-in type in their type chain (Errors.cs), else the nearest .NET
 //   Framework type, else Exception; in a remote runspace the terminating error is a RemoteException.
 using System.Collections;
@@ -208,8 +209,8 @@ namespace System.Management.Automation
         private static object DecodeList(JObject o, bool remote)
         {
             List<object> items = ((JArray)o["items"]).Select(t => Decode(t, remote)).ToList();
-            if (remote) return new PSObject(new ArrayList(items), o.Value<string>("s"));
             string kind = o.Value<string>("kind");
+            if (remote || kind == "deserialized") return new PSObject(new ArrayList(items), o.Value<string>("s"));
             Type element = ElementType(o.Value<string>("elem"), items);
             if (kind == "array")
             {

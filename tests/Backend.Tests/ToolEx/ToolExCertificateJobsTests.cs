@@ -111,6 +111,7 @@ namespace Backend.Tests.ToolEx
         [Theory]
         [InlineData("", "aaron@contoso.com admin@contoso.com alice@contoso.com boardroom@contoso.com bob@contoso.com info@contoso.com projector@contoso.com")]
         [InlineData("-IncludeMailType:MS365,SECURITY", "engineering sales")]
+        [InlineData("-IncludePublicFolder:1", "aaron@contoso.com admin@contoso.com alice@contoso.com boardroom@contoso.com bob@contoso.com info@contoso.com pfmailbox1@contoso.onmicrosoft.com projector@contoso.com sales@contoso.com")]
         [InlineData("-Selected:{0}null.txt -ExcludeShareMailbox:1", "aaron@contoso.com admin@contoso.com alice@contoso.com bob@contoso.com")]
         [InlineData("-Selected:{0}selected.txt", "boardroom@contoso.com bob@contoso.com")]
         [InlineData("-NodeType:2", "")]

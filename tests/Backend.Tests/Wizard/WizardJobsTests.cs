@@ -169,6 +169,10 @@ namespace Backend.Tests.Wizard
                 Assert.True(certificate.HasPrivateKey);
                 Assert.Equal(certificate.Thumbprint, (string)RegisteredApplication(wizard)["certificates"].Single()["thumbprint"]);
                 Assert.True(File.Exists(Path.Combine(standIn.CertificateFolder("Console"), "contoso.onmicrosoft.com.pfx")));
+                foreach (string part in new[] { "Engine", "Console" })
+                {
+                    Assert.Equal(certificate.RawData, File.ReadAllBytes(Path.Combine(standIn.CertificateFolder(part), "contoso.onmicrosoft.com.cer")));
+                }
             }
             AssertPasswordStored("Cert#2024");
         }

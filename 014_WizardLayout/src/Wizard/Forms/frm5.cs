@@ -39,9 +39,10 @@ namespace WizardLayout
             Frm5Global.isClicked = GlobalParent.mAuth.ExecuteCommandForAutoCreate(command) == 0;
             if (Frm5Global.isClicked && Frm1Global.CreateCert)
             {
-                // The script leaves the new certificate beside itself, named after the tenant of the account that signed in.
+                // The script leaves the new certificate (.pfx and .cer) beside itself, named after the tenant of the account that signed in.
                 string tenant = GlobalModernAuth.UserName.Substring(GlobalModernAuth.UserName.IndexOf('@') + 1);
                 GlobalParent.mAuth.setCertificatepath(Path.Combine(Directory.GetCurrentDirectory(), tenant + ".pfx"));
+                GlobalParent.mAuth.setCertificatepath(Path.Combine(Directory.GetCurrentDirectory(), tenant + ".cer"));
             }
         }
     }

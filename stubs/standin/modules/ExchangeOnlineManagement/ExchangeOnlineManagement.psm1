@@ -543,6 +543,12 @@ function Select-ResultSize($Cmdlet, $Items, $ResultSize) {
     return $all
 }
 
+# What a service cmdlet writes comes back as from Exchange Online's remote session: through PowerShell's serializer,
+# so that a collection (EmailAddresses, FolderPath, ...) arrives as a deserialized ArrayList.
+function ConvertTo-RemoteOutput {
+    process { [System.Management.Automation.PSSerializer]::Deserialize([System.Management.Automation.PSSerializer]::Serialize($_)) }
+}
+
 function Format-ByteQuantifiedSize([long]$Bytes) {
     $invariant = [System.Globalization.CultureInfo]::InvariantCulture
     $units = 'B', 'KB', 'MB', 'GB', 'TB'
@@ -683,7 +689,7 @@ function Get-Mailbox {
         if ($Anr) { $found = @($found | Where-Object { $_.Name -like "$Anr*" -or $_.DisplayName -like "$Anr*" -or $_.PrimarySmtpAddress -like "$Anr*" }) }
         $found = @(Select-Filtered $PSCmdlet $found $Filter)
         if ($id -and $found.Count -eq 0) { Write-ObjectNotFound $PSCmdlet $id; return }
-        Select-ResultSize $PSCmdlet $found $ResultSize
+        Select-ResultSize $PSCmdlet $found $ResultSize | ConvertTo-RemoteOutput
     }
 }
 
@@ -723,7 +729,7 @@ function Get-MailboxStatistics {
             MailboxTypeDetail     = $exo.RecipientTypeDetails
             IsArchiveMailbox      = [bool]$Archive
             LastLogonTime         = $null
-        }
+        } | ConvertTo-RemoteOutput
     }
 }
 
@@ -743,7 +749,7 @@ function Get-User {
         $found = @(Get-ExoUsers $tenant | Where-Object { (-not $RecipientTypeDetails -or $_.RecipientTypeDetails -in $RecipientTypeDetails) -and (Test-Identity $_ $id) })
         $found = @(Select-Filtered $PSCmdlet $found $Filter)
         if ($id -and $found.Count -eq 0) { Write-ObjectNotFound $PSCmdlet $id; return }
-        Select-ResultSize $PSCmdlet $found $ResultSize
+        Select-ResultSize $PSCmdlet $found $ResultSize | ConvertTo-RemoteOutput
     }
 }
 
@@ -767,7 +773,7 @@ function Get-Recipient {
                 (-not $RecipientType -or $_.RecipientType -in $RecipientType) -and (Test-Identity $_ $id) })
         $found = @(Select-Filtered $PSCmdlet $found $Filter)
         if ($id -and $found.Count -eq 0) { Write-ObjectNotFound $PSCmdlet $id; return }
-        Select-ResultSize $PSCmdlet $found $ResultSize
+        Select-ResultSize $PSCmdlet $found $ResultSize | ConvertTo-RemoteOutput
     }
 }
 
@@ -813,7 +819,7 @@ function New-Mailbox {
     $tenant.users = [object[]](@($tenant.users) + $user)
     $tenant.mailboxes = [object[]](@($tenant.mailboxes) + $mailbox)
     Save-Tenant $tenant
-    ConvertTo-ExoMailbox $tenant $mailbox
+    ConvertTo-ExoMailbox $tenant $mailbox | ConvertTo-RemoteOutput
 }
 
 #endregion
@@ -863,7 +869,7 @@ function Get-PublicFolder {
         if (-not $holder) { Write-ObjectNotFound $PSCmdlet $id; return }
         if ($ResidentFolders) { $folders = @($folders | Where-Object { $_.ContentMailboxGuid -eq [guid]$holder.guid }) }
     }
-    Select-ResultSize $PSCmdlet $folders $ResultSize
+    Select-ResultSize $PSCmdlet $folders $ResultSize | ConvertTo-RemoteOutput
 }
 
 #endregion
@@ -898,7 +904,7 @@ function Get-UnifiedGroupLinks {
             if ($member -and $member.RecipientType -ne 'MailUniversalSecurityGroup' -and $member.RecipientType -ne 'MailUniversalDistributionGroup') { $links += $member }
         }
     }
-    Select-ResultSize $PSCmdlet $links $ResultSize
+    Select-ResultSize $PSCmdlet $links $ResultSize | ConvertTo-RemoteOutput
 }
 
 function Get-DistributionGroup {
@@ -918,7 +924,7 @@ function Get-DistributionGroup {
                 Where-Object { (-not $RecipientTypeDetails -or $_.RecipientTypeDetails -in $RecipientTypeDetails) -and (Test-Identity $_ $id) })
         $found = @(Select-Filtered $PSCmdlet $found $Filter)
         if ($id -and $found.Count -eq 0) { Write-ObjectNotFound $PSCmdlet $id; return }
-        Select-ResultSize $PSCmdlet $found $ResultSize
+        Select-ResultSize $PSCmdlet $found $ResultSize | ConvertTo-RemoteOutput
     }
 }
 
@@ -935,7 +941,7 @@ function Get-DistributionGroupMember {
         $group = Find-Group $tenant $id { param($g) Test-DistributionGroup $g }
         if (-not $group) { Write-ObjectNotFound $PSCmdlet $id; return }
         $members = @(foreach ($memberId in @($group.members)) { ConvertTo-ExoMember $tenant $memberId })
-        Select-ResultSize $PSCmdlet @($members | Where-Object { $_ }) $ResultSize
+        Select-ResultSize $PSCmdlet @($members | Where-Object { $_ }) $ResultSize | ConvertTo-RemoteOutput
     }
 }
 
@@ -1001,7 +1007,7 @@ function Get-ManagementRoleAssignment {
             $object
         })
     if ($Identity -and $found.Count -eq 0) { Write-ObjectNotFound $PSCmdlet $Identity; return }
-    $found
+    $found | ConvertTo-RemoteOutput
 }
 
 function New-ManagementRoleAssignment {
@@ -1032,7 +1038,7 @@ function New-ManagementRoleAssignment {
     $assignment = [ordered]@{ name = $Name; role = $Role; user = $member.User.userPrincipalName }
     $tenant.roleAssignments = [object[]](@(@($tenant.roleAssignments) | Where-Object { $_ }) + $assignment)
     Save-Tenant $tenant
-    ConvertTo-RoleAssignment $tenant $assignment
+    ConvertTo-RoleAssignment $tenant $assignment | ConvertTo-RemoteOutput
 }
 
 function Get-RoleGroupMember {
@@ -1054,7 +1060,7 @@ function Get-RoleGroupMember {
                 $recipient
             }
         })
-    Select-ResultSize $PSCmdlet $members $ResultSize
+    Select-ResultSize $PSCmdlet $members $ResultSize | ConvertTo-RemoteOutput
 }
 
 function Add-RoleGroupMember {
