@@ -136,11 +136,8 @@ namespace SignInService
                 string certSync = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator)
                     .Select(p => Path.Combine(p, "cert-sync")).FirstOrDefault(File.Exists);
                 // cert-sync takes Mono's trusted authorities out and puts back those it is given, so while it runs the
-                // programs that use this stand-in trust nothing: it runs only when Mono (which keeps each authority it
-                // trusts as a PEM file in its user Trust folder) does not trust this one yet
-                string monoTrust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
-                string body = Convert.ToBase64String(Ca.RawData);
-                if (certSync == null || (Directory.Exists(monoTrust) && Directory.GetFiles(monoTrust).Any(f => string.Concat(File.ReadAllText(f).Where(c => !char.IsWhiteSpace(c))).Contains(body)))) return;
+                // programs that use this stand-in trust nothing: it runs only when Mono does not trust this one yet
+                if (certSync == null || MonoTrusts()) return;
                 var start = new ProcessStartInfo(certSync) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
                 start.ArgumentList.Add("--user");
                 start.ArgumentList.Add(Path.Combine(_folder, CaFile));
@@ -151,6 +148,15 @@ namespace SignInService
                     sync.WaitForExit();
                 }
             }
+        }
+
+        /// <summary>Whether Mono trusts the authority: it keeps each authority it trusts as a PEM file in its user Trust folder.</summary>
+        bool MonoTrusts()
+        {
+            string monoTrust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+            string body = Convert.ToBase64String(Ca.RawData);
+            return Directory.Exists(monoTrust)
+                && Directory.GetFiles(monoTrust).Any(f => string.Concat(File.ReadAllText(f).Where(c => !char.IsWhiteSpace(c))).Contains(body));
         }
 
         static FileStream LockFile(string path)

@@ -11,10 +11,11 @@
 //   "SignInService listening on 127.0.0.1:<port>". --root: the stand-in tenant's folder (else O365_STANDIN_ROOT, else
 //   a folder standin next to the program). --home: where the authority is kept (else SIGNIN_STANDIN_HOME, else the
 //   user's SignInStandIn folder under the local application data, so that the stand-ins of all checkouts on a machine
-//   share one authority: cert-sync drops from Mono's trust what the list it is given does not hold); at its first start the stand-in makes there, in authority/, its certificate authority, the TLS
-//   certificates of the two hosts and the key that signs tokens, and at every start it has Mono (cert-sync --user) and
-//   .NET (the CurrentUser Root store) trust the authority. It runs until it is stopped, or until the process named by
-//   --parent (the program that started it for its own use) has ended.
+//   share one authority: cert-sync drops from Mono's trust what the list it is given does not hold); at its first
+//   start the stand-in makes there, in authority/, its certificate authority, the TLS certificates of the two hosts
+//   and the key that signs tokens, and at every start it has Mono (cert-sync --user) and .NET (the CurrentUser Root
+//   store) trust the authority. It runs until it is stopped, or until the process named by --parent (the program that
+//   started it for its own use) has ended.
 using System;
 using System.Collections.Generic;
 using System.IO;
