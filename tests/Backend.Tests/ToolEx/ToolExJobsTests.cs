@@ -66,6 +66,23 @@ namespace Backend.Tests.ToolEx
         }
 
         [Fact]
+        public void GenerateCertificate_WithDataWithoutPassword_PutsThePfxInTheUserStore()
+        {
+            var certificate = new X509Certificate2(standIn.CertificateFile, SignInServiceProcess.CertificatePassword, X509KeyStorageFlags.Exportable);
+            string data = Convert.ToBase64String(certificate.Export(X509ContentType.Pkcs12, ""));
+            bool inStoreBefore = ToolExStandIn.FindInStore(certificate.Thumbprint).Count > 0;
+            try
+            {
+                Assert.Equal(0, standIn.Run("GenerateCertificate", "-CertificateData:" + data, out XElement result));
+                Assert.Equal(certificate.Thumbprint, (string)result.Element("Thumbprint"));
+            }
+            finally
+            {
+                if (!inStoreBefore) ToolExStandIn.FindInStore(certificate.Thumbprint, remove: true);
+            }
+        }
+
+        [Fact]
         public void CheckPrerequisites_SucceedsWithTheModules_AndFailsWithoutExchangeOnline()
         {
             Assert.Equal(0, standIn.Run("CheckPrerequisites", "", out XElement result));

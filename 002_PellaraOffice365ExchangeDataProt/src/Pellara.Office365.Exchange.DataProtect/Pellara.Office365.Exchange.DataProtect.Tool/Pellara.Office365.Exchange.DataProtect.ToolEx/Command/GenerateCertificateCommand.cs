@@ -31,7 +31,7 @@ namespace Pellara.Office365.Exchange.DataProtect.Tool.Command
             LogFactory.LogInstance.WriteInfo(String.Format("Args: Has CertificateData: {0}, Has CertificatePassword: {1} ", (CertificateData != null), (CertificatePassword != null)));
             if (CertificateData != null && !string.IsNullOrWhiteSpace(CertificateData.Value))
             {
-                EwsServiceExtension.CheckAndRegisterCertificate(CertificateData.Value, CertificatePassword.Value);
+                EwsServiceExtension.CheckAndRegisterCertificate(CertificateData.Value, CertificatePassword?.Value);
                 return RegisterCertificate();
             }
             else
@@ -94,7 +94,7 @@ namespace Pellara.Office365.Exchange.DataProtect.Tool.Command
         {
             try
             {
-                X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(CertificateData.Value), CertificatePassword.Value,
+                X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(CertificateData.Value), CertificatePassword?.Value,
                                                                                                 X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
                 string certName = certificate.Thumbprint;
@@ -125,7 +125,7 @@ namespace Pellara.Office365.Exchange.DataProtect.Tool.Command
                 }
 
                 
-                return new GenerateCertificateResult(certFile, CertificatePassword.Value, certName, Base64Cert, CertificateData.Value);
+                return new GenerateCertificateResult(certFile, CertificatePassword?.Value, certName, Base64Cert, CertificateData.Value);
             }
             catch (Exception e)
             {
