@@ -139,6 +139,11 @@ namespace System.Management.Automation
             lock (_items) _items.Add(item);
         }
 
+        public void Clear()
+        {
+            lock (_items) _items.Clear();
+        }
+
         public IEnumerator<T> GetEnumerator()
         {
             List<T> copy;

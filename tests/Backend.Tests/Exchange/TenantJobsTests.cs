@@ -113,8 +113,8 @@ namespace Backend.Tests.Exchange
             List<Mailbox> members = WithAzure(() => AzureGroupExtension.GetAllMembersFromGroupsSingleThread(
                 new List<string> { "product team", "info@contoso.com" }, out others));
 
-            // Product Team: Alice, and the group Engineering (Bob, Dave).
-            Assert.Equal(new[] { "Alice Wood", "Bob Kelly", "Dave Hill" }, members.Select(m => m.DisplayName).ToArray());
+            // Product Team: Alice, and the group Engineering (Bob; Dave has no mail address and is skipped).
+            Assert.Equal(new[] { "Alice Wood", "Bob Kelly" }, members.Select(m => m.DisplayName).ToArray());
             Assert.Equal(new[] { "info@contoso.com" }, others.ToArray());
         }
 

@@ -27,7 +27,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
         [ThreadStatic]
         private static AzureGroupExtension _instance = null;
         private bool _connect = false;
-        static GraphServiceClient graphClient;
+        GraphServiceClient graphClient;
         /// <summary>
         /// Sync object
         /// </summary>
@@ -274,6 +274,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
         {
             try
             {
+                _ps.Streams.Error.Clear();
                 var collection = _ps.Invoke();
                 return collection;
             }
@@ -525,6 +526,10 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             PowerShell powerShell = _ps;
             powerShell.AddScript(ScriptHelper.RestoreGroupIdScripts(Id));
             Collection<PSObject> powerShellResult = PSInvoke();
+            if (powerShell.Streams.Error != null && powerShell.Streams.Error.Count > 0)
+            {
+                throw GetException(powerShell.Streams.Error);
+            }
 
         }
 
@@ -852,7 +857,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                                     {
                                         newMailbox.GroupTypes = "SECURITY";
                                     }
-                                    else if ((newMailbox.MailEnabled == true) && (newMailbox.Security == false))
+                                    else if ((newMailbox.MailEnabled == true) && (newMailbox.Security == false) && !((groupInfo.Properties["GroupTypes"]?.Value as List<string>)?.Contains("Unified") ?? false))
                                     {
                                         newMailbox.GroupTypes = "Distribution";
                                     }
@@ -1181,7 +1186,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             Office365.Exchange.Data.Mail.Mailbox returnResult = new Office365.Exchange.Data.Mail.Mailbox(displayName, mailAddress);
             returnResult.Id = objId;
             returnResult.MailboxType = mailboxTypeStr;
-            if (!supportMailAddress && !mailEnabled && !objectTypeValid)
+            if ((!supportMailAddress && !mailEnabled) || !objectTypeValid)
             {
                 WriteWarning(string.Format("Group [{0}]'s member [{1}][{2}] not have a mail address, will skip.", groupId, displayName, objId));
                 return null;
