@@ -227,7 +227,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Ex
         public static ExceptionHandleData IsNeedRetry(this Exception e)
         {
             Exception siException;
-            var handleData = IsExceptionIsSpecificException(e, out siException);
+            var handleData = IsChildExceptionHandled(e, 0, RetryStatus.NeedRetry, out siException);
             if (handleData != null) return handleData;
             return ExceptionHandleData.NewNotHandled(RetryStatus.NeedRetry, e);
         }
