@@ -67,7 +67,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.ItemUtil
                 Console.WriteLine("text : " + text);
                 sb1.Append(text + "; ");
 
-                ae = ae.Remove(0, text.Length);
+                int linkIndex = ae.IndexOf(text, StringComparison.Ordinal);
+                if (linkIndex >= 0) ae = ae.Remove(linkIndex, text.Length);
                 Console.WriteLine("bMessage        " + ae);
             }
 
