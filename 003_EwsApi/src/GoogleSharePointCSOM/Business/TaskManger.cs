@@ -137,7 +137,7 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
             {
                 var sucess = false;
                 if (!_excutorTaskManager.IsAllTaskIsFinished(out sucess))
-                    if (!(_threadEnded && sucess))
+                    if (!(_threadEnded || sucess))
                         throw new InvalidOperationException("Internal error. Please check the log files under \\Engine\\Logs\\Office365.");
                 _terminateReason = ThreadTerminateReason.Close;
                 _quitAfterAllTaskFinished = true;
@@ -228,7 +228,10 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
                             break;
                         }
 
-                        _internalWaitingTaskFinished.Reset();
+                        if (noTasks)
+                            _internalWaitingTaskFinished.Set();
+                        else
+                            _internalWaitingTaskFinished.Reset();
                         _excutorTaskManager.RunTask();
                     }
                 }
@@ -333,7 +336,8 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
 
             internal void Terminate(ThreadTerminateReason terminateReason)
             {
-                _isTerminated = terminateReason;
+                if (terminateReason != ThreadTerminateReason.Normal)
+                    _isTerminated = terminateReason;
             }
 
             public ExecuteTask InsertTask(Action action, TaskType taskType, string taskName, TaskEvent finishedEvent)
