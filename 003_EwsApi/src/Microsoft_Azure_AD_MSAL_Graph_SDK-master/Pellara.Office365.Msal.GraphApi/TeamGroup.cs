@@ -58,7 +58,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             catch (Exception e)
             {
                 System.Console.WriteLine("Get all groups Failed {0}", e.StackTrace);
-
+                throw;
             }
 
             return allGroups;
@@ -112,7 +112,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             catch (Exception e)
             {
                 System.Console.WriteLine("Get all groups Failed {0}", e.StackTrace);
-
+                throw;
             }
 
 
