@@ -38,7 +38,7 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
             _certificatepassword = certificatepassword;
             _authtype = authtype;
             string[] parts = userName.Split(new char[] { '@' }, 2);
-            _tenantid = parts[1].ToString();
+            _tenantid = string.IsNullOrEmpty(tenantid) && parts.Length > 1 ? parts[1] : tenantid;
         }
 
 
