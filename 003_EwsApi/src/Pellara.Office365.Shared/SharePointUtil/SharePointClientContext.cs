@@ -20,6 +20,8 @@ namespace Pellara.Office365.SharePoint.Context
 
         public static Dictionary<string, string> AccessTokenList = null;
 
+        private static readonly object _accessTokenLock = new object();
+
         public static bool IsEqual(SharePointClientContext scontext, ClientRuntimeContext ccontext)
         {
             return false;
@@ -58,12 +60,14 @@ namespace Pellara.Office365.SharePoint.Context
             ClientContext.ExecutingWebRequest += (sender, e) =>
             {
                 e.WebRequestExecutor.WebRequest.UserAgent = CloudConfig.Instance.Office365Config.EwsSetting.UserAgent;
-                e.WebRequestExecutor.RequestHeaders["Authorization"] = "Bearer " + accessToken;
+                e.WebRequestExecutor.RequestHeaders["Authorization"] = "Bearer " + GetAccessToken(certificatePath, certificatePassword, clientId, tenantId, webFullUrl.Url);
             };
         }
 
         public static string GetAccessToken(string certificatePath, string certificatePassword, string clientId, string tenantId, string scopeUrl)
         {
+            lock (_accessTokenLock)
+            {
             if (AccessTokenList == null)
             {
                 AccessTokenList = new Dictionary<string, string>();
@@ -105,6 +109,7 @@ namespace Pellara.Office365.SharePoint.Context
             AccessTokenList[clientId + "_" + tokenKeyUrl + "_expiry"] = accessExpiry.ToString();
             if (LogFactory.LogInstance != null) LogFactory.LogInstance.WriteInfo($"New access token created at {DateTime.Now}");
             return accessToken;
+            }
         }
 
         public bool IsSuccess { get; private set; }
@@ -251,6 +256,7 @@ namespace Pellara.Office365.SharePoint.Context
                         if (retryCount++ > maxRetries)
                         {
                             if (!CloudConfig.Instance.ExceptionsList.Contains("429")) CloudConfig.Instance.ExceptionsList.Add("429");
+                            this.IsSuccess = false;
                             return;
                         }
                         continue;
