@@ -217,7 +217,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                 try
 
                 {
-                    Task tr = RestoreDeletedGroup(graphClient, groupObjectID);
+                    Task tr = graphClient.Directory.DeletedItems[groupObjectID].Restore().Request().PostAsync();
+                    tr.Wait();
                     isDeleted = true;
                 }
 
