@@ -204,6 +204,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
         {
             try
             {
+                _ps.Streams.Error.Clear();
                 var re = _ps.Invoke();
                 return re;
             }
@@ -297,7 +298,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             MailboxWithSecurity mailbox = new MailboxWithSecurity(displayName, mailAddress);
             mailbox.Id = id;
             mailbox.MailboxType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Group);
-            mailbox.GroupTypes = recipientType.Contains("SecurityEnabled") ? Office365GroupType.Security.ToString() : Office365GroupType.Distribution.ToString();
+            mailbox.GroupTypes = isSecurity ? Office365GroupType.Security.ToString() : Office365GroupType.Distribution.ToString();
             mailbox.Security = isSecurity;
             return mailbox;
         }
@@ -528,7 +529,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                         mailboxType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Mailbox);
                         mailEnabled = false;
                     }
-                    else if (v == "Group")
+                    else if (v == "Group" || v == "MailUniversalDistributionGroup" || v == "MailUniversalSecurityGroup")
                     {
                         mailboxType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Group);
                     }
@@ -659,19 +660,19 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
             if (groupTypes.Contains("DISTRIBUTION") && groupTypes.Contains("MAIL_ENABLED_SECURITY"))
             {
-                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup, MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup, MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
             else if (groupTypes.Contains("DISTRIBUTION"))
             {
-                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
             else if (groupTypes.Contains("MAIL_ENABLED_SECURITY"))
             {
-                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
             else
             {
-                sb.Append("$result = Get-DistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
 
             sb.Append("Disconnect-ExchangeOnline; \n");
@@ -690,19 +691,19 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
             if (groupTypes.Contains("DISTRIBUTION") && groupTypes.Contains("MAIL_ENABLED_SECURITY"))
             {
-                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup, MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup, MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
             else if (groupTypes.Contains("DISTRIBUTION"))
             {
-                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalDistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
             else if (groupTypes.Contains("MAIL_ENABLED_SECURITY"))
             {
-                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup -RecipientType MailUniversalSecurityGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
             else
             {
-                sb.Append("$result = Get-DistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n return $result; \n");
+                sb.Append("$result = Get-DistributionGroup | select DisplayName, Id, PrimarySmtpAddress, RecipientType, GroupType; \n");
             }
 
             sb.Append("Disconnect-ExchangeOnline; \n");
