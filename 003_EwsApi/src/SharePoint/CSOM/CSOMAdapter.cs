@@ -171,7 +171,7 @@ namespace Pellara.Office365.SharePoint.CSOM
         private void EnumerableSite(string user, string password, string siteUrl)
         {
             LogFactory.LogInstance.WriteLog(LogLevel.DEBUG,string.Format("start enumerable site [{0}]", siteUrl));
-            business.EnumSiteTemplate temp = new business.EnumSiteTemplate(_userName, _password);
+            business.EnumSiteTemplate temp = new business.EnumSiteTemplate(user, password);
             temp.IsLoadList = true;
             temp.FuncLoadWeb = (UriEx url) =>
             {
