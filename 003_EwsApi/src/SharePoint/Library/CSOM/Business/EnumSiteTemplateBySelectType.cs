@@ -108,6 +108,7 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
             catch (Exception e)
             {
                 LogFactory.LogInstance.WriteLog(LogLevel.Info, string.Format("Exception occured!!! Message:{0}", e.Message));
+                return;
             }
 
             LogFactory.LogInstance.WriteLog(LogLevel.Info, string.Format("[Site] loaded [{0}] [{1}].", site, parentWeb.Id));
@@ -170,7 +171,7 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
                 LogFactory.LogInstance.WriteLog(LogLevel.Info, string.Format("    [List] Start [{0}] [{1}] [{2}] [{3}] [{4}] in the site [{5}] [{6}].",
                         index, list.Id, list.RootFolder.Name, list.Title, list.BaseTemplate, web.Url, web.Id));
 
-                if (list.Hidden == false && (!IsExcludeHiddenItems))
+                if (list.Hidden == false)
                 {
                     SelectType listSelectType = SelectType.None;
                     if (FuncGetListSelectType != null) listSelectType = FuncGetListSelectType(web, list);
