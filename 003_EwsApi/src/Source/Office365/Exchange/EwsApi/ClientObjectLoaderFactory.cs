@@ -491,6 +491,7 @@ namespace Pellara.Office365.SharePoint.Context
                 {
                     context.ClientContext.Web.Lists.Include(ListPropertiesForTree);
                     localList = context.ClientContext.Web.Lists.GetById(list.Id);
+                    Loader<List>.LoadProperties<List>(context, localList, ListPropertiesForTree);
                     context.ExecuteQuery(false);
                 }
 
