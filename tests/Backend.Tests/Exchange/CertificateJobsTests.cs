@@ -112,6 +112,37 @@ namespace Backend.Tests.Exchange
         }
 
         [Fact]
+        public void ApiPermissionsAreAssignedWhenTheFirstIsThereAlready()
+        {
+            ChangeTenant(t =>
+            {
+                App(t)["consentGranted"] = false;
+                App(t)["servicePrincipal"]["appRoleAssignments"] = new JArray(new JObject
+                {
+                    ["id"] = Guid.NewGuid().ToString(), ["appRoleId"] = "678536fe-1083-478a-9c59-b99265e6b0d3", // SharePoint Sites.FullControl.All
+                    ["resourceId"] = "5e8f2a17-4c3b-4d6e-9f10-0000000000e2", ["createdDateTime"] = DateTime.UtcNow.ToString("o"),
+                });
+            });
+            try
+            {
+                CloudConfig.Instance.TenantName = EwsServiceExtension.GetTenantName(Admin, AppId, Certificate, Password);
+                string thumbprint = (string)App(standIn.Tenant)["certificates"][0]["thumbprint"];
+                EwsServiceExtension.AddApiPermissionsForOffice365(Admin, AppId, Certificate, Password, thumbprint, 1);
+
+                var granted = App(standIn.Tenant)["servicePrincipal"]["appRoleAssignments"].Select(a => (string)a["appRoleId"]).ToList();
+                Assert.Contains("741f803b-c850-494e-b5df-cde7c675a1ca", granted); // SharePoint User.ReadWrite.All
+            }
+            finally
+            {
+                ChangeTenant(t =>
+                {
+                    App(t)["consentGranted"] = true;
+                    App(t)["servicePrincipal"]["appRoleAssignments"] = new JArray();
+                });
+            }
+        }
+
+        [Fact]
         public void ExchangeAccessRolesAreCheckedAndAddedWithTheExchangeOnlineCertificateSignIn()
         {
             EwsServiceExtension.CheckOffice365Prerequisites(false, true);

@@ -521,6 +521,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 {
                     throw rex;
                 }
+                throw;
             }
             return ps.Runspace;
         }
@@ -1630,6 +1631,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 }
                 else
                 {
+                    LogFactory.LogInstance.WriteInfo("Adding the certificate");
+                    certificateStore.Add(certificate);
                     certificateStore.Close();
                 }
 
@@ -2621,9 +2624,9 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     {
                         if (impresult[0].ToString() == "0")
                         {
-                            checkresult = checkresult;
+                            checkresult = false;
 
-                           Pellara.Office365.Log.LogFactory.LogInstance.WriteLog(LogLevel.Verbose, string.Format("impersonatedrole is assigned , {0}", impersonatedRole));
+                           Pellara.Office365.Log.LogFactory.LogInstance.WriteLog(LogLevel.Verbose, string.Format("impersonatedrole is not assigned , {0}", impersonatedRole));
                         }
                     }
                     runspace.Close();
@@ -2814,7 +2817,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                                 Task<string> output2 = response.Content.ReadAsStringAsync();
                                 if (output2.Result.Contains("Permission being assigned already exists on the object"))
                                 {
-                                    break;
+                                    continue;
                                 }
                             }
                             catch (Exception)
@@ -2839,7 +2842,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                                 Task<string> output2 = response.Content.ReadAsStringAsync();
                                 if (output2.Result.Contains("Permission being assigned already exists on the object"))
                                 {
-                                    break;
+                                    continue;
                                 }
                             }
                             catch (Exception)
@@ -2851,6 +2854,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
                     if (nodeType == 2 || nodeType == 0 || nodeType == 1)
                     {
+                        result = 0;
                         foreach (var assignmentItem in OneDriveAppRoles)
                         {
                             string xmlInput = "{" +
@@ -2865,12 +2869,12 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                                 if (output2.Result.Contains("Permission being assigned already exists on the object"))
                                 {
                                     result = 0;
-                                    break;
+                                    continue;
                                 }
                             }
                             catch (Exception)
                             {
-                                result = 0;
+                                result = -1;
                                 break;
                             }
                         }
@@ -3434,7 +3438,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
         private static List<Mailbox> GetUserResultForSharePointForGroup(Pipeline pipe, string adminName)
         {
-            List<Mailbox> mailboxList = null;
+            List<Mailbox> mailboxList = new List<Mailbox>();
             try
             {
                 Collection<PSObject> res = pipe.Invoke();
