@@ -37,7 +37,7 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
             this._authtype = authtype;
             char[] delimiterChars = { '@' };
             string[] words = userName.Split(delimiterChars, 2);
-            this._tenantid = words[1];
+            this._tenantid = (string.IsNullOrEmpty(tenantid) && words.Length > 1) ? words[1] : tenantid;
         }
 
         public List<string> SelectDisplayUrl { get; set; }
