@@ -202,6 +202,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
             if (!this._dic.TryGetValue(id, out changeInfo))
             {
+                changeInfo = change;
                 this._dic.Add(id, change);
             }
             else
