@@ -43,10 +43,13 @@ namespace Pellara.Office365.Exchange.EwsApi.TokenCache
 
             //Set the timer for expired time
             timer = new System.Timers.Timer();
-            timer.Interval = (ExpireTimeForToken - 300) * 1000;
+            if (ExpireTimeForToken > 300)
+            {
+                timer.Interval = (ExpireTimeForToken - 300) * 1000;
+            }
             timer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnTimedEvent);
             timer.AutoReset = true;
-            timer.Enabled = true;
+            timer.Enabled = ExpireTimeForToken > 300;
          
         }
 
