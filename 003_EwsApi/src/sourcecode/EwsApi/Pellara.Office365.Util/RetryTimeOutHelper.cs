@@ -121,7 +121,8 @@ namespace Pellara.Office365.Util
             {
                 WaitCallback waitCallback = (o) =>
                 {
-                    Thread.CurrentThread.Name = Description;
+                    if (Thread.CurrentThread.Name == null)
+                        Thread.CurrentThread.Name = Description;
                     Exception taskEx = null;
                     try
                     {
@@ -197,7 +198,8 @@ namespace Pellara.Office365.Util
             {
                 Action action = () =>
                 {
-                    Thread.CurrentThread.Name = Description;
+                    if (Thread.CurrentThread.Name == null)
+                        Thread.CurrentThread.Name = Description;
                     Exception taskEx = null;
                     try
                     {
