@@ -45,14 +45,14 @@ namespace Backend.Tests.Programs
         [Fact]
         public void RegistersThenUnregistersBothComLibrariesThroughRegasm()
         {
-            Assert.Equal(0, RunWithInstallFolder("2", out string output));
+            Assert.Equal(100, RunWithInstallFolder("2", out string output)); // regasm's code for SharePointCom.dll
             Assert.Contains("Register Pellara.Office365.Exchange.Com.Impl.RestoreForCom {675F97FE-4172-4338-A226-2FB7C9093E85}", output);
             Assert.Contains("Register Pellara.Office365.Exchange.Com.Impl.RestoreForComMFA {B0DAD3E4-EEA7-4F87-A3F5-7D02E35F4621}", output);
             Assert.Contains("Types registered successfully", output);
             Assert.Contains("SharePointCom.dll' because it is not a valid .NET assembly", output);
-            Assert.EndsWith("success", output.Trim());
+            Assert.False(output.Trim().EndsWith("success"));
 
-            Assert.Equal(0, RunWithInstallFolder("1", out output));
+            Assert.Equal(100, RunWithInstallFolder("1", out output));
             Assert.Contains("Unregister Pellara.Office365.Exchange.Com.Impl.RestoreForCom", output);
             Assert.Contains("Types un-registered successfully", output);
         }

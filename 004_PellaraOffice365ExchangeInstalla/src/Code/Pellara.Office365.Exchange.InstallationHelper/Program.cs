@@ -25,17 +25,23 @@ namespace Pellara.Office365.Exchange.InstallationHelper
                     return (int)Error.ArgsError;
                 }
 
+                int result;
                 switch (args[0])
                 {
                     case BeforeInstall:
-                        RegisterComForAll(true);
+                        result = RegisterComForAll(true);
                         break;
                     case AfterInstall:
-                        RegisterComForAll(false);
+                        result = RegisterComForAll(false);
                         break;
                     default:
                         return (int)Error.InvalidArgs;
 
+                }
+
+                if (result != 0)
+                {
+                    return result;
                 }
 
                 Console.WriteLine("success");
@@ -50,13 +56,21 @@ namespace Pellara.Office365.Exchange.InstallationHelper
         private static int RegisterComForAll(bool isUnregister = false)
         {
             var finalPath = string.Empty;
-            GetOffice365BinPathPath(out finalPath);
+            var pathResult = GetOffice365BinPathPath(out finalPath);
+            if (pathResult != 0)
+            {
+                return pathResult;
+            }
             var office365ComFilrPath = Path.Combine(finalPath, "Pellara.Office365.Exchange.Com.dll");
             if (!File.Exists(office365ComFilrPath))
             {
                 return (int)Error.Office365ComFileNotExist;
             }
-            RegisterCom(office365ComFilrPath, isUnregister);
+            var regResult = RegisterCom(office365ComFilrPath, isUnregister);
+            if (regResult != 0)
+            {
+                return regResult;
+            }
 
 
             var sharepointCom = Path.Combine(finalPath, "SharePointCom.dll");
@@ -64,8 +78,7 @@ namespace Pellara.Office365.Exchange.InstallationHelper
             {
                 return (int)Error.Office365ComFileNotExist;
             }
-            RegisterCom(sharepointCom, isUnregister);
-            return 0;
+            return RegisterCom(sharepointCom, isUnregister);
         }
 
 
