@@ -316,6 +316,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
             else
             {
                 mailboxIncreamental = new TableIncrementPid(ExchangeTableInformation.MailboxTableName);
+                mailboxIncreamental.Id = Math.Max(mailboxIncreamental.Id, MaxMailboxId);
                 convertDatas[ExchangeTableInformation.DbName].Add(ExchangeTableInformation.MailboxTableName, mailboxIncreamental);
                 isNewPublicDbData = true;
             }
@@ -333,6 +334,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
             else
             {
                 folderIncreamental = new TableIncrementPid(ExchangeTableInformation.FolderTableName);
+                folderIncreamental.Id = Math.Max(folderIncreamental.Id, MaxFolderId);
                 convertDatas[ExchangeTableInformation.DbName].Add(ExchangeTableInformation.FolderTableName, folderIncreamental);
                 isNewPublicDbData = true;
             }
@@ -350,6 +352,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
             else
             {
                 itemIncreamental = new TableIncrementPid(ExchangeTableInformation.MailItemTableName);
+                itemIncreamental.Id = Math.Max(itemIncreamental.Id, MaxItemId);
                 convertDatas[ExchangeTableInformation.DbName].Add(ExchangeTableInformation.MailItemTableName, itemIncreamental);
                 isNewPublicDbData = true;
             }
