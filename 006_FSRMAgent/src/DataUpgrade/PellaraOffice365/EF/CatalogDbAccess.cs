@@ -426,6 +426,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
                     if (IOEx.DirectoryExist(folderPath))
                     {
                         var pc = PerformanceCounter.Start();
+                        IOEx.DirectoryDelete(folderPath);
                         logInfo = string.Format("    Delete folder [{0}] cost [{1}] seconds.", folderPath, pc.EndBySecond());
                     }
                     else
