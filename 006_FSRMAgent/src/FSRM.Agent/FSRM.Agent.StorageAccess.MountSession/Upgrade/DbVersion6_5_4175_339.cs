@@ -45,6 +45,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
         public override bool Up()
         {
             string checkedMessage = string.Empty;
+            bool result = false;
             var catalogFiles = GetCatalogFiles();
             foreach (var item in catalogFiles)
             {
@@ -53,12 +54,12 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
                 {
                     using (ContextForUpgrade context = ContextForUpgrade.CreateContext(item))
                     {
-                        return Check(context, true, out checkedMessage);
+                        result |= Check(context, true, out checkedMessage);
                     }
                 }
             }
 
-            return false;
+            return result;
         }
 
         public override bool Down(ContextForUpgrade context)
