@@ -240,7 +240,7 @@ namespace Pellara.Office365.SharePoint
                     return;
                 }
 
-                EnumSubWeb(subWeb, false, webSelectType, parentWeb, parentWebSelectType);
+                EnumSubWeb(subWeb, false, webSelectType, web, parentWebSelectType);
             }
             , "Enum web [{0}] sub webs", web.Url);
         }
