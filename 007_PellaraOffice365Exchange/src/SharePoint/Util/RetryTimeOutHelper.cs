@@ -163,8 +163,8 @@ namespace Pellara.Office365.SharePoint.Util
                         
                         //6899673, Use while loops to control the modification (update loop check time to be less than or equal to 2 seconds)
                         var nowTick = Environment.TickCount;
-                        var nextTick = nowTick + (oneTask.retryAfterIntervalSecond * 1000);
-                        while (nowTick < nextTick)
+                        var nextTick = unchecked(nowTick + (oneTask.retryAfterIntervalSecond * 1000));
+                        while (unchecked(nowTick - nextTick) < 0)
                         {
                             nowTick = Environment.TickCount;
                             System.Threading.Thread.Sleep(2000);
@@ -176,8 +176,8 @@ namespace Pellara.Office365.SharePoint.Util
 
                         //6899673, Use while loops to control the modification (update loop check time to be less than or equal to 2 seconds)
                         var nowTick = Environment.TickCount;                       
-                        var nextTick = nowTick + nextRetrySleepTime;
-                        while (nowTick < nextTick)
+                        var nextTick = unchecked(nowTick + nextRetrySleepTime);
+                        while (unchecked(nowTick - nextTick) < 0)
                         {
                             nowTick = Environment.TickCount;
                             System.Threading.Thread.Sleep(2000);
