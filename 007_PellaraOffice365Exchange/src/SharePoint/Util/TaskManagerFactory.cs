@@ -70,7 +70,8 @@ namespace Pellara.Office365.SharePoint.Util
             {
                 if (_excutor != null)
                 {
-                    _excutor.InsertTask(() => doAction(item, index++), taskType, string.Format(taskDescriptionFormat, args));
+                    int currentIndex = index++;
+                    _excutor.InsertTask(() => doAction(item, currentIndex), taskType, string.Format(taskDescriptionFormat, args));
                 }
                 else
                 {
