@@ -148,7 +148,7 @@ namespace Pellara.Office365.SharePoint.Util
             lock (_taskManagerLock)
             {
                 bool noTasks = false;
-                if (!_excutorTaskManager.IsAllTaskIsFinished(out noTasks) && !(_threadEnded && noTasks))
+                if (!_excutorTaskManager.IsAllTaskIsFinished(out noTasks) && !noTasks)
                 {
                     throw new InvalidOperationException(
                         "Internal error. Please check the log files under \\Engine\\Logs\\Office365.");
@@ -187,7 +187,10 @@ namespace Pellara.Office365.SharePoint.Util
 
             lock (_waitingEvent)
             {
-                _waitingEvent.Add(finishedEvent);
+                if (finishedEvent != null)
+                {
+                    _waitingEvent.Add(finishedEvent);
+                }
             }
 
             _quitAfterAllTaskFinished = true;
@@ -230,7 +233,10 @@ namespace Pellara.Office365.SharePoint.Util
                 // 确保任务插入的顺序性，由于任务可能插入完毕之后，该业务逻辑还没有立即退出（没有获取_taskManagerLock锁，如果不是最后一个任务会导致后面插入的任务永远得不到执行，从而导致死锁。）。
                 lock (_taskManagerLock)
                 {
-                    _excutorTaskManager.Terminate(_terminateReason);
+                    if (_terminateReason != ThreadTerminateReason.Normal)
+                    {
+                        _excutorTaskManager.Terminate(_terminateReason);
+                    }
                     bool noTasks = false;
                     if (_excutorTaskManager.IsAllTaskIsFinished(out noTasks))
                     {
@@ -249,6 +255,10 @@ namespace Pellara.Office365.SharePoint.Util
                         _threadEnded = true;
                         _internalWaitingTaskFinished.Set();
                         break;
+                    }
+                    else if (noTasks)
+                    {
+                        _internalWaitingTaskFinished.Set();
                     }
                     else
                     {

@@ -115,7 +115,7 @@ namespace Pellara.Office365.SharePoint.Util
             }
             else
             {
-                finishedEvent.Set();
+                finishedEvent?.Set();
             }
         }
 
