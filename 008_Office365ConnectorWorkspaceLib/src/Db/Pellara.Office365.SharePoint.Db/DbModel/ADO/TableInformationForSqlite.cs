@@ -242,17 +242,20 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
         {
             var webPIds = from m in context.ListContext.ArcListChanges select m;
             List<ArcListChangeToken> needDel = new List<ArcListChangeToken>();
+            HashSet<UListIdType> storedListIds = new HashSet<UListIdType>();
             JavaScriptSerializer objJsSeria = new JavaScriptSerializer();
             foreach (var tokenInDb in webPIds)
             {
                 var existsToken = _DbTableIncrmentPid[tokenInDb.ListId];
                 var tables = existsToken.Values.ToList();
-                _DbTableIncrmentPid.Remove(tokenInDb.ListId);
+                storedListIds.Add(tokenInDb.ListId);
                 tokenInDb.StringValue = objJsSeria.Serialize(tables);
             }
 
             foreach (var pid in _DbTableIncrmentPid)
             {
+                if (storedListIds.Contains(pid.Key))
+                    continue;
                 var tables = pid.Value;
                 var tableList = tables.Values.ToList();
                 ArcListChangeToken token = new ArcListChangeToken()
