@@ -138,6 +138,26 @@ namespace Backend.Tests.SharePoint
         }
 
         [Fact]
+        public void AFailedCommitFreesTheListForOtherThreads()
+        {
+            var listId = Guid.NewGuid();
+            using (var db = SharePointDbContextPool.Instance.GetDbContextForList(listId))
+            {
+                db.ListContext.ArcListItems.Add(new ArcListItem { Id = 1, ParentListId = listId });
+                db.ListContext.ArcListItems.Add(new ArcListItem { Id = 1, ParentListId = listId });
+                Assert.ThrowsAny<Exception>(() => { using (var tran = db.UsingTransaction()) tran.IsSuccess = true; });
+                foreach (var entry in db.ListContext.ChangeTracker.Entries().ToList()) entry.State = System.Data.Entity.EntityState.Detached;
+            }
+            var other = new System.Threading.Thread(() =>
+            {
+                using (var db = SharePointDbContextPool.Instance.GetDbContextForList(listId))
+                using (db.UsingTransaction()) { }
+            }) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(10000));
+        }
+
+        [Fact]
         public void BackupRowsAreSavedThenReadRepointedAndDeleted()
         {
             var access = SharePointDbContextPool.Instance.GetDbAccess();

@@ -166,7 +166,15 @@ namespace Pellara.Office365.SharePoint.Db
             {
                 LogFactory.LogInstance.WriteProg($"start transaction start list db context {ListOrWebId}");
                 EnterListObject(ListOrWebId);
-                _transaction = Context.Database.BeginTransaction();
+                try
+                {
+                    _transaction = Context.Database.BeginTransaction();
+                }
+                catch
+                {
+                    ExistListObject(ListOrWebId);
+                    throw;
+                }
                 LogFactory.LogInstance.WriteProg($"start transaction end list db context {ListOrWebId}");
             }
 
@@ -184,12 +192,18 @@ namespace Pellara.Office365.SharePoint.Db
             if (_transactionRefCount == 0)
             {
                 LogFactory.LogInstance.WriteProg($"commit transaction start list db context {ListOrWebId}");
-                Context.SaveChanges();
-                _transaction.Commit();
-                ExistListObject(ListOrWebId);
+                try
+                {
+                    Context.SaveChanges();
+                    _transaction.Commit();
+                }
+                finally
+                {
+                    ExistListObject(ListOrWebId);
+                    _transaction.Dispose();
+                    _transaction = null;
+                }
                 LogFactory.LogInstance.WriteProg($"commit transaction end list db context {ListOrWebId}");
-                _transaction.Dispose();
-                _transaction = null;
             }
         }
 
