@@ -41,7 +41,7 @@ namespace Pellara.Office365.SharePoint.Db
                 {
                     try
                     {
-                        dbContext.WebContext.ArcWebAvailableContentTypes.RemoveRange(dbContext.WebContext.ArcWebAvailableContentTypes.Where(m => m.WebPId == webPID));
+                        dbContext.WebContext.ArcWebAvailableFields.RemoveRange(dbContext.WebContext.ArcWebAvailableFields.Where(m => m.WebPId == webPID));
                         tran.IsSuccess = true;
                     }
                     catch (Exception)
@@ -1167,8 +1167,11 @@ namespace Pellara.Office365.SharePoint.Db
                     if (webInDb != null)
                     {
                         ArcWebChangeToken changeTInDb = dbContext.WebContext.ArcWebChanges.Where(m => m.WebPId == webInDb.PID).FirstOrDefault();
-                        changeTInDb.StringValue = webChangeToken;
-                        dbContext.SaveChanges(true);
+                        if (changeTInDb != null)
+                        {
+                            changeTInDb.StringValue = webChangeToken;
+                            dbContext.SaveChanges(true);
+                        }
                     }
                     tran.IsSuccess = true;
                 }
