@@ -180,6 +180,7 @@ namespace Pellara.Office365.SharePoint.DbModel.Permission
         /// <summary>
         /// The principal ID of the member.
         /// </summary>
+        [Key, Column(Order = 0)]
         public int Id { get; set; }
 
         /// <summary>
@@ -209,7 +210,7 @@ namespace Pellara.Office365.SharePoint.DbModel.Permission
     [Table("ArcWebRoleAssignmentMember")]
     public class ArcWebRoleAssignmentMember : RoleAssignmentMember
     {
-        [Key]
+        [Key, Column(Order = 1)]
         public int WebPId { get; set; }
 
         //The unique key from sharepoint
@@ -222,7 +223,7 @@ namespace Pellara.Office365.SharePoint.DbModel.Permission
     [Table("ArcListRoleAssignmentMember")]
     public class ArcListRoleAssignmentMember : RoleAssignmentMember
     {
-        [Key]
+        [Key, Column(Order = 1)]
         public int ListPId { get; set; }
 
         //The unique key from sharepoint
@@ -235,13 +236,13 @@ namespace Pellara.Office365.SharePoint.DbModel.Permission
     [Table("ArcListItemRoleAssignmentMember")]
     public class ArcListItemRoleAssignmentMember : RoleAssignmentMember
     {
-        [Key, Column(Order = 0)]
+        [Key, Column(Order = 1)]
         public int ListPId { get; set; }
 
         //The unique key from sharepoint
         public Guid ListId { get; set; }
 
-        [Key, Column(Order = 1)]
+        [Key, Column(Order = 2)]
         public int ListItemId { get; set; }
     }
 }
