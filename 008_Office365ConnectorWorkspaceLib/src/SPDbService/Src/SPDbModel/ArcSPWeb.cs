@@ -213,7 +213,7 @@ namespace Pellara.Office365.SharePoint.DbModel
 
         public long GetKeyHashCodeOfServer()
         {
-            return string.Format("{0}_{1}", this.WebId, this.ContentTypePId).GetHashCode();
+            return string.Format("{0}_{1}", this.WebId, this.ContentTypeId).GetHashCode();
         }
 
         public void SetDbKeyByOldObj(IKeyOper oldObj)
