@@ -907,8 +907,11 @@ namespace Pellara.Office365.SharePoint.Db
                         if (web != null)
                         {
                             var changtoken = db.WebContext.ArcWebChanges.Where(m => m.WebPId == web.PID).FirstOrDefault();
-                            changtoken.StringValue = changeToken;
-                            db.SaveChanges();
+                            if (changtoken != null)
+                            {
+                                changtoken.StringValue = changeToken;
+                                db.SaveChanges();
+                            }
                         }
                         tx.IsSuccess = true;
                     }
