@@ -59,6 +59,8 @@ namespace Pellara.Office365.SharePoint.Network
 
         public static Dictionary<String, string> AccessTokenList;
 
+        private static readonly object _accessTokenLock = new object();
+
         #endregion
 
         #region Protected Method
@@ -219,6 +221,8 @@ namespace Pellara.Office365.SharePoint.Network
                 Url = Url.Substring(0, firstIndex);
                 Url += ".sharepoint.com";
             }
+            lock (_accessTokenLock)
+            {
             #region use cache access tokenList
             if (AccessTokenList == null)
             {
@@ -252,7 +256,7 @@ namespace Pellara.Office365.SharePoint.Network
             LogFactory.LogInstance?.WriteInfo($"New access token created at {DateTime.Now}");
 
             return accessToken;
-
+            }
         }
         public static string GetAccessToken(string certificatePath, string certificatePassword, string clientId, string tenantId, string scopeUrl)
         {
@@ -263,6 +267,8 @@ namespace Pellara.Office365.SharePoint.Network
                 scopeUrl += ".sharepoint.com";
             }
 
+            lock (_accessTokenLock)
+            {
             #region use cache access tokenList
             if (AccessTokenList == null)
             {
@@ -296,6 +302,7 @@ namespace Pellara.Office365.SharePoint.Network
             LogFactory.LogInstance?.WriteInfo($"New access token created at {DateTime.Now}");
 
             return accessToken;
+            }
         }
 
         /// <summary>
@@ -347,6 +354,8 @@ namespace Pellara.Office365.SharePoint.Network
                                         ex.WebRequestExecutor.RequestHeaders["Authorization"] = "Bearer " + GetAccessToken(this.Certificatepath, this.Certificatepassword, this.Clientid, this.Tenantid, siteUrl);
                                     };
                             retryTimes++;
+                            if (retryTimes >= 3)
+                                throw;
                         }
                         else
                         {
