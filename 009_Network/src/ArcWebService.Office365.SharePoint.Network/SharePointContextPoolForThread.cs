@@ -122,6 +122,7 @@ namespace Pellara.Office365.SharePoint.Network
                     {
                         ((SharePointContextForThread)context).Release();
                     }
+                    UrlToPool.Remove(Thread.CurrentThread.ManagedThreadId);
                 }
             }
         }
