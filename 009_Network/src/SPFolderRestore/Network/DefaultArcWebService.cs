@@ -190,7 +190,7 @@ namespace Pellara.Office365.SharePoint.Network
                     }
                     catch(Exception ex)
                     {
-                        if (ex.Message.ToLower().Contains("code error for pool"))
+                        if (ex.Message.ToLower().Contains("code error for pool") && bUseSingleClientContext)
                         {
                             bUseSingleClientContext = false;
                             retry_request = true;
