@@ -84,7 +84,7 @@ namespace Pellara.Office365.SharePoint.Network
 					clientContext.Load(clientContext.Web, w => w.RoleAssignments.Include(LoadQueryExpression.RoleAssignmentsProperties));
 					clientContext.ExecuteQuery();
 
-					result = this.DataConvertToArc.Convert(web.ClientObject.RoleAssignments);
+					result = this.DataConvertToArc.Convert(clientContext.Web.RoleAssignments);
 				}, "Load web [{0}] role assignments", parentWeb.Url);
 			}
 			return result;
