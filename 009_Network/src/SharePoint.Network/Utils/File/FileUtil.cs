@@ -98,6 +98,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
 
 								using (var fsDest = CreateFileStream(finalFilePath, false, out destHandle))
 								{
+									fsDest.SetLength(0);
 									oInSource.CopyTo(fsDest);
 									lFileSize = fsDest.Length;
 								}
@@ -107,6 +108,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
 					}
 					catch (Exception)
 					{
+						throw;
 					}
 					finally
 					{
@@ -130,6 +132,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
 			try
 			{
 				Directory.Delete(TempFolderRoot, true);
+				lock (_obj) { _tempFolderRoot = null; }
 			}
 			catch (Exception)
 			{
@@ -179,8 +182,9 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             SafeFileHandle destHandle = null;
             try
             {
-                sourceStream = FileUtil.CreateFileStream(sourceFileName, false, out sourceHandle);
+                sourceStream = FileUtil.OpenReadStream(sourceFileName, out sourceHandle);
                 destStream = FileUtil.CreateFileStream(destFileName, false, out destHandle);
+                destStream.SetLength(0);
                 sourceStream.CopyTo(destStream);
                 destStream.Close();
                 destHandle.Close();
@@ -220,12 +224,24 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
 			fileHandle = null;
 			try
 			{
-				fileStream = FileUtil.CreateFileStream(filePath, false, out fileHandle);
+				fileStream = FileUtil.OpenReadStream(filePath, out fileHandle);
 			}
 			catch (Exception)
 			{
 			}
 			return fileStream;
+		}
+		private static FileStream OpenReadStream(string filePath, out SafeFileHandle fileHandle)
+		{
+			const int FILE_ATTRIBUTE_NORMAL = 0x00000080;
+			filePath = Pellara.Office365.Native.NativeUtil.Instance.ConvertDirectoryPath(filePath, true);
+			SafeFileHandle handle = CreateFile(filePath, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
+			if (handle.IsInvalid)
+			{
+				Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+			}
+			fileHandle = handle;
+			return new FileStream(handle, FileAccess.Read);
 		}
         public static void DeleteFile(string lpFileName)
         {
@@ -272,6 +288,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
 				stream = FileUtil.CreateFileStream(path, false, out destHandle);
 				if (stream != null)
 				{
+					stream.SetLength(0);
 					StreamWriter sw = new StreamWriter(stream);
 					sw.Write(contents);
 					sw.Dispose();
@@ -279,6 +296,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 			finally
 			{
