@@ -125,6 +125,18 @@ namespace Backend.Tests.SharePoint.Network
         }
 
         [Fact]
+        public void ADictionaryValueOfAFieldOfNoKnownTypeIsStoredAndRestored()
+        {
+            TeamPool();
+            var priority = ((ClientObjectBase<ListItem>)Items(TeamUrl, "Tasks")[0]).ClientObject.ParentList.Fields.GetByInternalNameOrTitle("Priority");
+            var value = new Dictionary<string, object> { ["Label"] = "Finance", ["TermGuid"] = "5d3a8c1e-2b47-4f9a-8e61-1a2b3c4d7001", ["WssId"] = 3 };
+
+            var stored = ValueParser.GetInstance(FieldType.Invalid).SerializeValue("Department", value, priority);
+
+            Assert.Equal(value, Assert.IsType<Dictionary<string, object>>(Restore(stored)));
+        }
+
+        [Fact]
         public void StoredValuesAreWrittenBackToAnItem()
         {
             var pool = TeamPool();

@@ -529,6 +529,15 @@ namespace Pellara.Office365.SharePoint.Network.Model
                 }
                 return JsonConvert.SerializeObject(kvPairList);
             }
+            protected override String SerializeValue(object value, Microsoft.SharePoint.Client.Field field)
+            {
+                var dictionary = value as Dictionary<string, object>;
+                if (dictionary != null)
+                    return SerializeDic(dictionary);
+                if (value is TaxonomyFieldValue)
+                    return JsonConvert.SerializeObject(value);
+                return base.SerializeValue(value, field);
+            }
             protected override String SerializeOtherValue(object value, Microsoft.SharePoint.Client.Field field)
             {
                 if (value == null)
