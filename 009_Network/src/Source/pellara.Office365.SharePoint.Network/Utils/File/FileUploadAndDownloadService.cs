@@ -367,8 +367,8 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             long size = 0;
             string webUrl = string.Format("{0}/{1}", cxt.Url, fileDownloading.ServerUrl);
             string fileRef = fileDownloading.ServerUrl;
-            fileRef = fileRef.Replace("#", "%23");
             fileRef = fileRef.Replace("%", "%25");
+            fileRef = fileRef.Replace("#", "%23");
             fileRef = fileRef.Replace("'", "''");
             try
             {
@@ -490,6 +490,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
                     }
                     catch (Exception ex)
                     {
+                        IOEx.FileDelete(strDownloadTo, false);
                         try
                         {
                             long lsize = DownloadFile_OneVersionEx(cxt, fileDownloading, strRootFolder, parentListTitle, parentListId, parentWebId, listItemId);
@@ -606,8 +607,8 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             IOEx.CreateDirectoryIfNotExist(strDic);
 
             string serverProcessedURL = fileDownloading.ServerUrl;
-            serverProcessedURL = serverProcessedURL.Replace("#", "%23");
             serverProcessedURL = serverProcessedURL.Replace("%", "%25");
+            serverProcessedURL = serverProcessedURL.Replace("#", "%23");
             serverProcessedURL = serverProcessedURL.Replace("'", "''");
             long size = 0;
 
@@ -706,6 +707,10 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             }
             catch (Exception ex)
             {
+                if (IOEx.FileExist(strDownloadTo, false))
+                {
+                    IOEx.FileDelete(strDownloadTo, false);
+                }
                 try
                 {
                     return DownloadFile_LatestVersion_ex(cxt, fileDownloading, listItemId, strRootFolder, parentListId, parentListTitle, parentWebId);
@@ -757,8 +762,8 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             IOEx.CreateDirectoryIfNotExist(strDic);
 
             string serverProcessedURL = attachmentForDownloading.ServerUrl;
-            serverProcessedURL = serverProcessedURL.Replace("#", "%23");
             serverProcessedURL = serverProcessedURL.Replace("%", "%25");
+            serverProcessedURL = serverProcessedURL.Replace("#", "%23");
             serverProcessedURL = serverProcessedURL.Replace("'", "''");
             long size = 0;
 
@@ -860,6 +865,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
                         }
                         catch (Exception ex1)
                         {
+                            IOEx.FileDelete(downloadTarget, false);
                             try
                             {
                                 long lsize = DownloadFile_Attachment_ex(cxt, attachmentForDownloading, strRootFolder);
