@@ -278,6 +278,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             catch (Exception ex)
             {
                 LogFactory.LogInstance.WriteLog(LogLevel.WARN, string.Format("Metadata error occured: {0}, Stack: {1}", ex.Message, ex.StackTrace));
+                throw;
             }
         }
         #endregion
