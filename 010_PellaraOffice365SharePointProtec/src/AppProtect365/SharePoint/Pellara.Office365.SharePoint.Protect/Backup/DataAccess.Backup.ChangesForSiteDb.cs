@@ -229,7 +229,11 @@ namespace Pellara.Office365.SharePoint.Protect
                 addWebsForDb.Dic_AddCollectionToDictionary(webDict, m => m.Id);
                 foreach (var item in webInDiskForInsert)
                 {
-                    item.PID = webDict[item.Id].PID;
+                    DbModel.ArcWeb web;
+                    if (webDict.TryGetValue(item.Id, out web))
+                    {
+                        item.PID = web.PID;
+                    }
                 }
             }
             #endregion
