@@ -28,13 +28,13 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                         var key = String.Format("{0}_{1}", m.ContentTypePId, ((ArcFieldLink)m).Id);
                         if (set.TryGetValue(key, out _))
                         {
-                            break;
+                            continue;
                         }
                         set.Add(key, m);
                     }
 
-                    UpdateAddDelete(c, originals, contentTypeFieldLink, SharePointTableInformation.ArcContentTypeFieldLinkCollectionTableName,
-                        SharePointTableInformation.DbName, typeof(ArcContentTypeFieldLinkCollection), transaction);
+                    UpdateAddDelete(c, originals, set.Values.ToList(), SharePointTableInformation.ArcContentTypeFieldLinkCollectionTableName,
+                        SharePointTableInformation.DbName, typeof(ArcContentTypeFieldLinkCollection), t);
                 }, transaction);
             }
         }
