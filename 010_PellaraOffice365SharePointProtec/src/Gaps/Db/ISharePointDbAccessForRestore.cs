@@ -657,8 +657,7 @@ namespace Pellara.Office365.SharePoint.Db
                 return contentTypes;
             }
             return contentTypes.Select((m, i) => new { ContentType = m, Index = i })
-                .Where(m => m.ContentType.ContentTypeId != null && orderDic.ContainsKey(m.ContentType.ContentTypeId))
-                .OrderBy(m => orderDic[m.ContentType.ContentTypeId]).ThenBy(m => m.Index)
+                .OrderBy(m => m.ContentType.ContentTypeId != null && orderDic.ContainsKey(m.ContentType.ContentTypeId) ? orderDic[m.ContentType.ContentTypeId] : int.MaxValue).ThenBy(m => m.Index)
                 .Select(m => m.ContentType).ToList();
         }
 
