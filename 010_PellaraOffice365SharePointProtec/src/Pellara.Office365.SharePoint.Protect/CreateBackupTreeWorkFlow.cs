@@ -106,6 +106,9 @@ namespace Pellara.Office365.SharePoint.Protect
         /// </summary>
         public TreeNode<IClientObject, Guid> GetNode(Guid guid)
         {
+            if (SharePointTree == null)
+                return null;
+
             lock (SharePointTree)
             {
                 return SharePointTree.GetNode(guid);
@@ -116,6 +119,9 @@ namespace Pellara.Office365.SharePoint.Protect
         /// </summary>
         public IEnumerable<IClientObject> GetChildren(Guid parentGuid)
         {
+            if (SharePointTree == null)
+                return null;
+
             lock (SharePointTree)
             {
                 if (parentGuid == Guid.Empty)
