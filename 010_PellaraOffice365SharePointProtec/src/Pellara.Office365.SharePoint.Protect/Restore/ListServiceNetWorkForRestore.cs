@@ -194,6 +194,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                 SharePointContextPoolForThread.GetInstance().ExecuteQuery(this.ParentWebUrl, context =>
                 {
                     list = context.Web.Lists.GetByTitle(title);
+                    context.Load(list, LoadQueryExpression.expression_List);
                     context.ExecuteQuery();
                 }, "Query list [{0}] of web [{1}] by title.", title, this.ParentWebUrl);
             }
