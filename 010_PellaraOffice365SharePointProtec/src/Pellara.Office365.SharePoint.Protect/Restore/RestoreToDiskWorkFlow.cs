@@ -468,18 +468,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                         lstF = new List<ArcFileVersion>(8);
                         fileVersions.Add(v.ListItemId, lstF);
                     }
-                    Dictionary<int, ArcListItemFileDisk> fileDiskTmp;
-                    fileDiskDic.TryGetValue(v.ListItemId,out fileDiskTmp);
-                    if (fileDiskTmp != null)
-                    {
-                        ArcListItemFileDisk fileDiskVersion;
-                        if (fileDiskTmp.TryGetValue(v.ID, out fileDiskVersion) && !fileDiskVersion.IsDeleted)
-                        {
-                            lstF.Add(v);
-                        }
-                    }
-                    else
-                        lstF.Add(v);
+                    lstF.Add(v);
                 }
                 this._fileVersionCache.Add(listId, fileVersions);
             }
@@ -489,7 +478,17 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                 return new List<ArcFileVersion>(0);
             }
             else
-                return fileV;
+            {
+                Dictionary<int, ArcListItemFileDisk> fileDiskTmp;
+                fileDiskDic.TryGetValue(listItemId, out fileDiskTmp);
+                if (fileDiskTmp == null)
+                    return fileV;
+                return fileV.Where(v =>
+                {
+                    ArcListItemFileDisk fileDiskVersion;
+                    return fileDiskTmp.TryGetValue(v.ID, out fileDiskVersion) && !fileDiskVersion.IsDeleted;
+                }).ToList();
+            }
         }
 
         protected string GetListItemDirUrl(ArcListItem listItemInDb, bool isGetSourcePath  )
@@ -572,7 +571,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                 allVersionCopyInfos.Add(cfif);
                 tmpVersion = XmlConvert.ToDouble(fileVersion);
                 allVersions.Add(tmpVersion);
-                infoInDiskWithVersion.Add(tmpVersion, cfif);
+                infoInDiskWithVersion[tmpVersion] = cfif;
             }
 
             // Get CopyFileInfo with the top version      
@@ -587,7 +586,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             latestVersionCopyInfos.Add(cfif);
             tmpVersion = XmlConvert.ToDouble(fileVersion2);
             allVersions.Add(tmpVersion);
-            infoInDiskWithVersion.Add(tmpVersion, cfif);
+            infoInDiskWithVersion[tmpVersion] = cfif;
             allVersions.Sort();
             // Get CopyFileInfo with latest major version
             lastestMajorVersion = GetLatestMajorVersion(allVersions);

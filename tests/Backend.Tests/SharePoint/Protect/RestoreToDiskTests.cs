@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.SharePoint.Protect.Restore;
 using Pellara.Office365.SharePoint.Util;
@@ -48,6 +49,22 @@ namespace Backend.Tests.SharePoint.Protect
                 "sites/Team/Documents/Plans/budget_2.0.txt",
                 "sites/Team/Documents/readme_1.0.txt",
             }, RestoreToDisk(documents, "RestoreVersion:latest", "20250601130000"));
+        }
+
+        [Fact]
+        public void TheMinorVersionsOneAndTenAreBothCopied()
+        {
+            ChangeTeam(site =>
+            {
+                var readme = (JObject)Item(site, "Documents", 3)["file"];
+                readme["versions"] = JArray.Parse("[ { 'label': '1.1', 'created': '2024-01-13T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("one") + "' }, { 'label': '1.10', 'created': '2024-01-14T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("ten") + "' } ]");
+                readme["uiVersionLabel"] = "2.0";
+            });
+            RunBackup(true);
+
+            var copied = RestoreToDisk(ListSelection(DocumentsId), "RestoreVersion:all", "20250601140000");
+            Assert.Contains("sites/Team/Documents/readme_1.1.txt", copied);
+            Assert.Contains("sites/Team/Documents/readme_1.10.txt", copied);
         }
     }
 }
