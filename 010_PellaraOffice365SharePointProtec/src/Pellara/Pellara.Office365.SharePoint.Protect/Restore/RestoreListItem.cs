@@ -467,7 +467,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                 parentFolder = AddFolder(parentFolderUrlWithoutList, dictListitemUri2listItemInServer, dictListItemUri2ListItemInDb);
 
                 // in this case , parent folder is in server
-                this._existFolders.Add(dirUrlInServer, parentFolder);
+                this._existFolders[dirUrlInServer] = parentFolder;
             }
             
             ListItem createdFolderItemInServer = ListServiceNetWork.CreateFolder(ParentListInServer, parentFolder, addFolderUrlInServer);
