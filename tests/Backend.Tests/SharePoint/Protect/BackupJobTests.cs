@@ -113,5 +113,16 @@ namespace Backend.Tests.SharePoint.Protect
             Assert.All(new[] { 1, 2, 3 }, id => Assert.NotEqual(before[id - 1], ModifiedTime(TasksId, id)));
             Assert.StartsWith("1;3;" + TasksId, Column(ListCatalog(TasksId), "select StringValue from ArcListChangeToken").Single());
         }
+
+        [Fact]
+        public void ABackupWithoutTenantAdminRightsKeepsTheSite()
+        {
+            // the site properties come from the tenant admin site, which only a tenant admin may open
+            string tenant = Path.Combine(Root, "tenant.json");
+            File.WriteAllText(tenant, File.ReadAllText(tenant).Replace("\"isAdmin\": true", "\"isAdmin\": false"));
+
+            Assert.Equal(BackupResult.Success, RunBackup(true));
+            Assert.Equal(new[] { "Engineering", "Team" }, Column(SiteCatalog, "select Title from ArcWeb order by Title"));
+        }
     }
 }

@@ -239,10 +239,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     {
                         LogFactory.LogInstance.WriteWarning("Delete the catalog information in case of the incremental backup job, also delete the respected data");
                     }
-                    return;
+                    throw;
                 }
 
-                ArcO365GroupInfo arcGroupInfo = GetO365GroupInfo(siteProperties.Title);
+                ArcO365GroupInfo arcGroupInfo = siteProperties != null ? GetO365GroupInfo(siteProperties.Title) : null;
                 this._dbAccessForBackupChange._need2Continue = need2ContinueInBatch;
                 string newSiteChangeToken = string.Empty;
 
@@ -1690,7 +1690,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             }
 
 
-            if (Office365.SharePoint.Protect.Backup.Util.ChangeQueryUtilFactory.WebChangeUtil.needFull)
+            if (listItemChangeUtil.needFull)
             {
                 listItemChanges = listItemChangeUtil.GetChangeForNewByCount(ref position, this._rootUrl, llist, url, list.ClientObject.Id, null, null, startIndex, endIndex);
 

@@ -192,8 +192,8 @@ namespace Pellara.Office365.SharePoint.Protect
                         if (isFull)
                         {
                             DbUtil.TableInformationForSqlite.BatchInsert(c.Context.Database, DbUtil.SharePointTableInformation.ArcSiteInfoTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcSiteInfo>(1) { site }, false);//veryimportant, after web api;
-                            DbUtil.TableInformationForSqlite.BatchInsert(c.Context.Database, DbUtil.SharePointTableInformation.ArcSitePropsTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcSiteProperties>(1) { siteProps }, false);
-                            DbUtil.TableInformationForSqlite.BatchInsert(c.Context.Database, DbUtil.SharePointTableInformation.ArcO365GroupInfoTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcO365GroupInfo>(1) { arcGroupInfo }, false);
+                            if (siteProps != null) DbUtil.TableInformationForSqlite.BatchInsert(c.Context.Database, DbUtil.SharePointTableInformation.ArcSitePropsTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcSiteProperties>(1) { siteProps }, false);
+                            if (arcGroupInfo != null) DbUtil.TableInformationForSqlite.BatchInsert(c.Context.Database, DbUtil.SharePointTableInformation.ArcO365GroupInfoTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcO365GroupInfo>(1) { arcGroupInfo }, false);
                         }
                         else
                         {
@@ -202,8 +202,8 @@ namespace Pellara.Office365.SharePoint.Protect
                                 site.ChangeToken = newChangeToken;
 
                                 DbUtil.TableInformationForSqlite.BatchUpdate(c.Context.Database, DbUtil.SharePointTableInformation.ArcSiteInfoTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcSiteInfo>(1) { site });
-                                DbUtil.TableInformationForSqlite.BatchUpdate(c.Context.Database, DbUtil.SharePointTableInformation.ArcSitePropsTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcSiteProperties>(1) { siteProps });
-                                DbUtil.TableInformationForSqlite.BatchUpdate(c.Context.Database, DbUtil.SharePointTableInformation.ArcO365GroupInfoTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcO365GroupInfo>(1) { arcGroupInfo });
+                                if (siteProps != null) DbUtil.TableInformationForSqlite.BatchUpdate(c.Context.Database, DbUtil.SharePointTableInformation.ArcSitePropsTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcSiteProperties>(1) { siteProps });
+                                if (arcGroupInfo != null) DbUtil.TableInformationForSqlite.BatchUpdate(c.Context.Database, DbUtil.SharePointTableInformation.ArcO365GroupInfoTableName, DbUtil.SharePointTableInformation.DbName, new List<Db.DbModel.Site.ArcO365GroupInfo>(1) { arcGroupInfo });
                             }
                         }
 
