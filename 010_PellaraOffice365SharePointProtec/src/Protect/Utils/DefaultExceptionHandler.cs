@@ -191,19 +191,19 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
 
 
 
-            if (ExceptionHandler.IsAccessDenied(e))
+            if (e != null && ExceptionHandler.IsAccessDenied(e))
             {
                 messageIDs = NoAccessMessageId;
             }
-            else if (ExceptionHandler.IsInvalidUsernameOrPassword(e))
+            else if (e != null && ExceptionHandler.IsInvalidUsernameOrPassword(e))
             {
                 messageIDs = InvalidUserNamePassword;
             }
-            else if (ExceptionHandler.IsInvalidAddress(e))
+            else if (e != null && ExceptionHandler.IsInvalidAddress(e))
             {
                 messageIDs = InvalidUrl;
             }
-            else if (ExceptionHandler.IsDiskFull(e))
+            else if (e != null && ExceptionHandler.IsDiskFull(e))
             {
                 messageIDs = DiskFull;
             }
@@ -211,7 +211,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
             {
                 if (messageID.Length > 0)
                 {
-                    messageIDs = new string[] { messageID };
+                    messageIDs = Enumerable.Repeat(messageID, (int)resourceType + 1).ToArray();
                 }
                 else
                 {
