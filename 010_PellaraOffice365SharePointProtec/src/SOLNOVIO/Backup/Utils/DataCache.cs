@@ -36,7 +36,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
             _cacheDic.Add(typeof(IArcUser), _userCache);
             _cacheDic.Add(typeof(IArcWebRoleDefinition), _webRoleDefinitionCache);
             _cacheDic.Add(typeof(IArcView), _viewCache);
-            DisposeManager.RegisterInstance(Instance);
+            DisposeManager.RegisterInstance(this);
         }
 
         public void Dispose()
