@@ -111,7 +111,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
                 } 
                 
             }, "Get site {0} web {1} {2} changes.", rootUrl, webUrl, Descption);
-            newChangeToken = null;
+            newChangeToken = changeStart;
             return ConvertToChangeReason(allChanges);
         }
     
