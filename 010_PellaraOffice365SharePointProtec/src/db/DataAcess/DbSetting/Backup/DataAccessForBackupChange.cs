@@ -224,7 +224,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     {
                         return cc.WebContext.ArcFields.Select(m => m).ToList();
                     }, t);
-                    UpdateAddDelete(c, oldFields, fields, SharePointTableInformation.ArcFieldTableName, SharePointTableInformation.DbName, typeof(ArcField), transaction);
+                    UpdateAddDelete(c, oldFields, fields, SharePointTableInformation.ArcFieldTableName, SharePointTableInformation.DbName, typeof(ArcField), t);
                     oldFields = null;
                 }, transaction);
             }
@@ -240,7 +240,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     {
                         return cc.WebContext.ArcWebAvailableContentTypes.Select(m => m).ToList();
                     }, t);
-                    UpdateAddDelete(c, oldFields, fields, SharePointTableInformation.ArcWebAvailableFieldCollectionTableName, SharePointTableInformation.DbName, typeof(ArcWebAvailableFieldCollection), transaction);
+                    UpdateAddDelete(c, oldFields, fields, SharePointTableInformation.ArcWebAvailableFieldCollectionTableName, SharePointTableInformation.DbName, typeof(ArcWebAvailableFieldCollection), t);
                 }, transaction);
 
             }
@@ -259,7 +259,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     {
                         return cc.WebContext.ArcWebFields.Select(m => m).ToList();
                     }, t);
-                    UpdateAddDelete(c, oldFields,fields, SharePointTableInformation.ArcWebFieldsCollectionTableName, SharePointTableInformation.DbName, typeof(ArcWebFieldsCollection), transaction);
+                    UpdateAddDelete(c, oldFields,fields, SharePointTableInformation.ArcWebFieldsCollectionTableName, SharePointTableInformation.DbName, typeof(ArcWebFieldsCollection), t);
                 }, transaction);
             }
         }
@@ -275,7 +275,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     {
                         return cc.WebContext.ArcContentTypes.Select(m => m).ToList();
                     }, t);
-                    UpdateAddDelete(c, oldTypes,contentTypes, SharePointTableInformation.ArcContentTypeTableName, SharePointTableInformation.DbName, typeof(ArcContentType), transaction);
+                    UpdateAddDelete(c, oldTypes,contentTypes, SharePointTableInformation.ArcContentTypeTableName, SharePointTableInformation.DbName, typeof(ArcContentType), t);
                 }, transaction);
             }
 
