@@ -119,5 +119,22 @@ namespace Backend.Tests.SharePoint.Protect
             // the lists the new site does not have are created under their own titles
             Assert.Equal(new[] { "Kickoff", "Design review", "Release" }, Live(lists.Single(l => (string)l["title"] == "Tasks")).Select(i => (string)i["values"]["Title"]));
         }
+
+        [Fact]
+        public void AFileWithTheMinorVersionsOneAndTenIsRestored()
+        {
+            ChangeTeam(site =>
+            {
+                var readme = (JObject)Item(site, "Documents", 3)["file"];
+                readme["versions"] = JArray.Parse("[ { 'label': '1.1', 'created': '2024-01-13T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("one") + "' }, { 'label': '1.10', 'created': '2024-01-14T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("ten") + "' } ]");
+                readme["uiVersionLabel"] = "2.0";
+            });
+            RunBackup(true);
+            ChangeTeam(site => Item(site, "Documents", 3)["deleted"] = "2025-06-01T10:00:00Z");
+
+            Restore(ListSelection(DocumentsId), "ConflictOption:skip\nRestoreVersion:all");
+            var readmeRestored = Live(Lists(Team(), "Documents").Single()).Single(i => (string)i["name"] == "readme.txt");
+            Assert.Equal(2, readmeRestored["file"]["versions"].Count());
+        }
     }
 }

@@ -316,7 +316,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                     currentListVersionFileInfoList.Add(localfile);
                     double dVer = XmlConvert.ToDouble(version.VersionLabel);
                     listAllVersionOfFjle.Add(dVer);
-                    dictVer2Info.Add(dVer, localfile);
+                    dictVer2Info[dVer] = localfile;
                 }
             }
 
@@ -336,7 +336,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             //append the current file at last
             currentListVersionFileInfoList.Add(LatestFileInfo);
             dictLocalFile["all"] = currentListVersionFileInfoList;
-            dictVer2Info.Add(dLastestVer, LatestFileInfo);
+            dictVer2Info[dLastestVer] = LatestFileInfo;
 
             //create latest list
             latestMajorVersion = GetLatestMajorVersion(listAllVersionOfFjle);
