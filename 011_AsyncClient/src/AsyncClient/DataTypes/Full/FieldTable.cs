@@ -109,7 +109,7 @@ namespace AsyncClient.DataTypes.Full
 
         public override int GetHashCode()
         {
-            return Headers.GetHashCode() ^ Rows.GetHashCode();
+            return Headers.Count ^ Rows.Count;
         }
     }
 }
