@@ -144,8 +144,8 @@ namespace AsyncClient.DataTypes.Full
 
         public override int GetHashCode()
         {
-            return FindFields.GetHashCode()
-                ^ FindIn.GetHashCode()
+            return FindFields.Count.GetHashCode()
+                ^ (FindIn.Count.GetHashCode() << 16)
                 ^ DateOrder.GetHashCode()
                 ^ FindWholeWords.GetHashCode();
         }
