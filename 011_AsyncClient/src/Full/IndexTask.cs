@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using AsyncClient.DataTypes.Simplest;
 
 namespace AsyncClient.DataTypes.Full
@@ -65,7 +66,7 @@ namespace AsyncClient.DataTypes.Full
                 return false;
             }
 
-            bool isEqual = Id.Equals(data.Id)
+            bool isEqual = Id.SequenceEqual(data.Id)
                             && SearchId.Equals(data.SearchId)
                             && IndexLevel.Equals(data.IndexLevel);
             if (!isEqual)
@@ -77,7 +78,7 @@ namespace AsyncClient.DataTypes.Full
 
         public override int GetHashCode()
         {
-            return Id.GetHashCode()
+            return Id.Count.GetHashCode()
                 ^ SearchId.GetHashCode()
                 ^ IndexLevel.GetHashCode();
         }
