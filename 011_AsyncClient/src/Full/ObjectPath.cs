@@ -99,7 +99,7 @@ namespace AsyncClient.DataTypes.Full
         {
             return Id.GetHashCode()
                 ^ Path.GetHashCode()
-                ^ Nodes.GetHashCode();
+                ^ Nodes.Count.GetHashCode();
         }
         #endregion
     }
