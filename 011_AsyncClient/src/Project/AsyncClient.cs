@@ -1273,12 +1273,14 @@ namespace AsyncClient
 				_transferData = new TSimple();
 				_inParam.MarshalObject(ref _transferData);
 				PostQueryDelegate d = PostQuery;
-				d.BeginInvoke(_cmd, GetPtr(_transferData), new AsyncCallback(PostComplete), null);
+				IntPtr dataPtr = GetPtr(_transferData);
+				d.BeginInvoke(_cmd, dataPtr, new AsyncCallback(PostComplete), dataPtr);
 			}
 
 			private void PostComplete(IAsyncResult ar)
 			{
 				_inParam.ReleaseObject(ref _transferData);
+				Marshal.FreeHGlobal((IntPtr)ar.AsyncState);
 			}
 		}
 
