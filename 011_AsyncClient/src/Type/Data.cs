@@ -152,10 +152,12 @@ namespace AsyncClient.DataTypes.Full
         /// <returns>True if release success</returns>
         public bool ReleaseObject(ref mData marshal)
         {
+            _content.ReleaseObject(ref marshal.m_data);
+            Table.ReleaseObject(ref marshal.m_table);
+
             if (marshal.m_fileCount > 0
                 && marshal.m_file != System.IntPtr.Zero)
             {
-                _content.ReleaseObject(ref marshal.m_data);
                 Marshal.FreeHGlobal(marshal.m_file);
             }
 
@@ -186,7 +188,7 @@ namespace AsyncClient.DataTypes.Full
         public override int GetHashCode()
         {
             return _content.GetHashCode()
-                    ^ Files.GetHashCode()
+                    ^ Files.Count
                     ^ Table.GetHashCode();
         }
 
