@@ -222,8 +222,7 @@ namespace AsyncClient.DataTypes.Full
 
         public override int GetHashCode()
         {
-            return Data.GetHashCode()
-                    ^ Size.GetHashCode()
+            return Size.GetHashCode()
                     ^ Fname.GetHashCode()
                     ^ InContainer.GetHashCode()
                     ^ OpenExisting.GetHashCode()
