@@ -83,6 +83,13 @@ namespace AsyncClient.DataTypes.Full
             ParamList cmp = obj as ParamList;
             if (cmp == null) return false;
 
+            if (Params.Count != cmp.Params.Count) return false;
+            for (int i = 0; i < Params.Count; i++)
+            {
+                if (Params[i].Key != cmp.Params[i].Key
+                    || Params[i].Value != cmp.Params[i].Value) return false;
+            }
+
             return true;
         }
 
