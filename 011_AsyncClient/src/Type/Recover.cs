@@ -104,6 +104,13 @@ namespace AsyncClient.DataTypes.Full
                 Items = MarshalDataConvert.ToList(lObjId);
             }
 
+            if (marshal.excludeItemsCount > 0)
+            {
+                List<mObjID> lExcludeObjId = MarshalHelper.GetObjIdList(marshal.excludeItems,
+                    marshal.excludeItemsCount);
+                ExcludeItems = MarshalDataConvert.ToList(lExcludeObjId);
+            }
+
             return true;
         }
 
@@ -151,8 +158,8 @@ namespace AsyncClient.DataTypes.Full
 
         public override int GetHashCode()
         {
-            return Items.GetHashCode()
-                    ^ Additional.GetHashCode();
+            return Items.Count.GetHashCode()
+                    ^ AdSize.GetHashCode();
         }
     }
 }
