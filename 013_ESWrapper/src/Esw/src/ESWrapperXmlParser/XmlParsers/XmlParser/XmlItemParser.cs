@@ -96,7 +96,7 @@ namespace injector.eswrapper.xmlparser
       string s = rex.Replace(text, "");
       // terminate two-digit hex character references with ';'
       
-      Regex regex = new Regex(@"&#x([A-Za-z0-9][A-Za-z0-9])(?=[^;])");
+      Regex regex = new Regex(@"&#x([A-Za-z0-9][A-Za-z0-9])(?=[^;])(?![A-Za-z0-9]*;)");
       s = regex.Replace(s, match =>
       {
         return "&#x" + match.Groups[1].Value + ";";
@@ -104,8 +104,9 @@ namespace injector.eswrapper.xmlparser
       // normalize tags
       Regex reTag = new Regex(@"(<)(?=(\w+).*(&gt;))"); // find '<' which should be '&lt;'
       MatchCollection matches = reTag.Matches(s);
-      foreach (Match m in matches)
+      for (int i = matches.Count - 1; i >= 0; i--)
       {
+        Match m = matches[i];
         string tag = m.Groups[2].Value;
         // is '<' opening tag? Find closing pair
         int closeTag = s.IndexOf("</" + tag + ">", m.Groups[2].Index, StringComparison.OrdinalIgnoreCase);
@@ -195,10 +196,10 @@ namespace injector.eswrapper.xmlparser
             && BaseXmlParser.m_MailBox.GetServerVersionInfo().MajorBuildNumber != 436 
             && BaseXmlParser.m_MailBox.GetServerVersionInfo().MinorVersion == 1))
       {
+        var mail = item as MessageType;
+
         item = new ItemType();
         item.ItemClass = strItemClass;
-
-        var mail = item as MessageType;
 
         if (mail != null)
         {
@@ -223,10 +224,10 @@ namespace injector.eswrapper.xmlparser
 
       if (strItemClass.Contains("IPM.Post") && verES == ExchangeVersion.ES2007)
       {
+        var post = item as PostItemType;
+
         item = new ItemType();
         item.ItemClass = strItemClass;
-
-        var post = item as PostItemType;
 
         if (post != null)
         {
@@ -457,7 +458,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x3007,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
 
         // Date and time Item sent
@@ -466,7 +467,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x0039,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
 
         // Date and time Item receved
@@ -475,7 +476,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x0E06,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
 
         // Date and Lost time of delivery
@@ -484,7 +485,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x0010,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
 
         if (TryToGetNodeValue(ref val, "DateTimeReport", commonProps))
@@ -492,7 +493,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x0032,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
 
         // Date and time of provider submit
@@ -501,7 +502,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x0048,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
 
         if (TryToGetNodeValue(ref val, "DateTimeOriginalSubmit", commonProps))
@@ -509,7 +510,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x004E,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
 
         if (TryToGetNodeValue(ref val, "DateTimeOriginalDelivery", commonProps))
@@ -517,7 +518,7 @@ namespace injector.eswrapper.xmlparser
           listExtProps.Add(CreateExtendedProperty(
               0x0055,
               MapiPropertyTypeType.SystemTime,
-              (object)DateTime.Parse(val, new CultureInfo("de-DE", false)).ToString("yyyy-MM-ddTHH:mm:ssZ")));
+              (object)DateTime.Parse(val, new CultureInfo("de-DE", false), DateTimeStyles.AdjustToUniversal).ToString("yyyy-MM-ddTHH:mm:ssZ")));
         }
         if (TryToGetNodeValue(ref val, "IconIdx", commonProps))
         {
@@ -781,21 +782,21 @@ namespace injector.eswrapper.xmlparser
         if (item.DateTimeCreated != null)
         {
             XmlNode xDate = commonProps.AppendChild(m_XmlDoc.CreateElement("DateTimeCreated"));
-            xDate.InnerText = item.DateTimeCreated.ToString();
+            xDate.InnerText = item.DateTimeCreated.ToString(new CultureInfo("de-DE", false));
         }
 
         // DateTimeReceived
         if (item.DateTimeReceived != null)
         {
             XmlNode xDate = commonProps.AppendChild(m_XmlDoc.CreateElement("DateTimeReceived"));
-            xDate.InnerText = item.DateTimeReceived.ToString();
+            xDate.InnerText = item.DateTimeReceived.ToString(new CultureInfo("de-DE", false));
         }
 
         // DateTimeSent
         if (item.DateTimeSent != null)
         {
             XmlNode xDate = commonProps.AppendChild(m_XmlDoc.CreateElement("DateTimeSent"));
-            xDate.InnerText = item.DateTimeSent.ToString();
+            xDate.InnerText = item.DateTimeSent.ToString(new CultureInfo("de-DE", false));
         }
 
         // Importance
@@ -825,7 +826,7 @@ namespace injector.eswrapper.xmlparser
         if (item.ReminderDueBySpecified)
         {
             XmlNode xRemDue = commonProps.AppendChild(m_XmlDoc.CreateElement("ReminderDueBy"));
-            xRemDue.InnerText = item.ReminderDueBy.ToString();
+            xRemDue.InnerText = item.ReminderDueBy.ToString(new CultureInfo("de-DE", false));
         }
 
         // Sensitivity
