@@ -272,7 +272,7 @@ namespace injector.eswrapper
 
                 result.casServers = GetCasServers();
 
-                if (result.casServers.Count > 0)
+                if (result.casServers != null && result.casServers.Count > 0)
                 {
                     result.domain = result.casServers[0];
                 }
