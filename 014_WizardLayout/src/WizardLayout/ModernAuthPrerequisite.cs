@@ -117,6 +117,7 @@ namespace WizardLayout
             Process process = new Process();
             process.StartInfo = startinfo;
             process.Start();
+            process.BeginErrorReadLine();
             string stdOut = process.StandardOutput.ReadToEnd();
 
             using (Runspace runspace = RunspaceFactory.CreateRunspace())
