@@ -86,8 +86,9 @@ namespace WizardLayout
             Process process = new Process();
             process.StartInfo = startinfo;
             process.Start();
+            var stdErrorTask = process.StandardError.ReadToEndAsync();
             string stdOut = process.StandardOutput.ReadToEnd();
-            string stdError = process.StandardError.ReadToEnd();
+            string stdError = stdErrorTask.Result;
             //when output contains more than 0 
             if (stdError.Length > 0 || stdOut.Length > 0)
             {
@@ -340,7 +341,6 @@ namespace WizardLayout
                                 tenantName = nd["TenantName"].InnerText.ToString();
                                 return (tenantName);
                             }
-                            break;
                         }
                     }
 
@@ -381,10 +381,6 @@ namespace WizardLayout
                             {
                                 userNameNode["ModernAuthEnabled"].InnerText = "false";
                                 doc.Save(filePath);
-                            }
-                            else
-                            {
-                                break;
                             }
 
                         }
