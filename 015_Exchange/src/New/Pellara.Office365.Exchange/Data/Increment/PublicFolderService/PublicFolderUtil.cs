@@ -120,7 +120,12 @@ namespace Pellara.Office365.Exchange.Data.Increment
                 foreach (var folder in publicFolders)
                 {
                     _publicFolderPathToMailbox[folder.FolderPath] = folder.ContentMailboxAddress;
-                    _publicFolderAssociatedMailbox[folder.FolderId] = folder.ContentMailboxAddress;
+                    using (_publicFolderAssociatedMailbox.LockWhile(() =>
+                    {
+                        _publicFolderAssociatedMailbox[folder.FolderId] = folder.ContentMailboxAddress;
+                    }))
+                    {
+                    }
                 }
 
             }))
