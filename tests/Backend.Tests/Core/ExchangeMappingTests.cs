@@ -23,6 +23,7 @@ namespace Backend.Tests.Core
         [InlineData("IPM.Contact.Custom.Form", ItemTypes.EX_ITEM_GUI_CONTACTS)] // by its prefix
         [InlineData("REPORT.IPM.Note.NDR", ItemTypes.EX_ITEM_GUI_Message)]     // prefix found after the IPM part
         [InlineData("Something.Else", ItemTypes.EX_ITEM_GUI_Message)]          // unknown classes are messages
+        [InlineData("Custom.IPM", ItemTypes.EX_ITEM_GUI_Message)]              // the marker after a dot, none after it
         public void ItemClassMapsToTheGuiItemType(string itemClass, ItemTypes expected)
         {
             Assert.Equal(expected, ItemMapping.GetItemTypes(Item(itemClass), true));
@@ -39,6 +40,7 @@ namespace Backend.Tests.Core
             Assert.True(FolderClassUtil.IsFolderValid("IPF.Appointment"));
             Assert.True(FolderClassUtil.IsFolderValid("IPF.Task.Custom"));
             Assert.False(FolderClassUtil.IsFolderValid("XYZ"));
+            Assert.False(FolderClassUtil.IsFolderValid("Custom.IPF")); // the marker after a dot, none after it
             Assert.True(FolderClassUtil.IsFolderWellknowNameValid(FolderMapping.WellknowFolder_Inbox));
             Assert.True(FolderMapping.WellknowFolder_RecoverableItemsRoot.IsRecoverableItemDiscoveryHolds(FolderMapping.DisplayName_RecoverableItemsDiscoveryHolds, out string holds));
             Assert.Equal(FolderMapping.WellknowFolder_RecoverableItemsDiscoveryHolds, holds);

@@ -326,7 +326,7 @@ namespace Pellara.Office365.Exchange.Data.Mail
             }
             var index = folderClass.IndexOf(".", startIndex);
             index = folderClass.IndexOf(".", index + 1);
-            if (index > 0)
+            if (index > startIndex)
             {
                 var prefixFolderType = folderClass.Substring(startIndex, index - startIndex);
                 return prefixFolderType;

@@ -177,7 +177,7 @@ namespace Pellara.Office365.Exchange.Data.Mail
                 }
                 i++;
             } while (i < findDotCount);
-            if (dot > 0)
+            if (dot > iPM)
             {
                 return itemClass.Substring(iPM, dot - iPM);
             }
