@@ -160,6 +160,7 @@ namespace Pellara.Office365.Exchange.Data.Increment
 
         private EwsExportResult(ulong maybeSize, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedSuspend) : base(new System.Collections.Generic.List<EwsResponseException>(0), maybeSize, IsNeedRetry, isNeedSuspend)
         {
+            SuccessItems = new System.Collections.Generic.List<IItemDataSync>(0);
         }
 
         public static EwsExportResult NewTestResult(ulong maybeSize, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> IsNeedRetry, System.Func<EwsResponseException, Exchange.EwsApi.Ex.ExceptionHandleData> isNeedSuspend)
