@@ -9,10 +9,11 @@ namespace Pellara.Office365.Exchange.Data.Mail
     {
         private static readonly Dictionary<Office365MailboxType, string> _typeToStr = new Dictionary<Office365MailboxType, string>();
         private static readonly Dictionary<string, Office365MailboxType> _strToType = new Dictionary<string, Office365MailboxType>();
+        private static volatile bool _initialized;
 
         public static void InitDic()
         {
-            if (_typeToStr.Count == 0)
+            if (!_initialized)
             {
                 using (var result = _typeToStr.LockWhile(() =>
                 {
@@ -34,6 +35,7 @@ namespace Pellara.Office365.Exchange.Data.Mail
                         _strToType.Add(Message.Mailbox_Type_RoomMailbox, Office365MailboxType.RoomMailbox);
                         _strToType.Add(Message.Mailbox_Type_EquipmentMailbox, Office365MailboxType.EquipmentMailbox);
                         _strToType.Add(Message.Mailbox_Type_GroupMember, Office365MailboxType.GroupMember);
+                        _initialized = true;
                     }
                 }))
                 {
@@ -59,10 +61,11 @@ namespace Pellara.Office365.Exchange.Data.Mail
     {
         private static readonly Dictionary<Office365GroupType, string> _typeToStr = new Dictionary<Office365GroupType, string>();
         private static readonly Dictionary<string, Office365GroupType> _strToType = new Dictionary<string, Office365GroupType>();
+        private static volatile bool _initialized;
 
         public static void InitDic()
         {
-            if (_typeToStr.Count == 0)
+            if (!_initialized)
             {
                 using (var result = _typeToStr.LockWhile(() =>
                 {
@@ -77,6 +80,7 @@ namespace Pellara.Office365.Exchange.Data.Mail
                         _strToType.Add(Message.Group_Type_Email_Enabled_Security, Office365GroupType.EmailEnabledSecurity);
                         _strToType.Add(Message.Group_Type_Microsoft_365, Office365GroupType.Microsoft365);
                         _strToType.Add(Message.Group_Type_Security, Office365GroupType.Security);
+                        _initialized = true;
                     }
                 }))
                 {
