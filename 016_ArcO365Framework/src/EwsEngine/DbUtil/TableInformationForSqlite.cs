@@ -520,6 +520,7 @@ namespace Pellara.Office365.Exchange.DbUtil
                     using (SQLiteCommand command = connection.CreateCommand())
                     {
                         this._whereFieldKeyValue = whereFieldKeyValues[0];
+                        _tableHelper = NewInstance(tableName, tableModelType);
                         command.CommandText = GetSql();
                         if (CloudConfig.Instance.OutputSql)
                         {
