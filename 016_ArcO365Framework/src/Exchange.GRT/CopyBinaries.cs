@@ -106,9 +106,9 @@ namespace Pellara.Office365
                     string fileName = Path.GetFileName(sItem);
                     string filePath = Path.Combine(desDir, fileName);
                     Console.WriteLine("Copy file: [{0}] to [{1}].", sItem, Path.GetFullPath(filePath));
-                    if (!File.Exists(filePath))
+                    if (!File.Exists(filePath) || File.GetLastWriteTimeUtc(filePath) != File.GetLastWriteTimeUtc(sItem))
                     {
-                        File.Copy(sItem, filePath);
+                        File.Copy(sItem, filePath, true);
                         copyFilesCount++;
                     }
                     Console.WriteLine("Copy file: [{0}] to [{1}] successfully.", sItem, filePath);

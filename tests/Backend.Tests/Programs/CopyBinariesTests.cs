@@ -40,6 +40,19 @@ namespace Backend.Tests.Programs
         }
 
         [Fact]
+        public void ARunAfterARebuildReplacesTheOldCopies()
+        {
+            string root = NewRootWithTwoProjects();
+            ProgramRunner.Run(CopyBinaries, "\"" + root + "\"", out _, keys: "01x");
+            string built = Path.Combine(root, "Pellara.A", "bin", "Debug", "a.dll");
+            File.WriteAllText(built, "a2");
+            File.SetLastWriteTimeUtc(built, File.GetLastWriteTimeUtc(built).AddMinutes(1));
+            ProgramRunner.Run(CopyBinaries, "\"" + root + "\"", out _, keys: "01x");
+
+            Assert.Equal("a2", File.ReadAllText(Path.Combine(root, "Dlls", "a.dll")));
+        }
+
+        [Fact]
         public void StopsWithoutCopyingWhenTheChosenConfigurationIsNotBuilt()
         {
             string root = NewRootWithTwoProjects();
