@@ -22,8 +22,8 @@ namespace CTraceLog
         public const int LEVEL_ERROR = (int)LogLevel.TRC_ERROR, LEVEL_WARN = (int)LogLevel.TRC_WARNING, LEVEL_DEBUG = (int)LogLevel.TRC_DEBUG;
 
         private const string sD2DInstallPathRegKey = @"SOFTWARE\CA\CA PellaRa D2D\InstallPath";
-        private static bool m_bInitialzied = false;
-        private Mutex m_WriteMutex = new Mutex();
+        private bool m_bInitialzied = false;
+        private static Mutex m_WriteMutex = new Mutex();
         private string m_sLogFilePath = "";  // D2DInstalPath + "\\Logs\\"
         private string m_sLogFileName = "";
         private FileStream m_FileStream = null ;
@@ -77,7 +77,7 @@ namespace CTraceLog
                 
                 try
                 {
-                    m_FileStream = new FileStream(m_sLogFilePath + m_sLogFileName, FileMode.Append, FileAccess.Write, FileShare.None);
+                    m_FileStream = new FileStream(m_sLogFilePath + m_sLogFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                     m_StreamWriter = new StreamWriter(m_FileStream, Encoding.UTF8);
                     m_StreamWriter.AutoFlush = true;
                 }
@@ -168,6 +168,7 @@ namespace CTraceLog
 
                 string sLog = string.Format(sFormat, objs);
                 string sTrace = DateTime.Now.ToString("yyy-MM-dd ") + DateTime.Now.ToString("T") + ", " + sLogLevel + ", " + sLog;
+                m_FileStream.Seek(0, SeekOrigin.End);
                 m_StreamWriter.WriteLine(sTrace);
             }
             catch (Exception ex)
