@@ -213,8 +213,8 @@ namespace MonadMgrDlls
 
 			DateTime StartTime =  DateTime.FromFileTime(llStartTime);
 			DateTime EndTime = DateTime.FromFileTime(llEndTime);
-			Params = Params + " -StartDate '"+StartTime.ToString()+"' ";
-			Params = Params + " -EndDate '"+EndTime.ToString()+"' ";
+			Params = Params + " -StartDate '"+StartTime.ToString(CultureInfo.InvariantCulture)+"' ";
+			Params = Params + " -EndDate '"+EndTime.ToString(CultureInfo.InvariantCulture)+"' ";
 
 
 			if( SubjectKeywordsArray!=null && SubjectKeywordsArray.Length!=0)
@@ -331,7 +331,7 @@ namespace MonadMgrDlls
 			}
 			if(bValidateOnly!=false)
 			{
-				Params = Params + " -ValidateOnly$true ";
+				Params = Params + " -ValidateOnly:$true ";
 			}
 			trc.Trace(TraceLog.LEVEL_DEBUG, Params);
 			trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::SetBasicInfo - end"); 

@@ -1,6 +1,7 @@
 using MonadMgrDlls;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -156,6 +157,23 @@ namespace Backend.Tests.MonadMgr
                 Assert.Equal(0, e2007.MountDatabase(Rdb, 60));
                 Assert.Equal(0, e2007.GetMailboxTable(Rdb, out CMMailboxList backedUp, 60));
                 Assert.Equal(new[] { "Alice Archer", "Bob Baker" }, backedUp.cmmbItem.Take(backedUp.imbItemCount).Select(m => m.sDisplayName));
+
+                // validate only, with dates set under a day-first locale
+                MWInvoke check = new MWInvoke();
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                try
+                {
+                    Assert.Equal(0, check.Init((int)eApplicationVersion.EAV_EXCHANGE_2K7, 3));
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+                    check.SetMessageFilters(null, null, null, new DateTime(2024, 1, 13).ToFileTime(), new DateTime(2024, 12, 31).ToFileTime());
+                    check.SetBasicInfo(null, null, null, 0, 0, true);
+                    Assert.Equal(0, check.RestoreMailbox(AliceGuid, Rdb, 60));
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                    check.DisPose();
+                }
 
                 e2007.SetFolderFilters(true, new[] { @"\Inbox" });
                 e2007.SetMessageFilters(new[] { "budget" }, null, null, new DateTime(2024, 1, 1).ToFileTime(), new DateTime(2024, 12, 31).ToFileTime());
