@@ -19,7 +19,10 @@ namespace MonadMgrDlls
                 s1 += s4[i].ToString();
             }
 
-            num = Convert.ToInt64(s1);
+            foreach (char c in s1)
+            {
+                num = checked(num * nRidx + charToInt(c));
+            }
             return num;
         }
 
