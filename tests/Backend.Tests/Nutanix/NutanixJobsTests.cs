@@ -115,6 +115,8 @@ namespace Backend.Tests.Nutanix
             NutanixAPIExport export = Connect();
             Assert.Null(export.GetMountTargetDetailsByName("no-such-share"));
             Assert.Equal(404, export.err.errorID);
+            Assert.NotNull(export.GetMountTargetDetailsByName("projects"));
+            Assert.Equal(0, export.err.errorID);
         }
 
         [Fact]

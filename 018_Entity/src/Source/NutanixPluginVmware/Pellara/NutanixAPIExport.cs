@@ -59,6 +59,7 @@ namespace NutanixPlugin
         public string checkAndCreatePartnerServer(string partnerServerId)
         {
             string psId = string.Empty;
+            err.markOK();
             try
             {
                 psId=nm.checkAndCreatePartnerServer(partnerServerId);
@@ -79,6 +80,7 @@ namespace NutanixPlugin
         public bool addClientToPartnerServer(string Ip, string partnerServerID)
         {
             bool bClientAdded = false;
+            err.markOK();
             try
             {
                bClientAdded= nm.addClientToPartnerServer(Ip,partnerServerID);
@@ -99,6 +101,7 @@ namespace NutanixPlugin
         public bool deletePartnerServerByID(string partnerServerID)
         {
             bool bPSDeleted = false;
+            err.markOK();
             try
             {
                 bPSDeleted = nm.deletePartnerServerByID(partnerServerID);
@@ -120,6 +123,7 @@ namespace NutanixPlugin
         public helpers.ICSnapshotInfo createMountTargetSanpshot(string targetUUID)
         {
             helpers.ICSnapshotInfo mtSnap = null;
+            err.markOK();
             try
             {
                 mtSnap = nm.createMountTargetSanpshot(targetUUID);
@@ -140,6 +144,7 @@ namespace NutanixPlugin
         public bool deleteMountTargetSnapshot(string snapUuid)
         {
             bool bSnapDel = false;
+            err.markOK();
             try
             {
                 bSnapDel = nm.deleteMountTargetSnapshot(snapUuid);
@@ -160,6 +165,7 @@ namespace NutanixPlugin
         public string GenerateChangedFileList(string currentSnapshot, string baseSnapshot)
         {
             string diffuuid = string.Empty;
+            err.markOK();
             try
             {
                 diffuuid = nm.GenerateChangedFileList(currentSnapshot, baseSnapshot);
@@ -181,6 +187,7 @@ namespace NutanixPlugin
             string nextPageToken, string max_entries)
         {
             helpers.ICCFTInfo cftInfoResp = null;
+            err.markOK();
             try
             {
                 cftInfoResp= nm.GetNextChangedFilesList(mountTragetSnapshotDiffUuid,nextPageToken,max_entries);
@@ -201,6 +208,7 @@ namespace NutanixPlugin
         public helpers.ICMountTargetDet GetMountTargetDetailsByName(string MountTargetName)
         {
             helpers.ICMountTargetDet mtResp = null;
+            err.markOK();
             try
             {
                 mtResp = nm.GetMountTargetDetailsByName(MountTargetName);
@@ -221,6 +229,7 @@ namespace NutanixPlugin
         public bool IsTargetSnapshotExist(string snapUuid)
         {
             bool isSnapExit = false;
+            err.markOK();
             try
             {
                 isSnapExit=nm.IsTargetSnapshotExist(snapUuid) ;
