@@ -56,10 +56,11 @@ namespace NutanixPlugin
             {
                 m_exePath = m_exePath.Substring(0, m_exePath.Length - step);
             }
-            if(!File.Exists(m_exePath + "Logs\\NutanixPlugin.log"))
-                File.Create(m_exePath + "Logs\\NutanixPlugin.log").Dispose();
             try
             {
+                Directory.CreateDirectory(m_exePath + "Logs");
+                if(!File.Exists(m_exePath + "Logs\\NutanixPlugin.log"))
+                    File.Create(m_exePath + "Logs\\NutanixPlugin.log").Dispose();
                 using (StreamWriter w = File.AppendText(m_exePath + "Logs\\NutanixPlugin.log"))
                 {
                     Log(logMessage, loglevel, w);
