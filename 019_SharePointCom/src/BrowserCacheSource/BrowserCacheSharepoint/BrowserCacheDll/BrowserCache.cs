@@ -30,6 +30,7 @@ namespace SharePointCom
         private ManualResetEventSlim _event = new ManualResetEventSlim(false);
         private AutoResetEvent _finishedEvent = null;
         private bool _isCompleted = false;
+        private Exception _loadError = null;
         private LockObject _finishEventLock = new LockObject();
 
         public AsyncLoadTree(string url, string userName,
@@ -63,6 +64,12 @@ namespace SharePointCom
             {
                 if (_siteTree.IsCurrentLevelLoaded(level + 1))
                     return _siteTree.GetChildren(parentGuid);
+                if (_isCompleted)
+                {
+                    if (_loadError != null)
+                        throw new InvalidOperationException("Loading the site tree failed.", _loadError);
+                    return _siteTree.GetChildren(parentGuid);
+                }
                 lock (_event)
                 {
                     _event.Reset();
@@ -85,9 +92,9 @@ namespace SharePointCom
 
                 _siteTree.DoBackup(RootUrl);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                _loadError = ex;
             }
             finally
             {
