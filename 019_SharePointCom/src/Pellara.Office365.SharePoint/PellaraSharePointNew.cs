@@ -256,7 +256,7 @@ namespace SharePointCom
 					SharePointContextPool.GetInstance(urlAndGuid.RootUrl).ExecuteQuery(urlAndGuid.CurrentUrl, context =>
 					{
 						root = context.Web;
-						context.Load(root, r => r.Title, r => r.Webs, r => r.Url, r => r.ServerRelativeUrl, r => r.Lists.Include(l => l.RootFolder));
+						context.Load(root, r => r.Title, r => r.Webs, r => r.Url, r => r.ServerRelativeUrl, r => r.Lists.Include(l => l.RootFolder, l => l.BaseTemplate, l => l.Hidden, l => l.Id, l => l.Title));
                     }, "Load web [{0}] for tree", urlAndGuid.CurrentUrl);
 
 					foreach (Web web in root.Webs)
