@@ -20,7 +20,7 @@ namespace SharePointCom
 
         public void SetDbVersion(int versionNumber)
         {
-            if (Instance == null)
+            if (Instance is PellaraSharePointNew)
             {
                 if (versionNumber == 0)
                 {
@@ -168,9 +168,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunBackupMultipleSiteMFA(string userName, string clientId, string certificateData, string certificatePassword, bool isFull, string localDestFolder,
@@ -189,9 +189,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunRestoreToDisk(string localSession, string localDestFolder, string restoreOptions,
@@ -220,9 +220,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunRestoreToNewSiteMFA(string rootSiteUrl, string userName, string clientId, string certPath, string certPass, string localSession,
@@ -239,9 +239,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunRestoreToOriginal(string rootSiteUrl, string userName, string password, string localSession,
@@ -258,9 +258,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunRestoreToOriginalMFA(string rootSiteUrl, string userName, string clientId, string certificateData, string certificatePassword, string localSession,
@@ -277,9 +277,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunRestoreToDiskMultiSite(string localSession, string localDestFolder, string restoreOptions, IRootSiteUrlCollection restoreItems)
@@ -295,9 +295,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunRestoreToOriginalMultiSite(string userName, string password, string localSession,
@@ -314,9 +314,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int RunRestoreToOriginalMultiSiteMFA(string userName, string clientId, string certificateData, string certificatePassword, string localSession,
@@ -333,9 +333,9 @@ namespace SharePointCom
                 return result;
             }
             catch (System.Exception)
-            { }
+            { InitDisposeStaticObject.DisposeObject(); }
 
-            return 0;
+            return -1;
         }
 
         public int SetJobInfo(int jobId, int jobType)
