@@ -631,7 +631,7 @@ namespace SharePointCom
         {
             int restoreStatus = 0;
             Exchange.Progress.ThreadData.LogFileNameSuffix = String.Format("SP365_RestoreNewSite_{0}", Exchange.Progress.ThreadData.JobId);
-            Pellara.Office365.Exchange.Util.ContextProtectUtil.Protect();
+            using (Pellara.Office365.Exchange.Util.ContextProtectUtil.Protect())
             try
             {
                 try

@@ -53,7 +53,7 @@ namespace SharePointCom
             tenantNameFromUpn = upnParts[1].ToString();
             ThreadData.LogFileNameSuffix = string.Format("SP365_RestoreNewSiteMFA_{0}", ThreadData.JobId);
 
-            ContextProtectUtil.Protect();
+            using (ContextProtectUtil.Protect())
             try
             {
                 try
