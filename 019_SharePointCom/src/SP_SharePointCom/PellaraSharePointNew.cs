@@ -79,7 +79,7 @@ namespace SharePointCom
                     string nextStartIndex = null; // Default, first batch
                     List<SiteProperties> siteBlock = new List<SiteProperties>(0);
 
-                    string[] excludeSiteWithPatterns = CloudConfig.Instance.ExcludeSitesWithPattern.ToString().Split(';');
+                    string[] excludeSiteWithPatterns = CloudConfig.Instance.ExcludeSitesWithPattern.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     string[] supportedSiteTemplates = CloudConfig.Instance.SharePointSupportedSiteTemplates.ToString().Split(';');
 
                     for (int i = 0; i < supportedSiteTemplates.Length; i++)
@@ -196,7 +196,7 @@ namespace SharePointCom
                     List<SiteProperties> siteBlock = new List<SiteProperties>();
                     var tenant = new Tenant(context);
 
-                    string[] excludeSiteWithPatterns = CloudConfig.Instance.ExcludeSitesWithPattern.ToString().Split(';');
+                    string[] excludeSiteWithPatterns = CloudConfig.Instance.ExcludeSitesWithPattern.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     string[] supportedSiteTemplates = CloudConfig.Instance.SharePointSupportedSiteTemplates.ToString().Split(';');
                     for (int i = 0; i < supportedSiteTemplates.Length; i++)
                     {
@@ -289,6 +289,7 @@ namespace SharePointCom
 
             Pellara.Office365.Log.LogFactory.LogInstance.WriteDebug("Multiple site Validation Started For Basic Authentication...");
             Task taskValidate = ValidateSharePointSiteAsync(lstSiteUrl, userName, password, siteType, (int)itemIndex, (int)pageSize);
+            taskValidate.GetAwaiter().GetResult();
             foreach (var site in g_lstSiteColl.OrderBy(x => x.Key.ToString()))
             {
                 string url = site.Key.ToString();
@@ -322,6 +323,7 @@ namespace SharePointCom
             Pellara.Office365.Log.LogFactory.LogInstance.WriteInfo("MFA MultiSite Validation Started...");
             g_lstSiteColl = new Dictionary<string, SharePointObject>();
             Task taskValidate = ValidateSharePointSiteMFAAsync(lstSiteUrl, userName, clientId, tenantId, certificatePath, certificatePassword, authType, siteType, (int)itemIndex, (int)pageSize);
+            System.IO.File.Delete(certificatePath);
             foreach (var site in g_lstSiteColl.OrderBy(x => x.Key.ToString()))
             {
                 string url = site.Key.ToString();
@@ -343,7 +345,7 @@ namespace SharePointCom
                 if (g_lstSiteColl.Count < pageSize)
                 {
                     string rootSiteUrl = siteList[(int)index].ToString();
-                    ValidateSharePointSite(rootSiteUrl, userName, password, siteType);
+                    await ValidateSharePointSite(rootSiteUrl, userName, password, siteType);
                 }
                 else
                 {
@@ -443,7 +445,7 @@ namespace SharePointCom
                 rootObject.SiteUrlType = siteType.ToString();
                 string strLog = String.Format("BeginBrowseForBackupMultipleSite end, ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3},SiteType:{4}", rootObject.ParentSiteUrl, rootObject.Url, rootObject.Title, rootObject.Type, rootObject.SiteUrlType);
                 Pellara.Office365.Log.LogFactory.LogInstance.WriteInfo(strLog);
-                g_lstSiteColl.Add(root.Title, rootObject);
+                g_lstSiteColl.Add(g_lstSiteColl.ContainsKey(root.Title) ? root.Title + " " + rootSiteUrl : root.Title, rootObject);
             }
             return 0;
         }

@@ -77,10 +77,10 @@ namespace SharePointCom
                 if (g_lstSiteColl.ContainsKey(root.Title))
                 {
                     SharePointObject prevObject = g_lstSiteColl[root.Title];
-                    strLog = $"ValidateSharePointSiteMFA got duplicate site title it will overwrite previous site object ParentSiteUrl:{prevObject.ParentSiteUrl},Url:{prevObject.Url},Title:{prevObject.Title},Type:{prevObject.Type},SiteType:{prevObject.SiteUrlType}";
+                    strLog = $"ValidateSharePointSiteMFA got duplicate site title it will add this one under its title and url, previous site object ParentSiteUrl:{prevObject.ParentSiteUrl},Url:{prevObject.Url},Title:{prevObject.Title},Type:{prevObject.Type},SiteType:{prevObject.SiteUrlType}";
                     LogFactory.LogInstance.WriteInfo(strLog);
                 }
-                g_lstSiteColl[root.Title] = rootObject;
+                g_lstSiteColl[g_lstSiteColl.ContainsKey(root.Title) ? root.Title + " " + rootSiteUrl : root.Title] = rootObject;
             }
             return 0;
         }
