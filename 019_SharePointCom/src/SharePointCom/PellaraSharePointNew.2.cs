@@ -173,6 +173,10 @@ namespace SharePointCom
                         backup.SelectedItems = Convert(backupItems);
 
                         backup.Backup();
+                        if (backup.GetBackupResult() == BackupResult.Failed)
+                        {
+                            result = -1;
+                        }
                     }
                     stopWatch.Stop();
                     BackupSummary(stopWatch.Elapsed, ProgressManager.GetTotalFileTransferDataSize());
@@ -235,6 +239,8 @@ namespace SharePointCom
                         LogFactory.LogInstance.WriteException(LogLevel.Info, "RunBackup exception and failed", ex, true);
                         result = -1;
                     }
+                    if (File.Exists(pathOfCertificate))
+                        File.Delete(pathOfCertificate);
                 }
             }
 
@@ -390,7 +396,9 @@ namespace SharePointCom
                 }
                 finally
                 {
-                    result = BackupEnd(tempFolderObj, localDestFolder, userName, password);
+                    int endResult = BackupEnd(tempFolderObj, localDestFolder, userName, password);
+                    if (result != -1)
+                        result = endResult;
                     CloudConfig.Instance.BackupSiteType = null;
                 }
             }
@@ -451,8 +459,8 @@ namespace SharePointCom
                                 if (!UnavailableSites.Contains(obj.Key))//if the site is not marked unavailable then check for its availability
                                 {
                                     LogFactory.LogInstance.WriteInfo(string.Format("The Site is processed in the backupp job or checkifexists is not applied on the Site {0}", obj.Key));
-                                    result = CheckIfSitePresent(obj.Key, username, userpassword);
-                                    if (result == -1)
+                                    int siteResult = CheckIfSitePresent(obj.Key, username, userpassword);
+                                    if (siteResult == -1)
                                     {
                                         LogFactory.LogInstance.WriteInfo(string.Format("Site {0}, deleted from the ", obj.Key));
                                     }

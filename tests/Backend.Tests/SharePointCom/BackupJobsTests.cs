@@ -97,6 +97,22 @@ namespace Backend.Tests.SharePointCom
             Assert.Contains(Observer.Messages, m => m.Item2 == "BackupSiteStart" && m.Item3.StartsWith("Project\t"));
         }
 
+        [Fact]
+        public void ABackupThatLeavesOutASiteRemovedFromTheTenantSucceeds()
+        {
+            string session = Directory.CreateDirectory(Path.Combine(Work, "sites")).FullName;
+            Assert.Equal(0, Com.RunBackupMultipleSite(Admin, AdminPassword, true, session,
+                Sites(SiteWith(TeamUrl, null), SiteWith(ProjectUrl, null)), false, new SharePointObjectCollection(), "PUBLIC"));
+            JObject project = Site("Project");
+            project["deleted"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            SaveSite("Project", project);
+
+            Assert.Equal(0, Com.RunBackupMultipleSite(Admin, AdminPassword, false, session,
+                Sites(SiteWith(TeamUrl, null)), false, new SharePointObjectCollection(), "PUBLIC"));
+
+            Assert.Empty(Directory.GetFiles(session, "*_" + ProjectSiteId + "_Catalog.sqlite"));
+        }
+
         private static List<string> SitesInfo(string session)
         {
             JObject info = JObject.Parse(File.ReadAllText(Path.Combine(session, "SitesInfo.xml")));
