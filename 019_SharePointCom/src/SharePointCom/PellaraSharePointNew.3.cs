@@ -381,7 +381,7 @@ namespace SharePointCom
 						var restoreOptionObj = Pellara.Office365.SharePoint.Protect.Restore.RestoreOption.GetFromString(restoreOptions);
 						var restoreCmd = new Pellara.Office365.SharePoint.Protect.RestoreWorkFlowEx(userName, password, localSession, restoreOptionObj, selectedItem);
 						restoreCmd.Restore();
-						jobStatus = restoreCmd.getJobStatus();
+						jobStatus = jobStatus != 0 ? jobStatus : restoreCmd.getJobStatus();
 					}
 				}
 			}
@@ -475,7 +475,7 @@ namespace SharePointCom
 						var restoreOptionObj = Pellara.Office365.SharePoint.Protect.Restore.RestoreOption.GetFromString(restoreOptions);
 						var restoreCmd = new RestoreWorkFlowEx(userName, clientId, localSession, restoreOptionObj, selectedItem);
 						restoreCmd.Restore();
-						jobStatus = restoreCmd.getJobStatus();
+						jobStatus = jobStatus != 0 ? jobStatus : restoreCmd.getJobStatus();
 
 					}
 				}
