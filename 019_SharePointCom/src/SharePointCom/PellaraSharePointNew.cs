@@ -373,6 +373,8 @@ namespace SharePointCom
                         BackupForChange backup = BackupFactory.GetInstance(localDestFolder, userName, password, rootSiteUrl, false, localDestFolder);
                         backup.SelectedItems = Convert(backupItems);
                         backup.Backup();
+                        if (backup.GetBackupResult() == BackupResult.Fail)
+                            retValue = -1;
                     }
 
                     stopWatch.Stop();
