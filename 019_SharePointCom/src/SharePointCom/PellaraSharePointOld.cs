@@ -857,15 +857,16 @@ namespace SharePointCom
             bool isAutoProtected, ISharePointObjectCollection excludedItems, string siteType)
         {
             ThreadData.LogFileNameSuffix =$"SP365_Backup_{ThreadData.JobId}";
+            int returnValue = 1;
 
             int iCount = backupItems.GetCount();
             for (int i = 0; i < iCount; i++)
             {
                 RootSiteUrlObject listObject = backupItems.GetNext();
-                PerformBackup(listObject.RootSiteUrl, userName, password, isFull, localDestFolder,listObject.SharePointObjectCollection);
+                if (PerformBackup(listObject.RootSiteUrl, userName, password, isFull, localDestFolder,listObject.SharePointObjectCollection) != 0) returnValue = -1;
             }
 
-            return 1;
+            return returnValue;
         }
 
         /// <summary>
@@ -880,15 +881,16 @@ namespace SharePointCom
             bool isAutoProtected, ISharePointObjectCollection excludedItems, string siteType)
         {
             ThreadData.LogFileNameSuffix = $"SP365_Backup_{ThreadData.JobId}";
+            int returnValue = 1;
 
             int iCount = backupItems.GetCount();
             for (int i = 0; i < iCount; i++)
             {
                 RootSiteUrlObject listObject = backupItems.GetNext();
-                PerformBackupMFA(listObject.RootSiteUrl, userName, clientId, certificateData, certificatePassword, isFull, localDestFolder, listObject.SharePointObjectCollection);
+                if (PerformBackupMFA(listObject.RootSiteUrl, userName, clientId, certificateData, certificatePassword, isFull, localDestFolder, listObject.SharePointObjectCollection) != 0) returnValue = -1;
             }
 
-            return 1;
+            return returnValue;
         }
 
         /// <summary>
