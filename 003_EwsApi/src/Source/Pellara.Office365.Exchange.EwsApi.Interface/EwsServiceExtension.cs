@@ -588,7 +588,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 byte[] prvkey = new byte[flength];
                 flength = stream.Read(prvkey, 0, flength);
                 stream.Close();
-                cert.Import(prvkey, certificatepassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.EphemeralKeySet);
+                cert.Import(prvkey, certificatepassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.PersistKeySet);
 
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -1603,7 +1603,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
         {
             try
             {
-                var certificate = new X509Certificate2(Convert.FromBase64String(certificateData), certificatePassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+                var certificate = new X509Certificate2(Convert.FromBase64String(certificateData), certificatePassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
                 string thumbprint = certificate.Thumbprint;
                 string hostName = certificate.Subject.Replace("CN=", "");
                 X509Store certificateStore = new X509Store(StoreName.My, StoreLocation.CurrentUser);

@@ -266,6 +266,11 @@ namespace SharePointCom
             {
                 Console.WriteLine("Did LogonUser Succeed? " + (returnValue ? "Yes" : "No"));
                 Console.WriteLine("Value of Windows NT token: " + safeAccessTokenHandle?.ToString());
+                if (!returnValue)
+                {
+                    rootObject = null;
+                    return CommonError;
+                }
 
                 // Check the identity.  
                 Console.WriteLine("Before impersonation: " + System.Security.Principal.WindowsIdentity.GetCurrent().Name);
@@ -281,6 +286,8 @@ namespace SharePointCom
                         InitDisposeStaticObject.DisposeObject();
                         string tempFolder = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid().ToString() + ".pfx");
                         System.IO.File.WriteAllBytes(tempFolder, System.Convert.FromBase64String(certificateData));
+                        try
+                        {
                         InitContext();
                         //create for load
                         LoadQueryExpression.InitProperties();
@@ -333,6 +340,11 @@ namespace SharePointCom
                         {
                             LogFactory.LogInstance.WriteInfo(string.Format("Error: {0}", ex.Message));
                         }
+                        }
+                        finally
+                        {
+                            if (System.IO.File.Exists(tempFolder)) System.IO.File.Delete(tempFolder);
+                        }
                     }
                 }
             }
@@ -344,7 +356,7 @@ namespace SharePointCom
 
         private static void CheckAndRegisterCertificate(string certificateData, string certificatePassword, out string thumbprint)
         {
-            var cert = new X509Certificate2(System.Convert.FromBase64String(certificateData), certificatePassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.EphemeralKeySet);
+            var cert = new X509Certificate2(System.Convert.FromBase64String(certificateData), certificatePassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.PersistKeySet);
             thumbprint = cert.Thumbprint;
             if (cert.NotAfter < DateTime.Now)
             {
