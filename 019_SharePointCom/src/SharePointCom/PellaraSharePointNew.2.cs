@@ -396,9 +396,8 @@ namespace SharePointCom
                 }
                 finally
                 {
-                    int endResult = BackupEnd(tempFolderObj, localDestFolder, userName, password);
                     if (result != -1)
-                        result = endResult;
+                        result = BackupEnd(tempFolderObj, localDestFolder, userName, password);
                     CloudConfig.Instance.BackupSiteType = null;
                 }
             }

@@ -46,14 +46,16 @@ namespace SharePointCom
                         if (siteInfo != null)
                         {
                             string certFilePath = Pellara.Office365.Exchange.EwsApi.Interface.EwsServiceExtension.CreateFileForStoringCertificate(certData, certPassword);
+                            try
+                            {
                             foreach (var obj in siteInfo.Sites)
                             {
                                 LogFactory.LogInstance.WriteInfo(string.Format("Checking for the Site {0} to delete", obj.Key));
                                 if (!UnavailableSites.Contains(obj.Key))
                                 {
                                     LogFactory.LogInstance.WriteInfo(string.Format("The Site is processed in the backupp job or checkifexists is not applied on the Site {0}", obj.Key));                                    
-                                    retValue = CheckIfSitePresentMFA(obj.Key, userName, clientId, certFilePath, certPassword, "ClientCertificate");
-                                    if ((-1 == retValue))
+                                    int siteCheckValue = CheckIfSitePresentMFA(obj.Key, userName, clientId, certFilePath, certPassword, "ClientCertificate");
+                                    if ((-1 == siteCheckValue))
                                     {
                                         LogFactory.LogInstance.WriteInfo(string.Format("Site {0}, deleted from the ", obj.Key));
                                     }
@@ -111,6 +113,9 @@ namespace SharePointCom
                                 }
                             }
 
+                            }
+                            finally
+                            {
                             if (!string.IsNullOrEmpty(certFilePath))
                             {
                                 if (IOEx.FileExist(certFilePath))
@@ -118,6 +123,7 @@ namespace SharePointCom
                                     LogFactory.LogInstance.WriteDebug("Deleted the certificate file", certFilePath);
                                     IOEx.FileDelete(certFilePath);
                                 }
+                            }
                             }
                         }
                     }
@@ -343,7 +349,8 @@ namespace SharePointCom
                 }
                 finally
                 {
-                    retValue = BackupEndMFA(tempFolderObj, localDestFolder, userName, clientId, certificateData, certificatePassword);
+                    if (retValue == 0)
+                        retValue = BackupEndMFA(tempFolderObj, localDestFolder, userName, clientId, certificateData, certificatePassword);
                     // reset back the site-type
                     Pellara.Office365.Exchange.Util.Setting.CloudConfig.Instance.BackupSiteType = null;
                 }
