@@ -101,6 +101,14 @@ namespace AsyncClient.DataTypes.Full
         {
             if (marshal.count > 0 && marshal.nodes != System.IntPtr.Zero)
             {
+                int size = Marshal.SizeOf(typeof(mNodeInfo));
+                for (int i = 0; i < marshal.count; i++)
+                {
+                    System.IntPtr ptr = new System.IntPtr(marshal.nodes.ToInt64() + (long)i * size);
+                    mNodeInfo node = (mNodeInfo)Marshal.PtrToStructure(ptr, typeof(mNodeInfo));
+                    new NodeInfo().ReleaseObject(ref node);
+                    Marshal.DestroyStructure(ptr, typeof(mNodeInfo));
+                }
                 Marshal.FreeHGlobal(marshal.nodes);
             }
             return true;
