@@ -75,6 +75,13 @@ namespace AsyncClientHost
             {
                 client.GetTreeRoot(args[0]);
                 Wait("GetTreeRoot");
+                if (failed)
+                {
+                    client.Disconnect();
+                    client.Close();
+                    Console.WriteLine("Closed");
+                    return 2;
+                }
                 client.GetSubLayer(root.Description.obj_id);
                 Wait("GetSubLayer");
                 NodeInfo folder = nodes.FirstOrDefault(n => n.ObjectsCount > 1) ?? root;
