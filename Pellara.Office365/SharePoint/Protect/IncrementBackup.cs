@@ -63,7 +63,7 @@ namespace Pellara.Office365.SharePoint.Protect
                 }
             });
 
-            var webHashTheSame = new HashSet<UriEx>();
+            var webHashAddedInPlan = new HashSet<UriEx>();
             var webHashChanged = new HashSet<UriEx>();
             var webHashDeleted = new HashSet<UriEx>();
             foreach (var webHash in webHashesInTree)
@@ -82,17 +82,17 @@ namespace Pellara.Office365.SharePoint.Protect
                 }
                 else
                 {
-                    webHashTheSame.Add(webHash);
+                    webHashAddedInPlan.Add(webHash);
                 }
             }
             foreach (var webHash in oldWebHashs)
             {
-                if (webHashTheSame.Contains(webHash) || webHashChanged.Contains(webHash)) continue;
+                if (webHashAddedInPlan.Contains(webHash) || webHashChanged.Contains(webHash)) continue;
                 webHashDeleted.Add(webHash);
             }
-            IncrementCache.Instance.SetWebPlanChanged(webHashTheSame, webHashDeleted);
+            IncrementCache.Instance.SetWebPlanChanged(webHashAddedInPlan, webHashDeleted);
 
-            var listGuidsTheSame = new HashSet<Guid>();
+            var listGuidsAddedInPlan = new HashSet<Guid>();
             var listGuidsChanged = new HashSet<Guid>();
             var listGuidsDeleted = new HashSet<Guid>();
             foreach (var kv in listDic2WebInTree)
@@ -110,15 +110,15 @@ namespace Pellara.Office365.SharePoint.Protect
                 }
                 else
                 {
-                    listGuidsTheSame.Add(kv.Key);
+                    listGuidsAddedInPlan.Add(kv.Key);
                 }
             }
             foreach (var listGuid in oldListHashs)
             {
-                if (listGuidsTheSame.Contains(listGuid) || listGuidsChanged.Contains(listGuid)) continue;
+                if (listGuidsAddedInPlan.Contains(listGuid) || listGuidsChanged.Contains(listGuid)) continue;
                 listGuidsDeleted.Add(listGuid);
             }
-            IncrementCache.Instance.SetListPlanChanged(listGuidsTheSame, listGuidsDeleted);
+            IncrementCache.Instance.SetListPlanChanged(listGuidsAddedInPlan, listGuidsDeleted);
 
             var webGuidsDeleted = WebChanges.Instance.GetDeletedItems();
             var listGuidsDeletedFromChange = ListChanges.Instance.GetDeletedItems();
