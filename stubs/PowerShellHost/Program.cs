@@ -200,9 +200,9 @@ namespace PowerShellHost
                 }
                 catch (Exception e)
                 {
-                    return Wire.Fix(e.Message);
+                    return Wire.ToWindowsPowerShellWording(e.Message);
                 }
-                if (ps.Streams.Error.Count > 0) return Wire.Fix(ps.Streams.Error[0].ToString());
+                if (ps.Streams.Error.Count > 0) return Wire.ToWindowsPowerShellWording(ps.Streams.Error[0].ToString());
             }
             return null;
         }
@@ -438,7 +438,7 @@ process {
         }
 
         /// <summary>Windows PowerShell 5.1's words where PowerShell 7 changed them.</summary>
-        public static string Fix(string message) => message?
+        public static string ToWindowsPowerShellWording(string message) => message?
             .Replace("is not recognized as a name of a cmdlet, function, script file, or executable program.",
                      "is not recognized as the name of a cmdlet, function, script file, or operable program.");
 
@@ -535,7 +535,7 @@ process {
         public static JToken EncodeError(ErrorRecord record) => new JObject
         {
             ["$t"] = "err",
-            ["s"] = Fix(SafeToString(record)),
+            ["s"] = ToWindowsPowerShellWording(SafeToString(record)),
             ["fqid"] = record.FullyQualifiedErrorId,
             ["cat"] = record.CategoryInfo?.Category.ToString(),
             ["exc"] = record.Exception == null ? null : EncodeException(record.Exception, false, 0),
@@ -547,7 +547,7 @@ process {
         {
             var types = new JArray();
             for (Type t = e.GetType(); t != null; t = t.BaseType) types.Add(t.FullName);
-            var result = new JObject { ["types"] = types, ["msg"] = Fix(e.Message) };
+            var result = new JObject { ["types"] = types, ["msg"] = ToWindowsPowerShellWording(e.Message) };
             if (e.InnerException != null && level < 10) result["inner"] = EncodeException(e.InnerException, false, level + 1);
             if (withRecord && e is IContainsErrorRecord container)
             {
