@@ -644,8 +644,7 @@ namespace Microsoft.SharePoint.Client.StandIn
                 }
                 var info = new FileInfo(FilePath);
                 if (Data != null && info.LastWriteTimeUtc == _stamp && info.Length == _length) return;
-                var data = JsonConvert.DeserializeObject<SiteData>(System.IO.File.ReadAllText(FilePath), StandInRoot.JsonSettings);
-                Data = data;
+                Data = JsonConvert.DeserializeObject<SiteData>(System.IO.File.ReadAllText(FilePath), StandInRoot.JsonSettings);
                 _stamp = info.LastWriteTimeUtc;
                 _length = info.Length;
                 if (Data != null) Normalize();
