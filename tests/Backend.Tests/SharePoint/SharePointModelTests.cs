@@ -63,9 +63,8 @@ namespace Backend.Tests.SharePoint
             {
                 var order = new List<TaskType>();
                 var release = new ManualResetEventSlim();
-                using (var manager = (IDisposable)TaskManagerFactory.NewBackupSiteTaskManager(1))
+                using (var tasks = TaskManagerFactory.NewBackupSiteTaskManager(1))
                 {
-                    var tasks = (ITaskManager)manager;
                     tasks.InsertTask(() => release.Wait(), TaskType.EnumSiteTree, "blocker");
                     foreach (var type in new[] { TaskType.DocumentDownloading, TaskType.ListItem, TaskType.Site, TaskType.List })
                     {
