@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Backend.Tests.SignIn;
+using Pellara.Office365.Exchange.Com;
 using Pellara.Office365.Exchange.Com.Impl;
 using Pellara.Office365.Exchange.StorageAccess.MountSession.Restore;
 using Xunit;
@@ -22,7 +23,7 @@ namespace Backend.Tests.ExchangeCom
             var listener = Restore(com, Session, Session, BasicXml(AdminPassword, "original_server", "", "1",
                 MailboxItem(Bob), FolderItem(Alice, AliceProjects), MailItem(Alice, AliceInbox, AliceLunch), MailItem(Alice, AliceSent, AliceReBudget)));
 
-            Assert.Equal(1, com.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Success, com.CompleteStatus);
             Assert.Equal(new uint[] { 2, 6, 7, 0, 0 }, new[] { com.TotalMailboxCount, com.TotalFolderCount, com.TotalItemCount, com.TotalSkipItemCount, (uint)com.TotalFailedCount });
             Assert.Equal(listener.TransferredBytes, (long)com.TotalItemSize);
             var alice = Subjects("alice@contoso.com");
@@ -44,7 +45,7 @@ namespace Backend.Tests.ExchangeCom
             var com = new RestoreForCom();
             Restore(com, Session, Session, BasicXml(AdminPassword, "alternate_server", "bob@contoso.com;" + Bob, "0", FolderItem(Alice, AliceInbox)));
 
-            Assert.Equal(1, com.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Success, com.CompleteStatus);
             Assert.Equal(new uint[] { 1, 3, 5 }, new[] { com.TotalMailboxCount, com.TotalFolderCount, com.TotalItemCount });
             var bob = Subjects("bob@contoso.com");
             Assert.Equal("Lunch on Friday|Welcome", bob["alice@contoso.com/Inbox"]);
@@ -60,7 +61,7 @@ namespace Backend.Tests.ExchangeCom
             var keep = new RestoreForCom();
             var listener = Restore(keep, Session, Session, BasicXml(AdminPassword, "original_server", "", "0", MailboxItem(Alice)));
 
-            Assert.Equal(1, keep.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Success, keep.CompleteStatus);
             Assert.Equal(1u, keep.TotalSkipItemCount);
             Assert.Equal(5u, keep.TotalItemCount);
             var welcome = MailboxItems("alice@contoso.com")["Inbox"].Single(m => (string)m["subject"] == "Welcome");
@@ -89,7 +90,7 @@ namespace Backend.Tests.ExchangeCom
             var com = new RestoreForCom();
             Restore(com, Session, Session, BasicXml(AdminPassword, "original_server", "", "1", MailboxItem(PublicFolders)));
 
-            Assert.Equal(1, com.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Success, com.CompleteStatus);
             Assert.Equal(new uint[] { 1, 2, 2 }, new[] { com.TotalMailboxCount, com.TotalFolderCount, com.TotalItemCount });
             var folders = MailboxItems("pfmailbox1@contoso.onmicrosoft.com");
             Assert.Equal("IPM.Post", (string)folders["Projects"].Single()["itemClass"]);
@@ -110,13 +111,13 @@ namespace Backend.Tests.ExchangeCom
                 Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", Path.Combine(Root, "modules", "AzureAD"));
                 var withoutModule = new RestoreForComMFA();
                 Restore(withoutModule, Session, Session, xml);
-                Assert.Equal(0, withoutModule.CompleteStatus);
+                Assert.Equal((byte)RestoreResult.Failed, withoutModule.CompleteStatus);
                 Assert.Empty(MailboxItems("bob@contoso.com")["Inbox"]);
 
                 Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", modules);
                 var com = new RestoreForComMFA();
                 Restore(com, Session, Session, xml);
-                Assert.Equal(1, com.CompleteStatus);
+                Assert.Equal((byte)RestoreResult.Success, com.CompleteStatus);
                 Assert.Equal(new uint[] { 1, 2, 2 }, new[] { com.TotalMailboxCount, com.TotalFolderCount, com.TotalItemCount });
                 Assert.Equal("Invoice 42", (string)MailboxItems("bob@contoso.com")["Inbox"].Single()["subject"]);
             }
@@ -131,7 +132,7 @@ namespace Backend.Tests.ExchangeCom
             var com = new RestoreForCom();
             var listener = Restore(com, Session, Session, xml);
 
-            Assert.Equal(1, com.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Success, com.CompleteStatus);
             Assert.Equal(new[] { "alice@contoso.com 0", "alice@contoso.com 50", "bob@contoso.com 50", "bob@contoso.com 100" },
                 listener.Progress.Select(m => m.Item2 + " " + m.Item1));
             Assert.Equal(new[] { "Counting all mailboxes to restore. [2]", "Restore of the mailbox started. [alice@contoso.com]",
@@ -144,7 +145,7 @@ namespace Backend.Tests.ExchangeCom
             var canceled = new RestoreForCom();
             var stopped = Restore(canceled, Session, Session, xml, checks / 2);
 
-            Assert.Equal(0, canceled.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Failed, canceled.CompleteStatus);
             Assert.Equal(checks / 2, stopped.CancelChecks);
             Assert.True(MailboxItems("bob@contoso.com").Values.Sum(m => m.Count) < 2);
         }
@@ -154,18 +155,18 @@ namespace Backend.Tests.ExchangeCom
         {
             var wrongPassword = new RestoreForCom();
             var listener = Restore(wrongPassword, Session, Session, BasicXml("not-the-password", "original_server", "", "1", MailboxItem(Bob)));
-            Assert.Equal(0, wrongPassword.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Failed, wrongPassword.CompleteStatus);
             Assert.Equal(Tuple.Create(2, 14004, "The password of the account is incorrect."), listener.ActivityLog.Last());
 
             var unknownMailbox = new RestoreForCom();
             listener = Restore(unknownMailbox, Session, Session, BasicXml(AdminPassword, "alternate_server", "nobody@contoso.com;x", "1", MailboxItem(Bob)));
-            Assert.Equal(2, unknownMailbox.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.PartialSuccess, unknownMailbox.CompleteStatus);
             Assert.Equal(0u, unknownMailbox.TotalMailboxCount);
             Assert.Contains(listener.ActivityLog, m => m.Item1 == 2 && m.Item3.EndsWith("The SMTP address has no mailbox associated with it."));
 
             var missingCatalog = new RestoreForCom();
             Restore(missingCatalog, Session, Path.Combine(Root, "no-such-session", "GRT"), BasicXml(AdminPassword, "original_server", "", "1", MailboxItem(Bob)));
-            Assert.Equal(0, missingCatalog.CompleteStatus);
+            Assert.Equal((byte)RestoreResult.Failed, missingCatalog.CompleteStatus);
             Assert.Empty(MailboxItems("bob@contoso.com")["Inbox"]);
         }
     }
