@@ -1,3 +1,4 @@
+using CTraceLog;
 using MonadMgrDlls;
 using Newtonsoft.Json.Linq;
 using System;
@@ -36,8 +37,8 @@ namespace Backend.Tests.MonadMgr
             }
             Environment.SetEnvironmentVariable("O365_STANDIN_ROOT", Root);
             Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", Modules);
-            Init2007 = Exchange2007.Init((int)eApplicationVersion.EAV_EXCHANGE_2K7, 3);
-            Init2010 = Exchange2010.Init((int)eApplicationVersion.EAV_EXCHANGE_E14, 3);
+            Init2007 = Exchange2007.Init((int)eApplicationVersion.EAV_EXCHANGE_2K7, TraceLog.LEVEL_DEBUG);
+            Init2010 = Exchange2010.Init((int)eApplicationVersion.EAV_EXCHANGE_E14, TraceLog.LEVEL_DEBUG);
         }
 
         public string Root { get; }

@@ -1,3 +1,4 @@
+using CTraceLog;
 using MonadMgrDlls;
 using System;
 using System.Diagnostics;
@@ -54,8 +55,8 @@ namespace Backend.Tests.MonadMgr
             MWInvoke invoke = new MWInvoke();
             try
             {
-                Assert.Equal(0, invoke.Init((int)eApplicationVersion.EAV_EXCHANGE_2K3, 3));
-                Assert.Equal(0, invoke.Init((int)eApplicationVersion.EAV_EXCHANGE_2016, 3));
+                Assert.Equal(0, invoke.Init((int)eApplicationVersion.EAV_EXCHANGE_2K3, TraceLog.LEVEL_DEBUG));
+                Assert.Equal(0, invoke.Init((int)eApplicationVersion.EAV_EXCHANGE_2016, TraceLog.LEVEL_DEBUG));
                 Assert.Equal(0, invoke.GetDatabaseStatus("DB01", false, out DatabaseStatus status));
                 Assert.True(status.Mounted);
             }
@@ -70,7 +71,7 @@ namespace Backend.Tests.MonadMgr
             try
             {
                 Environment.SetEnvironmentVariable("O365_STANDIN_MODULES", only2010);
-                Assert.Equal((int)CM_Error_Codes.CM_MONAD_INIT_FAIL, new MWInvoke().Init((int)eApplicationVersion.EAV_EXCHANGE_2K7, 3));
+                Assert.Equal((int)CM_Error_Codes.CM_MONAD_INIT_FAIL, new MWInvoke().Init((int)eApplicationVersion.EAV_EXCHANGE_2K7, TraceLog.LEVEL_DEBUG));
             }
             finally
             {
@@ -143,7 +144,7 @@ namespace Backend.Tests.MonadMgr
             Assert.Equal(40, page.imbItemCount);
             Assert.Equal("Meeting Room 1040", page.cmmbItem[39].sDisplayName);
 
-            Assert.Equal(13, e2010.GetMailboxTable("No Such Database", out page, 60));
+            Assert.Equal((int)CM_Error_Codes.CM_GETMAILBOXTABLE_FAIL, e2010.GetMailboxTable("No Such Database", out page, 60));
         }
 
         [Fact]
@@ -153,7 +154,7 @@ namespace Backend.Tests.MonadMgr
             try
             {
                 Assert.Equal(0, e2007.CreateRSGDB(Rdb, "Mailbox Database", "RSG", Backup, 60));
-                Assert.Equal(55, e2007.RestoreMailbox(AliceGuid, Rdb, 60));
+                Assert.Equal((int)CM_Error_Codes.CM_MONAD_RESTOREMAILBOX_FAIL, e2007.RestoreMailbox(AliceGuid, Rdb, 60));
                 Assert.Equal(0, e2007.MountDatabase(Rdb, 60));
                 Assert.Equal(0, e2007.GetMailboxTable(Rdb, out CMMailboxList backedUp, 60));
                 Assert.Equal(new[] { "Alice Archer", "Bob Baker" }, backedUp.cmmbItem.Take(backedUp.imbItemCount).Select(m => m.sDisplayName));
@@ -163,7 +164,7 @@ namespace Backend.Tests.MonadMgr
                 CultureInfo culture = Thread.CurrentThread.CurrentCulture;
                 try
                 {
-                    Assert.Equal(0, check.Init((int)eApplicationVersion.EAV_EXCHANGE_2K7, 3));
+                    Assert.Equal(0, check.Init((int)eApplicationVersion.EAV_EXCHANGE_2K7, TraceLog.LEVEL_DEBUG));
                     Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
                     check.SetMessageFilters(null, null, null, new DateTime(2024, 1, 13).ToFileTime(), new DateTime(2024, 12, 31).ToFileTime());
                     check.SetBasicInfo(null, null, null, 0, 0, true);
@@ -179,7 +180,7 @@ namespace Backend.Tests.MonadMgr
                 e2007.SetMessageFilters(new[] { "budget" }, null, null, new DateTime(2024, 1, 1).ToFileTime(), new DateTime(2024, 12, 31).ToFileTime());
                 Assert.Equal(0, e2007.RestoreMailbox(AliceGuid, Rdb, 60));
                 Assert.Equal(new[] { "Lunch on Friday", "Budget 2024" }, Subjects(exchange.Mailbox("Alice Archer", "Mailbox Database"), "Inbox"));
-                Assert.Equal(55, e2007.RestoreMailbox("alice", "Archive Database", 60));
+                Assert.Equal((int)CM_Error_Codes.CM_MONAD_RESTOREMAILBOX_FAIL, e2007.RestoreMailbox("alice", "Archive Database", 60));
 
                 // Bob's "Budget questions" would take 10 s to copy; the restore is cancelled after 1.5 s and copies nothing.
                 exchange.SetState("restoreMillisecondsPerItem", 10000);
@@ -190,7 +191,7 @@ namespace Backend.Tests.MonadMgr
                 Thread.Sleep(1500);
                 e2007.CancelRestoreMailbox();
                 Assert.True(restore.Join(20000));
-                Assert.Equal(55, cancelled);
+                Assert.Equal((int)CM_Error_Codes.CM_MONAD_RESTOREMAILBOX_FAIL, cancelled);
                 Assert.True(watch.Elapsed < TimeSpan.FromSeconds(8), "took " + watch.Elapsed);
                 Assert.Equal(new[] { "Team meeting notes" }, Subjects(exchange.Mailbox("Bob Baker", "Mailbox Database"), "Inbox"));
             }
@@ -217,8 +218,8 @@ namespace Backend.Tests.MonadMgr
             Assert.Equal("UserMailbox", (string)exchange.User("Ivy Irwin")["recipientType"]);
             Assert.Equal("ivy", (string)exchange.Mailbox("Ivy", "DB01")["alias"]);
 
-            Assert.Equal(52, e2010.CreateMailbox("Jo Jay", "No Such Database", "lab.local/Users", "Passw0rd!", "jo@lab.local", "", "", "", "", "", false, ""));
-            Assert.Equal(54, e2010.EnableMailbox("No Such Database", "frank@lab.local", "Frank Fox", ""));
+            Assert.Equal((int)CM_Error_Codes.CM_MONAD_CREATEMAILBOX_FAIL, e2010.CreateMailbox("Jo Jay", "No Such Database", "lab.local/Users", "Passw0rd!", "jo@lab.local", "", "", "", "", "", false, ""));
+            Assert.Equal((int)CM_Error_Codes.CM_MONAD_ENABLEMAILBOX_FAIL, e2010.EnableMailbox("No Such Database", "frank@lab.local", "Frank Fox", ""));
         }
     }
 }
