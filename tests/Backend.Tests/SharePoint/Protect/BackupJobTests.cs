@@ -24,7 +24,7 @@ namespace Backend.Tests.SharePoint.Protect
         [Fact]
         public void AFullBackupKeepsTheSiteInItsCatalogsAndDownloadsTheFiles()
         {
-            // readme.txt gets two earlier versions: six files to download, more than a switch for tests once let through
+            // readme.txt gets two earlier versions: six files to download, more than the five after which the test switch EnableCanceleJob cancels a job
             ChangeTeam(site =>
             {
                 var readme = (JObject)Item(site, "Documents", 3)["file"];
