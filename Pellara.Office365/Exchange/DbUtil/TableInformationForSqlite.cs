@@ -128,7 +128,7 @@ namespace Pellara.Office365.Exchange.DbUtil
             return fieldName2PropertyType;
         }
 
-        private static readonly Dictionary<Type, DbType> _typeFullName2DbType = new Dictionary<Type, DbType>()
+        private static readonly Dictionary<Type, DbType> _type2DbType = new Dictionary<Type, DbType>()
         {
             {typeof(int) , DbType.Int32},
             {typeof(short) , DbType.Int16},
@@ -153,7 +153,7 @@ namespace Pellara.Office365.Exchange.DbUtil
         public DbType GetDbType(Type valueType)
         {
             DbType type;
-            if (!_typeFullName2DbType.TryGetValue(valueType, out type))
+            if (!_type2DbType.TryGetValue(valueType, out type))
             {
                 throw new NotSupportedException(string.Format("Can't find type [{0}] dbType.", valueType.FullName));
             }

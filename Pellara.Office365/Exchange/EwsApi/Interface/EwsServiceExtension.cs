@@ -333,11 +333,11 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             {
 
                 var cert = new X509Certificate2(certificatepath, certificatepassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.EphemeralKeySet);
-                Command getmailboxCmd = new Command("Connect-ExchangeOnline");
-                getmailboxCmd.Parameters.Add("CertificateThumbPrint", cert.Thumbprint);
-                getmailboxCmd.Parameters.Add("AppId", clientid);
-                getmailboxCmd.Parameters.Add("Organization", tenantid);
-                ps.Commands.AddCommand(getmailboxCmd);
+                Command connectCmd = new Command("Connect-ExchangeOnline");
+                connectCmd.Parameters.Add("CertificateThumbPrint", cert.Thumbprint);
+                connectCmd.Parameters.Add("AppId", clientid);
+                connectCmd.Parameters.Add("Organization", tenantid);
+                ps.Commands.AddCommand(connectCmd);
                 Collection<PSObject> result = ps.Invoke();
                 var errorStreamdata = ps.Streams.Error.ReadAll();
                 if (errorStreamdata.Count != 0)
@@ -470,8 +470,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
         {
             Pipeline pipe = runspace.CreatePipeline();
             AddSecurityTypeCommand(pipe);
-            Command getallmailboxcmd = CreateGetAllUserCommandForSharePoint();
-            pipe.Commands.Add(getallmailboxcmd);
+            Command getAllUserCmd = CreateGetAllUserCommandForSharePoint();
+            pipe.Commands.Add(getAllUserCmd);
 
             Command selectcmd = CreateSelectUserCommandForSharePoint();
             pipe.Commands.Add(selectcmd);
@@ -493,11 +493,11 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             try
             {
                 var cert = new X509Certificate2(certificatepath, certificatepassword, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.EphemeralKeySet);
-                Command getmailboxCmd = new Command("Connect-ExchangeOnline");
-                getmailboxCmd.Parameters.Add("Certificate", cert);
-                getmailboxCmd.Parameters.Add("AppId", clientid);
-                getmailboxCmd.Parameters.Add("Organization", tenantid);
-                ps.Commands.AddCommand(getmailboxCmd);
+                Command connectCmd = new Command("Connect-ExchangeOnline");
+                connectCmd.Parameters.Add("Certificate", cert);
+                connectCmd.Parameters.Add("AppId", clientid);
+                connectCmd.Parameters.Add("Organization", tenantid);
+                ps.Commands.AddCommand(connectCmd);
                 Collection<PSObject> result = ps.Invoke();
                 var errorStreamdata = ps.Streams.Error.ReadAll();
                 if (errorStreamdata.Count != 0)
@@ -536,8 +536,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             Pipeline pipe = runspace.CreatePipeline();
             AddSecurityTypeCommand(pipe);
 
-            Command getallmailboxcmd = CreateGetAllUserCommandForSharePoint();
-            pipe.Commands.Add(getallmailboxcmd);
+            Command getAllUserCmd = CreateGetAllUserCommandForSharePoint();
+            pipe.Commands.Add(getAllUserCmd);
 
             Command selectcmd = CreateSelectUserCommandForSharePoint();
             pipe.Commands.Add(selectcmd);
@@ -622,10 +622,10 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
         /// <returns></returns>
         private static Command CreateGetAllUserCommandForSharePoint()
         {
-            Command getallmailboxcmd = new Command("Get-User");
-            getallmailboxcmd.Parameters.Add("ResultSize", "Unlimited");
-            getallmailboxcmd.Parameters.Add("RecipientTypeDetails", new string[] { "UserMailbox", "User", "MailUser" });
-            return getallmailboxcmd;
+            Command getAllUserCmd = new Command("Get-User");
+            getAllUserCmd.Parameters.Add("ResultSize", "Unlimited");
+            getAllUserCmd.Parameters.Add("RecipientTypeDetails", new string[] { "UserMailbox", "User", "MailUser" });
+            return getAllUserCmd;
         }
         /// <summary>
         /// Method to create command for selecting data
@@ -655,7 +655,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             bool accountDisabled = false;
             bool isValid = true;
             var domain = adminName.GetDomain();
-            string tenant = string.Empty;
+            string onlineServicesId = string.Empty;
             
             foreach (PSObject o in res)
             {
@@ -673,7 +673,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     if (p.Name == "DisplayName")
                         displayName = p.Value.ToString();
                     else if (p.Name == "MicrosoftOnlineServicesID")
-                        tenant = p.Value.ToString().ToLower();
+                        onlineServicesId = p.Value.ToString().ToLower();
                     else if (p.Name == "WindowsEmailAddress")
                     {
                         windowsEmailAddress = p.Value.ToString().ToLower();
@@ -703,7 +703,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                         }
                     }
                 }
-                primaryAddress = GetMailboxAddressForSharePoint(tenant, mailboxPrincipleName, windowsEmailAddress);
+                primaryAddress = GetMailboxAddressForSharePoint(onlineServicesId, mailboxPrincipleName, windowsEmailAddress);
               
 
                 if (isValid && !accountDisabled)
@@ -783,7 +783,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
         }
 
         
-        private static Runspace Runspace(string adminName, string adminPassword)
+        private static Runspace OpenRunspaceWithRetry(string adminName, string adminPassword)
         {
             Runspace runspace = null;
             int tryCount = 0;
@@ -1123,7 +1123,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             Pipeline pipeGetMailboxPublic = null;
             Pipeline pipeGetPublicFolder = null;
             Pipeline pipeGetMailboxSize = null;
-            Pipeline pipeOutlookGroupMailbox = null;
+            Pipeline pipeGetPublicMailboxSize = null;
             Pipeline pipeGetGroupMailbox = null;
             bool runspaceOpened = false;
             List<MailboxSize> allMailboxSize = null;
@@ -1132,7 +1132,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             {
                 try
                 {
-                    runspace = Runspace(adminName, adminPassword);
+                    runspace = OpenRunspaceWithRetry(adminName, adminPassword);
                     runspaceOpened = true;
                     List<Mailbox> resultPart = null;
 
@@ -1170,8 +1170,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                             {
                                 LogFactory.LogInstance.WriteDebug("Getting public mailbox-size start");
 
-                                pipeOutlookGroupMailbox = CreateGetAllMailboxSizePipeLine(runspace, resultPart, true);
-                                List<MailboxSize> allMailboxSizePart = GetMailboxesSizeResult(pipeOutlookGroupMailbox, true, adminName);
+                                pipeGetPublicMailboxSize = CreateGetAllMailboxSizePipeLine(runspace, resultPart, true);
+                                List<MailboxSize> allMailboxSizePart = GetMailboxesSizeResult(pipeGetPublicMailboxSize, true, adminName);
 
                                 LogFactory.LogInstance.WriteDebug(string.Format("Getting public mailbox-size end:{0}.", allMailboxSizePart.Count));
 
@@ -1238,8 +1238,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                         pipeGetMailboxPublic.Dispose();
                     if (pipeGetMailboxSize != null)
                         pipeGetMailboxSize.Dispose();
-                    if (pipeOutlookGroupMailbox != null)
-                        pipeOutlookGroupMailbox.Dispose();
+                    if (pipeGetPublicMailboxSize != null)
+                        pipeGetPublicMailboxSize.Dispose();
                     if (pipeGetGroupMailbox != null)
                         pipeGetGroupMailbox.Dispose();
                     if (runspace != null)
@@ -1278,10 +1278,10 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             if (isGetMailboxSize)
             {
                 Dictionary<string, MailboxSize> dictMailboxSize = CollectionUtil.Dic_ConvertToDictionary(allMailboxSize, m => m.Id, null);
-                string outlookGroupType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Public);
+                string publicFolderMailboxType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Public);
                 foreach (var m in allMailboxes)
                 {
-                    string mailboxId = m.MailboxType == outlookGroupType ? m.Id : m.ExchangeGuid;
+                    string mailboxId = m.MailboxType == publicFolderMailboxType ? m.Id : m.ExchangeGuid;
                     if (dictMailboxSize.TryGetValue(mailboxId, out MailboxSize mailboxSize))
                     {
                         m.MailboxSize = mailboxSize.Size;
@@ -1363,7 +1363,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             Pipeline pipeGetMailboxPublic = null;
             Pipeline pipeGetPublicFolder = null;
             Pipeline pipeGetMailboxSize = null;
-            Pipeline pipeOutlookGroupMailbox = null;
+            Pipeline pipeGetPublicMailboxSize = null;
             Pipeline pipeGetGroupMailbox = null;
             bool runspaceOpened = false;
             List<MailboxSize> allMailboxSize = null;
@@ -1421,8 +1421,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                             {
                                 LogFactory.LogInstance.WriteDebug("Getting public mailbox-size start");
 
-                                pipeOutlookGroupMailbox = CreateGetAllMailboxSizePipeLine(runspace, resultPart, true);
-                                List<MailboxSize> allMailboxSizePart = GetMailboxesSizeResult(pipeOutlookGroupMailbox, true, adminName);
+                                pipeGetPublicMailboxSize = CreateGetAllMailboxSizePipeLine(runspace, resultPart, true);
+                                List<MailboxSize> allMailboxSizePart = GetMailboxesSizeResult(pipeGetPublicMailboxSize, true, adminName);
 
                                 LogFactory.LogInstance.WriteDebug(string.Format("Getting public mailbox-size end:{0}.", allMailboxSizePart.Count));
 
@@ -1500,8 +1500,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                         pipeGetMailboxPublic.Dispose();
                     if (pipeGetMailboxSize != null)
                         pipeGetMailboxSize.Dispose();
-                    if (pipeOutlookGroupMailbox != null)
-                        pipeOutlookGroupMailbox.Dispose();
+                    if (pipeGetPublicMailboxSize != null)
+                        pipeGetPublicMailboxSize.Dispose();
                     if (pipeGetGroupMailbox != null)
                         pipeGetGroupMailbox.Dispose();
                     if (runspace != null)
@@ -1548,10 +1548,10 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             if (isGetMailboxSize)
             {
                 Dictionary<string, MailboxSize> dictMailboxSize = CollectionUtil.Dic_ConvertToDictionary(allMailboxSize, m => m.Id, null);
-                string outlookGroupType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Public);
+                string publicFolderMailboxType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Public);
                 foreach (var m in allMailboxes)
                 {
-                    string mailboxId = m.MailboxType == outlookGroupType ? m.Id : m.ExchangeGuid;
+                    string mailboxId = m.MailboxType == publicFolderMailboxType ? m.Id : m.ExchangeGuid;
                     if (dictMailboxSize.TryGetValue(mailboxId, out MailboxSize mailboxSize))
                     {
                         m.MailboxSize = mailboxSize.Size;
@@ -2002,7 +2002,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
         {
             Collection<PSObject> res = pipe.Invoke();
             HashSet<string> mailboxIdSet = new HashSet<string>();
-            var outlookGroupTeams = new List<Mailbox>(res.Count);
+            var publicFolderMailboxes = new List<Mailbox>(res.Count);
             string displayName = string.Empty, name = string.Empty, mailAddress = string.Empty, mailboxOwnerId = string.Empty, entryId = string.Empty,
                         identity = string.Empty, folderPath = string.Empty;
             var domain = adminUserName.GetDomain();
@@ -2048,13 +2048,13 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 mailAddress = mailAddress.ToLower();
                 if (!mailboxIdSet.Contains(displayName))
                 {
-                    outlookGroupTeams.Add(new Mailbox(displayName, mailAddress) { Name = displayName, Id = mailboxOwnerId, MailboxType = mailboxType });
+                    publicFolderMailboxes.Add(new Mailbox(displayName, mailAddress) { Name = displayName, Id = mailboxOwnerId, MailboxType = mailboxType });
                     mailboxIdSet.Add(displayName);
                 }
                 PublicFolder folder = new PublicFolder() { Name = name, ContentMailbox = displayName, ContentMailboxAddress = mailAddress, ContentMailboxGuid = mailboxOwnerId, FolderPath = folderPath, Identity = identity, EntryId = entryId };
                 publicFolders.Add(folder);
             }
-            return outlookGroupTeams;
+            return publicFolderMailboxes;
         }
 
         private static void AddFilterToCommand(Command command, IEnumerable<string> selectedMailbox)
@@ -2676,7 +2676,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             {
                 CheckAndRegisterCertificate(certificateData, certificatePassword);
 
-                string[] MicrosoftGraphPermissions = new string[] { "Sites.FullControl.All", "User.ReadWrite.All" };
+                string[] SharePointOnlinePermissions = new string[] { "Sites.FullControl.All", "User.ReadWrite.All" };
 
                 string[] ExchangeOnlinePermissions = new string[] { "Exchange.ManageAsApp", "full_access_as_app" };
 
@@ -2687,7 +2687,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 AzureGroupExtension.Open(adminName, appId, certificateFilePath, certificatePassword);
                 var servicePrincipals = AzureGroupExtension.GetAllServicePrincipalList();
 
-                ServicePrincipal appPrincipalSp = null, servicePrincipal = null, exchangeResourceSp = null, oneDriveResourceSp = null;
+                ServicePrincipal appPrincipalSp = null, sharePointResourceSp = null, exchangeResourceSp = null, oneDriveResourceSp = null;
                 List<Office365AppRole> SpAppRoles = new List<Office365AppRole>();
                 List<Office365AppRole> ExchAppRoles = new List<Office365AppRole>();
                 List<Office365AppRole> OneDriveAppRoles = new List<Office365AppRole>();
@@ -2701,11 +2701,11 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     }
                     if (sp.DisplayName == "Office 365 SharePoint Online")
                     {
-                        servicePrincipal = sp;
-                        office365Component.SharePointResourceId = servicePrincipal.Id;
+                        sharePointResourceSp = sp;
+                        office365Component.SharePointResourceId = sharePointResourceSp.Id;
                         foreach (var role in sp.AppRoles)
                         {
-                            if (MicrosoftGraphPermissions.Contains(role.Value))
+                            if (SharePointOnlinePermissions.Contains(role.Value))
                             {
                                 Office365AppRole appRole = new Office365AppRole
                                 {
@@ -2806,13 +2806,13 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     {
                         foreach (var assignmentItem in SpAppRoles)
                         {
-                            string xmlInput = "{" +
+                            string assignmentJson = "{" +
                                   string.Format("\"appRoleId\":\"{0}\", \"principalId\":\"{1}\", \"resourceId\":\"{2}\", \"@odata.type\":\"microsoft.graph.appRoleAssignment\" ", assignmentItem.Id, office365Component.ApplicationPrincipalId, office365Component.SharePointResourceId)
                                       + "}";
 
                             try
                             {
-                                var content = new StringContent(xmlInput, Encoding.UTF8, "application/json");
+                                var content = new StringContent(assignmentJson, Encoding.UTF8, "application/json");
                                 HttpResponseMessage response = client.PostAsync(assignRoleURL, content).Result;
                                 Task<string> output2 = response.Content.ReadAsStringAsync();
                                 if (output2.Result.Contains("Permission being assigned already exists on the object"))
@@ -2831,13 +2831,13 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     {
                         foreach (var assignmentItem in ExchAppRoles)
                         {
-                            string xmlInput = "{" +
+                            string assignmentJson = "{" +
                                   string.Format("\"appRoleId\":\"{0}\", \"principalId\":\"{1}\", \"resourceId\":\"{2}\", \"@odata.type\":\"microsoft.graph.appRoleAssignment\" ", assignmentItem.Id, office365Component.ApplicationPrincipalId, office365Component.ExchangeResourceId)
                                       + "}";
 
                             try
                             {
-                                var content = new StringContent(xmlInput, Encoding.UTF8, "application/json");
+                                var content = new StringContent(assignmentJson, Encoding.UTF8, "application/json");
                                 HttpResponseMessage response = client.PostAsync(assignRoleURL, content).Result;
                                 Task<string> output2 = response.Content.ReadAsStringAsync();
                                 if (output2.Result.Contains("Permission being assigned already exists on the object"))
@@ -2857,13 +2857,13 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                         result = 0;
                         foreach (var assignmentItem in OneDriveAppRoles)
                         {
-                            string xmlInput = "{" +
+                            string assignmentJson = "{" +
                                   string.Format("\"appRoleId\":\"{0}\", \"principalId\":\"{1}\", \"resourceId\":\"{2}\", \"@odata.type\":\"microsoft.graph.appRoleAssignment\" ", assignmentItem.Id, office365Component.ApplicationPrincipalId, office365Component.OneDriveResourceId)
                                       + "}";
 
                             try
                             {
-                                var content = new StringContent(xmlInput, Encoding.UTF8, "application/json");
+                                var content = new StringContent(assignmentJson, Encoding.UTF8, "application/json");
                                 HttpResponseMessage response = client.PostAsync(assignRoleURL, content).Result;
                                 Task<string> output2 = response.Content.ReadAsStringAsync();
                                 if (output2.Result.Contains("Permission being assigned already exists on the object"))
@@ -3110,7 +3110,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
             try
             {
-                runspace = Runspace(adminName, adminPassword);
+                runspace = OpenRunspaceWithRetry(adminName, adminPassword);
                 runspaceOpened = true;
                 pipeGetGroupMailbox = CreateGetAllGroupMailbox(runspace);
                 groupMailboxResult = GetGroupMailboxes(pipeGetGroupMailbox);
@@ -3275,19 +3275,19 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
             Pipeline pipe = null;
             List<Mailbox> allMailboxes = null;
-            Pipeline pipeOutlookGroupMailbox = null;
+            Pipeline pipeGetMailboxPublic = null;
             bool runspaceOpened = false;
 
             try
             {
-                runspace = Runspace(adminName, adminPassword);
+                runspace = OpenRunspaceWithRetry(adminName, adminPassword);
                 runspaceOpened = true;
                 if (publicFolder)
                 {
                     LogFactory.LogInstance.WriteDebug("Getting public mailbox start");
 
-                    pipeOutlookGroupMailbox = CreateGetAllMailboxPipeLineForExchange(runspace, false, null, true, false);
-                    allMailboxes = GetMailboxesResultForExchange(pipeOutlookGroupMailbox, true, adminName);
+                    pipeGetMailboxPublic = CreateGetAllMailboxPipeLineForExchange(runspace, false, null, true, false);
+                    allMailboxes = GetMailboxesResultForExchange(pipeGetMailboxPublic, true, adminName);
 
                     foreach (Mailbox item in allMailboxes)
                     {
@@ -3312,8 +3312,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
                 if (pipe != null)
                     pipe.Dispose();
-                if (pipeOutlookGroupMailbox != null)
-                    pipeOutlookGroupMailbox.Dispose();
+                if (pipeGetMailboxPublic != null)
+                    pipeGetMailboxPublic.Dispose();
                 if (runspace != null)
                     runspace.Dispose();
             }
@@ -3331,7 +3331,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
             Pipeline pipe = null;
             List<Mailbox> allMailboxes = null;
-            Pipeline pipeOutlookGroupMailbox = null;
+            Pipeline pipeGetMailboxPublic = null;
             bool runspaceOpened = false;
             string certificateFilePath = CreateFileForStoringCertificate(certificateData, certificatePassword);
             try
@@ -3344,13 +3344,13 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     LogFactory.LogInstance.WriteDebug("Getting public mailbox start");
                     if (certificateFilePath != string.Empty)
                     {
-                        pipeOutlookGroupMailbox = CreateGetAllMailboxPipeLineForExchange(runspace, adminName, appId, certificateFilePath, certificatePassword, false, null, true, false);
+                        pipeGetMailboxPublic = CreateGetAllMailboxPipeLineForExchange(runspace, adminName, appId, certificateFilePath, certificatePassword, false, null, true, false);
                     }
                     else
                     {
-                        pipeOutlookGroupMailbox = CreateGetAllMailboxPipeLineForExchange(runspace, adminName, appId, thumbprint, false, null, true, false);
+                        pipeGetMailboxPublic = CreateGetAllMailboxPipeLineForExchange(runspace, adminName, appId, thumbprint, false, null, true, false);
                     }
-                    allMailboxes = GetMailboxesResultForExchange(pipeOutlookGroupMailbox, true, adminName);
+                    allMailboxes = GetMailboxesResultForExchange(pipeGetMailboxPublic, true, adminName);
                     foreach (Mailbox item in allMailboxes)
                     {
                         if (item.Id == identity)
@@ -3384,8 +3384,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
                 if (pipe != null)
                     pipe.Dispose();
-                if (pipeOutlookGroupMailbox != null)
-                    pipeOutlookGroupMailbox.Dispose();
+                if (pipeGetMailboxPublic != null)
+                    pipeGetMailboxPublic.Dispose();
                 if (runspace != null)
                     runspace.Dispose();
                 if (certificateFilePath != string.Empty)
@@ -3403,8 +3403,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
         {
             Pipeline pipe = runspace.CreatePipeline();
             AddSecurityTypeCommand(pipe);
-            Command getallmailboxcmd = CreateGetAllUserCommandForSharePoint();
-            pipe.Commands.Add(getallmailboxcmd);
+            Command getAllUserCmd = CreateGetAllUserCommandForSharePoint();
+            pipe.Commands.Add(getAllUserCmd);
 
             Command selectcmd = CreateSelectUserCommandForSharePoint();
             pipe.Commands.Add(selectcmd);
@@ -3420,15 +3420,15 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             return selectCmd;
         }
 
-        private static Pipeline CreateGetAllUserCommandForGroupSharePoint(Runspace runspace,string identity)
+        private static Pipeline CreateGetAllUserPipeLineForGroupSharePoint(Runspace runspace,string identity)
         {
             Pipeline pipe = runspace.CreatePipeline();
             AddSecurityTypeCommand(pipe);
 
-            Command getallmailboxcmd = new Command("Get-UnifiedGroupLinks");
-            getallmailboxcmd.Parameters.Add("-Identity ", identity);
-            getallmailboxcmd.Parameters.Add("-LinkType ", "members");
-            pipe.Commands.Add(getallmailboxcmd);
+            Command getGroupLinksCmd = new Command("Get-UnifiedGroupLinks");
+            getGroupLinksCmd.Parameters.Add("-Identity ", identity);
+            getGroupLinksCmd.Parameters.Add("-LinkType ", "members");
+            pipe.Commands.Add(getGroupLinksCmd);
 
             Command selectcmd = CreateSelectUserCommandForSharePointGroup();
             pipe.Commands.Add(selectcmd);
@@ -3444,7 +3444,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 Collection<PSObject> res = pipe.Invoke();
                 mailboxList = new List<Mailbox>(res.Count);
                 string displayName = string.Empty, primaryAddress = string.Empty, name = string.Empty, guid = string.Empty,
-                         mailboxType = string.Empty, windowsEmailAddress = string.Empty;
+                         mailboxType = string.Empty, smtpAddress = string.Empty;
                 bool isValid = true;
 
 
@@ -3455,7 +3455,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     name = string.Empty;
                     guid = string.Empty;
                     mailboxType = string.Empty;
-                    windowsEmailAddress = string.Empty;
+                    smtpAddress = string.Empty;
                     isValid = true;
                     foreach (var p in o.Properties)
                     {
@@ -3463,7 +3463,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                             displayName = p.Value.ToString();
                         else if (p.Name == "PrimarySmtpAddress")
                         {
-                            windowsEmailAddress = p.Value.ToString().ToLower();
+                            smtpAddress = p.Value.ToString().ToLower();
                         }
                         else if (p.Name == "Guid")
                             guid = p.Value.ToString();
@@ -3482,7 +3482,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     }
 
                     if (isValid)
-                        mailboxList.Add(new Mailbox(displayName, windowsEmailAddress) { Name = name, Id = guid, MailboxType = mailboxType });
+                        mailboxList.Add(new Mailbox(displayName, smtpAddress) { Name = name, Id = guid, MailboxType = mailboxType });
                     else
                     {
                         LogFactory.LogInstance.WriteInfo(string.Format("User {0}[{1}] is disabled.", displayName, primaryAddress));
@@ -3511,7 +3511,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 List<Mailbox> result = null;
                 foreach (var groupId in groupIdList)
                 {
-                    pipe = CreateGetAllUserCommandForGroupSharePoint(runspace, groupId);
+                    pipe = CreateGetAllUserPipeLineForGroupSharePoint(runspace, groupId);
                     result = GetUserResultForSharePointForGroup(pipe, adminName);
                     mailboxList.AddRange(result);
                 }
@@ -3548,7 +3548,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 List<Mailbox> result = null;
                 foreach (var groupId in groupIdList)
                 {
-                    pipe = CreateGetAllUserCommandForGroupSharePoint(runspace, groupId);
+                    pipe = CreateGetAllUserPipeLineForGroupSharePoint(runspace, groupId);
                     result = GetUserResultForSharePointForGroup(pipe, adminName);
                     mailboxList.AddRange(result);
                 }

@@ -22,28 +22,27 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
         public virtual void SetProperties(IItemDataSync itemDataSync, Item item, IFolderDataSync parentFolder)
         {
-            var emailItemData = itemDataSync;
-            emailItemData.ItemId = item.Id.UniqueId;
-            emailItemData.ChangeKey = item.Id.ChangeKey;
-            emailItemData.CreateTime = ItemHelperBase.GetTime(item, ItemSchema.DateTimeCreated);
-            emailItemData.DisplayName = ItemHelperBase.GetItemValue<string>(item, ItemSchema.Subject, string.Empty);
-            emailItemData.Size = ItemHelperBase.GetItemValue<int>(item, ItemSchema.Size, 0);
-            emailItemData.ItemClass = item.ItemClass;
+            itemDataSync.ItemId = item.Id.UniqueId;
+            itemDataSync.ChangeKey = item.Id.ChangeKey;
+            itemDataSync.CreateTime = ItemHelperBase.GetTime(item, ItemSchema.DateTimeCreated);
+            itemDataSync.DisplayName = ItemHelperBase.GetItemValue<string>(item, ItemSchema.Subject, string.Empty);
+            itemDataSync.Size = ItemHelperBase.GetItemValue<int>(item, ItemSchema.Size, 0);
+            itemDataSync.ItemClass = item.ItemClass;
             var pfi = ItemHelperBase.GetItemValue<FolderId>(item, ItemSchema.ParentFolderId, null);
-            emailItemData.ParentFolderId = null == pfi ? string.Empty : pfi.UniqueId;
-            emailItemData.Location = (parentFolder as IFolderData).Location;
-            emailItemData.MailboxAddress = (parentFolder as IFolderData).MailboxAddress;
-            emailItemData.Data = item;
-            emailItemData.SyncStatus = string.Empty;
+            itemDataSync.ParentFolderId = null == pfi ? string.Empty : pfi.UniqueId;
+            itemDataSync.Location = (parentFolder as IFolderData).Location;
+            itemDataSync.MailboxAddress = (parentFolder as IFolderData).MailboxAddress;
+            itemDataSync.Data = item;
+            itemDataSync.SyncStatus = string.Empty;
             itemDataSync.HasAttachment = ItemHelperBase.GetItemValue<bool>(item, ItemSchema.HasAttachments, false);
             itemDataSync.Important = (byte)ItemHelperBase.GetItemValue<Importance>(item, ItemSchema.Importance, Importance.Normal);
-            List<string> folderdisplays= FolderPathUtil.GetFolderDisplays(emailItemData.Location);
+            List<string> folderdisplays= FolderPathUtil.GetFolderDisplays(itemDataSync.Location);
             if (folderdisplays == null)
             {
                 folderdisplays = new List<string>();
                 folderdisplays.Add("TeamsMessagesData");
             }
-            emailItemData.Location = itemDataSync.GetRelativeFileName(folderdisplays);
+            itemDataSync.Location = itemDataSync.GetRelativeFileName(folderdisplays);
             itemDataSync.IsRead = true;
             itemDataSync.Sender = string.Empty;
             itemDataSync.Receiver = string.Empty;

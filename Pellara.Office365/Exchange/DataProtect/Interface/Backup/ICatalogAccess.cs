@@ -15,7 +15,7 @@ namespace Pellara.Office365.Exchange.DataProtect.Interface.Backup
         void UpdateMailbox(IMailboxDataSync mailbox);
 
         void UpdateFolderHierarchy(IMailboxDataSync mailbox, Dictionary<string, IFolderDataSync> foldersInCatalog, IList<IFolderDataSync> addFolders,
-            IList<IFolderDataSync> updateFolders, IList<IFolderDataSync> deleteFolderIds);
+            IList<IFolderDataSync> updateFolders, IList<IFolderDataSync> deleteFolders);
 
         void AddItemsToCatalog(IEnumerable<IItemDataSync> items);
     }

@@ -367,7 +367,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             string grouptypeStr = string.Empty;
             bool securityEnabled = false;
             bool mailEnabled = false;
-            bool supportMailAddress = true;
+            bool useDisplayNameAsAddress = true;
             foreach (var prop in groupsObj.Properties)
             {
                 if (prop.Name == "DisplayName")
@@ -399,7 +399,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                 }
             }
 
-            mailAddress = supportMailAddress ? displayName.ToLower() : mailAddress;
+            mailAddress = useDisplayNameAsAddress ? displayName.ToLower() : mailAddress;
             MailboxWithSecurity returnResult = new MailboxWithSecurity(displayName, mailAddress);
             returnResult.Id = objId;
             returnResult.MailboxType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Office365Group);
@@ -1135,7 +1135,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             string mailAddress = string.Empty;
             string grouptypeStr = string.Empty;
             string mailboxTypeStr = string.Empty;
-            bool supportMailAddress = true;
+            bool useDisplayNameAsAddress = true;
             bool objectTypeValid = true;
             bool mailEnabled = true;  // if this group have not mail address , this flag is false.
             foreach (var prop in groupsObj.Properties)
@@ -1172,7 +1172,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                     if (objType == "User")
                     {
                         mailboxTypeStr = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.User);
-                        supportMailAddress = false;
+                        useDisplayNameAsAddress = false;
                     }
                     else if (objType == "Group")
                         mailboxTypeStr = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Office365Group);
@@ -1182,11 +1182,11 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
             }
 
-            mailAddress = supportMailAddress ? displayName.ToLower() : mailAddress;
+            mailAddress = useDisplayNameAsAddress ? displayName.ToLower() : mailAddress;
             Office365.Exchange.Data.Mail.Mailbox returnResult = new Office365.Exchange.Data.Mail.Mailbox(displayName, mailAddress);
             returnResult.Id = objId;
             returnResult.MailboxType = mailboxTypeStr;
-            if ((!supportMailAddress && !mailEnabled) || !objectTypeValid)
+            if ((!useDisplayNameAsAddress && !mailEnabled) || !objectTypeValid)
             {
                 WriteWarning(string.Format("Group [{0}]'s member [{1}][{2}] not have a mail address, will skip.", groupId, displayName, objId));
                 return null;
@@ -1197,16 +1197,16 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
         /// <summary>
         /// Convert a graph user to a Office365 mailbox object 
         /// </summary>
-        private Office365.Exchange.Data.Mail.Mailbox ConvertGroupMemberUserGraphApi(Microsoft.Graph.User groupsObj, string groupId)
+        private Office365.Exchange.Data.Mail.Mailbox ConvertGroupMemberUserGraphApi(Microsoft.Graph.User user, string groupId)
         {
             string displayName = string.Empty;
             string objId = string.Empty;
             string mailAddress = string.Empty;
             string grouptypeStr = string.Empty;
             string mailboxTypeStr = string.Empty;
-            displayName = groupsObj.DisplayName;
-            objId = groupsObj.Id;
-            mailAddress = groupsObj.Mail?.ToLower() ?? string.Empty;
+            displayName = user.DisplayName;
+            objId = user.Id;
+            mailAddress = user.Mail?.ToLower() ?? string.Empty;
             mailboxTypeStr = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.User);
 
             Office365.Exchange.Data.Mail.Mailbox returnResult = new Office365.Exchange.Data.Mail.Mailbox(displayName, mailAddress);
@@ -1225,7 +1225,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             string mailAddress = string.Empty;
             string grouptypeStr = string.Empty;
             string mailboxTypeStr = string.Empty;
-            bool supportMailAddress = true;
+            bool useDisplayNameAsAddress = true;
             bool objectTypeValid = true;
             bool mailEnabled = true;  // if this group have not mail address , this flag is false.
 
@@ -1238,11 +1238,11 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             }
             grouptypeStr = string.Join(",", groupsObj.GroupTypes);
             mailboxTypeStr = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Office365Group);
-            mailAddress = supportMailAddress ? displayName.ToLower() : mailAddress;
+            mailAddress = useDisplayNameAsAddress ? displayName.ToLower() : mailAddress;
             Office365.Exchange.Data.Mail.Mailbox returnResult = new Office365.Exchange.Data.Mail.Mailbox(displayName, mailAddress);
             returnResult.Id = objId;
             returnResult.MailboxType = mailboxTypeStr;
-            if (!supportMailAddress && !mailEnabled)
+            if (!useDisplayNameAsAddress && !mailEnabled)
             {
                 WriteWarning(string.Format("Group [{0}]'s member [{1}][{2}] not have a mail address, will skip.", groupId, displayName, objId));
                 return null;
@@ -1412,9 +1412,9 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
         private List<Office365.Exchange.Data.Mail.Mailbox> GetGroupMembersExFromGraphApi(string groupId)
         {
             TeamGroup graphHelper = new TeamGroup();
-            var powerShellResult = graphHelper.GetAllGroupsMembers(graphClient, groupId);
-            List<Office365.Exchange.Data.Mail.Mailbox> returnResult = new List<Office365.Exchange.Data.Mail.Mailbox>(powerShellResult.Count);
-            foreach (var groupInfo in powerShellResult)
+            var userMembers = graphHelper.GetAllGroupsMembers(graphClient, groupId);
+            List<Office365.Exchange.Data.Mail.Mailbox> returnResult = new List<Office365.Exchange.Data.Mail.Mailbox>(userMembers.Count);
+            foreach (var groupInfo in userMembers)
             {
                 var member = ConvertGroupMemberUserGraphApi(groupInfo, groupId);
                 if (member != null)

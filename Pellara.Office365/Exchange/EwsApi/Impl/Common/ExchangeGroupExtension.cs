@@ -260,7 +260,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             string mailAddress = string.Empty;
             string recipientType = string.Empty;
 
-            bool mailEnabled = true;
+            bool useDisplayNameAsAddress = true;
             bool isSecurity = false;
 
             foreach (var property in groupsObj.Properties)
@@ -292,7 +292,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                 }
             }
 
-            mailAddress = mailEnabled ? displayName.ToLower() : mailAddress;
+            mailAddress = useDisplayNameAsAddress ? displayName.ToLower() : mailAddress;
 
 
             MailboxWithSecurity mailbox = new MailboxWithSecurity(displayName, mailAddress);
@@ -490,7 +490,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             string gourpTypes = string.Empty;
             string mailboxType = string.Empty;
 
-            bool mailEnabled = true;
+            bool useDisplayNameAsAddress = true;
             bool hasRecipientType = true;
             bool hasMailAddress = true;
 
@@ -527,7 +527,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                     if (v == "UserMailbox")
                     {
                         mailboxType = Office365MailboxTypeUtil.GetOffice365MailboxTypeStr(Office365MailboxType.Mailbox);
-                        mailEnabled = false;
+                        useDisplayNameAsAddress = false;
                     }
                     else if (v == "Group" || v == "MailUniversalDistributionGroup" || v == "MailUniversalSecurityGroup")
                     {
@@ -542,13 +542,13 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
             }
 
-            mailAddress = mailEnabled ? displayName.ToLower() : mailAddress;
+            mailAddress = useDisplayNameAsAddress ? displayName.ToLower() : mailAddress;
 
             Mailbox mailbox = new Mailbox(displayName, mailAddress);
             mailbox.Id = id;
             mailbox.MailboxType = mailboxType;
 
-            if (!mailEnabled && !hasMailAddress && !hasRecipientType)
+            if (!useDisplayNameAsAddress && !hasMailAddress && !hasRecipientType)
             {
                 WriteWarning("Group [{0}]'s member [{1}][{2}] not have a mail address, will skip.", groupId, displayName, id);
                 return null;

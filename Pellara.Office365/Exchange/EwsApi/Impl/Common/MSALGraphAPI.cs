@@ -196,7 +196,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
         public bool RestoreDeletedGroupifExists(GraphServiceClient graphClient, string groupObjectID)
         {
-            var isDeleted = false;
+            var isRestored = false;
             var isExists = false;
             try
             {
@@ -219,7 +219,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                 {
                     Task tr = graphClient.Directory.DeletedItems[groupObjectID].Restore().Request().PostAsync();
                     tr.Wait();
-                    isDeleted = true;
+                    isRestored = true;
                 }
 
                 catch (Exception e)
@@ -231,7 +231,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
             }
 
-            return isDeleted;
+            return isRestored;
         }
 
         public O365SubscriptionInfo GetSubscriptionList(GraphServiceClient graphClient, string featureName)

@@ -44,13 +44,13 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
         public ICatalogAccess<IJobProgress> NewPublicInstance(ICatalogAccess<IJobProgress> catalogAccess)
         { throw new NotSupportedException(); }
 
-        public virtual void BackupOrDeleteAllDataForFolderDuplicateError(Pellara.Office365.Exchange.Data.Increment.IMailboxDataSync mailboxInfo, BackupDeleteRevert isBackup)
+        public virtual void BackupOrDeleteAllDataForFolderDuplicateError(Pellara.Office365.Exchange.Data.Increment.IMailboxDataSync mailboxInfo, BackupDeleteRevert operation)
         {
             var oldDbPath = SqLite.CatalogContextPool.Instance.GetCatalogFilePath(mailboxInfo.Id);
             var backupDbPath = string.Format("{0}.bak", oldDbPath);
             var oldMailboxFolder = MailboxDataSyncExtension.GetMailboxFolder(_dataFolder, mailboxInfo.MailAddress);
             var backupMaiboxFolder = string.Format("{0}_bak", oldMailboxFolder);
-            switch (isBackup)
+            switch (operation)
             {
                 case BackupDeleteRevert.Backup:
                     GC.Collect();
@@ -295,17 +295,17 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
                 }
             }
         }
-        public virtual void WriteBufferToStorage(IItemDataSync itemId, byte[] buffer, int length)
+        public virtual void WriteBufferToStorage(IItemDataSync item, byte[] buffer, int length)
         {
             throw new NotSupportedException();
         }
 
-        public virtual int WriteString(IItemDataSync itemId, string str)
+        public virtual int WriteString(IItemDataSync item, string str)
         {
             throw new NotSupportedException();
         }
 
-        public virtual void WriteComplete(IItemDataSync itemId)
+        public virtual void WriteComplete(IItemDataSync item)
         {
             throw new NotSupportedException();
         }
@@ -598,8 +598,8 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
         /// <param name="foldersInCatalog"></param>
         /// <param name="addFolders"></param>
         /// <param name="updateFolders"></param>
-        /// <param name="deleteFolderIds"></param>
-        public virtual void UpdateFolderHierarchy( IMailboxDataSync mailbox, Dictionary<string, IFolderDataSync> foldersInCatalog, IList<IFolderDataSync> addFolders, IList<IFolderDataSync> updateFolders, IList<IFolderDataSync> deleteFolderIds)
+        /// <param name="deleteFolders"></param>
+        public virtual void UpdateFolderHierarchy( IMailboxDataSync mailbox, Dictionary<string, IFolderDataSync> foldersInCatalog, IList<IFolderDataSync> addFolders, IList<IFolderDataSync> updateFolders, IList<IFolderDataSync> deleteFolders)
         {
             if (CloudConfig.Instance.TestDisableDbAccess)
             {
@@ -617,16 +617,16 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
                 updateFolders = new List<IFolderDataSync>(0);
             }
 
-            if (deleteFolderIds == null)
+            if (deleteFolders == null)
             {
-                deleteFolderIds = new List<IFolderDataSync>(0);
+                deleteFolders = new List<IFolderDataSync>(0);
             }
 
             IList<IFolderDataSync> changedFolders;
-            if (CheckFolders(addFolders, updateFolders, deleteFolderIds, foldersInCatalog, out changedFolders))
+            if (CheckFolders(addFolders, updateFolders, deleteFolders, foldersInCatalog, out changedFolders))
             {
                 var addFolderDataValid = FolderSyncModel.NewFolderModels(addFolders, true);
-                var deleteFolderValid = FolderSyncModel.NewFolderModels(deleteFolderIds, true);
+                var deleteFolderValid = FolderSyncModel.NewFolderModels(deleteFolders, true);
                 using (var context = SqLite.CatalogContextPool.Instance.GetContext(_MailboxId, false, "UpdateFolderHierarchyForFolder"))
                 {
                     using (var transaction = context.StartTransaction())
@@ -682,7 +682,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
                     }
                 }
 
-                NewAllFoldersDic(foldersInCatalog, addFolders, updateFolders, deleteFolderIds);
+                NewAllFoldersDic(foldersInCatalog, addFolders, updateFolders, deleteFolders);
 
                 var folderIds = foldersInCatalog.Select(m => { return m.Value.UniqueId; }).ToList();
                 folderIds.Sort();
@@ -693,7 +693,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
                 LogFactory.LogInstance.WriteInfo("Not folder update. No db update.");
             }
         }
-        protected void NewAllFoldersDic(Dictionary<string, IFolderDataSync> newDic, IList<IFolderDataSync> addFolderDataValid, IList<IFolderDataSync> updateFolderValid, IList<IFolderDataSync> deleteFolderIds)
+        protected void NewAllFoldersDic(Dictionary<string, IFolderDataSync> newDic, IList<IFolderDataSync> addFolderDataValid, IList<IFolderDataSync> updateFolderValid, IList<IFolderDataSync> deleteFolders)
         {
             //update
             Dictionary<string, IFolderDataSync> dic = new Dictionary<string, IFolderDataSync>(newDic.Count);
@@ -718,7 +718,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
                 }
             }
 
-            foreach (var folder in deleteFolderIds)
+            foreach (var folder in deleteFolders)
             {
                 if (dic.ContainsKey(folder.Id))
                 {
@@ -738,11 +738,11 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
         /// </summary>
         /// <param name="addFolders"></param>
         /// <param name="updateFolders"></param>
-        /// <param name="deleteFolderIds"></param>
+        /// <param name="deleteFolders"></param>
         /// <param name="foldersInCatalog"></param>
         /// <param name="changedFolders">update folders(record differently in compare)</param>
         /// <returns></returns>
-        private bool CheckFolders(IList<IFolderDataSync> addFolders, IList<IFolderDataSync> updateFolders, IList<IFolderDataSync> deleteFolderIds, Dictionary<string, IFolderDataSync> foldersInCatalog, out IList<IFolderDataSync> changedFolders)
+        private bool CheckFolders(IList<IFolderDataSync> addFolders, IList<IFolderDataSync> updateFolders, IList<IFolderDataSync> deleteFolders, Dictionary<string, IFolderDataSync> foldersInCatalog, out IList<IFolderDataSync> changedFolders)
         {
             changedFolders = null;
             if (updateFolders != null && updateFolders.Count > 0)
@@ -770,7 +770,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.EF
                 return true;
             }
 
-            if (deleteFolderIds != null && deleteFolderIds.Count > 0)
+            if (deleteFolders != null && deleteFolders.Count > 0)
             {
                 return true;
             }

@@ -133,10 +133,10 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
                 var mailboxSet = new HashSet<string>();
                 while (reader.Read())
                 {
-                    object mailboxId = reader[0];
-                    if(!Convert.IsDBNull(mailboxId))
+                    object mailAddress = reader[0];
+                    if(!Convert.IsDBNull(mailAddress))
                     {
-                        string mail = mailboxId.ToString();
+                        string mail = mailAddress.ToString();
                         mailboxSet.Add(mail);
                     }
                 }

@@ -484,10 +484,10 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
             return command.ExecuteReader();
         }
 
-        private SQLiteDataReader ReadAllItems(ContextForUpgrade oldContext, string mailboxId)
+        private SQLiteDataReader ReadAllItems(ContextForUpgrade oldContext, string mailboxAddress)
         {
             var command = oldContext.NewCommand("select * from ItemSync where mailboxAddress=@mailboxAddress");
-            command.Parameters.AddWithValue("@mailboxAddress", mailboxId);
+            command.Parameters.AddWithValue("@mailboxAddress", mailboxAddress);
             return command.ExecuteReader();
         }
     }

@@ -365,20 +365,20 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
                 var newPublicModel = new IncrementPidModel() { DbName = ExchangeTableInformation.DbName, DbIncrementStringValue = JsonConvert.SerializeObject(newPublicData) };
                 newData.Add(newPublicModel);
 
-                string disableIncrement = string.Empty;
+                string incrementPidSql = string.Empty;
                 if (isNewPublicDbRecord)
                 {
-                    disableIncrement = $"insert into IncrementPid(`DbName`,`DbIncrementStringValue`) values(@DbName,@DbIncrementStringValue)";
+                    incrementPidSql = $"insert into IncrementPid(`DbName`,`DbIncrementStringValue`) values(@DbName,@DbIncrementStringValue)";
                 }
                 else
                 {
-                    disableIncrement = $"update IncrementPid set `DbIncrementStringValue` = @DbIncrementStringValue where DbName=@DbName";
+                    incrementPidSql = $"update IncrementPid set `DbIncrementStringValue` = @DbIncrementStringValue where DbName=@DbName";
                 }
 
                 context.StartTransaction();
                 try
                 {
-                    using (var command = context.NewCommand(disableIncrement))
+                    using (var command = context.NewCommand(incrementPidSql))
                     {
                         command.Parameters.Add("@DbName", DbType.String);
                         command.Parameters.Add("@DbIncrementStringValue", DbType.String);
