@@ -155,11 +155,11 @@ namespace Pellara.Office365.Concurrent
 				bool result = (AllTaskCount == FinishedTaskCount) && (AllTaskCount != 0);
 				if(result)
 				{
-					isTaskUnFinishedAndNoOutput |= (int)0x10;
-					if (isTaskUnFinishedAndNoOutput == (int)0x10)
+					isTaskUnFinishedAndNoOutput |= 0x10;
+					if (isTaskUnFinishedAndNoOutput == 0x10)
 					{
 						LogFactory.LogInstance.WriteLog(LogLevel.DEBUG, string.Format("Total task count: {0}", AllTaskCount));
-						isTaskUnFinishedAndNoOutput |= (int)0x01;
+						isTaskUnFinishedAndNoOutput |= 0x01;
 					}
 				}
 				else

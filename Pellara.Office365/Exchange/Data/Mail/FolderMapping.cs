@@ -328,8 +328,7 @@ namespace Pellara.Office365.Exchange.Data.Mail
             index = folderClass.IndexOf(".", index + 1);
             if (index > startIndex)
             {
-                var prefixFolderType = folderClass.Substring(startIndex, index - startIndex);
-                return prefixFolderType;
+                return folderClass.Substring(startIndex, index - startIndex);
             }
             return string.Empty;
 

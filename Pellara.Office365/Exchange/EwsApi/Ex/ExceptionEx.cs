@@ -545,13 +545,11 @@ namespace Pellara.Office365.Exchange.EwsApi.Ex
                 {
                     case ExistReason.DiskIsFull:
                         {
-                            var newE = ExceptionHandleData.NewHandledData(Resource.Message.Disk_is_full, true, false, false, "Disk_is_full");
-                            return newE;
+                            return ExceptionHandleData.NewHandledData(Resource.Message.Disk_is_full, true, false, false, "Disk_is_full");
                         }
                     case ExistReason.VolumeDismount:
                         {
-                            var newE = ExceptionHandleData.NewHandledData(Resource.Message.Disk_Volume_Dismount, true, false, false, "Disk_Volume_Dismount");
-                            return newE;
+                            return ExceptionHandleData.NewHandledData(Resource.Message.Disk_Volume_Dismount, true, false, false, "Disk_Volume_Dismount");
                         }
                     default: throw new NotSupportedException();
                 }
@@ -566,8 +564,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Ex
                         , false, true, true, Office365TooMany500ErrorException.TooManyInternalServerErrorName);
                 }
 
-                var newE = ExceptionHandleData.NewHandledData(Resource.Message.Mailbox_Exceed_Quota, true, false, false, "Mailbox_Exceed_Quota");
-                return newE;
+                return ExceptionHandleData.NewHandledData(Resource.Message.Mailbox_Exceed_Quota, true, false, false, "Mailbox_Exceed_Quota");
             }
             else if (ex is System.Net.WebException)
             {

@@ -244,8 +244,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     connectionInfo.ProxyCredential = new PSCredential(CloudConfig.Instance.Office365Config.EwsSetting.ProxyServerUser, StringToSecureString(CloudConfig.Instance.Office365Config.EwsSetting.ProxyServerPassword));
                 }
             }
-            Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
-            return runspace;
+            return RunspaceFactory.CreateRunspace(connectionInfo);
         }
 
         /// <summary>
@@ -261,7 +260,6 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             List<Mailbox> mailboxList = new List<Mailbox>();
             Pipeline pipe = null;
             bool runspaceOpened = false;
-            Tuple<List<string>, Dictionary<string, string>> final;
             try
             {
                 runspace = CreateRunspace(adminName, adminPassword);
@@ -283,8 +281,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             }
             mailboxList.Sort((m1, m2) => { return m1.MailAddress.CompareTo(m2.MailAddress); });
 
-            final = new Tuple<List<string>, Dictionary<string, string>>(mailboxList.Select(m => m.MailAddress).ToList(), groupguidresult);
-            return final;
+            return new Tuple<List<string>, Dictionary<string, string>>(mailboxList.Select(m => m.MailAddress).ToList(), groupguidresult);
         }
         /// <summary>
         /// Method to create runspace for requesting user details
@@ -356,8 +353,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                 }
                 LogFactory.LogInstance.WriteLog(LogLevel.Verbose, "CreateRunSpaceForModernAuthentication exception occured {0}", rex.StackTrace.ToString());
 
-                Runspace fallbackrunspace = CreateRunSpaceForModernAuthenticationIfFailed(certificatepath, certificatepassword, clientid, tenantid);
-                return fallbackrunspace;
+                return CreateRunSpaceForModernAuthenticationIfFailed(certificatepath, certificatepassword, clientid, tenantid);
 
             }
 
@@ -384,7 +380,6 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             Dictionary<string, string> groupguidresult;
             Pipeline pipe = null;
             bool runspaceOpened = false;
-            Tuple<List<string>, Dictionary<string, string>> final;
             try
             {
                 try
@@ -441,8 +436,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             }
             mailboxList.Sort((m1, m2) => { return m1.MailAddress.CompareTo(m2.MailAddress); });
 
-            final = new Tuple<List<string>, Dictionary<string, string>>(mailboxList.Select(m => m.MailAddress).ToList(), groupguidresult);
-            return final;
+            return new Tuple<List<string>, Dictionary<string, string>>(mailboxList.Select(m => m.MailAddress).ToList(), groupguidresult);
         }
 
 

@@ -30,8 +30,8 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
             itemDataSync.ItemClass = item.ItemClass;
             var pfi = ItemHelperBase.GetItemValue<FolderId>(item, ItemSchema.ParentFolderId, null);
             itemDataSync.ParentFolderId = null == pfi ? string.Empty : pfi.UniqueId;
-            itemDataSync.Location = (parentFolder as IFolderData).Location;
-            itemDataSync.MailboxAddress = (parentFolder as IFolderData).MailboxAddress;
+            itemDataSync.Location = parentFolder.Location;
+            itemDataSync.MailboxAddress = parentFolder.MailboxAddress;
             itemDataSync.Data = item;
             itemDataSync.SyncStatus = string.Empty;
             itemDataSync.HasAttachment = ItemHelperBase.GetItemValue<bool>(item, ItemSchema.HasAttachments, false);
@@ -102,7 +102,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
 
         public static string GetSenderForCom(IItemDataSync itemDataSync, int parentItemTypes)
         {
-            return GetItemHelper(((IItemData)itemDataSync).ItemClass).GetSenderForRestoreBrowser(itemDataSync, (ItemTypes)parentItemTypes);
+            return GetItemHelper(itemDataSync.ItemClass).GetSenderForRestoreBrowser(itemDataSync, (ItemTypes)parentItemTypes);
         }
 
         public static string GetNameFromEmailAddress(EmailAddress address)

@@ -184,10 +184,8 @@ namespace Pellara.Office365.Exchange.EwsApi.TokenCache
 
 
 
-                var uri = aud;
-
                 HttpResponseMessage message = null;
-                var ret = client.PostAsync(uri, content);
+                var ret = client.PostAsync(aud, content);
                 if (ret.Wait(1000 * 300))
                 {
                     message = ret.Result;
@@ -195,8 +193,7 @@ namespace Pellara.Office365.Exchange.EwsApi.TokenCache
 
                     var JRes = JsonConvert.DeserializeObject<Dictionary<string, string>>(jres);
 
-                    string accessToken = JRes["access_token"];
-                    AccessToken = accessToken;
+                    AccessToken = JRes["access_token"];
                     ExpireTimeForToken = Convert.ToUInt32(JRes["expires_in"]);
                     //expired_on is the epoch time when access token is expired.   epoch time is the number of seconds that have elapsed since January 1, 1970. 
                     //But we have to use access token before it's expired. So we reduces 10 minites for safty.

@@ -275,8 +275,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             try
             {
                 _ps.Streams.Error.Clear();
-                var collection = _ps.Invoke();
-                return collection;
+                return _ps.Invoke();
             }
             finally
             {
@@ -1024,8 +1023,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                 int currentDoneCount = Interlocked.Increment(ref doneCount);
                 WriteInfo("End get group [{0}][{1}]'s members: count:[{2}]. Progress:[{3}].", currentGroup.Id, currentGroup.DisplayName, tempResult.Count, currentDoneCount);
             }
-            List<Office365.Exchange.Data.Mail.Mailbox> tempResult2 = memberList.Values.ToList();
-            return tempResult2;
+            return memberList.Values.ToList();
         }
 
         private List<Office365.Exchange.Data.Mail.Mailbox> GetAllMembersFromGroupsSingleThreadInternalGraph(List<string> groupAndMailboxes, out List<string> selectedMailboxes)
@@ -1122,8 +1120,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                 int currentDoneCount = Interlocked.Increment(ref doneCount);
                 WriteInfo("End get group [{0}][{1}]'s members: count:[{2}]. Progress:[{3}].", currentGroup.Id, currentGroup.DisplayName, tempResult.Count, currentDoneCount);
             }
-            List<Office365.Exchange.Data.Mail.Mailbox> tempResult2 = memberList.Values.ToList();
-            return tempResult2;
+            return memberList.Values.ToList();
         }
         /// <summary>
         /// Convert azure ps command result to a Office365 mailbox object 

@@ -38,8 +38,6 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
 
 
-                string username = userName;
-
                 X509Certificate2 clientCertificate = new X509Certificate2(certificateFilePath, certificatePassword,
 
                 X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.EphemeralKeySet);

@@ -205,8 +205,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
             try
             {
                 _ps.Streams.Error.Clear();
-                var re = _ps.Invoke();
-                return re;
+                return _ps.Invoke();
             }
             finally
             {
@@ -335,9 +334,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
                 }
             }            
 
-            var ret = FilterGroup(result);
-
-            return ret;
+            return FilterGroup(result);
         }
 
         private int GetGroupMemberCount(PowerShell ps, string groupId)
@@ -476,9 +473,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
             }
 
-            var retList = mailboxMemberMap.Values.ToList();
-
-            return retList;
+            return mailboxMemberMap.Values.ToList();
         }
 
 

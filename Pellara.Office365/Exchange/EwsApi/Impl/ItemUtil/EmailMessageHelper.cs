@@ -68,7 +68,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.ItemUtil
             if ((item.ItemClass != null) && item.ItemClass == "IPM.SkypeTeams.Message")
             {
                 //Display name of a Teams message is built from the text of the message
-                (itemDataSync as IItemBase).DisplayName = GetTheStringsFromHTML(item.Body.Text.ToString(), item.HasAttachments);
+                itemDataSync.DisplayName = GetTheStringsFromHTML(item.Body.Text.ToString(), item.HasAttachments);
             }
 
             itemDataSync.IsRead = GetItemValue<bool>(item, EmailMessageSchema.IsRead, true);

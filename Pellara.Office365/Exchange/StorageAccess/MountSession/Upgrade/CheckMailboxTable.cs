@@ -76,7 +76,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
                     {
                         var mailinfo=liveMailboxsDict[mailbox];
                         this.EwsServiceAdapter.GetExchangeService(mailbox, this.AdminInfo);
-                        mailinfo.RootFolderId = (EwsServiceAdapter.FolderBind(WellKnownFolderName.MsgFolderRoot).Id as ServiceId).UniqueId;
+                        mailinfo.RootFolderId = EwsServiceAdapter.FolderBind(WellKnownFolderName.MsgFolderRoot).Id.UniqueId;
                         string sqlfolderall = "select * from foldersync where mailboxaddress = @mailboxaddress";
                         List<IFolderDataSync> list = new List<IFolderDataSync>(0);
                         using (SQLiteCommand command = context.NewCommand(sqlfolderall))
@@ -136,8 +136,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
                     object mailAddress = reader[0];
                     if(!Convert.IsDBNull(mailAddress))
                     {
-                        string mail = mailAddress.ToString();
-                        mailboxSet.Add(mail);
+                        mailboxSet.Add(mailAddress.ToString());
                     }
                 }
                 return mailboxSet;

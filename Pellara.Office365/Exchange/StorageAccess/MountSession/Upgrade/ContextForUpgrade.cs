@@ -109,7 +109,7 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
                     return true;
                 }
 
-                List<string> sessions = IOEx.FindDirectories(backupSet, false) as List<string>;
+                List<string> sessions = IOEx.FindDirectories(backupSet, false);
                 sessions.Sort();
                 if (sessions.Count == 0)
                 {
