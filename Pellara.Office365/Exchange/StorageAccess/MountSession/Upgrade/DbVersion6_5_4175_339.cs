@@ -1,4 +1,5 @@
 using System;
+using Pellara.Office365.Exchange.DbUtil;
 using Pellara.Office365.Log;
 
 namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
@@ -22,13 +23,13 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
             System.Text.StringBuilder sb  = new System.Text.StringBuilder();
             
             CheckItemTable itemTable = new CheckItemTable(this);
-            result |= itemTable.CheckUniqueId(context, needCorrect, sb, "ItemSync", 10000000000000L);
+            result |= itemTable.CheckUniqueId(context, needCorrect, sb, "ItemSync", TableIncrementPid.ItemStartIndex);
 
             CheckFolderTable folderTable = new CheckFolderTable(this);
-            result |= folderTable.CheckUniqueId(context, needCorrect, sb, "FolderSync", 1000000000L);
+            result |= folderTable.CheckUniqueId(context, needCorrect, sb, "FolderSync", TableIncrementPid.FolderStartIndex);
 
             CheckMailboxTable mailboxTable = new CheckMailboxTable(this);
-            result |= mailboxTable.CheckUniqueId(context, needCorrect, sb, "MailboxSync", 1L);
+            result |= mailboxTable.CheckUniqueId(context, needCorrect, sb, "MailboxSync", TableIncrementPid.MailboxStartIndex);
 
             mailboxTable.CheckDataMissing(context, needCorrect, sb);
 

@@ -337,17 +337,17 @@ namespace Pellara.Office365.Exchange.StorageAccess.MountSession.Upgrade
             long mailboxUniqueId = GetUniqueId(context, mailboxMaxUniqueIdSql);
             if ( mailboxUniqueId== 0)
             {
-                mailboxUniqueId = 1;
+                mailboxUniqueId = TableIncrementPid.MailboxStartIndex;
             }
             long folderUniqueId = GetUniqueId(context, folderMaxUniqueIdSql);
             if (folderUniqueId == 0)
             {
-                folderUniqueId = 1000000000L;
+                folderUniqueId = TableIncrementPid.FolderStartIndex;
             }
             long itemUniqueId = GetUniqueId(context, itemMaxUniqueIdSql);
             if (itemUniqueId == 0)
             {
-                itemUniqueId = 10000000000000L;
+                itemUniqueId = TableIncrementPid.ItemStartIndex;
             }
             var tableList = new List<TableIncrementPid>(3);
             tableList.Add(new TableIncrementPid(ExchangeTableInformation.MailboxTableName, mailboxUniqueId));
