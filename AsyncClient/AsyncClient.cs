@@ -400,11 +400,11 @@ namespace AsyncClient
 		/// <summary>
 		/// Конструктор класса
 		/// </summary>
-		/// <param name="dllName">Файл для полключения (cube.edb)</param>
-		public AsyncClient(string dllName)
+		/// <param name="dspchName">Файл для полключения (cube.edb)</param>
+		public AsyncClient(string dspchName)
 			: this()
 		{
-			_init(dllName, _onGetQueryPtr);
+			_init(dspchName, _onGetQueryPtr);
             _setExternalDataSource(_readExternalStreamPtr, _getExternalStreamLengthPtr);
             _isInited = true;
 		}
@@ -412,10 +412,10 @@ namespace AsyncClient
 		/// <summary>
 		/// Функция открытия библиотеки DspchConnector
 		/// </summary>
-		/// <param name="dllName">Файл для полключения (cube.edb)</param>
-		public void Open(string dllName)
+		/// <param name="dspchName">Файл для полключения (cube.edb)</param>
+		public void Open(string dspchName)
 		{
-			_init(dllName, _onGetQueryPtr);
+			_init(dspchName, _onGetQueryPtr);
             _setExternalDataSource(_readExternalStreamPtr, _getExternalStreamLengthPtr);
             _isInited = true;
 		}

@@ -9,17 +9,17 @@ namespace AsyncClient.DataTypes.Full
         public ObjId Id;
         public int SqlRequestId;
         public string SqlRequest;
-        public List<SqlSearchCriterion> SqlSearchСriterions;
+        public List<SqlSearchCriterion> SqlSearchCriterions;
 
         public SqlSearchRequest()
         {
         }
 
-        public SqlSearchRequest(ObjId id, List<SqlSearchCriterion> sqlSearchСriterions, string sqlRequest)
+        public SqlSearchRequest(ObjId id, List<SqlSearchCriterion> sqlSearchCriterions, string sqlRequest)
         {
             Id = id;
             SqlRequest = sqlRequest;
-            this.SqlSearchСriterions = sqlSearchСriterions;
+            this.SqlSearchCriterions = sqlSearchCriterions;
         }
 
         #region IDataMarshal<mSqlSearchRequest> Members
@@ -29,10 +29,10 @@ namespace AsyncClient.DataTypes.Full
             Id.MarshalObject(ref marshal.objId);
             marshal.sqlRequest = SqlRequest;
             marshal.sqlRequestId = SqlRequestId;
-            marshal.sqlSearchСriterions =
-                Simplest.MarshalHelper.SetSqlSearchСriterionsList(
-                Simplest.MarshalDataConvert.ToList(SqlSearchСriterions));
-            marshal.count = SqlSearchСriterions.Count;
+            marshal.sqlSearchCriterions =
+                Simplest.MarshalHelper.SetSqlSearchCriterionsList(
+                Simplest.MarshalDataConvert.ToList(SqlSearchCriterions));
+            marshal.count = SqlSearchCriterions.Count;
 
             return true;
         }
@@ -46,9 +46,9 @@ namespace AsyncClient.DataTypes.Full
         {
             Id.ReleaseObject(ref marshal.objId);
             if (marshal.count > 0
-                && marshal.sqlSearchСriterions != IntPtr.Zero)
+                && marshal.sqlSearchCriterions != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(marshal.sqlSearchСriterions);
+                Marshal.FreeHGlobal(marshal.sqlSearchCriterions);
             }
             return true;
         }
@@ -56,15 +56,15 @@ namespace AsyncClient.DataTypes.Full
 
         public bool IsNull()
         {
-            if (this.SqlSearchСriterions == null)
+            if (this.SqlSearchCriterions == null)
             {
                 return true;
             }
             
-            foreach (var criterion in this.SqlSearchСriterions)
+            foreach (var criterion in this.SqlSearchCriterions)
             {
-                if (criterion.Сriterions != null
-                    && criterion.Сriterions.Count > 0)
+                if (criterion.Criterions != null
+                    && criterion.Criterions.Count > 0)
                 {
                     return false;
                 }
@@ -76,23 +76,23 @@ namespace AsyncClient.DataTypes.Full
 
     public class SqlSearchCriterion : Simplest.IDataMarshal<Simplest.mSqlSearchCriterions>
     {
-        public List<Simplest.mSqlSearchСriterion> Сriterions;
+        public List<Simplest.mSqlSearchCriterion> Criterions;
 
         public SqlSearchCriterion()
         {
         }
 
-        public SqlSearchCriterion(List<Simplest.mSqlSearchСriterion> criterions)
+        public SqlSearchCriterion(List<Simplest.mSqlSearchCriterion> criterions)
         {
-            Сriterions = criterions;
+            Criterions = criterions;
         }
 
         #region IDataMarshal<mSqlSearchCriterion> Members
 
         public bool MarshalObject(ref Simplest.mSqlSearchCriterions marshal)
         {
-            marshal.criterions = Simplest.MarshalHelper.SetSqlSearchСriterionList(Сriterions);
-            marshal.count = Сriterions.Count;
+            marshal.criterions = Simplest.MarshalHelper.SetSqlSearchCriterionList(Criterions);
+            marshal.count = Criterions.Count;
 
             return true;
         }

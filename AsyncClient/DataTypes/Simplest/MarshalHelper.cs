@@ -129,7 +129,7 @@ namespace AsyncClient.DataTypes.Simplest
         public static IntPtr SetControlsList(List<mControl> list) { return SetList(list); }
         public static List<mReportRow> GetReportList(IntPtr ptr, int count) { return GetList<mReportRow>(ptr, count); }
         public static IntPtr SetReportList(List<mReportRow> list) { return SetList(list); }
-        public static IntPtr SetSqlSearchСriterionsList(List<mSqlSearchCriterions> list) { return SetList(list); }
-        public static IntPtr SetSqlSearchСriterionList(List<mSqlSearchСriterion> list) { return SetList(list); }
+        public static IntPtr SetSqlSearchCriterionsList(List<mSqlSearchCriterions> list) { return SetList(list); }
+        public static IntPtr SetSqlSearchCriterionList(List<mSqlSearchCriterion> list) { return SetList(list); }
     }
 }

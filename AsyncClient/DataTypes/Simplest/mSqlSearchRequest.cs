@@ -10,7 +10,7 @@ namespace AsyncClient.DataTypes.Simplest
         [MarshalAs(UnmanagedType.LPWStr)]
         public string sqlRequest;
         public Int32 sqlRequestId;
-        public IntPtr sqlSearchСriterions;
+        public IntPtr sqlSearchCriterions;
         public Int32 count;
     }
 }

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace AsyncClient.DataTypes.Simplest
 {
     [StructLayout(LayoutKind.Sequential)]
-    public struct mSqlSearchСriterion
+    public struct mSqlSearchCriterion
     {
         [MarshalAs(UnmanagedType.LPWStr)]
         public string fieldId; 
