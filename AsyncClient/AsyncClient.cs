@@ -1172,7 +1172,7 @@ namespace AsyncClient
 					if (OnIndexChanged != null)
 					{
                         IndexInfo info = DecodePtr<IndexInfo, mIndexInfo>(lParam);
-						ret = OnIndexChanged((int)info.Left, info.Total, info.Indexed, info.Text, info.IsFull);
+						ret = OnIndexChanged(info.Left, info.Total, info.Indexed, info.Text, info.IsFull);
 					}
 					break;
 				case 71:

@@ -52,13 +52,11 @@ namespace AsyncClient.DataTypes.Full
         {
             get
             {
-                Encoding enc = Encoding.Unicode;
-                return enc.GetString(_content.Body);
+                return Encoding.Unicode.GetString(_content.Body);
             }
             set
             {
-                Encoding enc = Encoding.Unicode;
-                _content.Body = enc.GetBytes(value);
+                _content.Body = Encoding.Unicode.GetBytes(value);
             }
         }
 
@@ -69,13 +67,11 @@ namespace AsyncClient.DataTypes.Full
         {
             get
             {
-                Encoding enc = Encoding.ASCII;
-                return enc.GetString(_content.Body);
+                return Encoding.ASCII.GetString(_content.Body);
             }
             set
             {
-                Encoding enc = Encoding.ASCII;
-                _content.Body = enc.GetBytes(value); ;
+                _content.Body = Encoding.ASCII.GetBytes(value);
             }
         }
 

@@ -21,7 +21,7 @@ namespace AsyncClient.DataTypes.Full
             marshal.HeadersCount = this.Headers.Count;
             marshal.Headers = MarshalHelper.SetStringList(this.Headers);
             marshal.RowCount = Rows.Count;
-            marshal.Rows = Marshal.AllocHGlobal((int)(marshal.RowCount * IntPtr.Size));
+            marshal.Rows = Marshal.AllocHGlobal(marshal.RowCount * IntPtr.Size);
             marshal.ColCount = MarshalHelper.SetIntArray(MarshalHelper.CountList2<SimpleField>(Rows));
             for (int i = 0; i < marshal.RowCount; i++)
             {

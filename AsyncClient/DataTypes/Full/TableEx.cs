@@ -21,13 +21,12 @@ namespace AsyncClient.DataTypes.Full
             marshal.HeadersCount = this.Headers.Count;
             marshal.Headers = MarshalHelper.SetStringList(this.Headers);
             marshal.RowCount = Rows.Count;
-            marshal.Rows = Marshal.AllocHGlobal((int)(marshal.RowCount * IntPtr.Size));
+            marshal.Rows = Marshal.AllocHGlobal(marshal.RowCount * IntPtr.Size);
             marshal.ColCount = MarshalHelper.SetIntArray(MarshalHelper.CountList2<SimpleField>(Rows));
             IntPtr[] rows = new IntPtr[marshal.RowCount];
             for (int i = 0; i < marshal.RowCount; i++)
             {
-                var temp = MarshalHelper.SetSimpleFieldList(MarshalDataConvert.ToList(this.Rows[i]));
-                rows[i] = temp;
+                rows[i] = MarshalHelper.SetSimpleFieldList(MarshalDataConvert.ToList(this.Rows[i]));
             }
             Marshal.Copy(rows, 0, marshal.Rows, rows.Length);
             marshal.m_selectedColumn = SelectedColumn;
