@@ -632,7 +632,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.Init, global::AsyncClient.DataTypes.Simplest.mInit>(1, initParam).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.Init, global::AsyncClient.DataTypes.Simplest.mInit>((uint)QueryCmdConsts.CmdInit, initParam).Post();
 		}
 
         public virtual void Cancel(bool stopParse, bool stopRecover)
@@ -642,7 +642,7 @@ namespace AsyncClient
 
             
             Cancel cancel = new Cancel() { StopParse = stopParse, StopRecover = stopRecover };
-            new PostHelper<global::AsyncClient.DataTypes.Full.Cancel, global::AsyncClient.DataTypes.Simplest.mCancel>(3, cancel).Post();
+            new PostHelper<global::AsyncClient.DataTypes.Full.Cancel, global::AsyncClient.DataTypes.Simplest.mCancel>((uint)QueryCmdConsts.CmdCancel, cancel).Post();
         }
 
 		public virtual void Cancel(Cancel cancel)
@@ -650,28 +650,28 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.Cancel, global::AsyncClient.DataTypes.Simplest.mCancel>(3, cancel).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.Cancel, global::AsyncClient.DataTypes.Simplest.mCancel>((uint)QueryCmdConsts.CmdCancel, cancel).Post();
 		}
 
 		public virtual void SetFilter(ulong filter)
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			new PostLongHelper(5, filter).Post();
+			new PostLongHelper((uint)QueryCmdConsts.CmdSetFilter, filter).Post();
 		}
 
 		public virtual void ShowOpenPartitionDialog()
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			PostNoParam(79);
+			PostNoParam((uint)QueryCmdConsts.CmdOpenDiscForm);
 		}
 
 		public virtual void GetTreeRoot(string fname)
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			new PostStringHelper(33, fname).Post();
+			new PostStringHelper((uint)QueryCmdConsts.CmdGetTreeRoot, fname).Post();
 		}
 
 		public virtual void GetRootLayer()
@@ -679,7 +679,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			PostNoParam(16);
+			PostNoParam((uint)QueryCmdConsts.CmdGetRootLayer);
 		}
 
 		public virtual void GetSubLayer(ObjId obj)
@@ -687,7 +687,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(17, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetSubLayer, obj).Post();
 		}
 
 		public virtual void GetSubCnt(ObjId obj)
@@ -695,7 +695,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(18, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetSubCnt, obj).Post();
 		}
 
 		public virtual void GetItems(ObjId obj)
@@ -703,7 +703,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(20, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetItems, obj).Post();
 		}
 
 		public virtual void GetItemsCnt(ObjId obj)
@@ -711,7 +711,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(21, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetItemsCnt, obj).Post();
 		}
 
 		public virtual void GetSearchItem(ObjId obj)
@@ -719,14 +719,14 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(26, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetItemSearch, obj).Post();
 		}
 
 		public virtual void Recover(Recover recover)
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			new PostHelper<global::AsyncClient.DataTypes.Full.Recover, global::AsyncClient.DataTypes.Simplest.mRecover>(19, recover).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.Recover, global::AsyncClient.DataTypes.Simplest.mRecover>((uint)QueryCmdConsts.CmdRecover, recover).Post();
 		}
 
 		public virtual void GetDataNode(ObjId obj)
@@ -734,7 +734,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(22, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetDataNode, obj).Post();
 		}
 
 		public virtual void GetHighlightedWords(FindQuery obj)
@@ -750,7 +750,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(23, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetDataItem, obj).Post();
 		}
 
 		/// <summary>
@@ -786,7 +786,7 @@ namespace AsyncClient
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			PostNoParam(70);
+			PostNoParam((uint)QueryCmdConsts.InfBubbleClick);
 		}
 
 		public virtual void GetItemsFirstPage(ObjId obj)
@@ -794,7 +794,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(38, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.GetItemsPageFirst, obj).Post();
 		}
 
 		public virtual void GetItemsNextPage(ObjId obj)
@@ -802,7 +802,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(39, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.GetItemsPageNext, obj).Post();
 		}
 
 		public virtual void GetItemsLastPage(ObjId obj)
@@ -810,14 +810,14 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(45, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.GetItemsPageLast, obj).Post();
 		}
 
 		public virtual void GetItemsPrevPage(ObjId obj)
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(40, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.GetItemsPagePrev, obj).Post();
 		}
 
 		public virtual void GetHierarchy(ObjId obj)
@@ -825,7 +825,7 @@ namespace AsyncClient
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
 
-			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>(41, obj).Post();
+			new PostHelper<global::AsyncClient.DataTypes.Full.ObjId, global::AsyncClient.DataTypes.Simplest.mObjID>((uint)QueryCmdConsts.CmdGetPath, obj).Post();
 		}
 
 		/// <summary>
@@ -857,14 +857,14 @@ namespace AsyncClient
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			PostNoParam(35);
+			PostNoParam((uint)QueryCmdConsts.CmdStartSearch);
 		}
 
 		public virtual void EndSearch()
 		{
 			if (!IsConnected)
 				throw new DspchException("Client not connected");
-			PostNoParam(36);
+			PostNoParam((uint)QueryCmdConsts.CmdEndSearch);
 		}
 
 		public virtual void StartSqlSearch(SqlSearchRequest search)
@@ -1033,50 +1033,50 @@ namespace AsyncClient
 
 			switch (cmd)
 			{
-				case 1:
+				case (uint)QueryCmdConsts.CmdInit:
 					if (OnInitFinish != null)
 						ret = OnInitFinish();
 					break;
-				case 2:
+				case (uint)QueryCmdConsts.CmdReinit:
 					if (OnReInitFinish != null)
 						ret = OnReInitFinish();
 					break;
-				case 3:
+				case (uint)QueryCmdConsts.CmdCancel:
 					if (OnCancelFinish != null)
 					{
                         Cancel cancel = DecodePtr<Cancel, mCancel>(lParam);
 						ret = OnCancelFinish(cancel.StopParse, cancel.StopRecover);
 					}
 					break;
-				case 16:
+				case (uint)QueryCmdConsts.CmdGetRootLayer:
 					if (OnGetRootLayer != null)
 						ret = OnGetRootLayer();
 					break;
-				case 17:
+				case (uint)QueryCmdConsts.CmdGetSubLayer:
 					if (OnGetSubLayer != null)
 						ret = OnGetSubLayer(DecodePtr<ObjId, mObjID>(lParam));
 					break;
-				case 18:
+				case (uint)QueryCmdConsts.CmdGetSubCnt:
 					if (OnGetSubCnt != null)
 						ret = OnGetSubCnt(DecodePtr<ObjId, mObjID>(lParam), MarshalHelper.GetInt(hParam));
 					break;
-				case 19:
+				case (uint)QueryCmdConsts.CmdRecover:
 					if (OnRecoverFinish != null)
 						ret = OnRecoverFinish();
 					break;
-				case 20:
+				case (uint)QueryCmdConsts.CmdGetItems:
 					if (OnGetItems != null)
 						ret = OnGetItems(DecodePtr<ObjId, mObjID>(lParam));
 					break;
-				case 21:
+				case (uint)QueryCmdConsts.CmdGetItemsCnt:
 					if (OnGetItemsCnt != null)
 						ret = OnGetItemsCnt(DecodePtr<ObjId, mObjID>(lParam), MarshalHelper.GetInt(hParam));
 					break;
-				case 22:
+				case (uint)QueryCmdConsts.CmdGetDataNode:
 					if (OnGetDataNode != null)
 						ret = OnGetDataNode(DecodePtr<ObjId, mObjID>(lParam), DecodePtr<DataInfo, mDataInfo>(hParam));
 					break;
-				case 23:
+				case (uint)QueryCmdConsts.CmdGetDataItem:
 					if (OnGetDataItem != null)
 						ret = OnGetDataItem(DecodePtr<ObjId, mObjID>(lParam), DecodePtr<DataInfo, mDataInfo>(hParam));
 					break;
@@ -1088,7 +1088,7 @@ namespace AsyncClient
 					if (OnGetItemXMLData != null)
 						ret = OnGetItemXMLData(DecodePtr<ObjId, mObjID>(lParam), DecodePtr<DataInfo, mDataInfo>(hParam));
 					break;
-				case 24:
+				case (uint)QueryCmdConsts.CmdGetNode:
 					if (OnGetNodes != null)
 						ret = OnGetNodes(new List<NodeInfo>(new NodeInfo[] { DecodePtr<NodeInfo, mNodeInfo>(lParam) }));
 					break;
@@ -1096,9 +1096,9 @@ namespace AsyncClient
 					if (OnGetNodes != null)
 						ret = OnGetNodes(DecodePtr<NodesInfo, mNodesInfo>(lParam).Nodes);
 					break;
-				case 25:
-				case 26:
-                    if (cmd == 25)
+				case (uint)QueryCmdConsts.CmdGetItem:
+				case (uint)QueryCmdConsts.CmdGetItemSearch:
+                    if (cmd == (uint)QueryCmdConsts.CmdGetItem)
                     {
 						if (OnGetItem != null)
 							ret = OnGetItem(DecodePtr<ItemInfo, mItemInfo>(lParam));
@@ -1111,11 +1111,11 @@ namespace AsyncClient
                         }
                     }
 					break;
-				case 33:
+				case (uint)QueryCmdConsts.CmdGetTreeRoot:
 					if (OnGetTreeRoot != null)
 						ret = OnGetTreeRoot(DecodePtr<NodeInfo, mNodeInfo>(lParam), MarshalHelper.GetString(hParam));
 					break;
-				case 64:
+				case (uint)QueryCmdConsts.InfProgress:
 					if (OnProgressChange != null)
 						ret = OnProgressChange(DecodePtr<Progress, mProgress>(lParam));
 					break;
@@ -1127,31 +1127,31 @@ namespace AsyncClient
 					if (OnGetSilentStatus != null)
 						ret = OnGetSilentStatus(DecodePtr<Progress, mProgress>(lParam).Action);
 					break;
-				case 65:
+				case (uint)QueryCmdConsts.InfCorruption:
 					if (OnCorruptionChange != null)
 						ret = OnCorruptionChange(DecodePtr<Corruption, mCorrupt>(lParam));
 					break;
-				case 66:
+				case (uint)QueryCmdConsts.InfNotify:
 					if (OnNotify != null)
 						ret = OnNotify(DecodePtr<Notify, mNotify>(lParam));
 					break;
-				case 74:
+				case (uint)QueryCmdConsts.InfSilentNdr:
 					if (OnSilentNdr != null)
 						ret = OnSilentNdr();
 					break;
-				case 67:
+				case (uint)QueryCmdConsts.InfNodesRead:
 					if (OnNodesRead != null)
 						ret = OnNodesRead(DecodePtr<ObjId, mObjID>(lParam));
 					break;
-				case 68:
+				case (uint)QueryCmdConsts.InfItemsRead:
 					if (OnItemsRead != null)
 						ret = OnItemsRead(DecodePtr<ObjId, mObjID>(lParam));
 					break;
-				case 35:
+				case (uint)QueryCmdConsts.CmdStartSearch:
 					if (OnStartSearch != null)
 						ret = OnStartSearch(new Searcher(_doSearch, _freeSearchResult, _getNextSearchValueEx, _getIndexedMessagesCountForCurrentSearch));
 					break;
-				case 36:
+				case (uint)QueryCmdConsts.CmdEndSearch:
 					if (OnEndSearch != null)
 						ret = OnEndSearch();
 					break;
@@ -1163,23 +1163,23 @@ namespace AsyncClient
 					if (OnRealtimeIndexEnd != null)
 						ret = OnRealtimeIndexEnd(DecodePtr<IndexTask, mIndexTask>(lParam));
 					break;
-				case 37:
-				case 42:
+				case (uint)QueryCmdConsts.CmdShowForm:
+				case (uint)QueryCmdConsts.CmdShowDeferredForm:
 					if (OnShowForm != null)
 						ret = OnShowForm(DecodePtr<UserForm, mUserForm>(lParam));
 					break;
-				case 69:
+				case (uint)QueryCmdConsts.InfIndex:
 					if (OnIndexChanged != null)
 					{
                         IndexInfo info = DecodePtr<IndexInfo, mIndexInfo>(lParam);
 						ret = OnIndexChanged(info.Left, info.Total, info.Indexed, info.Text, info.IsFull);
 					}
 					break;
-				case 71:
+				case (uint)QueryCmdConsts.InfItemsPageRead:
 					if (OnItemsPageRead != null)
 						ret = OnItemsPageRead(DecodePtr<ItemPage, mItemPage>(lParam));
 					break;
-				case 41:
+				case (uint)QueryCmdConsts.CmdGetPath:
 					if (OnGetHierarchy != null)
 					{
                         ObjectPath path =DecodePtr<ObjectPath, mObjectPath>(lParam);
