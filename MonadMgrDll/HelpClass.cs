@@ -7,19 +7,19 @@ namespace MonadMgrDlls
         public static long StringToInt64(string s, int nRidx)
         {
             long num = 0;
-            string s4 = s.ToLower();
+            string lower = s.ToLower();
 
-            string s1 = "";
-            for (int i = 0; i < s4.Length; i++)
+            string digits = "";
+            for (int i = 0; i < lower.Length; i++)
             {
-                if (charToInt(s4[i]) >= nRidx || charToInt(s4[i]) < 0)
+                if (charToInt(lower[i]) >= nRidx || charToInt(lower[i]) < 0)
                 {
                     break;
                 }
-                s1 += s4[i].ToString();
+                digits += lower[i].ToString();
             }
 
-            foreach (char c in s1)
+            foreach (char c in digits)
             {
                 num = checked(num * nRidx + charToInt(c));
             }

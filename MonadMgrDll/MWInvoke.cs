@@ -1019,9 +1019,9 @@ namespace MonadMgrDlls
 			}
 
 			SecureString secure = new SecureString();
-			foreach(char digit in password.ToCharArray())
+			foreach(char ch in password.ToCharArray())
 			{
-				secure.AppendChar(digit);
+				secure.AppendChar(ch);
 			}
 			
 			string strSecureString = "$secureString = new-object System.Security.SecureString";
@@ -1139,8 +1139,8 @@ namespace MonadMgrDlls
 	
 
 			// Specify password
-			string enterPass = "$secureString = new-object System.Security.SecureString";
-			string strSecureString = "$password='" + HelpClass.wrapStringParamer(Password) + "'";
+			string strSecureString = "$secureString = new-object System.Security.SecureString";
+			string strPassword = "$password='" + HelpClass.wrapStringParamer(Password) + "'";
 			string strFor = "foreach($char in $password.ToCharArray()) {   $secureString.AppendChar($char) }";
 
 			cmd = "New-MailUser -Name '"+HelpClass.wrapStringParamer(UserName)+"' -ExternalEmailAddress '"+HelpClass.wrapStringParamer(ExternalEmailAddress)+"' -UserPrincipalName '"+ HelpClass.wrapStringParamer(UserPrincpalName)+"' -OrganizationalUnit '"+HelpClass.wrapStringParamer(OrganizationalUni)+"' -Password $secureString";
@@ -1161,9 +1161,9 @@ namespace MonadMgrDlls
 			{
 				IList errList;
 				IEnumerable input =null;
-				m_ri.Invoke(enterPass, input, out errList);
-				
 				m_ri.Invoke(strSecureString, input, out errList);
+				
+				m_ri.Invoke(strPassword, input, out errList);
 				m_ri.Invoke(strFor, input, out errList);
 				m_ri.Invoke(cmd, input, out errList);
 				
