@@ -81,7 +81,7 @@ namespace MonadMgrDlls
 			trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::Init - begin.");
 			
 			
-			if(iExchVersion < 6)
+			if(iExchVersion < (int)eApplicationVersion.EAV_EXCHANGE_2K7)
 			{
 				trc.Trace(TraceLog.LEVEL_ERROR, "Unhandled exchange version for MonadMgrDll, ver={0,-10:D}.", iExchVersion);
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::Init - end.");
@@ -95,17 +95,17 @@ namespace MonadMgrDlls
 
 				PSSnapInException warning = null;
 				trc.Trace(TraceLog.LEVEL_DEBUG, "Exchange version {0,-10:D}.", iExchVersion);
-				if(iExchVersion == 6)
+				if(iExchVersion == (int)eApplicationVersion.EAV_EXCHANGE_2K7)
 				{
 					m_rc.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin",out warning);
 					trc.Trace(TraceLog.LEVEL_DEBUG, "Add snap-in for exchange 2007, .");
 				}
-				else if( iExchVersion == 7)
+				else if( iExchVersion == (int)eApplicationVersion.EAV_EXCHANGE_E14)
 				{
 					m_rc.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out warning);	
 					trc.Trace(TraceLog.LEVEL_DEBUG, "Add snap-in for exchange 2010, .");
 				}
-                else if (iExchVersion >= 8)
+                else if (iExchVersion >= (int)eApplicationVersion.EAV_EXCHANGE_E15)
                 {
                     m_rc.AddPSSnapIn("Microsoft.Exchange.Management.PowerShell.E2010", out warning);
                     trc.Trace(TraceLog.LEVEL_DEBUG, "Add snap-in for exchange 2013, .");
@@ -130,7 +130,7 @@ namespace MonadMgrDlls
 			}
 			catch(RuntimeException err)
 			{
-				ret = 58;
+				ret = (int)CM_Error_Codes.CM_MONAD_INIT_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, err.Message);
 			}
 			
@@ -361,7 +361,7 @@ namespace MonadMgrDlls
 
 			if( strDatabaseDN == null || "" == strDatabaseDN)
 			{
-				m_ErrorCode = 3;
+				m_ErrorCode = (int)CM_Error_Codes.CM_DB_UNKNOWN;
 				trc.Trace(TraceLog.LEVEL_ERROR, "Database Name not provided");
 				
 			}
@@ -383,7 +383,7 @@ namespace MonadMgrDlls
 
 					results=m_ri.Invoke(cmd, input, out errList);
 
-					CheckErrorList(errList, 1, ref m_ErrorCode);
+					CheckErrorList(errList, (int)CM_Error_Codes.CM_UNKNOWNERROR, ref m_ErrorCode);
 					if(m_ErrorCode != 0)
 						trc.Trace(TraceLog.LEVEL_ERROR, "Execute PowerShell command[{0:s}] error<{1:D}>", m_commonCmd, m_ErrorCode);
 				}
@@ -391,7 +391,7 @@ namespace MonadMgrDlls
 				{
 					string sMessage = e.Message;
 					string sError = "0x80070046";
-					m_ErrorCode = 1;
+					m_ErrorCode = (int)CM_Error_Codes.CM_UNKNOWNERROR;
 					trc.Trace(TraceLog.LEVEL_ERROR, sMessage);
 					if(sMessage.IndexOf(sError) != -1)
 					{
@@ -422,8 +422,8 @@ namespace MonadMgrDlls
 
 			if( strDatabaseDN == null || "" == strDatabaseDN)
 			{
-				trc.Trace(3, "Database Name not provided");
-				m_ErrorCode = 3;
+				trc.Trace(TraceLog.LEVEL_DEBUG, "Database Name not provided");
+				m_ErrorCode = (int)CM_Error_Codes.CM_DB_UNKNOWN;
 				
 			}
 			else
@@ -436,7 +436,7 @@ namespace MonadMgrDlls
 				th.Start();
 				if(!th.Join(iTimeout * 1000))
 				{
-					m_ErrorCode = 1;
+					m_ErrorCode = (int)CM_Error_Codes.CM_UNKNOWNERROR;
 					trc.Trace(TraceLog.LEVEL_WARN, "execute command {0} timeout", m_commonCmd);
 					th.Abort();
 				}
@@ -459,7 +459,7 @@ namespace MonadMgrDlls
 			if( strDatabaseDN == null || "" == strDatabaseDN)
 			{
 				trc.Trace(TraceLog.LEVEL_ERROR, "Database Name not provided");
-				ErrorCode=3;
+				ErrorCode=(int)CM_Error_Codes.CM_DB_UNKNOWN;
 				m_ErrorCode = ErrorCode;
 			}
 			else 
@@ -482,7 +482,7 @@ namespace MonadMgrDlls
 				th.Start();
 				if(!th.Join(iTimeout * 1000))
 				{
-					m_ErrorCode = 1;
+					m_ErrorCode = (int)CM_Error_Codes.CM_UNKNOWNERROR;
 					trc.Trace(TraceLog.LEVEL_WARN, "execute command {0} timeout", m_commonCmd);
 					th.Abort();
 				}
@@ -508,7 +508,7 @@ namespace MonadMgrDlls
 			if( strDatabaseDN == null || "" == strDatabaseDN)
 			{
 				trc.Trace(TraceLog.LEVEL_ERROR, "Database Name not provided");
-				ErrorCode=3;
+				ErrorCode=(int)CM_Error_Codes.CM_DB_UNKNOWN;
 				m_ErrorCode = ErrorCode;
 			}
 			else 
@@ -531,7 +531,7 @@ namespace MonadMgrDlls
 				th.Start();
 				if(!th.Join(iTimeout * 1000))
 				{
-					m_ErrorCode = 1;
+					m_ErrorCode = (int)CM_Error_Codes.CM_UNKNOWNERROR;
 					trc.Trace(TraceLog.LEVEL_WARN, "execute command {0} timeout", m_commonCmd);
 					th.Abort();
 				}
@@ -573,13 +573,13 @@ namespace MonadMgrDlls
 				IList errList;
 				IEnumerable input =null;
 				results=m_ri.Invoke(cmd, input, out errList);
-				CheckErrorList(errList, 13, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_GETMAILBOXTABLE_FAIL, ref ErrorCode);
 
 				}
 				catch( RuntimeException e)
 				{
 				
-					ErrorCode=13;
+					ErrorCode=(int)CM_Error_Codes.CM_GETMAILBOXTABLE_FAIL;
 					trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 					trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetMailboxTable - end");
 					return ErrorCode;
@@ -609,7 +609,7 @@ namespace MonadMgrDlls
 
 			if( this.FullMBItems == null)
 			{
-				ErrorCode = 13;
+				ErrorCode = (int)CM_Error_Codes.CM_GETMAILBOXTABLE_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, "FullMBItems is NULL");
 			}
 			else if( (object)MBList != null)
@@ -628,7 +628,7 @@ namespace MonadMgrDlls
 
 				if( this.iCurrentMBPage*this.MblPageSize+MBList.imbItemCount < this.FullMBItems.GetLength(0))
 				{
-					ErrorCode = 30;
+					ErrorCode = (int)CM_Error_Codes.CM_MOREMAILBOXES;
 				}
 				this.iCurrentMBPage++;
 			}
@@ -648,11 +648,11 @@ namespace MonadMgrDlls
 
 			if( strRSGName == null)
 			{
-				ErrorCode = 5;
+				ErrorCode = (int)CM_Error_Codes.CM_SG_UNKNOWN;
 			}
 			else if( strServer == null)
 			{
-				ErrorCode = 7;
+				ErrorCode = (int)CM_Error_Codes.CM_SERVER_UNKNOWN;
 			}
 			else
 			{
@@ -729,7 +729,7 @@ namespace MonadMgrDlls
 
 			if( strDBDNtoRecover == null || strRSGDBName == null || strRSGGroupDN==null)
 			{
-				ErrorCode = 3;
+				ErrorCode = (int)CM_Error_Codes.CM_DB_UNKNOWN;
 			}
 			else
 			{
@@ -786,8 +786,8 @@ namespace MonadMgrDlls
 				}
 				catch (RuntimeException e)
 				{
-					ErrorCode=1;
-					trc.Trace(3, e.Message);
+					ErrorCode=(int)CM_Error_Codes.CM_UNKNOWNERROR;
+					trc.Trace(TraceLog.LEVEL_DEBUG, e.Message);
 				}
 			}
 
@@ -822,18 +822,18 @@ namespace MonadMgrDlls
 
 				results=m_ri.Invoke(m_commonCmd, input, out errList);
 
-				CheckErrorList(errList, 1, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_UNKNOWNERROR, ref ErrorCode);
 				if(ErrorCode != 0)
 					trc.Trace(TraceLog.LEVEL_ERROR, "Execute PowerShell command[{0:s}] error<{1:D}>", m_commonCmd, ErrorCode);
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=1;
+				ErrorCode=(int)CM_Error_Codes.CM_UNKNOWNERROR;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 			}
 			catch (ThreadAbortException tae)
 			{
-				ErrorCode=1;
+				ErrorCode=(int)CM_Error_Codes.CM_UNKNOWNERROR;
 				trc.Trace(TraceLog.LEVEL_WARN, "caught ThreadAbortException");
 				trc.Trace(TraceLog.LEVEL_WARN, tae.Message);
 			}
@@ -860,12 +860,12 @@ namespace MonadMgrDlls
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=55;
+				ErrorCode=(int)CM_Error_Codes.CM_MONAD_RESTOREMAILBOX_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 			}
 			catch (ThreadAbortException tae)
 			{
-				ErrorCode=55;
+				ErrorCode=(int)CM_Error_Codes.CM_MONAD_RESTOREMAILBOX_FAIL;
 				// the restore was cancelled: the abort ends here, so that the code is kept
 				Thread.ResetAbort();
 				trc.Trace(TraceLog.LEVEL_WARN, " caught ThreadAbortException ");
@@ -883,7 +883,7 @@ namespace MonadMgrDlls
 			if( strMailboxGuid == null || "" == strMailboxGuid)
 			{
 				trc.Trace(TraceLog.LEVEL_ERROR, "MailboxName is empty");
-				return 4;
+				return (int)CM_Error_Codes.CM_MB_UNKNOWN;
 			}
 			m_restoreMailboxCmd = "restore-mailbox -confirm:$false -identity '" + HelpClass.wrapStringParamer(strMailboxGuid) + "' -RSGDatabase '" + HelpClass.wrapStringParamer(strRSGDN) + "'";
 				
@@ -911,7 +911,7 @@ namespace MonadMgrDlls
 
 			if( StorageGroupDN == null)
 			{
-				ErrorCode = 28;
+				ErrorCode = (int)CM_Error_Codes.CM_COPYSTATUS_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, "Storage Group name or DN not provided");
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetStorageGroupCopyStatus - end");
 				return ErrorCode;
@@ -927,11 +927,11 @@ namespace MonadMgrDlls
 				IEnumerable input =null;
 				results=m_ri.Invoke(cmd, input, out errList);
 
-				CheckErrorList(errList, 28, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_COPYSTATUS_FAIL, ref ErrorCode);
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=28;
+				ErrorCode=(int)CM_Error_Codes.CM_COPYSTATUS_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 			}
 
@@ -982,11 +982,11 @@ namespace MonadMgrDlls
 					IEnumerable input =null;
 					results=m_ri.Invoke(cmd, input, out errList);
 		
-					CheckErrorList(errList, 1, ref ErrorCode);
+					CheckErrorList(errList, (int)CM_Error_Codes.CM_UNKNOWNERROR, ref ErrorCode);
 				}
 				catch (RuntimeException e)
 				{
-					ErrorCode=1;
+					ErrorCode=(int)CM_Error_Codes.CM_UNKNOWNERROR;
 					trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 					trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetExchangeServerInfo - end");
 					return ErrorCode;
@@ -1074,12 +1074,12 @@ namespace MonadMgrDlls
 				m_ri.Invoke(strPassword, input, out errList);
 				m_ri.Invoke(strFor, input, out errList);
 				results=m_ri.Invoke(cmd, input, out errList);
-				CheckErrorList(errList, 52, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_MONAD_CREATEMAILBOX_FAIL, ref ErrorCode);
 			}
 			catch(RuntimeException e)
 			{
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
-				ErrorCode = 52;
+				ErrorCode = (int)CM_Error_Codes.CM_MONAD_CREATEMAILBOX_FAIL;
 			}
 
 			trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::CreateMailbox - end");
@@ -1120,7 +1120,7 @@ namespace MonadMgrDlls
 			}
 			catch(RuntimeException e)
 			{
-				ErrorCode = 1;
+				ErrorCode = (int)CM_Error_Codes.CM_UNKNOWNERROR;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::CreateMailUser - end");
 				return ErrorCode;
@@ -1167,12 +1167,12 @@ namespace MonadMgrDlls
 				m_ri.Invoke(strFor, input, out errList);
 				m_ri.Invoke(cmd, input, out errList);
 				
-				CheckErrorList(errList, 53, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_MONAD_CREATEMAILUSER_FAIL, ref ErrorCode);
 			}
 			catch(RuntimeException e)
 			{
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
-				ErrorCode = 53;
+				ErrorCode = (int)CM_Error_Codes.CM_MONAD_CREATEMAILUSER_FAIL;
 			}
 
 			trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::CreateMailUser - end");
@@ -1213,12 +1213,12 @@ namespace MonadMgrDlls
 				m_ri.Invoke(disableCmd, input, out errList);
 				results=m_ri.Invoke(cmd, input, out errList);
 				
-				CheckErrorList(errList, 54, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_MONAD_ENABLEMAILBOX_FAIL, ref ErrorCode);
 			}
 			catch(RuntimeException e)
 			{
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
-				ErrorCode = 54;
+				ErrorCode = (int)CM_Error_Codes.CM_MONAD_ENABLEMAILBOX_FAIL;
 			}
 
 
@@ -1238,7 +1238,7 @@ namespace MonadMgrDlls
 
 			if( strDBDN == null || "" == strDBDN)
 			{
-				ErrorCode = 3;
+				ErrorCode = (int)CM_Error_Codes.CM_DB_UNKNOWN;
 			}
 			else
 			{
@@ -1261,11 +1261,11 @@ namespace MonadMgrDlls
 					IList errList;
 					IEnumerable input =null;
 					results=m_ri.Invoke(cmd, input, out errList);
-					CheckErrorList(errList, 1, ref ErrorCode);
+					CheckErrorList(errList, (int)CM_Error_Codes.CM_UNKNOWNERROR, ref ErrorCode);
 				}
 				catch (RuntimeException e)
 				{
-					ErrorCode=1;
+					ErrorCode=(int)CM_Error_Codes.CM_UNKNOWNERROR;
 					trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 					trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetDatabaseStatus - end");
 					return ErrorCode;
@@ -1308,7 +1308,7 @@ namespace MonadMgrDlls
 					}
 					catch(Exception)
 					{
-						ErrorCode = 1;
+						ErrorCode = (int)CM_Error_Codes.CM_UNKNOWNERROR;
 					}
 					break;
 				}
@@ -1330,7 +1330,7 @@ namespace MonadMgrDlls
 
 			switch( this.m_iExchVersion)
 			{
-			case 6:
+			case (int)eApplicationVersion.EAV_EXCHANGE_2K7:
 				ErrorCode = this.GetAllDatabaseInfoFromExchange2007(strServerName, ref DB_info_list);
 				break;
 			default:
@@ -1358,11 +1358,11 @@ namespace MonadMgrDlls
 				IList errList;
 				IEnumerable input =null;
 				results=m_ri.Invoke(cmd, input, out errList);
-				CheckErrorList(errList, 31, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_GETDBINFO_FAIL, ref ErrorCode);
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=31;
+				ErrorCode=(int)CM_Error_Codes.CM_GETDBINFO_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetAllDatabaseInfoFromExchange2007 - end");
 				return ErrorCode;
@@ -1415,11 +1415,11 @@ namespace MonadMgrDlls
 				IList errList;
 				IEnumerable input =null;
 				results=m_ri.Invoke(cmd, input, out errList);
-				CheckErrorList(errList, 31, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_GETDBINFO_FAIL, ref ErrorCode);
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=31;
+				ErrorCode=(int)CM_Error_Codes.CM_GETDBINFO_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetAllDatabaseInfoFromExchange2007 - end");
 				return ErrorCode;
@@ -1473,11 +1473,11 @@ namespace MonadMgrDlls
 				IList errList;
 				IEnumerable input =null;
 				results=m_ri.Invoke(cmd, input, out errList);
-				CheckErrorList(errList, 31, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_GETDBINFO_FAIL, ref ErrorCode);
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=31;
+				ErrorCode=(int)CM_Error_Codes.CM_GETDBINFO_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetAllDatabaseInfoFromExchange2007 - end");
 				return ErrorCode;
@@ -1517,11 +1517,11 @@ namespace MonadMgrDlls
 				IList errList;
 				IEnumerable input =null;
 				results=m_ri.Invoke(cmd, input, out errList);
-				CheckErrorList(errList, 31, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_GETDBINFO_FAIL, ref ErrorCode);
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=31;
+				ErrorCode=(int)CM_Error_Codes.CM_GETDBINFO_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetAllDatabaseInfoFrom_PostExchange2007 - end");
 				return ErrorCode;
@@ -1583,11 +1583,11 @@ namespace MonadMgrDlls
 				IList errList;
 				IEnumerable input =null;
 				results=m_ri.Invoke(cmd, input, out errList);
-				CheckErrorList(errList, 31, ref ErrorCode);
+				CheckErrorList(errList, (int)CM_Error_Codes.CM_GETDBINFO_FAIL, ref ErrorCode);
 			}
 			catch (RuntimeException e)
 			{
-				ErrorCode=31;
+				ErrorCode=(int)CM_Error_Codes.CM_GETDBINFO_FAIL;
 				trc.Trace(TraceLog.LEVEL_ERROR, e.Message);
 				trc.Trace(TraceLog.LEVEL_DEBUG, "MWInvoke::GetAllDatabaseInfoFrom_PostExchange2007 - end");
 				return ErrorCode;

@@ -36,12 +36,12 @@ namespace MonadMgrDlls
 
         public override void NotifyBeginApplication()
         {
-            trc.Trace(2, "MonadHost.NotifyBeginApplication()");
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_INFO, "MonadHost.NotifyBeginApplication()");
         }
 
         public override void NotifyEndApplication()
         {
-            trc.Trace(2, "MonadHost.NotifyEndApplication()");
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_INFO, "MonadHost.NotifyEndApplication()");
         }
         static MyHost()
         {
@@ -50,7 +50,7 @@ namespace MonadMgrDlls
 
         public override void SetShouldExit(int exitCode)
         {
-            trc.Trace(2, "MonadHost.SetShouldExit()");
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_INFO, "MonadHost.SetShouldExit()");
         }
 
         public override CultureInfo CurrentCulture

@@ -22,7 +22,7 @@ namespace MonadMgrDlls
 
         public override void WriteProgress(long value, ProgressRecord record)
         {
-            trc.Trace(2, "activity:{0},activityId:{1},percent:{2}", record.Activity, record.ActivityId, record.PercentComplete);
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_INFO, "activity:{0},activityId:{1},percent:{2}", record.Activity, record.ActivityId, record.PercentComplete);
         }
 
         public override Dictionary<string, PSObject> Prompt(string caption, string message, Collection<FieldDescription> descriptions)
@@ -57,17 +57,17 @@ namespace MonadMgrDlls
 
         public override void Write(string value)
         {
-            trc.Trace(3, "{0}", value);
+            trc.Trace(CTraceLog.TraceLog.LEVEL_DEBUG, "{0}", value);
         }
 
         public override void Write(ConsoleColor foregroundColor, ConsoleColor backgroundColor, string value)
         {
-            trc.Trace(3, "{0}", value);
+            trc.Trace(CTraceLog.TraceLog.LEVEL_DEBUG, "{0}", value);
         }
 
         public override void WriteDebugLine(string message)
         {
-            trc.Trace(3, "{0}", message);
+            trc.Trace(CTraceLog.TraceLog.LEVEL_DEBUG, "{0}", message);
         }
 
         public override void WriteErrorLine(string message)
@@ -76,17 +76,17 @@ namespace MonadMgrDlls
 
         public override void WriteLine(string value)
         {
-            trc.Trace(3, "{0}", value);
+            trc.Trace(CTraceLog.TraceLog.LEVEL_DEBUG, "{0}", value);
         }
 
         public override void WriteVerboseLine(string message)
         {
-            trc.Trace(3, "{0}", message);
+            trc.Trace(CTraceLog.TraceLog.LEVEL_DEBUG, "{0}", message);
         }
 
         public override void WriteWarningLine(string message)
         {
-            trc.Trace(3, "{0}", message);
+            trc.Trace(CTraceLog.TraceLog.LEVEL_DEBUG, "{0}", message);
         }
 
         public override PSHostRawUserInterface RawUI
