@@ -30,7 +30,7 @@ namespace MonadMgrHost
                 return 2;
             }
             MWInvoke invoke = new MWInvoke();
-            Print("Init", invoke.Init(int.Parse(args[0], CultureInfo.InvariantCulture), 3), null);
+            Print("Init", invoke.Init(int.Parse(args[0], CultureInfo.InvariantCulture), CTraceLog.TraceLog.LEVEL_DEBUG), null);
             var background = new List<Thread>();
             for (int start = 1; start < args.Length;)
             {
