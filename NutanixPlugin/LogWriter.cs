@@ -47,14 +47,14 @@ namespace NutanixPlugin
             {
                 m_exePath = m_exePath.Substring(0, m_exePath.Length - 1);
             }
-            int step = 0 ;
+            int lastFolderLength = 0 ;
             for (int i = 1; m_exePath[m_exePath.Length - i] != Path.DirectorySeparatorChar; i++)
             {
-                step++;
+                lastFolderLength++;
             }
-            if (step>1)
+            if (lastFolderLength>1)
             {
-                m_exePath = m_exePath.Substring(0, m_exePath.Length - step);
+                m_exePath = m_exePath.Substring(0, m_exePath.Length - lastFolderLength);
             }
             try
             {
