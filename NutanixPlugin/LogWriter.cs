@@ -68,8 +68,7 @@ namespace NutanixPlugin
             }
             catch (Exception ex)
             {
-                string t = ex.Message;
-                Console.WriteLine(t);
+                Console.WriteLine(ex.Message);
             }
         }
 

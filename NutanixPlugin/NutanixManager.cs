@@ -111,10 +111,8 @@ namespace NutanixPlugin
 
         public helpers.CSnapshotInfo createMountTargetSanpshot(string targetUUID)
         {
-            NutanixPlugin.helpers.CSnapshotInfo snp = null;
             logger.info(string.Format("Create snapshot of mount target : {0}", targetUUID));
-            snp=apiV3.CreateSnapshot(targetUUID);
-            return snp;
+            return apiV3.CreateSnapshot(targetUUID);
         }
         public bool deleteMountTargetSnapshot(string snapUuid)
         {

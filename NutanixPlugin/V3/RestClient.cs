@@ -39,10 +39,8 @@ namespace NutanixPlugin.V3
             request.ContentLength = 0;
             request.ContentType = "application/json";
             request.Accept = "application/json";
-            string username = UserName;
-            string password = Password;
 
-            string encoded = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(username + ":" + password));
+            string encoded = Convert.ToBase64String(Encoding.GetEncoding("ISO-8859-1").GetBytes(UserName + ":" + Password));
             request.Headers.Add("Authorization", "Basic " + encoded);
             if (!string.IsNullOrEmpty(PostData) && (Method == HttpVerb.POST || Method == HttpVerb.PUT))
             {
