@@ -17,28 +17,28 @@ namespace NutanixPlugin
         {
             StackTrace stackTrace = new StackTrace();           // get call stack
             string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
-            LogWrite(2,logentry);
+            LogWrite((int)LogLevel.INFO,logentry);
         }
 
         public void error(string logMessage)
         {
             StackTrace stackTrace = new StackTrace();           // get call stack
             string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
-            LogWrite(0, logentry);
+            LogWrite((int)LogLevel.ERROR, logentry);
         }
 
         public void warning(string logMessage)
         {
             StackTrace stackTrace = new StackTrace();           // get call stack
             string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
-            LogWrite(1, logentry);
+            LogWrite((int)LogLevel.WARNING, logentry);
         }
 
         public void debug(string logMessage)
         {
             StackTrace stackTrace = new StackTrace();           // get call stack
             string logentry = stackTrace.GetFrame(1).GetMethod().DeclaringType + "." + stackTrace.GetFrame(1).GetMethod().Name + ":" + logMessage;
-            LogWrite(3, logentry);
+            LogWrite((int)LogLevel.DEBUG, logentry);
         }
         public void LogWrite(int loglevel, string logMessage)
         {
