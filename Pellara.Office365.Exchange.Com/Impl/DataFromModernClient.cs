@@ -60,10 +60,10 @@ namespace Pellara.Office365.Exchange.Com.Impl
         public DataFromModernClient(string restoreXml)
         {
             int i = restoreXml.IndexOf("<Item>");
-            var test = restoreXml.Insert(i, "<Items>").Replace("</RestoredItems>", "</Items></RestoredItems>");
+            var xmlContent = restoreXml.Insert(i, "<Items>").Replace("</RestoredItems>", "</Items></RestoredItems>");
             XmlSerializer serializer = new XmlSerializer(typeof(ExGrtRestoreModern));
 
-            using (StringReader reader = new StringReader(test))
+            using (StringReader reader = new StringReader(xmlContent))
             {
                 this.ExRestoreDetail = serializer.Deserialize(reader) as ExGrtRestoreModern;
             }

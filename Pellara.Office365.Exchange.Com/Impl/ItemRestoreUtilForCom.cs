@@ -61,9 +61,9 @@ namespace Pellara.Office365.Exchange.Com.Impl
             IEnumerable<long> ids = folderItem.GetItems(offset, pageCount, out total);
             IEnumerable<IItemDataSync> items = catalogAccess.GetFolderItemsFromCatalog(folder, ids);
 
-            int queryResultDataCount = ids.Count();
-            int queryIdsResultCount = items.Count();
-            if (queryResultDataCount != queryIdsResultCount)
+            int idsCount = ids.Count();
+            int itemsCount = items.Count();
+            if (idsCount != itemsCount)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append("Query ids in folder:[").Append(folder.FolderId).Append("],[").Append(folder.DisplayName).Append("],[").Append(folder.Location).Append("].").Append("Ids:");
@@ -72,13 +72,13 @@ namespace Pellara.Office365.Exchange.Com.Impl
                     sb.Append(" [").Append(id).Append("] ");
                 }
                 throw new ArgumentException(
-                    string.Format("query result {0} is not equal id result {1}. The details:{2}.", queryIdsResultCount, queryResultDataCount, sb.ToString()));
+                    string.Format("query result {0} is not equal id result {1}. The details:{2}.", itemsCount, idsCount, sb.ToString()));
             }
 
             return new ItemList
             {
                 Items = items,
-                MoreAvailable = queryResultDataCount == pageCount,
+                MoreAvailable = idsCount == pageCount,
                 NextOffset = offset + pageCount,
                 TotalCount = total,
             };
@@ -93,14 +93,14 @@ namespace Pellara.Office365.Exchange.Com.Impl
         public IEnumerable<IFolderDataSync> GetAllNeedRestoreFolders(IMailboxDataSync mailbox, ICatalogAccessForRestore<IJobProgress> catalogAccess)
         {
             Guid mailboxId = new Guid(mailbox.Id);
-            MailboxItem mailItem = _organizationItems.GetMailboxItem(mailboxId);
+            MailboxItem mailboxItem = _organizationItems.GetMailboxItem(mailboxId);
             IEnumerable<IFolderDataSync> allFolders = catalogAccess.GetFoldersFromCatalog(mailbox);
-            if (mailItem.IsRestoreAllChildren)
+            if (mailboxItem.IsRestoreAllChildren)
             {
                 return allFolders;
             }
 
-            IEnumerable<FolderItem> restoreFolders = mailItem.GetFolderItems();
+            IEnumerable<FolderItem> restoreFolders = mailboxItem.GetFolderItems();
             FolderTree tree = new FolderTree();
             foreach (var folder in allFolders)
             {
@@ -136,7 +136,7 @@ namespace Pellara.Office365.Exchange.Com.Impl
                             if (!result.ContainsKey(id))
                             {
                                 result.Add(id, node.Data);
-                                mailItem.AddFolderItem(new RestoreItem
+                                mailboxItem.AddFolderItem(new RestoreItem
                                 {
                                     ExchangeObjectIds = ConvertUtil.GetBase64(mailboxId, id, -1, (int)ComponentType.Folder),
                                     ItemName = node.Data.DisplayName,

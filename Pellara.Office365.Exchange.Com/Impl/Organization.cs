@@ -6,7 +6,7 @@ namespace Pellara.Office365.Exchange.Com.Impl
 {
     public class Organization
     {
-        private Dictionary<Guid, MailboxItem> _mailItems = new Dictionary<Guid, MailboxItem>();
+        private Dictionary<Guid, MailboxItem> _mailboxItems = new Dictionary<Guid, MailboxItem>();
 
 
         public void AddItem(RestoreItem item)
@@ -31,47 +31,47 @@ namespace Pellara.Office365.Exchange.Com.Impl
         private MailboxItem AddMailboxItem(RestoreItem item, bool isRestoreAllChild)
         {
             Guid mailboxId = item.GetMailboxId();
-            MailboxItem mailItem;
-            if (_mailItems.TryGetValue(mailboxId, out mailItem))
+            MailboxItem mailboxItem;
+            if (_mailboxItems.TryGetValue(mailboxId, out mailboxItem))
             {
                 if (isRestoreAllChild)
                 {
-                    mailItem.IsRestoreAllChildren = isRestoreAllChild;
+                    mailboxItem.IsRestoreAllChildren = isRestoreAllChild;
                 }
             }
             else
             {
-                mailItem = new MailboxItem
+                mailboxItem = new MailboxItem
                 {
                     IsRestoreAllChildren = isRestoreAllChild,
                     MailboxRestoreItem = item,
                 };
 
-                _mailItems.Add(mailboxId, mailItem);
+                _mailboxItems.Add(mailboxId, mailboxItem);
             }
 
-            return mailItem;
+            return mailboxItem;
         }
 
         public IEnumerable<MailboxItem> GetAllMailboxItem()
         {
-            return _mailItems.Values;
+            return _mailboxItems.Values;
         }
 
         public IEnumerable<Guid> GetAllMailboxIds()
         {
-            return _mailItems.Keys;
+            return _mailboxItems.Keys;
         }
 
         public MailboxItem GetMailboxItem(Guid mailboxId)
         {
-            MailboxItem mailItem;
-            if (!_mailItems.TryGetValue(mailboxId, out mailItem))
+            MailboxItem mailboxItem;
+            if (!_mailboxItems.TryGetValue(mailboxId, out mailboxItem))
             {
                 return null;
             }
 
-            return mailItem;
+            return mailboxItem;
         }
 
 

@@ -100,17 +100,17 @@ namespace Pellara.Office365.Exchange.Com.Impl
         {
             _currentThreadId = Thread.CurrentThread.ManagedThreadId;
             CompleteStatus = 0;
-            DataFromModernClient d = new DataFromModernClient(restoreXml);
+            DataFromModernClient data = new DataFromModernClient(restoreXml);
             string sourceDataFolder = dataFolder;
-            CloudConfig.Instance.TenantName = EwsServiceExtension.GetTenantName(d.RestoreAdminUser, d.RestoreAppId
-                , d.RestoreCertificateData, d.RestoreCertificatePassword);
+            CloudConfig.Instance.TenantName = EwsServiceExtension.GetTenantName(data.RestoreAdminUser, data.RestoreAppId
+                , data.RestoreCertificateData, data.RestoreCertificatePassword);
 
-            Data.TempFolderObj.TempFolderForRestoreObj tmpDataObj = Data.TempFolderObj.NewRestoreTempFolderObj();
-            string restoredPageNumberFile = tmpDataObj.CopyCatalogToTemp(catalogFolder, d.Organization);
+            Data.TempFolderObj.TempFolderForRestoreObj tempFolderObj = Data.TempFolderObj.NewRestoreTempFolderObj();
+            string tempCatalogFolder = tempFolderObj.CopyCatalogToTemp(catalogFolder, data.Organization);
 
             try
             {
-                using (CatalogAccess cg = CatalogAccess.NewCatalogAccess(restoredPageNumberFile, catalogFolder,
+                using (CatalogAccess catalogAccess = CatalogAccess.NewCatalogAccess(tempCatalogFolder, catalogFolder,
                 sourceDataFolder))
                 {
                     ITaskSyncContext<IJobProgress> taskSyncContext = DataProtectFactory.Instance.NewDefaultTaskSyncContext();
@@ -121,15 +121,15 @@ namespace Pellara.Office365.Exchange.Com.Impl
 
                     var jobProgress = taskSyncContext.Progress;
 
-                    d.InitTaskSyncContext(taskSyncContext);
-                    d.CatalogForRestore = cg;
-                    d.Init(cg);
+                    data.InitTaskSyncContext(taskSyncContext);
+                    data.CatalogForRestore = catalogAccess;
+                    data.Init(catalogAccess);
 
-                    IRestoreToPosition<IJobProgress> restorePostion = DataProtectFactory.Instance.NewRestorePositionOption(d.RestoreLocationType, d.SkipOrOverwriteOption, d.AlternateMailAddress);
+                    IRestoreToPosition<IJobProgress> restorePostion = DataProtectFactory.Instance.NewRestorePositionOption(data.RestoreLocationType, data.SkipOrOverwriteOption, data.AlternateMailAddress);
 
                     var ewsAdapter = EwsFactory.Instance.NewEwsAdapter();
 
-                    if (d.RestoreLocationType==RestoreLocationType.OriginalServer)
+                    if (data.RestoreLocationType==RestoreLocationType.OriginalServer)
                     {
                         CloudConfig.Instance.IsRestoretoOriginalLocation = true;
                     }
@@ -139,24 +139,24 @@ namespace Pellara.Office365.Exchange.Com.Impl
                     }
 
 
-                    cg.InitTaskSyncContext(taskSyncContext);
+                    catalogAccess.InitTaskSyncContext(taskSyncContext);
                     ewsAdapter.InitTaskSyncContext(taskSyncContext);
                     restorePostion.InitTaskSyncContext(taskSyncContext);
 
                     var tempOrganizationAdminInfo = new OrganizationAdminInfo()
                     {
-                        OrganizationName = d.Organization,
-                        UserName = d.RestoreAdminUser,
-                        AppId = d.RestoreAppId,
-                        CertificateData = d.RestoreCertificateData,
-                        CertificatePassword = d.RestoreCertificatePassword,
-                        CertificateThumbprint = d.RestoreCertificateThumbprint,
+                        OrganizationName = data.Organization,
+                        UserName = data.RestoreAdminUser,
+                        AppId = data.RestoreAppId,
+                        CertificateData = data.RestoreCertificateData,
+                        CertificatePassword = data.RestoreCertificatePassword,
+                        CertificateThumbprint = data.RestoreCertificateThumbprint,
                         AuthenticationMethod="Modern",
                         Tenant = CloudConfig.Instance.TenantName
                     };
                     restorePostion.AdminInfo = tempOrganizationAdminInfo;
 
-                    using (RestoreFlowTemplate template = DataProtectFactory.Instance.NewRestoreInstance(cg, ewsAdapter, d, restorePostion, tempOrganizationAdminInfo))
+                    using (RestoreFlowTemplate template = DataProtectFactory.Instance.NewRestoreInstance(catalogAccess, ewsAdapter, data, restorePostion, tempOrganizationAdminInfo))
                     {
                         template.InitTaskSyncContext(taskSyncContext);
                         template.RestoreSync();
@@ -213,7 +213,7 @@ namespace Pellara.Office365.Exchange.Com.Impl
             }
             finally
             {
-                tmpDataObj.DeleteTempFolder();
+                tempFolderObj.DeleteTempFolder();
             }
         }
 
