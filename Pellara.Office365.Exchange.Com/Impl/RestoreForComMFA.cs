@@ -59,7 +59,7 @@ namespace Pellara.Office365.Exchange.Com.Impl
 
                 EwsServiceExtension.CheckOffice365Prerequisites(false, true);
 
-                DoRestore(dataFolder, catalogFolder, restoreXml, 0, 1);
+                DoRestore(dataFolder, catalogFolder, restoreXml, (int)RestoreLocationType.OriginalServer, (int)RestoreOperationForExistItem.Overwrite);
             }
             catch (Exception e)
             {
@@ -68,7 +68,7 @@ namespace Pellara.Office365.Exchange.Com.Impl
                     StringBuilder errorSerializeSb = new StringBuilder();
                     e.SerializeException(errorSerializeSb);
                     e.CatchOffice365Exception(string.Format("restore failed, error detail:{0}.", errorSerializeSb), RetryStatus.Disabled);
-                    CompleteStatus = 0;
+                    CompleteStatus = (byte)RestoreResult.Failed;
                 }, (handleData, logType) =>
                 {
                     if (handleData.IsToActivityLog)
@@ -99,7 +99,7 @@ namespace Pellara.Office365.Exchange.Com.Impl
             , int restoreExistType)
         {
             _currentThreadId = Thread.CurrentThread.ManagedThreadId;
-            CompleteStatus = 0;
+            CompleteStatus = (byte)RestoreResult.Failed;
             DataFromModernClient data = new DataFromModernClient(restoreXml);
             string sourceDataFolder = dataFolder;
             CloudConfig.Instance.TenantName = EwsServiceExtension.GetTenantName(data.RestoreAdminUser, data.RestoreAppId
@@ -171,7 +171,7 @@ namespace Pellara.Office365.Exchange.Com.Impl
                             {
                                 Progress_ReportActiveLogEvent(new JobReportActivityLogArgs
                                 {
-                                    LogType = 0,
+                                    LogType = (int)ActivityLogType.Info,
                                     LogMessage = string.Format(Resource.Message.TeamsAndYammerRootFoldersRestore_Skip, CloudConfig.Instance.ExchangeSkipFolderInRestoe),
                                     MessageId = JobReportActivityLogArgs.GetMessageIdByName("TeamsAndYammerRootFoldersRestore_Skip")
                                 });
@@ -185,17 +185,17 @@ namespace Pellara.Office365.Exchange.Com.Impl
 
                         if (failedMailboxCount > 0 || failedFolderCount > 0 || failedItemCount > 0)
                         {
-                            CompleteStatus = 2;
+                            CompleteStatus = (byte)RestoreResult.PartialSuccess;
                             Progress_ReportActiveLogEvent(new JobReportActivityLogArgs
                             {
-                                LogType = 1,
+                                LogType = (int)ActivityLogType.Error,
                                 LogMessage = string.Format(Message.Restore_Failed_With_Details, failedMailboxCount, failedFolderCount, failedItemCount),
                                 MessageId = JobReportActivityLogArgs.GetMessageIdByName("Restore_Failed_With_Details")
                             });
                         }
                         else
                         {
-                            CompleteStatus = 1;
+                            CompleteStatus = (byte)RestoreResult.Success;
                         }
 
                         TotalMailboxCount = (uint)jobProgress.TotalProgress.OrganizationGetMailboxSuccessAndPartialSuccessCount();
