@@ -97,8 +97,8 @@ namespace Pellara.Office365.Exchange.DataProtect.Tool.Command
                 X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(CertificateData.Value), CertificatePassword?.Value,
                                                                                                 X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
-                string certName = certificate.Thumbprint;
-                string certFile = certificate.Subject.Replace("CN=", "");
+                string thumbprint = certificate.Thumbprint;
+                string certName = certificate.Subject.Replace("CN=", "");
 
                 // Register new Certificate to store.
                 X509Store store = new X509Store(StoreName.My,
@@ -125,7 +125,7 @@ namespace Pellara.Office365.Exchange.DataProtect.Tool.Command
                 }
 
                 
-                return new GenerateCertificateResult(certFile, CertificatePassword?.Value, certName, Base64Cert, CertificateData.Value);
+                return new GenerateCertificateResult(certName, CertificatePassword?.Value, thumbprint, Base64Cert, CertificateData.Value);
             }
             catch (Exception e)
             {
