@@ -112,13 +112,13 @@ namespace Pellara.Office365.Exchange.DataProtect.Tool.Command
                                     @"-----END CERTIFICATE-----";
 
 
-                DateTime expireTime = Convert.ToDateTime(certificate.NotAfter.ToUniversalTime());
+                DateTime expireTime = certificate.NotAfter.ToUniversalTime();
                 DateTime utcNow = DateTime.UtcNow;
                 if (DateTime.Compare(utcNow, expireTime) > 0)
                 {
                     throw new Office365Exception(Message.Certificate_Expired);
                 }
-                DateTime startTime = Convert.ToDateTime(certificate.NotBefore.ToUniversalTime());
+                DateTime startTime = certificate.NotBefore.ToUniversalTime();
                 if (DateTime.Compare(utcNow, startTime) < 0)
                 {
                     throw new Office365Exception(Message.Certificate_Invalid_Start_Date);
