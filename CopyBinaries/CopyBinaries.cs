@@ -16,17 +16,17 @@ namespace Pellara.Office365
             Console.WriteLine("Directy:{0}", path);
             path = args.Length > 0 ? args[0] : @"D:\05DevGit\UDP\PellaRa\D2D\Native\Exchange.GRT";
             Console.WriteLine("Is copy pdb(0/1):");
-            ConsoleKeyInfo supsertKey = Console.ReadKey();
+            ConsoleKeyInfo pressedKey = Console.ReadKey();
             bool copyPdbFile = true;
-            if (supsertKey.KeyChar == '0')
+            if (pressedKey.KeyChar == '0')
             {
                 copyPdbFile = false;
             }
 
             Console.WriteLine("Copy from Release(0) or Debug(1)  (0/1):");
-            supsertKey = Console.ReadKey();
+            pressedKey = Console.ReadKey();
             bool isDebug = true;
-            if (supsertKey.KeyChar == '0')
+            if (pressedKey.KeyChar == '0')
             {
                 isDebug = false;
             }
