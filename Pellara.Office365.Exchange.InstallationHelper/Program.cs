@@ -128,11 +128,9 @@ namespace Pellara.Office365.Exchange.InstallationHelper
                 Trace.WriteLine(line);
                 Console.WriteLine(line);
                 Console.Out.WriteLine(line);
-                int exitCode;
                 if (process.WaitForExit(60000))
                 {
-                    exitCode = process.ExitCode;
-                    return exitCode;
+                    return process.ExitCode;
                 }
                 return (int)Error.TimeOut;
             }
