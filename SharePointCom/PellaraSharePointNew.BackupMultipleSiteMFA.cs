@@ -312,15 +312,15 @@ namespace SharePointCom
                                 System.Threading.Thread.CurrentThread.ManagedThreadId);
                             SiteProgressManager.Instance.SetSitesTotalCount(rootSiteCount);
 
-                            RootSiteUrlObject rootSiteUrl = backupItems.GetNext();
+                            RootSiteUrlObject rootSiteUrlObject = backupItems.GetNext();
                             SiteProgressManager.Instance.SetCurrentSiteCount(idx + 1);
-                            SiteProgressManager.Instance.SetCurrentSiteName(!rootSiteUrl.RootSiteUrl.Split('/').Last().Equals(string.Empty) ? rootSiteUrl.RootSiteUrl.Split('/').Last() : rootSiteUrl.RootSiteUrl);
+                            SiteProgressManager.Instance.SetCurrentSiteName(!rootSiteUrlObject.RootSiteUrl.Split('/').Last().Equals(string.Empty) ? rootSiteUrlObject.RootSiteUrl.Split('/').Last() : rootSiteUrlObject.RootSiteUrl);
                             SiteProgressManager.Instance.BackupSiteStart();
 
 
                             try
                             {
-                                PerformBackupMFA(rootSiteUrl.RootSiteUrl, userName, clientId, certificateData, certificatePassword, isFull, localDestFolder, rootSiteUrl.SharePointObjectCollection, catalogTempDir);
+                                PerformBackupMFA(rootSiteUrlObject.RootSiteUrl, userName, clientId, certificateData, certificatePassword, isFull, localDestFolder, rootSiteUrlObject.SharePointObjectCollection, catalogTempDir);
                             }
                             catch (Exception ex)
                             {

@@ -189,13 +189,13 @@ namespace SharePointCom
                                 foreach (KeyValuePair<SiteProperties, string> item in spSite.OrderBy(x => x.Key.Url))
                                 {
                                     string siteUrl = item.Key.Url.ToString();
-                                    SharePointObject siteProperties = new SharePointObject
+                                    SharePointObject spObject = new SharePointObject
                                     {
                                         Url = siteUrl,
                                         SiteUrlType = siteType,
                                         Title = item.Key.Title
                                     };
-                                    sitecollectionobj.AddItem(siteProperties);
+                                    sitecollectionobj.AddItem(spObject);
                                 }
                             }
                             catch (Exception ex)
@@ -340,8 +340,8 @@ namespace SharePointCom
 				int exclude = IsSitExcluded(siteUrl, excludedItems);
 				if (exclude == 0)
 				{
-					SharePointObject siteProperties = new SharePointObject { Url = siteUrl };
-					siteCollectionList.AddItem(siteProperties);
+					SharePointObject spObject = new SharePointObject { Url = siteUrl };
+					siteCollectionList.AddItem(spObject);
 				}
 			}
 			siteCollectionObj = siteCollectionList;
@@ -393,8 +393,8 @@ namespace SharePointCom
 					int exclude = IsSitExcluded(siteUrl, excludedItems);
 					if (exclude == 0)
 					{
-						SharePointObject siteProperties = new SharePointObject { Url = siteUrl };
-						siteCollectionList.AddItem(siteProperties);
+						SharePointObject spObject = new SharePointObject { Url = siteUrl };
+						siteCollectionList.AddItem(spObject);
 					}
 				}
 

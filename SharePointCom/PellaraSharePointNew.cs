@@ -284,8 +284,8 @@ namespace SharePointCom
 
                         //com obj can be call by iroute or mmc, one call use same thread id, so we need dispose whole memory data after a call done
                         InitDisposeStaticObject.DisposeObject();
-                        string tempFolder = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid().ToString() + ".pfx");
-                        System.IO.File.WriteAllBytes(tempFolder, System.Convert.FromBase64String(certificateData));
+                        string tempCertificatePath = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid().ToString() + ".pfx");
+                        System.IO.File.WriteAllBytes(tempCertificatePath, System.Convert.FromBase64String(certificateData));
                         try
                         {
                         InitContext();
@@ -307,7 +307,7 @@ namespace SharePointCom
                         string[] userArray = userName.Split(new char[] { '@' }, 2);
                         string tenant = userArray[1].ToString();
                         string authenticationType = "ClientCertificate";
-                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, tenant, tempFolder, certificatePassword, authenticationType);
+                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, tenant, tempCertificatePath, certificatePassword, authenticationType);
                         rootObject = new SharePointObject();
                         Microsoft.SharePoint.Client.Web root = null;
                         try
@@ -322,7 +322,7 @@ namespace SharePointCom
                         }
                         catch (Exception ex)
                         {   
-                            if (System.IO.File.Exists(tempFolder)) System.IO.File.Delete(tempFolder);
+                            if (System.IO.File.Exists(tempCertificatePath)) System.IO.File.Delete(tempCertificatePath);
                             LogFactory.LogInstance.WriteInfo(string.Format("BeginBrowseForBackupMFA exception with error code: {0}.", ex.HResult));
                             return AnalysisException(ex, rootSiteUrl, userName);
                         }
@@ -334,7 +334,7 @@ namespace SharePointCom
                             rootObject.SetParentSiteUrl(new List<Guid>(0));
                             rootObject.Title = root.Title;
                             rootObject.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.RootSite);
-                            if (System.IO.File.Exists(tempFolder)) System.IO.File.Delete(tempFolder);
+                            if (System.IO.File.Exists(tempCertificatePath)) System.IO.File.Delete(tempCertificatePath);
                         }
                         catch (Exception ex)
                         {
@@ -343,7 +343,7 @@ namespace SharePointCom
                         }
                         finally
                         {
-                            if (System.IO.File.Exists(tempFolder)) System.IO.File.Delete(tempFolder);
+                            if (System.IO.File.Exists(tempCertificatePath)) System.IO.File.Delete(tempCertificatePath);
                         }
                     }
                 }

@@ -69,7 +69,7 @@ namespace SharePointCom
             }
         }
 
-        private bool IsLogonPasswordExpired(Exception ex)
+        private bool IsInvalidUserOrPassword(Exception ex)
         {
             int hResult = -2147186655; //The user ID or password is incorrect.
             if (ex.HResult == hResult || ex.Message.Contains("password does not match"))
@@ -134,7 +134,7 @@ namespace SharePointCom
             {
                 if (System.IO.File.Exists(tempCertPath)) System.IO.File.Delete(tempCertPath);
                 
-                if (this.IsLogonPasswordExpired(ex))
+                if (this.IsInvalidUserOrPassword(ex))
                 {
                     LogFactory.LogInstance.WriteInfo(String.Format(
                         "BeginBrowseForBackup return password wrong -1. SiteUrl: {0}. UserName: {1}"
@@ -259,7 +259,7 @@ namespace SharePointCom
             }
             catch (Exception ex)
             {
-                if (this.IsLogonPasswordExpired(ex))
+                if (this.IsInvalidUserOrPassword(ex))
                 {
                     LogFactory.LogInstance.WriteInfo(String.Format(
                         "BeginBrowseForRestore return password wrong -1. SiteUrl: {0}. UserName: {1}"
@@ -360,7 +360,7 @@ namespace SharePointCom
             }
             catch (Exception ex)
             {
-                if (this.IsLogonPasswordExpired(ex))
+                if (this.IsInvalidUserOrPassword(ex))
                 {
                     LogFactory.LogInstance.WriteInfo(String.Format(
                         "BeginBrowseForBackup return password wrong -1. SiteUrl: {0}. UserName: {1}"
@@ -862,8 +862,8 @@ namespace SharePointCom
             int iCount = backupItems.GetCount();
             for (int i = 0; i < iCount; i++)
             {
-                RootSiteUrlObject listObject = backupItems.GetNext();
-                if (PerformBackup(listObject.RootSiteUrl, userName, password, isFull, localDestFolder,listObject.SharePointObjectCollection) != 0) returnValue = -1;
+                RootSiteUrlObject rootSiteUrlObject = backupItems.GetNext();
+                if (PerformBackup(rootSiteUrlObject.RootSiteUrl, userName, password, isFull, localDestFolder,rootSiteUrlObject.SharePointObjectCollection) != 0) returnValue = -1;
             }
 
             return returnValue;
@@ -886,8 +886,8 @@ namespace SharePointCom
             int iCount = backupItems.GetCount();
             for (int i = 0; i < iCount; i++)
             {
-                RootSiteUrlObject listObject = backupItems.GetNext();
-                if (PerformBackupMFA(listObject.RootSiteUrl, userName, clientId, certificateData, certificatePassword, isFull, localDestFolder, listObject.SharePointObjectCollection) != 0) returnValue = -1;
+                RootSiteUrlObject rootSiteUrlObject = backupItems.GetNext();
+                if (PerformBackupMFA(rootSiteUrlObject.RootSiteUrl, userName, clientId, certificateData, certificatePassword, isFull, localDestFolder, rootSiteUrlObject.SharePointObjectCollection) != 0) returnValue = -1;
             }
 
             return returnValue;
