@@ -330,8 +330,7 @@ namespace SharePointCom
                 siteCollectionObj.AddItem(site.Value);
             }
             Pellara.Office365.Log.LogFactory.LogInstance.WriteDebug("MFA MultiSite Validation Completed...");
-            int retCode = 0;
-            return retCode;
+            return 0;
         }
 
         public async Task ValidateSharePointSiteAsync(List<string> siteList, string userName, string password, string siteType, int itemIndex, int pageSize)

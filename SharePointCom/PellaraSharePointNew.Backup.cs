@@ -139,8 +139,7 @@ namespace SharePointCom
 
             LoadQueryExpression.InitProperties();
 
-            ISharePointObjectCollection resaultTmp = new SharePointObjectCollection();
-            resault = resaultTmp;
+            resault = new SharePointObjectCollection();
 
             ISharePointDbAccessForRestore conn;
             try
@@ -325,7 +324,7 @@ namespace SharePointCom
                             foreach (KeyValuePair<Guid, ListItemCollectionPosition> keyValue 
                                 in backup.g_list_GUID)
                             {
-                                uncompleteList_GUIDofLastPos.Add(keyValue.Key, (ListItemCollectionPosition)keyValue.Value);
+                                uncompleteList_GUIDofLastPos.Add(keyValue.Key, keyValue.Value);
                             }
      
                             if (backup.g_listID_Lastpos.Count > 0 )

@@ -266,7 +266,7 @@ namespace SharePointCom
                                     System.Threading.Thread.CurrentThread.ManagedThreadId);
                                 SiteProgressManager.Instance.SetSitesTotalCount(siteCount);
 
-                                SharePointObject sharepointObject = (SharePointObject)objCollection.GetNext();
+                                SharePointObject sharepointObject = objCollection.GetNext();
                                 SiteProgressManager.Instance.SetCurrentSiteCount(idx + 1);
                                 SiteProgressManager.Instance.SetCurrentSiteName(!sharepointObject.Url.Split('/').Last().Equals(string.Empty) ? sharepointObject.Url.Split('/').Last() : sharepointObject.Url);
                                 SiteProgressManager.Instance.BackupSiteStart();

@@ -56,8 +56,7 @@ namespace SharePointCom
                     }
                     catch (Exception ex)
                     {
-                        int err = AnalysisException(ex, sharePointAdminUrl, userName);
-                        return err;
+                        return AnalysisException(ex, sharePointAdminUrl, userName);
                     }
                 }
 
@@ -161,8 +160,7 @@ namespace SharePointCom
                                     }
                                     catch (Exception ex)
                                     {
-                                        int err = AnalysisException(ex, sharePointAdminUrl, userName);
-                                        return err;
+                                        return AnalysisException(ex, sharePointAdminUrl, userName);
                                     }
                                 }
 
@@ -419,7 +417,7 @@ namespace SharePointCom
 		{
 			LogFactory.LogInstance.WriteInfo(string.Format("EndBrowseForBackup, rootSiteUrl:{0}", rootSiteUrl));
 
-			((IDisposable)_context).Dispose();
+			_context.Dispose();
 			_context = null;
 			InitDisposeStaticObject.DisposeObject();
 			return 0;

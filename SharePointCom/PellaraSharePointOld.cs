@@ -1507,20 +1507,18 @@ namespace SharePointCom
 
         public int CheckMultipleSiteUserAccess(string userName, string password, ISharePointObjectCollection backupItems, long itemIndex, long pageSize, out ISharePointObjectCollection siteCollectionObj)
         {
-            int returnValue = 0;
             siteCollectionObj = new SharePointObjectCollection();
 
-            return returnValue;
+            return 0;
         }
 
 
 
         public int CheckMultipleSiteUserAccessMFA(string userName, string clientId, string certificateData, string certificatePassword, ISharePointObjectCollection backupItems, long itemIndex, long pageSize, out ISharePointObjectCollection siteCollectionObj)
         {
-            int returnValue = 0;
             siteCollectionObj = new SharePointObjectCollection();
 
-            return returnValue;
+            return 0;
         }
 
     }
