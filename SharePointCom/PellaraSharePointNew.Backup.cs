@@ -256,7 +256,7 @@ namespace SharePointCom
                     throw;
                 }
 
-                TempFolderObj.SetRootTempFolderName(1);
+                TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                 TempFolderObj.TempFolderForBackupObj tempFolder = TempFolderObj.NewBackupTempFolderObj();
 
                 try

@@ -51,7 +51,7 @@ namespace SharePointCom
                     throw;
                 }
 
-                TempFolderObj.SetRootTempFolderName(1);
+                TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                 var tempFolderObj = TempFolderObj.NewBackupTempFolderObj();
                 try
                 {
@@ -269,7 +269,7 @@ namespace SharePointCom
 
                 SiteProgressManager.InitProgressManager(ProgressAction, Thread.CurrentThread.ManagedThreadId);
                 
-                TempFolderObj.SetRootTempFolderName(1);
+                TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                 var tempFolderObj = TempFolderObj.NewBackupTempFolderObj();
                 CloudConfig.Instance.BackupSiteType = siteType;
                 try

@@ -65,8 +65,8 @@ namespace SharePointCom
                     Tracer.LogInstance.WriteException(TrcLevel.Error, ex.Message, ex, true);
                     throw;
                 }
-                TempFolderObj.SetRootTempFolderName(1);
-                CloudConfig.LogConfigToLogFile((JobType)1);
+                TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
+                CloudConfig.LogConfigToLogFile(JobType.Restore);
 
                 CloudConfig.Instance.TenantName = Pellara.Office365.Exchange.EwsApi.Interface.EwsServiceExtension.GetTenantNameFromCertificateFilePath(
                     userName,
@@ -160,8 +160,8 @@ namespace SharePointCom
                         Tracer.LogInstance.WriteException(TrcLevel.Error, ex.Message, ex, true);
                         throw;
                     }
-                    TempFolderObj.SetRootTempFolderName(1);
-                    CloudConfig.LogConfigToLogFile((JobType)1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
+                    CloudConfig.LogConfigToLogFile(JobType.Restore);
 
                     LogRestoreToOriginal(rootSiteUrl, userName, password, localSession, restoreOptions, restoreItems);
                     LoadQueryExpression.InitProperties();
@@ -226,8 +226,8 @@ namespace SharePointCom
 						Tracer.LogInstance.WriteException(TrcLevel.Error, ex.Message, ex, true);
 						throw;
 					}
-					TempFolderObj.SetRootTempFolderName(1);
-					CloudConfig.LogConfigToLogFile((JobType)1);
+					TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
+					CloudConfig.LogConfigToLogFile(JobType.Restore);
 					CloudConfig.Instance.TenantName = Pellara.Office365.Exchange.EwsApi.Interface.EwsServiceExtension.GetTenantNameFromCertificateFilePath(userName, clientId, tempCertFilePath, certificatePassword);
 
 					LogRestoreToOriginalMFA(rootSiteUrl, userName, clientId, tempCertFilePath, localSession, restoreOptions, restoreItems);
@@ -284,8 +284,8 @@ namespace SharePointCom
                         Tracer.LogInstance.WriteException(TrcLevel.Error, ex.Message, ex, true);
                         throw;
                     }
-                    TempFolderObj.SetRootTempFolderName(1);
-                    CloudConfig.LogConfigToLogFile((JobType)1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
+                    CloudConfig.LogConfigToLogFile(JobType.Restore);
                     for (int i = 0; i < cnt; i++)
                     {
                         RootSiteUrlObject rootSiteUrlObject = restoreItems.GetNext();
@@ -369,8 +369,8 @@ namespace SharePointCom
 							Tracer.LogInstance.WriteException(TrcLevel.Error, ex.Message, ex, true);
 							throw;
 						}
-						TempFolderObj.SetRootTempFolderName(1);
-						CloudConfig.LogConfigToLogFile((JobType)1);
+						TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
+						CloudConfig.LogConfigToLogFile(JobType.Restore);
 
 						LogRestoreToOriginal(rootSiteUrlObject.RootSiteUrl, userName, password, localSession, restoreOptions, rootSiteUrlObject.SharePointObjectCollection);
 						LoadQueryExpression.InitProperties();
@@ -461,8 +461,8 @@ namespace SharePointCom
 							Tracer.LogInstance.WriteException(TrcLevel.Error, ex.Message, ex, true);
 							throw;
 						}
-						TempFolderObj.SetRootTempFolderName(1);
-						CloudConfig.LogConfigToLogFile((JobType)1);
+						TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
+						CloudConfig.LogConfigToLogFile(JobType.Restore);
 						CloudConfig.Instance.TenantName = Pellara.Office365.Exchange.EwsApi.Interface.EwsServiceExtension.GetTenantNameFromCertificateFilePath(userName, clientId, path, certificatePassword);
 
 						LogRestoreToOriginalMFA(rootSiteUrlObject.RootSiteUrl, userName, clientId, path, localSession, restoreOptions, rootSiteUrlObject.SharePointObjectCollection);

@@ -66,7 +66,7 @@ namespace SharePointCom
                     if (_context == null)
                     {
                         _context = Pellara.Office365.Exchange.Util.ContextProtectUtil.Protect();
-                        TempFolderObj.SetRootTempFolderName(1);
+                        TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                         InitDisposeStaticObject.RegisterDisposeObjectAction(()=>_context = null);
                     }
                 }
@@ -125,7 +125,7 @@ namespace SharePointCom
              else
             {
                 Pellara.Office365.Log.LogFactory.LogInstance.WriteInfo(string.Format("BeginBrowseForBackup return other error {2}. SiteUrl: {0}. UserName: {1}. Details: {3}. Stack:{4}.", rootSiteUrl, userName, CommonError, ex.Message, ex.StackTrace));
-                return -1;
+                return CommonError;
             }
         }
 

@@ -48,7 +48,7 @@ namespace SharePointCom
                     if (_context == null)
                     {
                         _context = ContextProtectUtil.Protect();
-                        TempFolderObj.SetRootTempFolderName(1);
+                        TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                     }
                 }
             }
@@ -71,8 +71,7 @@ namespace SharePointCom
 
         private bool IsInvalidUserOrPassword(Exception ex)
         {
-            int hResult = -2147186655; //The user ID or password is incorrect.
-            if (ex.HResult == hResult || ex.Message.Contains("password does not match"))
+            if (ex.HResult == ExceptionHandler.PSACSERR_InvalidUserOrPsw || ex.Message.Contains("password does not match"))
             {
                 return true;
             }
@@ -554,12 +553,12 @@ namespace SharePointCom
                         sharePointObject.Title = arcListItem.FileName;
                     }
 
-                    if (arcListItem.FileSystemObjectType == 1)
+                    if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                     {
                         sharePointObject.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Folder);
                         getItemType = SPItemType.FOLDER;
                     }
-                    else if (arcListItem.FileSystemObjectType == 0)
+                    else if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.File)
                     {
                         sharePointObject.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Other);
                         getItemType = SPItemType.FILE;
@@ -698,7 +697,7 @@ namespace SharePointCom
             {
                 using (var context = ContextProtectUtil.Protect())
                 {
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                     Stopwatch _stopWatch = new Stopwatch();
                     _stopWatch.Start();
 
@@ -776,7 +775,7 @@ namespace SharePointCom
             {
                 using (var context = ContextProtectUtil.Protect())
                 {
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                     Stopwatch _stopWatch = new Stopwatch();
                     _stopWatch.Start();
 
@@ -909,7 +908,7 @@ namespace SharePointCom
             {
                 using (var context = ContextProtectUtil.Protect())
                 {
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                     Stopwatch _stopWatch = new Stopwatch();
                     _stopWatch.Start();
 
@@ -991,7 +990,7 @@ namespace SharePointCom
             {
                 using (var context = ContextProtectUtil.Protect())
                 {
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                     Stopwatch _stopWatch = new Stopwatch();
                     _stopWatch.Start();
 
@@ -1075,7 +1074,7 @@ namespace SharePointCom
             {
                 using (var context = ContextProtectUtil.Protect())
                 {
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                     LogRestoreToDisk(localSession, localDestFolder, restoreOptions, restoreItems);
                     ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction),
                         System.Threading.Thread.CurrentThread.ManagedThreadId);
@@ -1130,7 +1129,7 @@ namespace SharePointCom
             {
                 using (var context = ContextProtectUtil.Protect())
                 {
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                     LogRestoreToOriginal(rootSiteUrl, userName, password, localSession, restoreOptions, restoreItems);
                     LoadQueryExpression.InitProperties();
                     ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction),
@@ -1177,7 +1176,7 @@ namespace SharePointCom
             {
                 using (var context = ContextProtectUtil.Protect())
                 {
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
 
                     LogRestoreToOriginal(rootSiteUrl, userName, "", localSession, restoreOptions, restoreItems);
                     LoadQueryExpression.InitProperties();
@@ -1238,7 +1237,7 @@ namespace SharePointCom
                     RootSiteUrlObject rootSiteUrlObject = restoreItems.GetNext();
                     using (var context = ContextProtectUtil.Protect())
                     {
-                        TempFolderObj.SetRootTempFolderName(1);
+                        TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                         LogRestoreToDisk(localSession, localDestFolder, restoreOptions, rootSiteUrlObject.SharePointObjectCollection);
                         ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction),
                             System.Threading.Thread.CurrentThread.ManagedThreadId);
@@ -1285,7 +1284,7 @@ namespace SharePointCom
                     RootSiteUrlObject rootSiteUrlObject = restoreItems.GetNext();
                     using (var context = ContextProtectUtil.Protect())
                     {
-                        TempFolderObj.SetRootTempFolderName(1);
+                        TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                         LogRestoreToOriginal(rootSiteUrlObject.RootSiteUrl, userName, password, localSession, restoreOptions, rootSiteUrlObject.SharePointObjectCollection);
                         LoadQueryExpression.InitProperties();
                         ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction),
@@ -1338,7 +1337,7 @@ namespace SharePointCom
                     RootSiteUrlObject rootSiteUrlObject = restoreItems.GetNext();
                     using (var context = ContextProtectUtil.Protect())
                     {
-                        TempFolderObj.SetRootTempFolderName(1);
+                        TempFolderObj.SetRootTempFolderName(AppType.SharePoint);
                         LogRestoreToOriginal(rootSiteUrlObject.RootSiteUrl, userName, "", localSession, restoreOptions, rootSiteUrlObject.SharePointObjectCollection);
                         LoadQueryExpression.InitProperties();
                         ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction),
