@@ -30,10 +30,10 @@ namespace WizardLayout
                     {
                         if (System.IO.Directory.Exists(path))
                         {
-                            string[] mydirectory = System.IO.Directory.GetFiles(path, "ExchangeOnlineManagement.psd1", SearchOption.AllDirectories);
-                            if (mydirectory.Length > 0)
+                            string[] moduleFiles = System.IO.Directory.GetFiles(path, "ExchangeOnlineManagement.psd1", SearchOption.AllDirectories);
+                            if (moduleFiles.Length > 0)
                             {
-                                fileName = mydirectory[0];
+                                fileName = moduleFiles[0];
                                 break;
                             }
                         }
@@ -66,10 +66,10 @@ namespace WizardLayout
                     {
                         if (System.IO.Directory.Exists(path))
                         {
-                            string[] mydirectory = System.IO.Directory.GetFiles(path, "AzureAD.psd1", SearchOption.AllDirectories);
-                            if (mydirectory.Length > 0)
+                            string[] moduleFiles = System.IO.Directory.GetFiles(path, "AzureAD.psd1", SearchOption.AllDirectories);
+                            if (moduleFiles.Length > 0)
                             {
-                                fileName = mydirectory[0];
+                                fileName = moduleFiles[0];
                                 break;
                             }
                         }
@@ -89,7 +89,7 @@ namespace WizardLayout
 
         public int InstallPrequisite()
         {
-            int installationSuccess = 0;
+            int installationResult = 0;
             Cursor.Current = Cursors.WaitCursor;
             Runspace runSpaceConfig = RunspaceFactory.CreateRunspace();
             PowerShell PowerShellInstance = PowerShell.Create();
@@ -147,7 +147,7 @@ namespace WizardLayout
 
             if (!(CheckExchangePowershellVersion() && CheckAzureADInstallation()))
             {
-                installationSuccess = 1;
+                installationResult = 1;
                 MessageBox.Show(Resources.Resource.RerunPrerequisite);
                
             }
@@ -158,7 +158,7 @@ namespace WizardLayout
                 
             }
             Cursor.Current = Cursors.Arrow;
-            return (installationSuccess);
+            return (installationResult);
         }
     }
 }

@@ -217,7 +217,7 @@ namespace WizardLayout
             }
             else
             {
-                MessageBox.Show(string.Format(Resources.Resource.InvalidTenantName, Frm2Global.userNameText));
+                MessageBox.Show(string.Format(Resources.Resource.InvalidTenantName, Frm2Global.tenantName));
                 return (1);
             }
             return(0);
@@ -358,7 +358,7 @@ namespace WizardLayout
             {
                 foreach (XmlNode nd in TenantUserDetails)
                 {
-                    if(nd["TenantName"].InnerText.Equals(Frm2Global.userNameText, StringComparison.InvariantCultureIgnoreCase))
+                    if(nd["TenantName"].InnerText.Equals(Frm2Global.tenantName, StringComparison.InvariantCultureIgnoreCase))
                     {
                         GlobalModernAuth.tenantExists = true;
                         foreach (XmlNode userNameNode in nd.ChildNodes[2])
@@ -376,7 +376,7 @@ namespace WizardLayout
                             string cfgUserName = userNameNode["UserName"].InnerText;
                             string[] usrname = cfgUserName.Split('@');
                             string cfgTenant = usrname[1].ToLower();
-                            string newTenant = Frm2Global.userNameText.ToLower();
+                            string newTenant = Frm2Global.tenantName.ToLower();
                             if (cfgTenant.Equals(newTenant, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 userNameNode["ModernAuthEnabled"].InnerText = "false";

@@ -12,7 +12,7 @@ namespace WizardLayout
 
         private void tenantName_TextChanged(object sender, EventArgs e)
         {
-            Frm2Global.userNameText = textBox1.Text.Trim();
+            Frm2Global.tenantName = textBox1.Text.Trim();
         }
     }
 }

@@ -7,12 +7,12 @@ namespace WizardLayout
 {
     public static class Frm5Global
     {
-        public static bool isClicked = false;
+        public static bool isAppCreated = false;
     }
 
     public static class GlobalParent
     {
-        public static int top = -1, count, count1;
+        public static int top = -1, basicPageCount, modernPageCount;
         public static ModernAuth mAuth;
     }
 
@@ -36,8 +36,8 @@ namespace WizardLayout
         private void createAppInAzure_Click(object sender, EventArgs e)
         {
             string command = Frm1Global.CreateCert ? "NewCertificate:" + Frm3Global.password1 : "ExistingCertificate:" + Frm4Global.pubCertPath;
-            Frm5Global.isClicked = GlobalParent.mAuth.ExecuteCommandForAutoCreate(command) == 0;
-            if (Frm5Global.isClicked && Frm1Global.CreateCert)
+            Frm5Global.isAppCreated = GlobalParent.mAuth.ExecuteCommandForAutoCreate(command) == 0;
+            if (Frm5Global.isAppCreated && Frm1Global.CreateCert)
             {
                 // The script leaves the new certificate (.pfx and .cer) beside itself, named after the tenant of the account that signed in.
                 string tenant = GlobalModernAuth.UserName.Substring(GlobalModernAuth.UserName.IndexOf('@') + 1);

@@ -10,7 +10,7 @@ namespace WizardLayout
 {
     internal static class Frm2Global
     {
-        public static string userNameText;
+        public static string tenantName;
     }
     internal static class Frm3Global
     {
@@ -43,8 +43,8 @@ namespace WizardLayout
             GlobalParent.mAuth = new ModernAuth();
             InitializeComponent();
             GlobalParent.top = -1;
-            GlobalParent.count = 2;
-            GlobalParent.count1 = 4;
+            GlobalParent.basicPageCount = 2;
+            GlobalParent.modernPageCount = 4;
             ShowPage(FrmObjects.f1);
         }
 
@@ -71,7 +71,7 @@ namespace WizardLayout
             pagePanel.Controls.Clear();
             pagePanel.Controls.Add(page);
             page.Show();
-            bool last = GlobalParent.top == (Frm1Global.BasicAuth ? GlobalParent.count : GlobalParent.count1) - 1;
+            bool last = GlobalParent.top == (Frm1Global.BasicAuth ? GlobalParent.basicPageCount : GlobalParent.modernPageCount) - 1;
             backButton.Enabled = GlobalParent.top > 0;
             nextButton.Enabled = !last;
             finishButton.Enabled = last;
@@ -126,7 +126,7 @@ namespace WizardLayout
             }
             else if (page == FrmObjects.f5)
             {
-                if (!Frm5Global.isClicked)
+                if (!Frm5Global.isAppCreated)
                 {
                     MessageBox.Show(Resource.isCreateAzureClicked);
                     return;
@@ -180,7 +180,7 @@ namespace WizardLayout
         {
             if (pages[GlobalParent.top] == FrmObjects.f2)
             {
-                if (string.IsNullOrEmpty(Frm2Global.userNameText))
+                if (string.IsNullOrEmpty(Frm2Global.tenantName))
                 {
                     MessageBox.Show(Resource.TenantNameError);
                     return;

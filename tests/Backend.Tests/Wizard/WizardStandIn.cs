@@ -165,7 +165,7 @@ namespace Backend.Tests.Wizard
             FrmObjects.f6 = new frm6();
             Frm1Global.BasicAuth = false;
             Frm1Global.CreateCert = true;
-            Frm5Global.isClicked = false;
+            Frm5Global.isAppCreated = false;
             GlobalModernAuth.tenantExists = false;
             Window = new frmParent();
             typeof(frmParent).Assembly.GetType("WizardLayout.Program").GetField("fm").SetValue(null, Window);
