@@ -22,9 +22,7 @@ namespace WizardLayout
             ICryptoTransform CT = RM.CreateEncryptor();
             Byte[] ByteData = Encoding.UTF8.GetBytes((toEncrypt));
 
-            Byte[] Result;
-            Result = CT.TransformFinalBlock(ByteData, 0, ByteData.Length);
-            return Convert.ToBase64String(Result);
+            return Convert.ToBase64String(CT.TransformFinalBlock(ByteData, 0, ByteData.Length));
         }
        
     }
