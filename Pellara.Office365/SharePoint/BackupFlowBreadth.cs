@@ -12,7 +12,7 @@ namespace Pellara.Office365.SharePoint
     {
         #region Field
         protected bool _isLoadTreeCompleted { get; private set; } 
-        private Queue<IClientObject> ClientObjectsStack = new Queue<IClientObject>();
+        private Queue<IClientObject> ClientObjectsQueue = new Queue<IClientObject>();
         #endregion
 
         #region ctor
@@ -64,7 +64,7 @@ namespace Pellara.Office365.SharePoint
                 int level = 0;
                 IArcWeb _ = null;
                 DoBackupForEachSite(site, true, null, ref _);
-                while (this.ClientObjectsStack.Count > 0)
+                while (this.ClientObjectsQueue.Count > 0)
                 {
                     Notify(level);
 
@@ -73,9 +73,9 @@ namespace Pellara.Office365.SharePoint
                     var webList = new List<IArcWeb>();
                     var IArcListList = new List<IArcList>();
 
-                    while (this.ClientObjectsStack.Count > 0)
+                    while (this.ClientObjectsQueue.Count > 0)
                     {
-                        IClientObject current = this.ClientObjectsStack.Dequeue();
+                        IClientObject current = this.ClientObjectsQueue.Dequeue();
                         if (current is IArcList)
                         {
                             IArcListList.Add((IArcList)current);
@@ -122,7 +122,7 @@ namespace Pellara.Office365.SharePoint
 
                     this.TaskManager.Wait();
 
-                    LogFactory.LogInstance.WriteInfo("Finished.", "Count:{0}", this.ClientObjectsStack.Count);
+                    LogFactory.LogInstance.WriteInfo("Finished.", "Count:{0}", this.ClientObjectsQueue.Count);
                 }
                 LogFactory.LogInstance.WriteInfo("Finished.");
 
@@ -165,13 +165,13 @@ namespace Pellara.Office365.SharePoint
         protected override void EnumSubWeb(IArcWeb web, bool isRoot, SelectType webSelectType, IArcWeb parentWeb, SelectType parentWebSelectType)
         {
             _childToParent.Add(web.Id, new ClientObjectWithSelectType() { ClientObject = parentWeb, SelectType = parentWebSelectType });
-            ClientObjectsStack.Enqueue(web);
+            ClientObjectsQueue.Enqueue(web);
         }
 
         protected override void EnumList(IArcWeb web, SelectType parentWebSelectType, IArcList list)
         {
             _childToParent.Add(list.Id, new ClientObjectWithSelectType() { ClientObject = web, SelectType = parentWebSelectType });
-            ClientObjectsStack.Enqueue(list);
+            ClientObjectsQueue.Enqueue(list);
         }
 
         #endregion

@@ -123,7 +123,7 @@ namespace Pellara.Office365.SharePoint
             this.ArcListItemService.DoForListItem(parentWeb, parentList, listItem, parentListSelectType, this.TaskManager);
         }
 
-        protected virtual SelectType GetListItemSelectType(IArcWeb parentWeb, IArcList parentList, IArcListItem allListItems)
+        protected virtual SelectType GetListItemSelectType(IArcWeb parentWeb, IArcList parentList, IArcListItem listItem)
         {
             throw new NotImplementedException();
         }
@@ -355,16 +355,16 @@ namespace Pellara.Office365.SharePoint
 
                 ForEachItems(listItemCollection, (listItem, index) =>
                 {
-                    var isValidListItem = SelectType.None;
+                    var listItemSelectType = SelectType.None;
                     
-                    isValidListItem = this.GetListItemSelectType(web, list, listItem);
+                    listItemSelectType = this.GetListItemSelectType(web, list, listItem);
 
-                    if (this.FuncIsListItemInvalid(web, parentWebSelectType, list, listSelectType, listItem, isValidListItem))
+                    if (this.FuncIsListItemInvalid(web, parentWebSelectType, list, listSelectType, listItem, listItemSelectType))
                     {
                         return;
                     }
 
-                    this.DoForListItem(web, list, listItem, isValidListItem);
+                    this.DoForListItem(web, list, listItem, listItemSelectType);
                     
                 }, "Enum list [{0}][{1}] of web [{2}] sub list items", list.Title, list.Id, web.Title);
             }

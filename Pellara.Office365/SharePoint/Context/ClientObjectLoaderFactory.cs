@@ -360,12 +360,12 @@ namespace Pellara.Office365.SharePoint.Context
         /// <param name="url">URL.</param>
         public IEnumerable<Group> QueryWebGroups(UriEx url)
         {
-            IEnumerable<Group> users = null;
+            IEnumerable<Group> groups = null;
             SharePointClientContextPool.Instance.ExecuteQuery(url, delegate(SharePointClientContext context)
             {
-                users = Loader<Group>.QueryCollection<Group>(context, context.ClientContext.Web.SiteGroups, GroupProperties);
+                groups = Loader<Group>.QueryCollection<Group>(context, context.ClientContext.Web.SiteGroups, GroupProperties);
             });
-            return users;
+            return groups;
         }
 
         /// <summary>

@@ -35,16 +35,16 @@ namespace Pellara.Office365.SharePoint.Context
         {
             this.ClientContext = new ClientContext(webFullUrl);
             this.ClientContext.Tag = new object();
-            var net = new SecureString();
+            var securePassword = new SecureString();
             foreach (char c in password)
             {
-                net.AppendChar(c);
+                securePassword.AppendChar(c);
             }
             
             if (CloudConfig.Instance.SharePointLocalServer)
-                this.ClientContext.Credentials = new NetworkCredential(userName, net);
+                this.ClientContext.Credentials = new NetworkCredential(userName, securePassword);
             else
-                this.ClientContext.Credentials = new SharePointOnlineCredentials(userName, net);
+                this.ClientContext.Credentials = new SharePointOnlineCredentials(userName, securePassword);
 
             ClientContext.ExecutingWebRequest += (sender, e) =>
             {
@@ -180,7 +180,7 @@ namespace Pellara.Office365.SharePoint.Context
             int retryCount = 0;
             int retryAfterInterval = 2;
             int waitTimeForRetry = 0;
-            bool flag = false;
+            bool isThrottled = false;
 
             int maxRetries = 5;
 
@@ -192,7 +192,7 @@ namespace Pellara.Office365.SharePoint.Context
                 try
                 {
                     // Not yet in the error state.
-                    if (!flag)
+                    if (!isThrottled)
                     {
                         ClientContext.ExecuteQuery();
                         this.IsSuccess = true;
@@ -223,7 +223,7 @@ namespace Pellara.Office365.SharePoint.Context
                     {
                         // Keep a reference to the client request object so that we can retry it.
                         retryQueryWrapper = (ClientRequestWrapper)wex.Data["ClientRequest"];
-                        flag = true;
+                        isThrottled = true;
 
                         // Read the retry-after header to see how long to wait before the next retry
                         var retryAfter = response.GetResponseHeader(@"Retry-After");

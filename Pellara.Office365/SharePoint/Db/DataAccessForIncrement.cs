@@ -1133,9 +1133,9 @@ namespace Pellara.Office365.SharePoint.Db
             {
                 using (var tran = dbContext.UsingTransaction())
                 {
-                    var listInDb = dbContext.ListContext.ArcListItemFailed.Where(m => m.ListId == listId &&m.ListItemId == listItemId).FirstOrDefault();
-                    if (listInDb !=null)
-                        dbContext.ListContext.ArcListItemFailed.Remove(listInDb);
+                    var itemInDb = dbContext.ListContext.ArcListItemFailed.Where(m => m.ListId == listId &&m.ListItemId == listItemId).FirstOrDefault();
+                    if (itemInDb !=null)
+                        dbContext.ListContext.ArcListItemFailed.Remove(itemInDb);
                     dbContext.SaveChanges(true);
                     tran.IsSuccess = true;
                 }

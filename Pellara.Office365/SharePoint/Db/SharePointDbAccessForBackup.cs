@@ -774,11 +774,11 @@ namespace Pellara.Office365.SharePoint.Db
                             ListPId = parentList.PID,
                             ListItemId = listItem.Id
                         };
-                        var failedList = db.ListContext.ArcListItemFailed
+                        var failedItem = db.ListContext.ArcListItemFailed
                             .Where(m => m.ListId == parentList.Id && m.ListItemId == listItem.Id)
                             .FirstOrDefault();
 
-                        if (failedList == null)
+                        if (failedItem == null)
                         {
                             db.ListContext.ArcListItemFailed.Add(itemFailed);
                             db.SaveChanges(true);
@@ -945,8 +945,8 @@ namespace Pellara.Office365.SharePoint.Db
             {
                 using (var tx = db.UsingTransaction())
                 {
-                    List<ArcFile> arcFileVersions = new List<ArcFile>(files.Count);
-                    List<ArcFileVersion> arcFiles = new List<ArcFileVersion>(files.Count * 2);
+                    List<ArcFile> arcFiles = new List<ArcFile>(files.Count);
+                    List<ArcFileVersion> arcFileVersions = new List<ArcFileVersion>(files.Count * 2);
 
                     try
                     {
@@ -956,12 +956,12 @@ namespace Pellara.Office365.SharePoint.Db
                             var listItem = itemIdToListItem[kv.Key];
                             file.ListItemId = listItem.Id;
                             file.ListPId = parentList.PID;
-                            arcFileVersions.Add(file);
+                            arcFiles.Add(file);
                         }
 
                         SQLiteConnection sqliteConn = db.ListContext.Database.Connection as SQLiteConnection;
                         TableInformationForSqlite.InitIncrementPID(db);
-                        TableInformationForSqlite.BatchInsert(sqliteConn, "ArcFile", parentList.Id, arcFileVersions);
+                        TableInformationForSqlite.BatchInsert(sqliteConn, "ArcFile", parentList.Id, arcFiles);
 
                         foreach (var kv in files)
                         {
@@ -980,12 +980,12 @@ namespace Pellara.Office365.SharePoint.Db
                                     fileVersion.FileId = file.UniqueId;
                                     fileVersion.ListItemId = listItem.Id;
 
-                                    arcFiles.Add(fileVersion);
+                                    arcFileVersions.Add(fileVersion);
                                 }
                             }
                         }
 
-                        TableInformationForSqlite.BatchInsert(sqliteConn, "ArcFileVersion", parentList.Id, arcFiles);
+                        TableInformationForSqlite.BatchInsert(sqliteConn, "ArcFileVersion", parentList.Id, arcFileVersions);
 
                         tx.IsSuccess = true;
                     }
@@ -1017,11 +1017,11 @@ namespace Pellara.Office365.SharePoint.Db
 
                         foreach (var kv in attachments)
                         {
-                            var Attachment = itemIdToListItem[kv.Key];
+                            var listItem = itemIdToListItem[kv.Key];
                             foreach (ArcAttachment arcAttachment in kv.Value)
                             {
                                 arcAttachment.ListPId = parentList.PID;
-                                arcAttachment.ListItemId = Attachment.Id;
+                                arcAttachment.ListItemId = listItem.Id;
                                 arcAttachments.Add(arcAttachment);
                             }
                         }

@@ -128,13 +128,13 @@ namespace Pellara.Office365.SharePoint.Db
 
         public ArcSharePointDbContextBase GetDbContext(Guid dbId, bool isWeb = true, bool isRootSite = false)
         {
-            var context = new ContextThreadList(dbId);
+            var key = new ContextThreadList(dbId);
             ArcSharePointDbContextBaseInternal.RootSiteId = RootSiteId;
             ArcSharePointDbContextBaseInternal.RootWebId = RootWebId;
             ArcSharePointDbContextBase dbContext;
             lock (_contextPool)
             {
-                if (!_contextPool.TryGetValue(context, out dbContext))
+                if (!_contextPool.TryGetValue(key, out dbContext))
                 {
                     if (isRootSite)
                         dbContext = new ArcSharePointSiteDbContext(DbFolder, dbId);
@@ -143,7 +143,7 @@ namespace Pellara.Office365.SharePoint.Db
                     else
                         dbContext = new ArcSharePointListDbContext(DbFolder, dbId);
                     dbContext.DisposedEvent += Context_DisposedEvent;
-                    _contextPool.Add(context, dbContext);
+                    _contextPool.Add(key, dbContext);
                 }
                 dbContext.AddRef();
             }
@@ -155,10 +155,10 @@ namespace Pellara.Office365.SharePoint.Db
         {
             lock (_contextPool)
             {
-                var context = new ContextThreadList((sender as ArcSharePointDbContextBase).ListOrWebId);
-                if (_contextPool.ContainsKey(context))
+                var key = new ContextThreadList((sender as ArcSharePointDbContextBase).ListOrWebId);
+                if (_contextPool.ContainsKey(key))
                 {
-                    _contextPool.Remove(context);
+                    _contextPool.Remove(key);
                 }
             }
         }

@@ -414,7 +414,7 @@ namespace Pellara.Office365.SharePoint.Network
 
         public static Expression<Func<Folder, object>>[] expression_Folder { get; private set; }
 
-        private static void InitExpressionFolder(bool isLocalFolder)
+        private static void InitExpressionFolder(bool isLocalServer)
         {
             var exp = new List<Expression<Func<Folder, object>>>();
             exp.AddRange(expression_Web_Folder);
@@ -425,7 +425,7 @@ namespace Pellara.Office365.SharePoint.Network
 
         public static Expression<Func<Folder, object>>[] expression_Web_Folder { get; private set; }
 
-        private static void InitExpressionWebFolder(bool isLocalFolder)
+        private static void InitExpressionWebFolder(bool isLocalServer)
         {
             var exp = new List<Expression<Func<Folder, object>>>() {
             f => f.Properties,
@@ -441,7 +441,7 @@ namespace Pellara.Office365.SharePoint.Network
             f => f.Exists,
             f => f.IsWOPIEnabled,
             f => f.WelcomePage};
-            if (!isLocalFolder)
+            if (!isLocalServer)
                 exp.Add(f => f.ServerRelativePath);
             expression_Web_Folder = exp.ToArray();
         }
@@ -519,7 +519,7 @@ namespace Pellara.Office365.SharePoint.Network
 
         public static Expression<Func<Folder, object>>[] expression_listItem_Folder { get; private set; }
 
-        private static void InitExpressionListItemFolder(bool isLocalFolder)
+        private static void InitExpressionListItemFolder(bool isLocalServer)
         {
             var exp = new List<Expression<Func<Folder, object>>>() {
             f=>f.ParentFolder,
@@ -535,7 +535,7 @@ namespace Pellara.Office365.SharePoint.Network
             f=>f.IsWOPIEnabled,
             f=>f.WelcomePage
             };
-            if (!isLocalFolder)
+            if (!isLocalServer)
                 exp.Add(f => f.ServerRelativePath);
             expression_listItem_Folder = exp.ToArray();
         }

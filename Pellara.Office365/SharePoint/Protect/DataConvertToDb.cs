@@ -100,20 +100,20 @@ namespace Pellara.Office365.SharePoint.Protect
         {
             var result = new List<ArcWebAvailableFieldCollection>(fields.Count());
             var processedFieldIds = new HashSet<Guid>();
-            foreach (var listContentType in fields)
+            foreach (var field in fields)
             {
-                if (!processedFieldIds.Contains(listContentType.Id))
+                if (!processedFieldIds.Contains(field.Id))
                 {
-                    var arcField = dicFields[listContentType.Id];
+                    var arcField = dicFields[field.Id];
                     var clientItem = new ArcWebAvailableFieldCollection
                     {
-                        FieldId = listContentType.Id,
+                        FieldId = field.Id,
                         FieldPId = arcField.PID,
                         WebId = web.Id,
                         WebPId = web.PID
                     };
                     result.Add(clientItem);
-                    processedFieldIds.Add(listContentType.Id);
+                    processedFieldIds.Add(field.Id);
                 }
             }
             return result;

@@ -167,7 +167,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
         public object ConvertCSOMToArc(object obj, params object[] parents)
         {
-            var isCloudServer = CloudConfig.Instance.SharePointLocalServer;
+            var isLocalServer = CloudConfig.Instance.SharePointLocalServer;
             var parentWeb = parents[0] as IArcWeb;
             var parentList = parents[1] as IArcList;
             var parentListItem = parents[2] as IArcListItem;
@@ -190,7 +190,7 @@ namespace Pellara.Office365.SharePoint.Protect
                     MajorVersion = file.MajorVersion,
                     MinorVersion = file.MinorVersion,
                     Name = file.Name,
-                    PageRenderType = (isCloudServer) ? 0 : (int)file.PageRenderType,
+                    PageRenderType = (isLocalServer) ? 0 : (int)file.PageRenderType,
                     TimeCreated = file.TimeCreated,
                     TimeLastModified = file.TimeLastModified,
                     Title = file.Title,
@@ -200,7 +200,7 @@ namespace Pellara.Office365.SharePoint.Protect
                     CheckOutType = (int)file.CheckOutType,
                     CheckInComment = file.CheckInComment
                 };
-                if (!isCloudServer)
+                if (!isLocalServer)
                 {
                     result.DecodedServerRelativePath = file.ServerRelativePath.DecodedUrl;
                     result.SiteId = file.SiteId;
@@ -249,7 +249,7 @@ namespace Pellara.Office365.SharePoint.Protect
                     ListPId = parentList.PID,
                     ServerRelativeUrl = attachment.ServerRelativeUrl
                 };
-                if (!isCloudServer)
+                if (!isLocalServer)
                 {
                     result.FileNameAsPathDecodeUrl = attachment.FileNameAsPath.DecodedUrl;
                     result.ServerRelativePathDecodeUrl = attachment.ServerRelativePath.DecodedUrl;

@@ -359,18 +359,18 @@ namespace Pellara.Office365.SharePoint.Protect
         private void SetFileCounts(IArcList parentList, IEnumerable<IArcListItem> allListItems)
         {
             int fileCount = 0;
-            foreach (IArcListItem allListItem in allListItems)
+            foreach (IArcListItem arcListItem in allListItems)
             {
-                if (allListItem.HasAttachments)
+                if (arcListItem.HasAttachments)
                 {
-                    var listItemObject = (allListItem as ClientObjectBase<Microsoft.SharePoint.Client.ListItem>);
+                    var listItemObject = (arcListItem as ClientObjectBase<Microsoft.SharePoint.Client.ListItem>);
                     var listItem = listItemObject.ClientObject;
                     fileCount += listItem.AttachmentFiles.Count;
                 }
 
-                if (parentList.IsDocument() && allListItem.HasFile)
+                if (parentList.IsDocument() && arcListItem.HasFile)
                 {
-                    var listItemObject = (allListItem as ClientObjectBase<Microsoft.SharePoint.Client.ListItem>);
+                    var listItemObject = (arcListItem as ClientObjectBase<Microsoft.SharePoint.Client.ListItem>);
                     var listItem = listItemObject.ClientObject;
 
                     fileCount += listItem.File.Versions.Count + 1;
@@ -423,7 +423,7 @@ namespace Pellara.Office365.SharePoint.Protect
             return SharePointTreeWithSelect.GetSelectType(list);
         }
 
-        protected override SelectType GetListItemSelectType(IArcWeb parentWeb, IArcList parentList, IArcListItem allListItems)
+        protected override SelectType GetListItemSelectType(IArcWeb parentWeb, IArcList parentList, IArcListItem listItem)
         {
             return SharePointTreeWithSelect.GetSelectType(parentList);
         }

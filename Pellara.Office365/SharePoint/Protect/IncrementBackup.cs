@@ -37,7 +37,7 @@ namespace Pellara.Office365.SharePoint.Protect
             var webs = DbAccessForIncrement.QueryAllWebs();
             Dictionary<UriEx, ArcWeb> oldWebDic = CollectionUtil.Dic_ConvertToDictionary(
                 webs, w => new UriEx(w.Url));
-            var oldWebsPidDic = CollectionUtil.Dic_ConvertToDictionary(webs, w => w.Id);
+            var oldWebIdDic = CollectionUtil.Dic_ConvertToDictionary(webs, w => w.Id);
             var lists = DbAccessForIncrement.QueryAllLists();
             Dictionary<Guid, ArcList> oldListDic = CollectionUtil.Dic_ConvertToDictionary(
                lists, l => l.Id);
@@ -143,7 +143,7 @@ namespace Pellara.Office365.SharePoint.Protect
                 {
                     ArcWeb webInDb;
                     // deleted before when compare hash
-                    if (oldWebsPidDic.TryGetValue(guidInRecord, out webInDb) && !webHashDeleted.Contains(webInDb.Url))
+                    if (oldWebIdDic.TryGetValue(guidInRecord, out webInDb) && !webHashDeleted.Contains(webInDb.Url))
                     {
                         DeleteWeb(webInDb);
                     }

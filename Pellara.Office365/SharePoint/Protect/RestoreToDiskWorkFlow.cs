@@ -125,8 +125,8 @@ namespace Pellara.Office365.SharePoint.Protect
                     }
 
                     LogFactory.LogInstance.WriteInfo(string.Format("Copy file start, {0}", copyFileInfo.m_From));
-                    var bSuccess = IOEx.FileCopy(copyFileInfo.m_From, copyFileInfo.m_To, false);
-                    if (bSuccess == -1)
+                    var size = IOEx.FileCopy(copyFileInfo.m_From, copyFileInfo.m_To, false);
+                    if (size == -1)
                     {
                         this.isHasErrorWhenCopyFile = true;
                     }
@@ -334,7 +334,7 @@ namespace Pellara.Office365.SharePoint.Protect
             const double DInValid = -1;
 
             List<double> AllVersions = new List<double>();
-            double dMinVersion = DInValid;
+            double dLatestMajorVersion = DInValid;
             double dTmpVersion = DInValid;
 
             List<CopyFileInfo> Need_Copy_Files_All_Version = new List<CopyFileInfo>();
@@ -362,12 +362,12 @@ namespace Pellara.Office365.SharePoint.Protect
             dTmpVersion = XmlConvert.ToDouble(versionStr);
             AllVersions.Add(dTmpVersion);
 
-            dMinVersion = GetLatestMajorVersion(AllVersions);
+            dLatestMajorVersion = GetLatestMajorVersion(AllVersions);
 
-            if (dMinVersion != DInValid)
+            if (dLatestMajorVersion != DInValid)
             {
                 fileName = arcFile.Name;
-                versionStr = string.Format("{0}.0", dMinVersion);
+                versionStr = string.Format("{0}.0", dLatestMajorVersion);
                 copyFileInfo = GetCopyFileInfo(fileDir, fileName, versionStr);
                 Need_Copy_Files_LatestMajor.Add(copyFileInfo);
             }
@@ -411,7 +411,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
         private double GetLatestMajorVersion(List<double> listAllVersions)
         {
-            double dMinVersion = -1;
+            double latestMajorVersion = -1;
             int iValue = 0;
             int i = 0;
             while (i < listAllVersions.Count)
@@ -424,15 +424,15 @@ namespace Pellara.Office365.SharePoint.Protect
                 }
                 else
                 {
-                    if (d > dMinVersion)
+                    if (d > latestMajorVersion)
                     {
-                        dMinVersion = d;
+                        latestMajorVersion = d;
                     }
                     i++;
                 }
             }
 
-            return dMinVersion;
+            return latestMajorVersion;
         }
 
 
@@ -464,7 +464,7 @@ namespace Pellara.Office365.SharePoint.Protect
             IEnumerable<ArcListItem> listItems = this.DbAccess.GetListItemsByListPidAndItelId(attachment.ListId, attachment.ListPId, attachment.ListItemId);
             foreach (var item in listItems)
             {
-                string itemId = item.DisplayName;
+                string itemDisplayName = item.DisplayName;
                 string fileName = attachment.FileName;
 
                 path = IOEx.GetParentDirectory(fileFullPath, true);
@@ -472,7 +472,7 @@ namespace Pellara.Office365.SharePoint.Protect
                 int pos = path.LastIndexOf('\\');
                 path = path.Remove(pos + 1);
 
-                path = string.Format("{0}{1}\\{2}", path, itemId, fileName);
+                path = string.Format("{0}{1}\\{2}", path, itemDisplayName, fileName);
             }
 
             return path;

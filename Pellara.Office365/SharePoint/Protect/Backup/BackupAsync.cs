@@ -88,11 +88,11 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             _listTaskManager.InsertTask(() => base.DealEachList(list, url, webId), TaskType.List, "Deal list [{0}][{1}][{2}] in thread", url, list.ClientObject.Title, list.ClientObject.Id);
         }
 
-        protected override long DownloadAttachment(Guid webId, string webUrl, Guid listId, string listTitle, int listItem, string listItemTitle, IArcAttachmentForDownloading attachmentForDownloading,
+        protected override long DownloadAttachment(Guid webId, string webUrl, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcAttachmentForDownloading attachmentForDownloading,
             ArcListItemIncomplete incompleted)
         {
             long actualFileLength = 0;
-            _downloadTaskManager.InsertTask(() => actualFileLength = base.DownloadAttachment(webId, webUrl, listId, listTitle, listItem, listItemTitle, attachmentForDownloading, incompleted)
+            _downloadTaskManager.InsertTask(() => actualFileLength = base.DownloadAttachment(webId, webUrl, listId, listTitle, listItemId, listItemTitle, attachmentForDownloading, incompleted)
                 , TaskType.Download, "Download attachment {0}", attachmentForDownloading.ServerUrl);
             return actualFileLength;
         }
@@ -107,11 +107,11 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
         }
 
         protected override long DownloadLasterFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle,
-            IArcFileVersionForDownloading listItemForDownloading, ArcListItemIncomplete incompleted)
+            IArcFileVersionForDownloading latestFile, ArcListItemIncomplete incompleted)
         {
             long actualFileLength = 0;
-            _downloadTaskManager.InsertTask(() => actualFileLength = base.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, listItemForDownloading, incompleted)
-                , TaskType.Download, "Download file {0} latest version ", listItemForDownloading.ServerUrl);
+            _downloadTaskManager.InsertTask(() => actualFileLength = base.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, latestFile, incompleted)
+                , TaskType.Download, "Download file {0} latest version ", latestFile.ServerUrl);
             return actualFileLength;
         }
     }

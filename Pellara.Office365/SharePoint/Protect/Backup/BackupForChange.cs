@@ -511,8 +511,8 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
         private ArcO365GroupInfo GetO365GroupInfo(string GroupName)
         {
-            var graphurl = this._csomService.LoadGroupInfo(GroupName);
-            ArcO365GroupInfo arcGroupInfo = DataConvertToDb.ConvertToArcGroupInfo(graphurl, GroupName);
+            var groupId = this._csomService.LoadGroupInfo(GroupName);
+            ArcO365GroupInfo arcGroupInfo = DataConvertToDb.ConvertToArcGroupInfo(groupId, GroupName);
 
 
             return arcGroupInfo;
@@ -879,8 +879,8 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             {
                 IEnumerable<ArcList> allListsInDb = this._dbAccessForBackupChange.QueryAllListsWithPrimaryFields(web.ClientObject.Id);
                 IEnumerable<ArcListIncomplete> allListIncompleted = this.GetListIncompletedInWeb(web);
-                IEnumerable<ChangeWithReason> webListIncompleted = this.GetWebListsChanges(web, webIsNew, ref weblistNewChangeToken, thisWebChangeToken);
-                this.g_allLists = this.UpdateList(web, allListsInDb, allListIncompleted, webListIncompleted, thisWebChangeToken, weblistNewChangeToken, webIsNew);
+                IEnumerable<ChangeWithReason> webListChanges = this.GetWebListsChanges(web, webIsNew, ref weblistNewChangeToken, thisWebChangeToken);
+                this.g_allLists = this.UpdateList(web, allListsInDb, allListIncompleted, webListChanges, thisWebChangeToken, weblistNewChangeToken, webIsNew);
                
                 foreach (ArcListWithChange list in this.g_allLists)
                 {
@@ -1096,9 +1096,9 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 }
                 else if (operType == ChangeReason.Delete)
                 {
-                    ArcList webToDelete;
-                    if (deleteInPlans.TryGetValue(listInfo.ListId, out webToDelete) || validArcListInDb.TryGetValue(listInfo.ListId, out webToDelete))
-                        deleteLists.Add(webToDelete);
+                    ArcList listToDelete;
+                    if (deleteInPlans.TryGetValue(listInfo.ListId, out listToDelete) || validArcListInDb.TryGetValue(listInfo.ListId, out listToDelete))
+                        deleteLists.Add(listToDelete);
                 }
                 else if (operType == ChangeReason.Move)
                 {
@@ -1826,7 +1826,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             }
         }
 
-        protected virtual long DownloadAttachment(Guid webId, string webUrl, Guid listId, string listTitle, int listItem, string listItemTitle, IArcAttachmentForDownloading attachmentForDownloading, ArcListItemIncomplete incompleted)
+        protected virtual long DownloadAttachment(Guid webId, string webUrl, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcAttachmentForDownloading attachmentForDownloading, ArcListItemIncomplete incompleted)
         {
             long fileLength = 0;
             try
@@ -1835,7 +1835,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     {
                         fileLength = FileUploadAndDownloadService.DownloadFile_Attachment(context, attachmentForDownloading, this._rootFolder);
                     },
-                    "Save [{0}][{1}] List Item [{2}]'s Attachments [{3}]", webUrl, listTitle, listItem, attachmentForDownloading.ServerFileName);
+                    "Save [{0}][{1}] List Item [{2}]'s Attachments [{3}]", webUrl, listTitle, listItemId, attachmentForDownloading.ServerFileName);
             }
             catch (Exception ex)
             {
@@ -1844,7 +1844,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
                 if (incompleted == null)
                 {
-                    incompleted = new ArcListItemIncomplete() { ListItemId = listItem };
+                    incompleted = new ArcListItemIncomplete() { ListItemId = listItemId };
                 }
 
                 throw ex;
@@ -1857,24 +1857,24 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
         {
         }
 
-        protected virtual void DealListItemFiles(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, IArcListFileCollections fileDownloading, ArcListItemIncomplete incompleted)
+        protected virtual void DealListItemFiles(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, IArcListFileCollections fileCollection, ArcListItemIncomplete incompleted)
         {
-            this.SetFileCounts(fileDownloading);
-            VerifyListItemFileCount(listId, listItemId,fileDownloading.GetFileCount());
-            if(fileDownloading.FileVersions != null)
+            this.SetFileCounts(fileCollection);
+            VerifyListItemFileCount(listId, listItemId,fileCollection.GetFileCount());
+            if(fileCollection.FileVersions != null)
             {
-                foreach (IArcFileVersionForDownloading fileVersion in fileDownloading.FileVersions)
+                foreach (IArcFileVersionForDownloading fileVersion in fileCollection.FileVersions)
                 {
-                    this.DownloadFileVersion(webUrl, webId, listId, listTitle, listItemId, fileDownloading.ListItemDisplayName, fileVersion, incompleted);
+                    this.DownloadFileVersion(webUrl, webId, listId, listTitle, listItemId, fileCollection.ListItemDisplayName, fileVersion, incompleted);
                 }
             }
 
 
-            if (fileDownloading.LatestFile != null)
-                this.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, fileDownloading.ListItemDisplayName, fileDownloading.LatestFile, incompleted);
+            if (fileCollection.LatestFile != null)
+                this.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, fileCollection.ListItemDisplayName, fileCollection.LatestFile, incompleted);
         }
 
-        protected virtual void SetFileCounts(IArcListFileCollections listItemForVersion)
+        protected virtual void SetFileCounts(IArcListFileCollections fileCollection)
         {
            
         }
@@ -1907,21 +1907,21 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             return length;
         }
 
-        protected virtual long DownloadLasterFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading listItemForDownloading, ArcListItemIncomplete incompleted)
+        protected virtual long DownloadLasterFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading latestFile, ArcListItemIncomplete incompleted)
         {
             long length = 0;
             try
             {
                 SharePointContextPool.GetInstance(_rootUrl).ExecuteQuery(webUrl, context =>
                     {
-                        length = FileUploadAndDownloadService.DownloadFile_LatestVersion(context, listItemForDownloading, listItemId, this._rootFolder, listId, listTitle, webId);
+                        length = FileUploadAndDownloadService.DownloadFile_LatestVersion(context, latestFile, listItemId, this._rootFolder, listId, listTitle, webId);
                     },
                     "Downloading [{0}][{1}] List Item [{2}]'s latest file", webUrl, listTitle, listItemId);
             }
             catch (Exception ex)
             {
                 System.Threading.Interlocked.Increment(ref SkippedFileCount);
-                SkippedLogFile.WriteLog(_rootSiteId.ToString(), listItemForDownloading.ServerUrl);
+                SkippedLogFile.WriteLog(_rootSiteId.ToString(), latestFile.ServerUrl);
                 this._dbAccessForBackupChange.DeleteListInfo(listItemId, listId);
                 if (incompleted == null)
                 {
@@ -1941,7 +1941,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             List<int> addedListItems = new List<int>();
             List<int> updateListItems = new List<int>();
 
-            Dictionary<int, ArcListItem> deleteLists = new Dictionary<int, ArcListItem>(Enumerable.Count(allListItems));
+            Dictionary<int, ArcListItem> deleteListItems = new Dictionary<int, ArcListItem>(Enumerable.Count(allListItems));
             List<ArcListItemPackageWithChange> listItemsTodoTransfer = new List<ArcListItemPackageWithChange>(this._validListsInPlan.Count);
 
             if (Enumerable.Count(allListItemIncompleted) != 0
@@ -1952,7 +1952,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 Dictionary<int, ChangeWithReason> allChangesDicForCheck = null;
                 GetListItemChangeDic(list, allListItemIncompleted, listItemChanges, allChangesWithIncompletedForCheck, out allChangesWithIncompletedForCheck, out allChangesDicForCheck, out containsMoveIn);
 
-                GetListItemChanges(validArcListItemInDb, addedListItems, deleteLists, updateListItems, allChangesWithIncompletedForCheck);
+                GetListItemChanges(validArcListItemInDb, addedListItems, deleteListItems, updateListItems, allChangesWithIncompletedForCheck);
 
                 
                 List<ArcListItemIncomplete> failedListItemsCurrent;
@@ -1961,7 +1961,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
                 LoadListItemChanges(webUrl, list, listItemChanges, fieldDics, validArcListItemInDb, addedListItems, updateListItems, allChangesDicForCheck, containsMoveIn, out failedListItemsCurrent, out addListItemPackages, out updateListItemPackages);
 
-                return this._dbAccessForBackupChange.DdlListItems(list.ClientObject.Id, addListItemPackages, updateListItemPackages, deleteLists.Values, failedListItemsCurrent, _isFull || list.ChangeReason.HasFlag(ChangeReason.Insert), listChange, newChangeToken);
+                return this._dbAccessForBackupChange.DdlListItems(list.ClientObject.Id, addListItemPackages, updateListItemPackages, deleteListItems.Values, failedListItemsCurrent, _isFull || list.ChangeReason.HasFlag(ChangeReason.Insert), listChange, newChangeToken);
             }
             else
             {
@@ -1977,7 +1977,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             List<int> addedListItems = new List<int>();
             List<int> updateListItems = new List<int>();
 
-            Dictionary<int, ArcListItem> deleteLists = new Dictionary<int, ArcListItem>();
+            Dictionary<int, ArcListItem> deleteListItems = new Dictionary<int, ArcListItem>();
             List<ArcListItemPackageWithChange> listItemsTodoTransfer = new List<ArcListItemPackageWithChange>(this._validListsInPlan.Count);
 
             if (Enumerable.Count(allListItemIncompleted) != 0
@@ -1988,7 +1988,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 Dictionary<int, ChangeWithReason> allChangesDicForCheck = null;
                 GetListItemChangeDic(list, allListItemIncompleted, listItemChanges, allChangesWithIncompletedForCheck, out allChangesWithIncompletedForCheck, out allChangesDicForCheck, out containsMoveIn);
 
-                GetListItemChanges(validArcListItemInDb, addedListItems, deleteLists, updateListItems, allChangesWithIncompletedForCheck);
+                GetListItemChanges(validArcListItemInDb, addedListItems, deleteListItems, updateListItems, allChangesWithIncompletedForCheck);
 
 
                 List<ArcListItemIncomplete> failedListItemsCurrent;
@@ -1997,7 +1997,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
                 LoadListItemChanges(webUrl, list, listItemChanges, fieldDics, validArcListItemInDb, addedListItems, updateListItems, allChangesDicForCheck, containsMoveIn, out failedListItemsCurrent, out addListItemPackages, out updateListItemPackages);
 
-                return this._dbAccessForBackupChange.DdlListItems(list.ClientObject.Id, addListItemPackages, updateListItemPackages, deleteLists.Values, failedListItemsCurrent, _isFull || list.ChangeReason.HasFlag(ChangeReason.Insert), listChange, newChangeToken);
+                return this._dbAccessForBackupChange.DdlListItems(list.ClientObject.Id, addListItemPackages, updateListItemPackages, deleteListItems.Values, failedListItemsCurrent, _isFull || list.ChangeReason.HasFlag(ChangeReason.Insert), listChange, newChangeToken);
             }
             else
             {
@@ -2040,7 +2040,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 }
             }
         }
-        private static void GetListItemChanges(Dictionary<int, ArcListItem> validArcListItemInDb, List<int> addedListItems, Dictionary<int, ArcListItem> deleteLists, List<int> updateListItems, List<ChangeWithReason> allChangesAfterMerge)
+        private static void GetListItemChanges(Dictionary<int, ArcListItem> validArcListItemInDb, List<int> addedListItems, Dictionary<int, ArcListItem> deleteListItems, List<int> updateListItems, List<ChangeWithReason> allChangesAfterMerge)
         {
             foreach (ChangeWithReason change in allChangesAfterMerge)
             {
@@ -2066,7 +2066,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     ArcListItem listItemToDelete;
                     if (validArcListItemInDb.TryGetValue(itemInfo.ItemId, out listItemToDelete))
                     {
-                        deleteLists.Add(listItemToDelete.Id, listItemToDelete);
+                        deleteListItems.Add(listItemToDelete.Id, listItemToDelete);
                     }
                 }
                 else if (operType == ChangeReason.Move)

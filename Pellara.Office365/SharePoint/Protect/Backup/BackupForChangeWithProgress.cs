@@ -174,10 +174,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             base.DealEachListItemForFile(url, webId, listTitle, listId, listItemId, fileCollection);
         }
 
-        protected override long DownloadAttachment(Guid webId, string webUrl, Guid listId, string listTitle, int listItem, string listItemTitle, IArcAttachmentForDownloading attachmentForDownloading, ArcListItemIncomplete incompleted)
+        protected override long DownloadAttachment(Guid webId, string webUrl, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcAttachmentForDownloading attachmentForDownloading, ArcListItemIncomplete incompleted)
         {
-            return TrackDownload(() => base.DownloadAttachment(webId, webUrl, listId, listTitle, listItem, listItemTitle, attachmentForDownloading, incompleted),
-                webId, webUrl, listId, listTitle, listItem, listItemTitle, attachmentForDownloading.ServerUrl, attachmentForDownloading.ServerFileName, string.Empty, incompleted);
+            return TrackDownload(() => base.DownloadAttachment(webId, webUrl, listId, listTitle, listItemId, listItemTitle, attachmentForDownloading, incompleted),
+                webId, webUrl, listId, listTitle, listItemId, listItemTitle, attachmentForDownloading.ServerUrl, attachmentForDownloading.ServerFileName, string.Empty, incompleted);
         }
 
         protected override long DownloadFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading fileDownloading, ArcListItemIncomplete incompleted)
@@ -188,10 +188,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 webId, webUrl, listId, listTitle, listItemId, listItemTitle, fileDownloading.ServerUrl, fileDownloading.ServerFileName, fileDownloading.ServerVersionLable, incompleted);
         }
 
-        protected override long DownloadLasterFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading listItemForDownloading, ArcListItemIncomplete incompleted)
+        protected override long DownloadLasterFileVersion(string webUrl, Guid webId, Guid listId, string listTitle, int listItemId, string listItemTitle, IArcFileVersionForDownloading latestFile, ArcListItemIncomplete incompleted)
         {
-            return TrackDownload(() => base.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, listItemForDownloading, incompleted),
-                webId, webUrl, listId, listTitle, listItemId, listItemTitle, listItemForDownloading.ServerUrl, listItemForDownloading.ServerFileName, listItemForDownloading.ServerVersionLable, incompleted);
+            return TrackDownload(() => base.DownloadLasterFileVersion(webUrl, webId, listId, listTitle, listItemId, listItemTitle, latestFile, incompleted),
+                webId, webUrl, listId, listTitle, listItemId, listItemTitle, latestFile.ServerUrl, latestFile.ServerFileName, latestFile.ServerVersionLable, incompleted);
         }
 
         /// <summary>

@@ -56,10 +56,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     var top = queue.Dequeue();
                     processesFolder.Add(top);
 
-                    List<ArcListItem> childFolders;
-                    if (childListItemDic.TryGetValue(top, out childFolders))
+                    List<ArcListItem> children;
+                    if (childListItemDic.TryGetValue(top, out children))
                     {
-                        foreach (var item in childFolders)
+                        foreach (var item in children)
                         {
                             result[item.Id] = item;
                             if (item.FileSystemObjectType == 1)

@@ -48,7 +48,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                         {
                             foreach (var list in updateArcLists)
                             {
-                                CheckListUpdateOrDelete(oldContainerDic, list.NewData, addedListsForDb, updatedListsForDb);
+                                CheckListUpdateOrInsert(oldContainerDic, list.NewData, addedListsForDb, updatedListsForDb);
                                 CheckListUpdateOrDeleteInDisk(oldDic, list.NewData, false, deleteListsForDbInsert, updateDeleteListsForDbUpdate);
                             }
                         }
@@ -57,7 +57,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                         {
                             foreach (var list in addArcLists)
                             {
-                                CheckListUpdateOrDelete(oldContainerDic, list, addedListsForDb, updatedListsForDb);
+                                CheckListUpdateOrInsert(oldContainerDic, list, addedListsForDb, updatedListsForDb);
                                 CheckListUpdateOrDeleteInDisk(oldDic, list, false, deleteListsForDbInsert, updateDeleteListsForDbUpdate);
                             }
                         }
@@ -156,17 +156,17 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             }
         }
 
-        private void CheckListItemUpdateOrInsert(Dictionary<int, ArcListItem> listDict, ArcListItem list, List<ArcListItem> addedListsForDb, List<ArcListItem> updatedListsForDb)
+        private void CheckListItemUpdateOrInsert(Dictionary<int, ArcListItem> listItemDict, ArcListItem listItem, List<ArcListItem> addedListItemsForDb, List<ArcListItem> updatedListItemsForDb)
         {
-            ArcListItem dbList;
-            if (listDict.TryGetValue(list.Id, out dbList))
+            ArcListItem dbListItem;
+            if (listItemDict.TryGetValue(listItem.Id, out dbListItem))
             {
-                list.SetDbKeyByOldObj(dbList);
-                updatedListsForDb.Add(list);
+                listItem.SetDbKeyByOldObj(dbListItem);
+                updatedListItemsForDb.Add(listItem);
             }
             else
             {
-                addedListsForDb.Add(list);
+                addedListItemsForDb.Add(listItem);
             }
         }
 
@@ -252,8 +252,8 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
                 foreach (var y in x.Value)
                 {
-                    ArcListItemFileDisk newFile;
-                    if (oldDisks.TryGetValue(y.Id, out newFile))
+                    ArcListItemFileDisk oldDisk;
+                    if (oldDisks.TryGetValue(y.Id, out oldDisk))
                     {
                         updateFileDisks.Add(new ArcListItemFileDisk()
                         {
@@ -343,8 +343,8 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
 
             foreach (var y in listItemAttachments)
             {
-                ArcListItemAttachmentDisk newFile;
-                if (oldDisks.TryGetValue(y.FileName, out newFile))
+                ArcListItemAttachmentDisk oldDisk;
+                if (oldDisks.TryGetValue(y.FileName, out oldDisk))
                 {
                     updateAttachmentDisks.Add(new ArcListItemAttachmentDisk()
                     {
@@ -352,7 +352,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                         IsDeleted = false,
                         ListItemId = y.ListItemId,
                         ModifiedTime = System.DateTime.Now,
-                        LocalPath = newFile.LocalPath
+                        LocalPath = oldDisk.LocalPath
                     });
                     oldDisks.Remove(y.FileName);
                 }

@@ -19,7 +19,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             List<ArcListItemAttachmentDisk> attachmentInDiskForBatchUpdate = new List<ArcListItemAttachmentDisk>(totalUpdateCount);
 
             IEnumerable<ArcListItemAttachmentDisk> attachmentInDisks = null;
-            Dictionary<int, Dictionary<string, ArcListItemAttachmentDisk>> att3KeyHashCodeD = null;
+            Dictionary<int, Dictionary<string, ArcListItemAttachmentDisk>> attachmentDiskDic = null;
             ListAttachmentInfos attachmengInfos = new ListAttachmentInfos(totalUpdateCount);
             if (totalUpdateCount > 0)
             {
@@ -27,7 +27,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 SharePointTableInformation.DbName, null,
                 SelectFields: ArcListItemAttachmentDisk.GetSelectFields());
 
-                att3KeyHashCodeD = attachmentInDisks.ConvertToDictionaryDic(q => q.ListItemId, q => q.FileName);
+                attachmentDiskDic = attachmentInDisks.ConvertToDictionaryDic(q => q.ListItemId, q => q.FileName);
             }
 
 
@@ -53,7 +53,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                         }
 
 
-                        CheckListItemAttachmentUpdateOrDeleteInDisk(att3KeyHashCodeD, totalListItemPackage.ListItemAttachments, totalListItemPackage.ListItem.Id, attachmentInDiskForBatchInsert, attachmentInDiskForBatchUpdate);
+                        CheckListItemAttachmentUpdateOrDeleteInDisk(attachmentDiskDic, totalListItemPackage.ListItemAttachments, totalListItemPackage.ListItem.Id, attachmentInDiskForBatchInsert, attachmentInDiskForBatchUpdate);
                     }
                 }
 
@@ -79,7 +79,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             {
                 foreach (var itemId in allDeleteItem)
                 {
-                    CheckListItemAttachmentUpdateOrDeleteInDisk(att3KeyHashCodeD, itemId, attachmentInDiskForBatchUpdate);
+                    CheckListItemAttachmentUpdateOrDeleteInDisk(attachmentDiskDic, itemId, attachmentInDiskForBatchUpdate);
 
                 }
             }

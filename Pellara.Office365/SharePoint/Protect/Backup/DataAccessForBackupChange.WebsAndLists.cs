@@ -109,7 +109,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
             }
 
-            private void CheckWebUpdateOrDelete(Dictionary<Guid, DbModel.ArcWeb> webDict, DbModel.ArcWeb web, List<DbModel.ArcWeb> addWebsForDb, List<DbModel.ArcWeb> updateWebsForDb)
+            private void CheckWebUpdateOrInsert(Dictionary<Guid, DbModel.ArcWeb> webDict, DbModel.ArcWeb web, List<DbModel.ArcWeb> addWebsForDb, List<DbModel.ArcWeb> updateWebsForDb)
             {
                 DbModel.ArcWeb oldWeb;
                 if (webDict.TryGetValue(web.Id, out oldWeb))
@@ -163,7 +163,7 @@ namespace Pellara.Office365.SharePoint.Protect
                             {
                                 foreach (var item in updateArcWebs)
                                 {
-                                    CheckWebUpdateOrDelete(oldWebDict, item.NewData, addWebsForDb, updateWebsForDb);
+                                    CheckWebUpdateOrInsert(oldWebDict, item.NewData, addWebsForDb, updateWebsForDb);
 
                                     CheckWebUpdateOrDeleteInDisk(oldWebInDiskDict, item.NewData, false, deleteWebInDiskForInsert, deleteWebInDiskForUpdate);
                                 }
@@ -172,7 +172,7 @@ namespace Pellara.Office365.SharePoint.Protect
                             {
                                 foreach (var item in addArcWebs)
                                 {
-                                    CheckWebUpdateOrDelete(oldWebDict, item, addWebsForDb, updateWebsForDb);
+                                    CheckWebUpdateOrInsert(oldWebDict, item, addWebsForDb, updateWebsForDb);
 
                                     CheckWebUpdateOrDeleteInDisk(oldWebInDiskDict, item, false, deleteWebInDiskForInsert, deleteWebInDiskForUpdate);
                                 }
@@ -263,7 +263,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
             }
 
-            private void CheckListUpdateOrDelete(Dictionary<Guid, DbModel.ArcList> listDict, DbModel.ArcList list, List<DbModel.ArcList> addListsForDb, List<DbModel.ArcList> updateListsForDb)
+            private void CheckListUpdateOrInsert(Dictionary<Guid, DbModel.ArcList> listDict, DbModel.ArcList list, List<DbModel.ArcList> addListsForDb, List<DbModel.ArcList> updateListsForDb)
             {
                 DbModel.ArcList oldList;
                 if (listDict.TryGetValue(list.Id, out oldList))

@@ -72,19 +72,19 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
         public List CreateList(Web parentWeb, ListCreationInformation createInformation)
         {
 
-            List newSortList = null;
+            List newList = null;
             SharePointContextPoolForThread.GetInstance().ExecuteQuery(this.ParentWebUrl, context =>
             {
                 SharePointContextPool.ExecuteQuery(context, c =>
                 {
-                    newSortList = parentWeb.Lists.Add(createInformation);
+                    newList = parentWeb.Lists.Add(createInformation);
                     c.ExecuteQuery();
                 }, "Create list [{0}] of web [{1}] in CreateList.", createInformation.Title, ParentWebUrl);
 
-                ReloadList(newSortList, context);
+                ReloadList(newList, context);
             }, "Create list [{0}] of web [{1}].", createInformation.Title, ParentWebUrl);
 
-            return newSortList;
+            return newList;
         }
 
         public void ReloadList(List list, ClientContext context = null, bool getById = false)

@@ -608,28 +608,28 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             }, "AddListItemAttachment_One : localFilePath:{0}", filePath);
         }
 
-        private ListItem AddListItem(List newList,ArcListItem addListInDb,string parentfolderUrl)
+        private ListItem AddListItem(List newList,ArcListItem addListItemInDb,string parentfolderUrl)
         {
             ListItemCreationInformation newItem = new ListItemCreationInformation
             {
-                UnderlyingObjectType = (FileSystemObjectType)addListInDb.FileSystemObjectType,
+                UnderlyingObjectType = (FileSystemObjectType)addListItemInDb.FileSystemObjectType,
             };
 
             newItem.FolderUrl = parentfolderUrl;
 
             if (ListExtension.IsDocument(newList.BaseTemplate))
             {
-                newItem.LeafName = addListInDb.DisplayName;
+                newItem.LeafName = addListItemInDb.DisplayName;
             }
 
             return ListServiceNetWork.AddListItem(newItem, newList);
         }
 
-        protected ListItem UpdateListItem(List newList, ListItem listItem, ArcListItem addListInDb)
+        protected ListItem UpdateListItem(List newList, ListItem listItem, ArcListItem addListItemInDb)
         {
             listItem = ListServiceNetWork.UpdateListItem(listItem, newList, (li) =>
             {
-                return UpdateListItemProperties(li, addListInDb, newList);
+                return UpdateListItemProperties(li, addListItemInDb, newList);
             });
 
             return listItem;

@@ -56,12 +56,12 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             }
         }
 
-        protected override void AddNewListItem(ArcListItem addListInDb, string newListItemParentFolderUrl)
+        protected override void AddNewListItem(ArcListItem addListItemInDb, string newListItemParentFolderUrl)
         {
             try
             {
                 //note : in OnePart_ListUri.GetListItemServerRelativeUrl(), if existListItemInDb.FileRef is URL encoded, the result maybe not expect value, so use GetListItemRelativeUrlWithoutList
-                UriEx listItemRelativeUrlInDb = new UriEx(this._listUriEx.GetListItemRelativeUrlWithoutList(GetListItemFileUrl(addListInDb), true));
+                UriEx listItemRelativeUrlInDb = new UriEx(this._listUriEx.GetListItemRelativeUrlWithoutList(GetListItemFileUrl(addListItemInDb), true));
 
                 if (this._dictFileUrl2FileDic.Count > 0)
                 {
@@ -70,7 +70,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                     if (!this._dictFileUrl2FileVersionDic.TryGetValue(listItemRelativeUrlInDb, out listItemFileVersionsInDb))
                         listItemFileVersionsInDb = new List<ArcFileVersion>(0);
 
-                    var addedFile = this.UpdateFileOfListItem(addListInDb, arcFileInDb, listItemFileVersionsInDb, this.ParentListInServer);
+                    var addedFile = this.UpdateFileOfListItem(addListItemInDb, arcFileInDb, listItemFileVersionsInDb, this.ParentListInServer);
                 }
 
                 this.SuccessCount++;
@@ -78,7 +78,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             catch (Exception ex)
             {
                 this.FailedCount++;
-                LogFactory.LogInstance.WriteException(LogLevel.Warning, string.Format("Add item [{0}] failed", addListInDb.DisplayName), ex, true);
+                LogFactory.LogInstance.WriteException(LogLevel.Warning, string.Format("Add item [{0}] failed", addListItemInDb.DisplayName), ex, true);
             }
         }
 
@@ -123,15 +123,15 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             if (this.m_RestoreOption.ConflictOption == RestoreConflictOption.Append)
             {
                 ListItem listItemInServer = null;
-                File fileInServer2 = null;
+                File existFileInServer = null;
                 string listItemUrlInDb = this._listUriEx.GetListItemRelativeUrlWithoutList(this.GetListItemFileUrl(listItemInDb), true);
                 if (dictItemUrlToItemInServer != null)
                 {
                     listItemInServer = dictItemUrlToItemInServer[listItemUrlInDb];
-                    fileInServer2 = listItemInServer.File;
+                    existFileInServer = listItemInServer.File;
                 }
 
-                fileInServer = RestoreFileWithVersionOption(parentList, fileServerRelativeUrl, parentFolderServerRelativeUrl, dictLocalFile, fileInServer2,
+                fileInServer = RestoreFileWithVersionOption(parentList, fileServerRelativeUrl, parentFolderServerRelativeUrl, dictLocalFile, existFileInServer,
                     (listItemOfFile) =>
                     {
                         this.UpdateListItem(this.ParentListInServer, listItemOfFile, listItemInDb);
@@ -275,9 +275,9 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
 
         private string GetLocalFileRelativePath(int listItemId, int versionId)
         {
-            Dictionary<int, ArcListItemFileDisk> m_FileDescription;
+            Dictionary<int, ArcListItemFileDisk> fileDisks;
             ArcListItemFileDisk item;
-            if (this._dictArcFileDisk.TryGetValue(listItemId, out m_FileDescription) && m_FileDescription.TryGetValue(versionId, out item))
+            if (this._dictArcFileDisk.TryGetValue(listItemId, out fileDisks) && fileDisks.TryGetValue(versionId, out item))
             {
                 return item.LocalPath;
             }
@@ -305,11 +305,11 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
                 LocalFileInfo localfile = new LocalFileInfo();
                 if (version.ListItemId == id)
                 {
-                    string fileAbsolutionPath = this.GetLocalFileRelativePath(version.ListItemId, version.ID);
-                    if (string.IsNullOrEmpty(fileAbsolutionPath))
+                    string fileRelativePath = this.GetLocalFileRelativePath(version.ListItemId, version.ID);
+                    if (string.IsNullOrEmpty(fileRelativePath))
                         localfile.LocalFilePath = FileUploadAndDownloadService.GetFileAbsolutionPath(this.m_LocalSessionRootFolder, fileRef, version.VersionLabel, Name);
                     else
-                        localfile.LocalFilePath = IOEx.PathCombine(this.m_LocalSessionRootFolder, fileAbsolutionPath);
+                        localfile.LocalFilePath = IOEx.PathCombine(this.m_LocalSessionRootFolder, fileRelativePath);
                     localfile.Version = version.VersionLabel;
                     localfile.Modified = version.Created.ToUniversalTime();
                     localfile.VersionComment = version.CheckInComment;
@@ -324,11 +324,11 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             LocalFileInfo LatestFileInfo = new LocalFileInfo();
             double dLastestVer = XmlConvert.ToDouble(uiVersionLabel);
             listAllVersionOfFjle.Add(dLastestVer);
-            string fileAbsolutionPath2 = this.GetLocalFileRelativePath(arcFileInDb.ListItemId, 0);
-            if (string.IsNullOrEmpty(fileAbsolutionPath2))
+            string latestFileRelativePath = this.GetLocalFileRelativePath(arcFileInDb.ListItemId, 0);
+            if (string.IsNullOrEmpty(latestFileRelativePath))
                 LatestFileInfo.LocalFilePath = FileUploadAndDownloadService.GetFileAbsolutionPath(this.m_LocalSessionRootFolder, fileRef, uiVersionLabel, Name);
             else
-                LatestFileInfo.LocalFilePath = IOEx.PathCombine(this.m_LocalSessionRootFolder, fileAbsolutionPath2);
+                LatestFileInfo.LocalFilePath = IOEx.PathCombine(this.m_LocalSessionRootFolder, latestFileRelativePath);
             LatestFileInfo.Modified = arcFileInDb.TimeLastModified.ToUniversalTime();
             LatestFileInfo.Version = uiVersionLabel;
             LatestFileInfo.VersionComment = arcFileInDb.CheckInComment;

@@ -296,8 +296,8 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
         /// </summary>
         private void GetFilesInWeb()
         {
-            var subWebIds = this.DbAccess.GetSubWebs(this._currentWeb.PID);
-            foreach (ArcWeb subWeb in subWebIds)
+            var subWebs = this.DbAccess.GetSubWebs(this._currentWeb.PID);
+            foreach (ArcWeb subWeb in subWebs)
             {
                 this._webs.Push(subWeb);
                 this.GetFilesInWeb();
@@ -708,13 +708,13 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
             var items = this.DbAccess.GetListItemsByListPidAndItemId(listId, attachment.ListItemId);
             foreach (var item in items)
             {
-                string listItemPid = item.DisplayName;
+                string listItemDisplayName = item.DisplayName;
                 string attachmentFileName = attachment.FileName;
                 newFileFullPath = IOEx.GetParentDirectory(fileFullPath,false);
                 // Remove ListItemPID
                 int lastSlash = newFileFullPath.LastIndexOf(Path.DirectorySeparatorChar);
                 newFileFullPath = newFileFullPath.Remove(lastSlash + 1);
-                newFileFullPath = string.Format("{0}{1}{3}{2}", newFileFullPath, listItemPid, attachmentFileName, Path.DirectorySeparatorChar);
+                newFileFullPath = string.Format("{0}{1}{3}{2}", newFileFullPath, listItemDisplayName, attachmentFileName, Path.DirectorySeparatorChar);
             }
             return newFileFullPath;
         }

@@ -79,9 +79,9 @@ namespace Pellara.Office365.SharePoint.Protect.Upgrade
             if (upgradeVersions.Count > 0)
             {
                 bool isNeedUpgrade = false;
-                foreach (var howi in upgradeVersions)
+                foreach (var upgradeVersion in upgradeVersions)
                 {
-                    isNeedUpgrade |= howi.IsNeedUpgrade(mountFolder);
+                    isNeedUpgrade |= upgradeVersion.IsNeedUpgrade(mountFolder);
                 }
 
                 if (!isNeedUpgrade)

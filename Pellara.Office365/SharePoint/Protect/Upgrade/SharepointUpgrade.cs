@@ -48,8 +48,8 @@ namespace Pellara.Office365.SharePoint.Protect.Upgrade
         private void InsertDiskData(ContextForUpgrade context)
         {
             var items = TableInformationForSqlite.Query<ArcListItem>(context.SqlConnect, SharePointTableInformation.ArcListItemTableName, SharePointTableInformation.DbName, null, null);
-            var item2 = TableInformationForSqlite.Query<ArcListItemIncomplete>(context.SqlConnect, SharePointTableInformation.ArcListItemIncompleteTableName, SharePointTableInformation.DbName, null, null);
-            var inccompleted = CollectionUtil.Dic_ConvertToDictionary<int, ArcListItemIncomplete>(item2, m => m.ListItemId);
+            var incompleteItems = TableInformationForSqlite.Query<ArcListItemIncomplete>(context.SqlConnect, SharePointTableInformation.ArcListItemIncompleteTableName, SharePointTableInformation.DbName, null, null);
+            var inccompleted = CollectionUtil.Dic_ConvertToDictionary<int, ArcListItemIncomplete>(incompleteItems, m => m.ListItemId);
 
             string rootFolder = RootDataFolder;
 
@@ -127,11 +127,11 @@ namespace Pellara.Office365.SharePoint.Protect.Upgrade
 
         private static void InsertFileDisk(ContextForUpgrade context, IEnumerable<ArcListItem> listItems, string rootFolder, Dictionary<int, ArcListItem> notexitFileItems)
         {
-            var iterms1 = TableInformationForSqlite.Query<ArcFile>(context.SqlConnect, SharePointTableInformation.ArcFileTableName, SharePointTableInformation.DbName, null, null);
-            var arcFileDic = CollectionUtil.Dic_ConvertToDictionary<int, ArcFile>(iterms1, m => m.ListItemId);
+            var arcFiles = TableInformationForSqlite.Query<ArcFile>(context.SqlConnect, SharePointTableInformation.ArcFileTableName, SharePointTableInformation.DbName, null, null);
+            var arcFileDic = CollectionUtil.Dic_ConvertToDictionary<int, ArcFile>(arcFiles, m => m.ListItemId);
 
-            var iterms2 = TableInformationForSqlite.Query<ArcFileVersion>(context.SqlConnect, SharePointTableInformation.ArcFileVersionTableName, SharePointTableInformation.DbName, null, null);
-            var arcFileVersionDic = CollectionUtil.Dic_ConvertToDictionaryList<int, ArcFileVersion>(iterms2, m => m.ListItemId);
+            var arcFileVersions = TableInformationForSqlite.Query<ArcFileVersion>(context.SqlConnect, SharePointTableInformation.ArcFileVersionTableName, SharePointTableInformation.DbName, null, null);
+            var arcFileVersionDic = CollectionUtil.Dic_ConvertToDictionaryList<int, ArcFileVersion>(arcFileVersions, m => m.ListItemId);
 
             List<ArcListItemFileDisk> diskFileinfos = new List<ArcListItemFileDisk>(listItems.Count() * 3);
             foreach (var listItem in listItems)

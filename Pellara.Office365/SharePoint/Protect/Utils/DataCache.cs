@@ -125,13 +125,13 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
             lock (_contentTypeCache.Lock)
             {
                 IEnumerable<ArcContentType> newContentTypeForDb, allContentTypeForDb;
-                var contentTypes = _contentTypeCache.AddDatas(availableContentTypes, out newContentTypeForDb, out allContentTypeForDb);
+                var newContentTypes = _contentTypeCache.AddDatas(availableContentTypes, out newContentTypeForDb, out allContentTypeForDb);
                 var webInDb = _webCache.GetDataForDb(web);
 
                 DbAccess.SaveArcContentType(newContentTypeForDb, SharePointDbContextPool.ListIdForWeb);
 
 
-                foreach (var contentType in contentTypes)
+                foreach (var contentType in newContentTypes)
                 {
                     var contentTypeInDb = _contentTypeCache.GetDataForDb(contentType);
                     contentType.PID = contentTypeInDb.PID;
@@ -139,7 +139,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
                 DbAccess.SaveArcWebAvailableContentType(allContentTypeForDb, webInDb);
 
                 // save its fieldlinks
-                foreach (var contentType in contentTypes)
+                foreach (var contentType in newContentTypes)
                 {
                     var fieldLinkForDbList = new List<ArcFieldLink>();
                     var contentTypeInDb = _contentTypeCache.GetDataForDb(contentType);
@@ -157,13 +157,13 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
             lock (_contentTypeCache.Lock)
             {
                 IEnumerable<ArcContentType> newContentTypeForDb, allContentTypeForDb;
-                var contentTypess = _contentTypeCache.AddDatas(contentTypes, out newContentTypeForDb, out allContentTypeForDb);
+                var newContentTypes = _contentTypeCache.AddDatas(contentTypes, out newContentTypeForDb, out allContentTypeForDb);
                 var webInDb = _webCache.GetDataForDb(web);
 
                 DbAccess.SaveArcContentType(newContentTypeForDb, SharePointDbContextPool.ListIdForWeb);
 
 
-                foreach (var contentType in contentTypess)
+                foreach (var contentType in newContentTypes)
                 {
                     var contentTypeInDb = _contentTypeCache.GetDataForDb(contentType);
                     contentType.PID = contentTypeInDb.PID;
@@ -171,7 +171,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
                 DbAccess.SaveArcWebContentType(allContentTypeForDb, webInDb);
 
                 // save its fieldlinks
-                foreach (var contentType in contentTypess)
+                foreach (var contentType in newContentTypes)
                 {
                     var fieldLinkForDbList = new List<ArcFieldLink>();
                     var contentTypeInDb = _contentTypeCache.GetDataForDb(contentType);
@@ -201,7 +201,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
                     false);
         }
 
-        static void SetIArcGroupPID(IArcFolder iArcFolder, ArcFolder arcFolder)
+        static void SetIArcFolderPID(IArcFolder iArcFolder, ArcFolder arcFolder)
         {
             iArcFolder.PID = arcFolder.PID;
         }
@@ -210,7 +210,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
             AddClientObjectMetaDatas<IArcWeb, DbModel.ArcWeb, Guid, IArcFolder, DbModel.ArcFolder, Guid>
                        (
             folders, web,
-            SetIArcGroupPID,
+            SetIArcFolderPID,
             SharePointDbContextPool.ListIdForWeb
                );
         }
@@ -290,13 +290,13 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
             lock (_contentTypeCache.Lock)
             {
                 IEnumerable<ArcContentType> newContentTypeForDb, allContentTypeForDb;
-                var contentTypess = _contentTypeCache.AddDatas(contentTypes, out newContentTypeForDb, out allContentTypeForDb);
+                var newContentTypes = _contentTypeCache.AddDatas(contentTypes, out newContentTypeForDb, out allContentTypeForDb);
                 var listInDb = _listCache.GetDataForDb(list);
 
                 DbAccess.SaveArcContentType(newContentTypeForDb, list.Id);
 
 
-                foreach (var contentType in contentTypess)
+                foreach (var contentType in newContentTypes)
                 {
                     var contentTypeInDb = _contentTypeCache.GetDataForDb(contentType);
                     contentType.PID = contentTypeInDb.PID;
@@ -304,7 +304,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
                 DbAccess.SaveArcListContentType(allContentTypeForDb, listInDb);
 
                 // save its fieldlinks
-                foreach (var contentType in contentTypess)
+                foreach (var contentType in newContentTypes)
                 {
                     var fieldLinkForDbList = new List<ArcFieldLink>();
                     var contentTypeInDb = _contentTypeCache.GetDataForDb(contentType);

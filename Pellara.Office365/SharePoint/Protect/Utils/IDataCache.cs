@@ -14,7 +14,7 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
 
         void AddWebAvailableContentTypes(IEnumerable<IArcContentType> availableContentTypes, IArcWeb web);
 
-        void AddWebContentTypes(IEnumerable<IArcContentType> availableContentTypes, IArcWeb web);
+        void AddWebContentTypes(IEnumerable<IArcContentType> contentTypes, IArcWeb web);
 
         void AddWebFields(IEnumerable<IArcField> fields, IArcWeb web);
         void AddWebFolders(IEnumerable<IArcFolder> folders, IArcWeb web);

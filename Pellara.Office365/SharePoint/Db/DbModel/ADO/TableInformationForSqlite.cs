@@ -34,7 +34,7 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
 
         static readonly string ParamterPrefix = "@";
 
-        static readonly Dictionary<Type, DbType> _typeFullName2DbType = new Dictionary<Type, DbType>()
+        static readonly Dictionary<Type, DbType> _type2DbType = new Dictionary<Type, DbType>()
         {
             { typeof(int), DbType.Int32 },
             { typeof(short), DbType.Int16 },
@@ -116,9 +116,9 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
             var datas = GetTableFieldProperties(TableDbModel);
 
             var fieldName2DbType = new Dictionary<string, DbType>(datas.Count);
-            foreach (var table_2_p in datas)
+            foreach (var fieldNameAndType in datas)
             {
-                fieldName2DbType.Add(table_2_p.Key, GetDbType(table_2_p.Value));
+                fieldName2DbType.Add(fieldNameAndType.Key, GetDbType(fieldNameAndType.Value));
             }
 
             _fieldName2DbType = fieldName2DbType;
@@ -157,7 +157,7 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
         public DbType GetDbType(Type valueType)
         {
             DbType dbType;
-            if (!_typeFullName2DbType.TryGetValue(valueType, out dbType))
+            if (!_type2DbType.TryGetValue(valueType, out dbType))
             {
                 throw new NotSupportedException(string.Format("Can't find type [{0}] dbType.", valueType.FullName));
             }
@@ -223,9 +223,9 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
                     if (_DbTableIncrmentPid == null)
                     {
                         Dictionary<UListIdType, Dictionary<string, TableIncrementPid>> cache = new Dictionary<UListIdType, Dictionary<string, TableIncrementPid>>();
-                        var webPIds = from m in context.ListContext.ArcListChanges select m;
+                        var listChangeTokens = from m in context.ListContext.ArcListChanges select m;
                         JavaScriptSerializer objJsSeria = new JavaScriptSerializer();
-                        foreach (var tokenInDb in webPIds)
+                        foreach (var tokenInDb in listChangeTokens)
                         {
                             var assstring = tokenInDb.StringValue;
                             var tableIds = objJsSeria.Deserialize<List<TableIncrementPid>>(assstring);
@@ -240,27 +240,27 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
 
         public static void UpdateIncrementPID(ArcSharePointDbContextBase context)
         {
-            var webPIds = from m in context.ListContext.ArcListChanges select m;
+            var listChangeTokens = from m in context.ListContext.ArcListChanges select m;
             List<ArcListChangeToken> needDel = new List<ArcListChangeToken>();
             HashSet<UListIdType> storedListIds = new HashSet<UListIdType>();
             JavaScriptSerializer objJsSeria = new JavaScriptSerializer();
-            foreach (var tokenInDb in webPIds)
+            foreach (var tokenInDb in listChangeTokens)
             {
-                var existsToken = _DbTableIncrmentPid[tokenInDb.ListId];
-                var tables = existsToken.Values.ToList();
+                var tablePids = _DbTableIncrmentPid[tokenInDb.ListId];
+                var tables = tablePids.Values.ToList();
                 storedListIds.Add(tokenInDb.ListId);
                 tokenInDb.StringValue = objJsSeria.Serialize(tables);
             }
 
-            foreach (var pid in _DbTableIncrmentPid)
+            foreach (var listTablePids in _DbTableIncrmentPid)
             {
-                if (storedListIds.Contains(pid.Key))
+                if (storedListIds.Contains(listTablePids.Key))
                     continue;
-                var tables = pid.Value;
+                var tables = listTablePids.Value;
                 var tableList = tables.Values.ToList();
                 ArcListChangeToken token = new ArcListChangeToken()
                 {
-                    ListId = pid.Key,
+                    ListId = listTablePids.Key,
                     StringValue = objJsSeria.Serialize(tableList)
                 };
                 context.ListContext.ArcListChanges.Add(token);
@@ -272,17 +272,17 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
         {
             lock (_DbTableIncrmentPid)
             {
-                Dictionary<string, TableIncrementPid> existsToken = null;
-                if (!_DbTableIncrmentPid.TryGetValue(listId, out existsToken))
+                Dictionary<string, TableIncrementPid> tablePids = null;
+                if (!_DbTableIncrmentPid.TryGetValue(listId, out tablePids))
                 {
-                    existsToken = new Dictionary<string, TableIncrementPid>();
-                    _DbTableIncrmentPid.Add(listId, existsToken);
+                    tablePids = new Dictionary<string, TableIncrementPid>();
+                    _DbTableIncrmentPid.Add(listId, tablePids);
                 }
                 TableIncrementPid table = null;
-                if (!existsToken.TryGetValue(tableName, out table))
+                if (!tablePids.TryGetValue(tableName, out table))
                 {
                     table = new TableIncrementPid(tableName);
-                    existsToken.Add(tableName, table);
+                    tablePids.Add(tableName, table);
                 }
                 var existsPID = table.GetNextId();
 

@@ -376,8 +376,8 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
                 SafeFileHandle handle = null;
                 try
                 {
-                    SharePointContextPool scForThread = SharePointContextPool.GetInstance(new UriEx(cxt.Url));
-                    if (scForThread.Authtype == "ClientCertificate")
+                    SharePointContextPool pool = SharePointContextPool.GetInstance(new UriEx(cxt.Url));
+                    if (pool.Authtype == "ClientCertificate")
                     {
                         LogFactory.LogInstance.WriteInfo(string.Format("DownloadFile_OneVersion, Starting createFileStreamForBackup. webUrl: {0}, cxt.Url: {1}, fileRef: {2}", webUrl, cxt.Url, fileRef));
                         cxt.Load(cxt.Web, w => w.ServerRelativeUrl);
@@ -584,13 +584,13 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             return waitTime;
         }
 
-        public static long DownloadFileByStream(FileStream streamTo, Stream streamFrom, long size, string fileInfo)
+        public static long DownloadFileByStream(FileStream streamTo, Stream streamFrom, long size, string localFilePath)
         {
             int waitTime = GetWaitTimeInSecond(size);
             Task task = streamFrom.CopyToAsync(streamTo, CloudConfig.Instance.SharePointDownloadFileBufferSize, ExceptionHandlerFactory.Instance.GetCancelToken());
             if (!task.Wait(waitTime * 1000))
             {
-                throw new TimeoutException(string.Format("Download file [{0}]byte [{1}] time out. the allotted time is [{2}] seconds.", size, fileInfo, waitTime));
+                throw new TimeoutException(string.Format("Download file [{0}]byte [{1}] time out. the allotted time is [{2}] seconds.", size, localFilePath, waitTime));
             }
             return streamTo.Length;
         }
@@ -615,8 +615,8 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             try
             {
                 string downloadTarget = strDownloadTo;
-                SharePointContextPool scForThread = SharePointContextPool.GetInstance(new UriEx(cxt.Url));
-                if (scForThread.Authtype == "ClientCertificate")
+                SharePointContextPool pool = SharePointContextPool.GetInstance(new UriEx(cxt.Url));
+                if (pool.Authtype == "ClientCertificate")
                 {
                     if (cxt.HasPendingRequest)
                     {
@@ -769,8 +769,8 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
 
             try
             {
-                SharePointContextPool scForThread = SharePointContextPool.GetInstance(new UriEx(cxt.Url));
-                if (scForThread.Authtype == "ClientCertificate")
+                SharePointContextPool pool = SharePointContextPool.GetInstance(new UriEx(cxt.Url));
+                if (pool.Authtype == "ClientCertificate")
                 {
                     if (cxt.HasPendingRequest)
                     {

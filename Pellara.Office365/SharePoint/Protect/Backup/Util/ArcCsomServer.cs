@@ -225,8 +225,8 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
                     System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(pool.Certificatepath, pool.Certificatepassword, System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.UserKeySet | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.EphemeralKeySet);
                     thumbprint = certificate.Thumbprint;
 
-                    string fileId = Convert.ToBase64String(System.IO.File.ReadAllBytes(pool.Certificatepath));
-                    Pellara.Office365.Exchange.EwsApi.Interface.EwsServiceExtension.CheckAndRegisterCertificate(fileId, pool.Certificatepassword);
+                    string certificateData = Convert.ToBase64String(System.IO.File.ReadAllBytes(pool.Certificatepath));
+                    Pellara.Office365.Exchange.EwsApi.Interface.EwsServiceExtension.CheckAndRegisterCertificate(certificateData, pool.Certificatepassword);
 
                     Pellara.Office365.Exchange.EwsApi.Impl.Common.AzureGroupExtension.Open(pool.UserName, pool.Clientid, pool.Certificatepath, pool.Certificatepassword);
                     groupId = Pellara.Office365.Exchange.EwsApi.Impl.Common.AzureGroupExtension.GetGroupIdByNameWithGraph(groupName);
@@ -389,9 +389,9 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
                 IEnumerable<Microsoft.SharePoint.Client.RoleDefinition> result = null;
                 SharePointContextPool.GetInstance(_rootUrl).ExecuteQuery(webWithMetaData.Url, (context) =>
                 {
-                    var groups = context.LoadQuery(context.Web.RoleDefinitions.Include(LoadQueryExpression.RoleDefinitionProperties));
+                    var roleDefinitions = context.LoadQuery(context.Web.RoleDefinitions.Include(LoadQueryExpression.RoleDefinitionProperties));
                     context.ExecuteQuery();
-                    result = groups;
+                    result = roleDefinitions;
                 }, "Load web [{0}] RoleDefinition", webWithMetaData.Url);
                 return result;
             }
@@ -540,10 +540,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
         #endregion
 
         #region listitem
-        public IEnumerable<ListItemPackage> LoadListItems(string webUrl, ArcList list, IEnumerable<int> addedLists, IEnumerable<int> updateLists, Dictionary<int, ChangeWithReason> changesDic, List<ArcListItemIncomplete> failedListItemsCurrent, bool listEnableAttachment, Dictionary<string, Field> fieldDic, bool containsMoveIn)
+        public IEnumerable<ListItemPackage> LoadListItems(string webUrl, ArcList list, IEnumerable<int> addedListItems, IEnumerable<int> updateListItems, Dictionary<int, ChangeWithReason> changesDic, List<ArcListItemIncomplete> failedListItemsCurrent, bool listEnableAttachment, Dictionary<string, Field> fieldDic, bool containsMoveIn)
         {
             int rowLoadTime = list.ItemCount / Pellara.Office365.Exchange.Util.Setting.CloudConfig.Instance.SharePointLoadListItemCountInCAML;
-            int totalLoadItemCount = addedLists.Count() + updateLists.Count();
+            int totalLoadItemCount = addedListItems.Count() + updateListItems.Count();
             Dictionary<int, ListItemPackage> loadedItemFiles = new Dictionary<int, ListItemPackage>(totalLoadItemCount);
             Log.LogFactory.LogInstance.WriteInfo($"Contains MoveIn:{containsMoveIn.ToString()}, totalLoadItemCount:{totalLoadItemCount}, totalRequestItemCount:{rowLoadTime}, configItemsCountThreshold:{Exchange.Util.Setting.CloudConfig.Instance.SharePointLoadItemThreshold}.");
             if (containsMoveIn || totalLoadItemCount - rowLoadTime > Exchange.Util.Setting.CloudConfig.Instance.SharePointLoadItemThreshold)
@@ -551,8 +551,8 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
                 try
                 {
                     IEnumerable<ListItemPackage> loadedItems = LoadAllListItems(webUrl, list.Id, listEnableAttachment, fieldDic);
-                    HashSet<int> addedHashset = CollectionUtil.Hash_ConvertToHash(addedLists);
-                    HashSet<int> updateHashset = CollectionUtil.Hash_ConvertToHash(updateLists);
+                    HashSet<int> addedHashset = CollectionUtil.Hash_ConvertToHash(addedListItems);
+                    HashSet<int> updateHashset = CollectionUtil.Hash_ConvertToHash(updateListItems);
                     foreach (ListItemPackage loadedItem in loadedItems)
                     {
                         if (addedHashset.Contains(loadedItem.ListItem.Id))
@@ -588,31 +588,31 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
                 }
             }
 
-            foreach (int addedListID in addedLists)
+            foreach (int addedListItemId in addedListItems)
             {
                 try
                 {
-                    ListItemPackage package = LoadListItem(webUrl, list.Id, addedListID, listEnableAttachment, fieldDic);
+                    ListItemPackage package = LoadListItem(webUrl, list.Id, addedListItemId, listEnableAttachment, fieldDic);
                     if (package != null) loadedItemFiles.Add(package.ListItem.Id, package);
                 }
                 catch (Exception)
                 {
-                    ArcListItemIncomplete failedListItem = new ArcListItemIncomplete { ListItemId = addedListID };
-                    failedListItem.SetChangeHistory(changesDic[addedListID].Details);
+                    ArcListItemIncomplete failedListItem = new ArcListItemIncomplete { ListItemId = addedListItemId };
+                    failedListItem.SetChangeHistory(changesDic[addedListItemId].Details);
                     failedListItemsCurrent.Add(failedListItem);
                 }
             }
-            foreach (int updateListID in updateLists)
+            foreach (int updateListItemId in updateListItems)
             {
                 try
                 {
-                    ListItemPackage package = LoadListItem(webUrl, list.Id, updateListID, listEnableAttachment, fieldDic);
+                    ListItemPackage package = LoadListItem(webUrl, list.Id, updateListItemId, listEnableAttachment, fieldDic);
                     if (package != null) loadedItemFiles.Add(package.ListItem.Id, package);
                 }
                 catch (Exception)
                 {
-                    ArcListItemIncomplete failedListItem = new ArcListItemIncomplete { ListItemId = updateListID };
-                    failedListItem.SetChangeHistory(changesDic[updateListID].Details);
+                    ArcListItemIncomplete failedListItem = new ArcListItemIncomplete { ListItemId = updateListItemId };
+                    failedListItem.SetChangeHistory(changesDic[updateListItemId].Details);
                     failedListItemsCurrent.Add(failedListItem);
                 }
             }
