@@ -312,8 +312,7 @@ namespace Pellara.Office365.SharePoint.Context
             IEnumerable<List> lists = null;
             SharePointClientContextPool.Instance.ExecuteQuery(url, delegate (SharePointClientContext context)
             {
-                IEnumerable<List> templists = Loader<List>.QueryCollection<List>(context, context.ClientContext.Web.Lists, ListPropertiesForPermission);
-                lists = templists;
+                lists = Loader<List>.QueryCollection<List>(context, context.ClientContext.Web.Lists, ListPropertiesForPermission);
             });
 
             return lists;

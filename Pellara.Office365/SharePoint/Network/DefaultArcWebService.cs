@@ -36,7 +36,6 @@ namespace Pellara.Office365.SharePoint.Network
 
         public IArcWeb LoadWeb(UriEx webUrl, IArcWeb parentWeb, SelectType selectType)
         {
-            IArcWeb rlt = null;
             Web webobject = null;
             try
             {
@@ -49,8 +48,7 @@ namespace Pellara.Office365.SharePoint.Network
                     webobject = context.Web;
                 }, "Load web [{0}] for tree", webUrl);
 
-                rlt = DataConvertToArc.Convert(webobject);
-                return rlt;
+                return DataConvertToArc.Convert(webobject);
             }
             catch (Exception exp)
             {
@@ -78,8 +76,7 @@ namespace Pellara.Office365.SharePoint.Network
             {
                 SharePointContextPool.GetInstance(RootUrl).ExecuteQuery(url, context =>
                 {
-                    Web web1 = context.Web;
-                    context.Load(web1, ListProperties);
+                    context.Load(context.Web, ListProperties);
                     context.ExecuteQuery();
 
                     lists = DataConvertToArc.Convert(context.Web.Lists);
@@ -197,7 +194,7 @@ namespace Pellara.Office365.SharePoint.Network
                         }
                         else
                         {
-                            var errmsg = ExceptionHandlerFactory.Instance.GetActivityLogInfo(ex, (string)web.Url, ResouceType.WEB, "");
+                            var errmsg = ExceptionHandlerFactory.Instance.GetActivityLogInfo(ex, web.Url, ResouceType.WEB, "");
                             if (errmsg != null)
                             {
                                 ProgressManager.Instance.WriteActivityLog(errmsg);

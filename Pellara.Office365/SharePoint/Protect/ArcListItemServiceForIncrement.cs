@@ -72,8 +72,7 @@ namespace Pellara.Office365.SharePoint.Protect
             if (folderListItemId2FolderListItem == null)
             {
                 IEnumerable<ArcListItem> folderItems = DbAccessForIncrement.QueryListItemByType(listId, (int)FileSystemType.Folder);
-                var mds = folderItems.Select(m => new ArcListItemChanges(m)).ToList();
-                folderListItemId2FolderListItem = mds.Dic_ConvertToDictionary(m => m.Id);
+                folderListItemId2FolderListItem = folderItems.Select(m => new ArcListItemChanges(m)).ToList().Dic_ConvertToDictionary(m => m.Id);
             }
         }
 

@@ -279,8 +279,7 @@ namespace Pellara.Office365.SharePoint.Protect
             }
 
 
-            ArcListItem curFolderItem = folderCache[listItemId];
-            return curFolderItem;
+            return folderCache[listItemId];
         }
 
 
@@ -289,8 +288,7 @@ namespace Pellara.Office365.SharePoint.Protect
             if (listItemInDb.FolderPId == 0)
                 return listItemInDb.FileDirUrl;
 
-            string strURL = GetListItemFileUrl(GetListItem(listItemInDb.ParentListId, listItemInDb.FolderPId));
-            return strURL;
+            return GetListItemFileUrl(GetListItem(listItemInDb.ParentListId, listItemInDb.FolderPId));
         }
 
 

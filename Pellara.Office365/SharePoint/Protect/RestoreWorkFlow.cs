@@ -572,8 +572,7 @@ namespace Pellara.Office365.SharePoint.Protect
             List currentList = CreateOrGetList(listFromTree, out isNew, out listName, out listTitle);
             if (currentList == null)
             {
-                string colnotnull = $"Can't restore list [{listFromTree.ListInDb.Title}][{listFromTree.ListInDb.Id}].";
-                LogFactory.LogInstance.WriteWarning(colnotnull);
+                LogFactory.LogInstance.WriteWarning($"Can't restore list [{listFromTree.ListInDb.Title}][{listFromTree.ListInDb.Id}].");
                 return _RestoreListStatus.Failed;
             }
 
@@ -806,8 +805,7 @@ namespace Pellara.Office365.SharePoint.Protect
         public virtual Dictionary<string, Field> RestoreListFields(List currentList, ArcList list, Web parentWebInServer, IEnumerable<IClientObject> parentObjs, bool isNewList, HashSet<Guid> newFieldsInContentType)
         {
             _restoreFieldUtil = new RestoreFieldsOfListById(this.DbAccess, currentList, list, parentWebInServer, this.ListServiceNetWork);
-            var fieldInternalNameToFieldInServerFieldIncludeCT = _restoreFieldUtil.RestoreListFields(parentObjs, newFieldsInContentType, isNewList);
-            return fieldInternalNameToFieldInServerFieldIncludeCT;
+            return _restoreFieldUtil.RestoreListFields(parentObjs, newFieldsInContentType, isNewList);
         }
 
 

@@ -34,8 +34,7 @@ namespace Pellara.Office365.SharePoint.Util
 
         public static UrlAndGuid Deserialize(String serializeStr)
         {
-            UrlAndGuid urlAndGuid = JsonConvert.DeserializeObject<UrlAndGuid>(serializeStr);
-            return urlAndGuid;
+            return JsonConvert.DeserializeObject<UrlAndGuid>(serializeStr);
         }
     }
     public class TypeAndPID
@@ -68,8 +67,7 @@ namespace Pellara.Office365.SharePoint.Util
 
         public static List<TypeAndPID> Deserialize(String serializeStr)
         {
-            List<TypeAndPID> datas = JsonConvert.DeserializeObject<List<TypeAndPID>>(serializeStr);
-            return datas;
+            return JsonConvert.DeserializeObject<List<TypeAndPID>>(serializeStr);
         }
 
         public static String Serialize_One(TypeAndPID data)
@@ -80,8 +78,7 @@ namespace Pellara.Office365.SharePoint.Util
 
         public static TypeAndPID Deserialize_One(String serializeStr)
         {
-            TypeAndPID data = JsonConvert.DeserializeObject<TypeAndPID>(serializeStr);
-            return data;
+            return JsonConvert.DeserializeObject<TypeAndPID>(serializeStr);
         }
 
         public static TypeAndPID GetParentWebInfo(IEnumerable<TypeAndPID> parents, TypeAndPID selfinfo)

@@ -71,8 +71,7 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
             SelectedSiteTree.AddNode(selectNode, -1);
 
             // is it exsit, if not means this node is disignate by web.
-            var treeNodeCurrentLocodeInWOtehrTree = SelectedSiteTree.GetNode(guid);
-            return treeNodeCurrentLocodeInWOtehrTree;
+            return SelectedSiteTree.GetNode(guid);
         }
 
         private void AddChildNodeToNewTree(TreeNode<ClientObjectSelectNode, Guid> newNodeInCreateTree, TreeNode<ClientObject, UriEx> currentNodeInOtherTree, Tree<ClientObject, UriEx> otherTree, Tree<ClientObjectSelectNode, Guid> createTree)

@@ -101,8 +101,7 @@ namespace Pellara.Office365.SharePoint.Network.Model
         }
         public static ValueParser GetInstance(FieldType fieldType)
         {
-            var parser = ValueParserDic[fieldType];
-            return parser;
+            return ValueParserDic[fieldType];
         }
 
         public static void SetItemValue(ListItem item, Dictionary<string, string> needRestoreFieldInternalNamesSessionToLive, Dictionary<string, ValuesOfField> valuesInDb)
@@ -429,8 +428,7 @@ namespace Pellara.Office365.SharePoint.Network.Model
             {
                 if (value.IsNull)
                     return null;
-                var gpsValue = JsonConvert.DeserializeObject<FieldGeolocationValue>(value.FieldValue);
-                return gpsValue;
+                return JsonConvert.DeserializeObject<FieldGeolocationValue>(value.FieldValue);
             }
             protected override String SerializeValue(object value, Field field)
             {
@@ -450,8 +448,7 @@ namespace Pellara.Office365.SharePoint.Network.Model
                     var answerValue = value as FieldRatingScaleQuestionAnswer[];
                     if (answerValue.Length == 0)
                         return null;
-                    var serializedString = JsonConvert.SerializeObject(answerValue);
-                    return serializedString;
+                    return JsonConvert.SerializeObject(answerValue);
                 }
                 else
                 {

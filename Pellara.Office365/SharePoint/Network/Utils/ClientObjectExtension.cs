@@ -83,8 +83,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils
 
         public static IEnumerable<string> GetViewFields(this string viewFields)
         {
-            var fieldsList = JsonConvert.DeserializeObject<List<string>>(viewFields);
-            return fieldsList;
+            return JsonConvert.DeserializeObject<List<string>>(viewFields);
         }
 
         public static string GetViewFieldsStr(this IEnumerable<string> viewFields)

@@ -494,8 +494,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             try
             {
                 SiteProperties siteProperties = this._csomService.LoadSiteProperties();
-                ArcSiteProperties arcProperties = DataConvertToDb.ConvertToArcSiteProperties(siteProperties);
-                return arcProperties;
+                return DataConvertToDb.ConvertToArcSiteProperties(siteProperties);
             }
             catch (Exception ex)
             {
@@ -512,10 +511,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
         private ArcO365GroupInfo GetO365GroupInfo(string GroupName)
         {
             var groupId = this._csomService.LoadGroupInfo(GroupName);
-            ArcO365GroupInfo arcGroupInfo = DataConvertToDb.ConvertToArcGroupInfo(groupId, GroupName);
-
-
-            return arcGroupInfo;
+            return DataConvertToDb.ConvertToArcGroupInfo(groupId, GroupName);
         }
 
         protected virtual void DealEachWeb(ArcWebWithChange web)
@@ -1217,8 +1213,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 }
             }
 
-            int MaxItemsofListtobeProcessedint = Office365.Exchange.Util.Setting.CloudConfig.Instance.MaxItemstoProcessInAInterval;
-            int endIndex = index + MaxItemsofListtobeProcessedint;
+            int endIndex = index + Office365.Exchange.Util.Setting.CloudConfig.Instance.MaxItemstoProcessInAInterval;
 
             int startIndex = index;
             ListItemCollectionPosition position = null;
@@ -1413,8 +1408,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 }
             }
 
-            int MaxItemsofListtobeProcessedint = Office365.Exchange.Util.Setting.CloudConfig.Instance.MaxItemstoProcessInAInterval;
-            int endIndex = index + MaxItemsofListtobeProcessedint;
+            int endIndex = index + Office365.Exchange.Util.Setting.CloudConfig.Instance.MaxItemstoProcessInAInterval;
 
             int startIndex = index;
             ListItemCollectionPosition position = null;

@@ -39,10 +39,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     var count = c.WebContext.ArcListFailed.Where(m => m.ListId == arcListIncomplete.ListId).Count();
                     if (count == 0)
                     {
-                        TableInformationForSqlite.BatchInsert<ArcListIncomplete>(((DbContext)c.Context).Database, SharePointTableInformation.ArcListIncompleteTableName, SharePointTableInformation.DbName, new List<ArcListIncomplete>(1) { arcListIncomplete }, true);
+                        TableInformationForSqlite.BatchInsert<ArcListIncomplete>(c.Context.Database, SharePointTableInformation.ArcListIncompleteTableName, SharePointTableInformation.DbName, new List<ArcListIncomplete>(1) { arcListIncomplete }, true);
                     }
                     else
-                        TableInformationForSqlite.BatchUpdate<ArcListIncomplete>(((DbContext)c.Context).Database, SharePointTableInformation.ArcListIncompleteTableName, SharePointTableInformation.DbName, new List<ArcListIncomplete>(1) { arcListIncomplete });
+                        TableInformationForSqlite.BatchUpdate<ArcListIncomplete>(c.Context.Database, SharePointTableInformation.ArcListIncompleteTableName, SharePointTableInformation.DbName, new List<ArcListIncomplete>(1) { arcListIncomplete });
                 }, transaction);
             }
         }
@@ -56,10 +56,10 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                     var count = c.SiteContext.ArcWebFailed.Where(m=>m.WebId == arcWebIncomplete.WebId).Count();
                     if (count == 0)
                     {
-                        TableInformationForSqlite.BatchInsert<ArcWebIncomplete>(((DbContext)c.Context).Database, SharePointTableInformation.ArcWebIncompleteTableName, SharePointTableInformation.DbName, new List<ArcWebIncomplete>(1) { arcWebIncomplete }, true);
+                        TableInformationForSqlite.BatchInsert<ArcWebIncomplete>(c.Context.Database, SharePointTableInformation.ArcWebIncompleteTableName, SharePointTableInformation.DbName, new List<ArcWebIncomplete>(1) { arcWebIncomplete }, true);
                     }
                     else
-                        TableInformationForSqlite.BatchUpdate<ArcWebIncomplete>(((DbContext)c.Context).Database, SharePointTableInformation.ArcWebIncompleteTableName, SharePointTableInformation.DbName, new List<ArcWebIncomplete>(1) { arcWebIncomplete });
+                        TableInformationForSqlite.BatchUpdate<ArcWebIncomplete>(c.Context.Database, SharePointTableInformation.ArcWebIncompleteTableName, SharePointTableInformation.DbName, new List<ArcWebIncomplete>(1) { arcWebIncomplete });
                 }, transaction);
             }
         }

@@ -18,14 +18,14 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 {
                     var originals = Query(c, (cc, tt) =>
                     {
-                        return (from m in ((ArcSharePointMetaDataDbContext)cc.WebContext).ArcContentTypeFieldLinks
+                        return (from m in cc.WebContext.ArcContentTypeFieldLinks
                                 select m).ToList();
                     }, t);
 
                     var set = new Dictionary<string, ArcContentTypeFieldLinkCollection>();
                     foreach (var m in contentTypeFieldLink)
                     {
-                        var key = String.Format("{0}_{1}", m.ContentTypePId, ((ArcFieldLink)m).Id);
+                        var key = String.Format("{0}_{1}", m.ContentTypePId, m.Id);
                         if (set.TryGetValue(key, out _))
                         {
                             continue;
@@ -95,7 +95,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 {
                     var originals = Query(c, (cc, tt) =>
                     {
-                        return (from m in ((ArcSharePointMetaDataDbContext)cc.WebContext).ArcUsers
+                        return (from m in cc.WebContext.ArcUsers
                                 select m).ToList();
                     }, t);
 
@@ -113,7 +113,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 {
                     var originals = Query(c, (cc, tt) =>
                     {
-                        return (from m in ((ArcSharePointMetaDataDbContext)cc.WebContext).ArcGroups
+                        return (from m in cc.WebContext.ArcGroups
                                 select m).ToList();
                     }, t);
 

@@ -37,8 +37,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
         }
         public string JSONSerialise(SitesInfo sitesInfo)
         {
-            var str = JsonConvert.SerializeObject(sitesInfo);
-            return str;
+            return JsonConvert.SerializeObject(sitesInfo);
         }
         public SitesInfo JSONDeSerialise(string filename)
         {
@@ -54,8 +53,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                 if (inputStream != null)
                 {
                     var fileContent = new System.IO.StreamReader(inputStream).ReadToEnd();
-                    var streamInfo = JsonConvert.DeserializeObject<SitesInfo>(fileContent);
-                    return streamInfo;
+                    return JsonConvert.DeserializeObject<SitesInfo>(fileContent);
                 }
             }
             catch (Exception)

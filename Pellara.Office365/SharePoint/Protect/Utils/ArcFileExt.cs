@@ -11,14 +11,12 @@ namespace Pellara.Office365.SharePoint.Protect.Utils
             string tempFileFolder = fileRelativeUrl.Replace('/', '\\').Trim(new char[] { '\\' });
             strParentFolder = string.Format("{0}{1}", rootFolder, tempFileFolder);
             strParentFolder = IOEx.GetParentDirectory(strParentFolder, false);
-            string tempPath = IOEx.PathCombine(strParentFolder, string.Format("{0}_{1}", file.UIVersionLabel, file.Name));
-            return tempPath;
+            return IOEx.PathCombine(strParentFolder, string.Format("{0}_{1}", file.UIVersionLabel, file.Name));
         }
         public static string GetFolderLocalPath(string folderRelativeUrl, string rootFolder)
         {
             string tempFileFolder = folderRelativeUrl.Replace('/', '\\').Trim(new char[] { '\\' });
-            string tempPath = string.Format("{0}{1}", rootFolder, tempFileFolder);
-            return tempPath;
+            return string.Format("{0}{1}", rootFolder, tempFileFolder);
         }
         public static string GetRelativeName(string url)
         {

@@ -227,8 +227,7 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
                         JavaScriptSerializer objJsSeria = new JavaScriptSerializer();
                         foreach (var tokenInDb in listChangeTokens)
                         {
-                            var assstring = tokenInDb.StringValue;
-                            var tableIds = objJsSeria.Deserialize<List<TableIncrementPid>>(assstring);
+                            var tableIds = objJsSeria.Deserialize<List<TableIncrementPid>>(tokenInDb.StringValue);
                             var table2Pid = CollectionUtil.Dic_ConvertToDictionary<string, TableIncrementPid>(tableIds, m => m.TableName);
                             cache.Add(tokenInDb.ListId, table2Pid);
                         }
@@ -284,9 +283,7 @@ namespace Pellara.Office365.SharePoint.Db.DbModel.ADO
                     table = new TableIncrementPid(tableName);
                     tablePids.Add(tableName, table);
                 }
-                var existsPID = table.GetNextId();
-
-                return existsPID;
+                return table.GetNextId();
             }
         }
     }

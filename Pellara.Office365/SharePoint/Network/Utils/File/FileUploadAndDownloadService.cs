@@ -493,8 +493,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
                         IOEx.FileDelete(strDownloadTo, false);
                         try
                         {
-                            long lsize = DownloadFile_OneVersionEx(cxt, fileDownloading, strRootFolder, parentListTitle, parentListId, parentWebId, listItemId);
-                            return lsize;
+                            return DownloadFile_OneVersionEx(cxt, fileDownloading, strRootFolder, parentListTitle, parentListId, parentWebId, listItemId);
                         }
                         catch (Exception exLocal)
                         {
@@ -868,8 +867,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
                             IOEx.FileDelete(downloadTarget, false);
                             try
                             {
-                                long lsize = DownloadFile_Attachment_ex(cxt, attachmentForDownloading, strRootFolder);
-                                return lsize;
+                                return DownloadFile_Attachment_ex(cxt, attachmentForDownloading, strRootFolder);
                             }
                             catch (Exception exLocal)
                             {

@@ -755,7 +755,6 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
         #region LoadAndDeal_Web_Node_JSONMetadata
         public ListItem LoadListItem(ClientContext context, string webUrl, Guid listId, int itemId, bool isLoadDefaultProperty, params Expression<Func<ListItem, object>>[] retrievals)
         {
-            ListItem reuslt = null;
             try
             {
                 SPList list = context.Web.Lists.GetById(listId);
@@ -763,8 +762,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup.Util
                 if (isLoadDefaultProperty) context.Load(item);
                 context.Load(item, retrievals);
                 context.ExecuteQuery();
-                reuslt = item;
-                return reuslt;
+                return item;
             }
             catch (Exception ex)
             {
