@@ -55,7 +55,7 @@ namespace Pellara.Office365.SharePoint.Db
             var fileName = string.Empty;
             var path = "";
 
-            if (RootSiteId.ToString().Contains("00000000-0000-0000-0000-000000000000") == false)
+            if (RootSiteId.ToString().Contains(Guid.Empty.ToString()) == false)
             {
                 if (isRootSite)
                 {

@@ -229,7 +229,7 @@ namespace Pellara.Office365.SharePoint.Protect
             var result = new List<ArcListItem>();
             if (listItemId2ListItems.TryGetValue(itemId, out item))
             {
-                if (item.FileSystemObjectType == 1)
+                if (item.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                 {
                     List<ArcListItem> childs;
                     if (folderId2Childs.TryGetValue(itemId, out childs))

@@ -168,7 +168,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
         private void GetFilesInList(Guid listId, long listPid)
         {
-            IEnumerable<ArcListItem> arcListItems = this.DbAccess.GetListItemsWhichIsFile(listId, listPid, 0);
+            IEnumerable<ArcListItem> arcListItems = this.DbAccess.GetListItemsWhichIsFile(listId, listPid, (int)FileSystemObjectType.File);
             IEnumerable<ArcFile> arcFiles = this.DbAccess.GetArcFilesByListPid(listId, listPid);
             foreach (ArcListItem listItem in arcListItems)
             {
@@ -198,7 +198,7 @@ namespace Pellara.Office365.SharePoint.Protect
             IEnumerable<ArcListItem> listItems = new[] { this.DbAccess.GetListItemsByItemPid(listId, listItemPid) }.Where(m => m != null);
             foreach (var listItem in listItems)
             {
-                if (listItem.FileSystemObjectType == 1)
+                if (listItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                 {
                     IEnumerable<ArcListItem> ArcListItemsInFolder = this.DbAccess.GetArcListItemsInFolderByFileUrl(listItem.ParentListId, listItem);
                     foreach (var ArcListItemInFolder in ArcListItemsInFolder)
@@ -210,7 +210,7 @@ namespace Pellara.Office365.SharePoint.Protect
                         }
                     }
                 }
-                else if (listItem.FileSystemObjectType == 0)
+                else if (listItem.FileSystemObjectType == (int)FileSystemObjectType.File)
                 {
                     IEnumerable<ArcFile> arcFiles = this.DbAccess.GetArcFileByListPidAndListItemId(listItem.ParentListId, listItem.ParentListPId, listItem.Id);
                     foreach (var arcFile in arcFiles)
@@ -273,7 +273,7 @@ namespace Pellara.Office365.SharePoint.Protect
 
             if (!_folderIdToFolderItem.TryGetValue(listId, out folderCache))
             {
-                IEnumerable<ArcListItem> folderItems = this.DbAccess.GetArcListItemByType(listId, 1 /*folder*/);
+                IEnumerable<ArcListItem> folderItems = this.DbAccess.GetArcListItemByType(listId, (int)FileSystemObjectType.Folder);
                 folderCache = CollectionUtil.Dic_ConvertToDictionary(folderItems, m => m.Id);
                 _folderIdToFolderItem.Add(listId, folderCache);
             }
@@ -313,7 +313,7 @@ namespace Pellara.Office365.SharePoint.Protect
         private void AddFileInfo_For_FileWithVersion(ArcFile arcFile, ArcListItem arcListItem)
         {
             string fileDir;
-            if (arcListItem.FileSystemObjectType == 1)
+            if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
             {
                 fileDir = arcListItem.FileUrl;
             }

@@ -99,7 +99,7 @@ namespace Pellara.Office365.SharePoint.Util
         private AutoResetEvent _waitingInterThreadEnd = new AutoResetEvent(false);
 
         // Terminate reason. Once the process is terminated. will stop every thing without the reason is zero.
-        private ThreadTerminateReason _terminateReason = 0;
+        private ThreadTerminateReason _terminateReason = ThreadTerminateReason.Normal;
 
         // if all waiting thread/task will be quit once the all thread/task finished.
         private bool _quitAfterAllTaskFinished;

@@ -55,7 +55,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
             Pellara.Office365.Log.LogFactory.LogInstance.WriteInfo(string.Format(" GetCatalogIdForSite Start for the site : {0}", siteId));
             try
             {
-                Guid rootSiteId = new Guid("00000000-0000-0000-0000-000000000000");
+                Guid rootSiteId = Guid.Empty;
                 bool usenewvalues = true;
                 this._rootSiteId = siteId;
                 var guidsitecatalogPath = System.IO.Path.Combine(this._rootFolder, string.Format("Site_{0}_Catalog.sqlite", rootSiteId));

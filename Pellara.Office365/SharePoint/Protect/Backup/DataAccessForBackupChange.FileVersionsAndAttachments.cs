@@ -62,7 +62,7 @@ namespace Pellara.Office365.SharePoint.Protect.Backup
                         foreach (var item in children)
                         {
                             result[item.Id] = item;
-                            if (item.FileSystemObjectType == 1)
+                            if (item.FileSystemObjectType == (int)Network.Model.FileSystemType.Folder)
                             {
                                 if (listItemFolders.TryGetValue(item.Id, out ArcListItemFolder itemFolderInfo))
                                 {

@@ -339,7 +339,7 @@ namespace Pellara.Office365.SharePoint.Protect.Restore
 
         private IEnumerable<ArcListItem> GetAllDesendents(ArcListItem listItemOfFolder)
         {
-            if (listItemOfFolder.FileSystemObjectType != 1)
+            if (listItemOfFolder.FileSystemObjectType != (int)FileSystemObjectType.Folder)
                 throw new ArgumentException("Invalid argument");
 
             Guid folderId = listItemOfFolder.FolderId;

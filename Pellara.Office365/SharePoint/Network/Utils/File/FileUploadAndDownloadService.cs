@@ -175,7 +175,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
             }
             strRelativeFileName = IOEx.GetFileName(strRelativeFileName);
 
-            int fileChunkSizeInBytes = fileChunkSizeInMB * 1024 * 1024;
+            int fileChunkSizeInBytes = fileChunkSizeInMB * mb;
 
             SafeFileHandle handle = null;
 
