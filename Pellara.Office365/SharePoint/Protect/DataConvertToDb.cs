@@ -252,7 +252,7 @@ namespace Pellara.Office365.SharePoint.Protect
                 
             };
 
-            #region 0x12168293 cant get AssociatedMemberGroup/AssociatedOwnerGroup etc because the ServerObjectIsNull is true
+            #region cant get AssociatedMemberGroup/AssociatedOwnerGroup etc because the ServerObjectIsNull is true
             if (IsPropertyValid(web.AssociatedMemberGroup))
                 TrySetAction(() =>
                 {

@@ -161,7 +161,7 @@ namespace Pellara.Office365.SharePoint.Util
                     {
                         LogFactory.LogInstance.WriteWarning(string.Format("Will sleep by retry-header sleep time: {0}s", oneTask.retryAfterIntervalSecond));
                         
-                        //6899673, Use while loops to control the modification (update loop check time to be less than or equal to 2 seconds)
+                        //Use while loops to control the modification (update loop check time to be less than or equal to 2 seconds)
                         var nowTick = Environment.TickCount;
                         var nextTick = unchecked(nowTick + (oneTask.retryAfterIntervalSecond * 1000));
                         while (unchecked(nowTick - nextTick) < 0)
@@ -174,7 +174,7 @@ namespace Pellara.Office365.SharePoint.Util
                     {
                         LogFactory.LogInstance.WriteWarning(string.Format("Will sleep without retry-header : {0}ms", nextRetrySleepTime));
 
-                        //6899673, Use while loops to control the modification (update loop check time to be less than or equal to 2 seconds)
+                        //Use while loops to control the modification (update loop check time to be less than or equal to 2 seconds)
                         var nowTick = Environment.TickCount;                       
                         var nextTick = unchecked(nowTick + nextRetrySleepTime);
                         while (unchecked(nowTick - nextTick) < 0)
@@ -242,7 +242,7 @@ namespace Pellara.Office365.SharePoint.Util
                 {
                     LastException = ex;
 
-                    //6899673, response null checking, for error message: NullReferenceException : Object reference not set to an instance of an object
+                    //response null checking, for error message: NullReferenceException : Object reference not set to an instance of an object
                     HttpWebResponse response = ex.Response as HttpWebResponse;
                     if (response != null)
                     {
