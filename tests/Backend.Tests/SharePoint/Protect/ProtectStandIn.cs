@@ -92,6 +92,17 @@ namespace Backend.Tests.SharePoint.Protect
             File.WriteAllText(file, site.ToString());
         }
 
+        /// <summary>Gives the Team site's readme.txt the minor versions 1.1 and 1.10, whose labels are the same number.</summary>
+        protected void GiveReadmeTheMinorVersionsOneAndTen()
+        {
+            ChangeTeam(site =>
+            {
+                var readme = (JObject)Item(site, "Documents", 3)["file"];
+                readme["versions"] = JArray.Parse("[ { 'label': '1.1', 'created': '2024-01-13T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("one") + "' }, { 'label': '1.10', 'created': '2024-01-14T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("ten") + "' } ]");
+                readme["uiVersionLabel"] = "2.0";
+            });
+        }
+
         protected static JArray Items(JObject site, string listTitle)
         {
             return (JArray)site["rootWeb"]["lists"].First(l => (string)l["title"] == listTitle)["items"];

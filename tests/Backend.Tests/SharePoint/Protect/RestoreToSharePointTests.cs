@@ -123,12 +123,7 @@ namespace Backend.Tests.SharePoint.Protect
         [Fact]
         public void AFileWithTheMinorVersionsOneAndTenIsRestored()
         {
-            ChangeTeam(site =>
-            {
-                var readme = (JObject)Item(site, "Documents", 3)["file"];
-                readme["versions"] = JArray.Parse("[ { 'label': '1.1', 'created': '2024-01-13T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("one") + "' }, { 'label': '1.10', 'created': '2024-01-14T11:00:00Z', 'createdBy': 7, 'content': '" + Base64("ten") + "' } ]");
-                readme["uiVersionLabel"] = "2.0";
-            });
+            GiveReadmeTheMinorVersionsOneAndTen();
             RunBackup(true);
             ChangeTeam(site => Item(site, "Documents", 3)["deleted"] = "2025-06-01T10:00:00Z");
 
