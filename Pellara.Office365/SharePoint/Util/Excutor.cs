@@ -238,7 +238,7 @@ namespace Pellara.Office365.SharePoint.Util
                         _excutorTaskManager.Terminate(_terminateReason);
                     }
                     bool noTasks = false;
-                    if (_excutorTaskManager.IsAllTaskIsFinished(out noTasks))
+                    if (_excutorTaskManager.IsAllTaskIsFinished(out noTasks) || noTasks)
                     {
                         if (_quitAfterAllTaskFinished)
                         {
@@ -249,16 +249,6 @@ namespace Pellara.Office365.SharePoint.Util
                         {
                             break;
                         }
-                    }
-                    else if (noTasks && _quitAfterAllTaskFinished)
-                    {
-                        _threadEnded = true;
-                        _internalWaitingTaskFinished.Set();
-                        break;
-                    }
-                    else if (noTasks)
-                    {
-                        _internalWaitingTaskFinished.Set();
                     }
                     else
                     {
