@@ -54,7 +54,7 @@ namespace Pellara.Office365.SharePoint.Context
 
         public SharePointClientContext(UriEx webFullUrl, string userName, string clientId , string tenantId, string certificatePath , string certificatePassword)
         {
-            var accessToken = GetAccessToken(certificatePath, certificatePassword, clientId, tenantId, webFullUrl.Url);
+            GetAccessToken(certificatePath, certificatePassword, clientId, tenantId, webFullUrl.Url);
             this.ClientContext = new ClientContext(webFullUrl.Url);
             this.ClientContext.Tag = new object();
             ClientContext.ExecutingWebRequest += (sender, e) =>
