@@ -72,6 +72,16 @@ namespace Backend.Tests.Exchange
         }
 
         [Fact]
+        public void CreateMailbox_GivesTheNewUserAPasswordOfItsOwn()
+        {
+            EwsServiceExtension.CreateMailbox("frank@contoso.com", Office365StandIn.Admin, Office365StandIn.AdminPassword);
+
+            string password = (string)standIn.Tenant["users"].Single(u => (string)u["userPrincipalName"] == "frank@contoso.com")["password"];
+            Assert.False(string.IsNullOrEmpty(password));
+            Assert.NotEqual(Office365StandIn.AdminPassword, password);
+        }
+
+        [Fact]
         public void AzureGroupExtension_OpenGivesTheSharePointAdminUrlAndGroupIds_ThenCloses()
         {
             AzureGroupExtension.Open(Office365StandIn.Admin, Office365StandIn.AdminPassword);

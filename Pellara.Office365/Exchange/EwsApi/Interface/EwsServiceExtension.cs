@@ -165,7 +165,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                     cmd.Parameters.Add("MicrosoftOnlineServicesID", mailboxName);
                     cmd.Parameters.Add("Alias", address.User);
                     cmd.Parameters.Add("Name", address.User);
-                    cmd.Parameters.Add("Password", StringToSecureString(adminPassword));
+                    cmd.Parameters.Add("Password", StringToSecureString(Guid.NewGuid().ToString()));
                     cmd.Parameters.Add("FirstName", address.User);
                     cmd.Parameters.Add("DisplayName", address.User);
                     cmd.Parameters.Add("ResetPasswordOnNextLogon", false);
@@ -198,7 +198,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Interface
                         cmd.Parameters.Add("MicrosoftOnlineServicesID", mailboxName);
                         cmd.Parameters.Add("Alias", address.User);
                         cmd.Parameters.Add("Name", address.User);
-                        cmd.Parameters.Add("Password", StringToSecureString(adminPassword));
+                        cmd.Parameters.Add("Password", StringToSecureString(Guid.NewGuid().ToString()));
                         cmd.Parameters.Add("FirstName", address.User);
                         cmd.Parameters.Add("DisplayName", address.User);
                         cmd.Parameters.Add("ResetPasswordOnNextLogon", false);
