@@ -555,7 +555,7 @@ namespace injector.eswrapper
                     ni.Name = mailboxName;
                 }
 
-                Regex regVar = new Regex(@"@(.*?)");
+                Regex regVar = new Regex(@"@(\S*)");
                 if (regVar.IsMatch(ni.Name))
                     mailbox.UserDomain = regVar.Match(ni.Name).Groups[1].Value;
 
