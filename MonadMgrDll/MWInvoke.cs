@@ -891,6 +891,9 @@ namespace MonadMgrDlls
 				m_restoreMailboxCmd = m_restoreMailboxCmd + " -RSGMailbox '" + HelpClass.wrapStringParamer(strMailboxGuid) + "' ";
 		
 			m_restoreMailboxCmd += this.Params;
+			// the filters and basic info are set for this restore: the next one sets its own
+			this.Params = "";
+			m_bRestoreToFolder = false;
 
 			trc.Trace(TraceLog.LEVEL_DEBUG, "Command: {0}",m_restoreMailboxCmd);
 			m_RestoreMailboxThread = new Thread(new ThreadStart(RestoreMailboxRoutine));

@@ -180,6 +180,10 @@ namespace Backend.Tests.MonadMgr
                 e2007.SetMessageFilters(new[] { "budget" }, null, null, new DateTime(2024, 1, 1).ToFileTime(), new DateTime(2024, 12, 31).ToFileTime());
                 Assert.Equal(0, e2007.RestoreMailbox(AliceGuid, Rdb, 60));
                 Assert.Equal(new[] { "Lunch on Friday", "Budget 2024" }, Subjects(exchange.Mailbox("Alice Archer", "Mailbox Database"), "Inbox"));
+                // the next restore on the object runs with the filters set for it alone
+                e2007.SetFolderFilters(true, new[] { @"\Inbox" });
+                e2007.SetMessageFilters(new[] { "lunch" }, null, null, new DateTime(2024, 1, 1).ToFileTime(), new DateTime(2024, 12, 31).ToFileTime());
+                Assert.Equal(0, e2007.RestoreMailbox(AliceGuid, Rdb, 60));
                 Assert.Equal((int)CM_Error_Codes.CM_MONAD_RESTOREMAILBOX_FAIL, e2007.RestoreMailbox("alice", "Archive Database", 60));
 
                 // Bob's "Budget questions" would take 10 s to copy; the restore is cancelled after 1.5 s and copies nothing.
