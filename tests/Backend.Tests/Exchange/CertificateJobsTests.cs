@@ -58,6 +58,7 @@ namespace Backend.Tests.Exchange
             {
                 Assert.Equal("https://contoso-admin.sharepoint.com", AzureGroupExtension.GetAzureAdDomainWithGraph());
                 Assert.Equal("0c7e4a91-58d2-4f3b-8e64-0000000000b2", AzureGroupExtension.GetGroupIdByNameWithGraph("Engineering"));
+                Assert.Equal(new[] { Admin, "alice@contoso.onmicrosoft.com", "carol@contoso.onmicrosoft.com" }, AzureGroupExtension.GetSharepointUserListFromGraphApi().OrderBy(u => u).ToArray());
                 Assert.Equal(string.Empty, AzureGroupExtension.GetGroupIdByNameWithGraph("No Such Group"));
 
                 List<Mailbox> groups = AzureGroupExtension.GetAllGroupsFromGraph();

@@ -302,6 +302,7 @@ namespace Pellara.Office365.Exchange.EwsApi.Impl.Common
 
             }
             subscriptionInfoObj.subscriptionList = subscriptionsList;
+            subscriptionInfoObj.subscriptionFeatureFromPlanList = enabledSubscriptionsList;
             return subscriptionInfoObj;
         }
 
