@@ -49,9 +49,18 @@ namespace Pellara.Office365.Concurrent
 				_threadRunning = null;
 			}
 
-			ExecuteTask task = TaskManager.Instance().InsertTask(action, taskType, taskName, _releaseEvent);
-			_insertEvent.Set();
-			return task;
+			ExecuteTask task = null;
+			using (_instanceObj.LockWhile(() =>
+			{
+				// a worker that has stopped is no more the instance: the task goes to the one that runs now
+				if (_instance == this)
+				{
+					task = TaskManager.Instance().InsertTask(action, taskType, taskName, _releaseEvent);
+					_insertEvent.Set();
+				}
+			}))
+			{ }
+			return task ?? Instance().InsertTask(action, taskType, taskName);
 		}
 
 		public void SetAllTaskFinishedEvent(AutoResetEvent finishedEvent)
@@ -111,12 +120,21 @@ namespace Pellara.Office365.Concurrent
                 
 				if (TaskManager.Instance().isAllTaskIsFinished() && AllTaskFinishedEvent != null)
 				{
+					bool stopped = false;
 					using (_instanceObj.LockWhile(() =>
 					{
-						_instance = null;
+						// a task inserted since the check keeps the worker running
+						stopped = TaskManager.Instance().isAllTaskIsFinished();
+						if (stopped)
+						{
+							_instance = null;
+						}
 					}))
 					{ }
-					break;
+					if (stopped)
+					{
+						break;
+					}
 				}
 				TaskManager.Instance().RunTask();
 			}
