@@ -140,6 +140,14 @@ namespace Pellara.Office365.SharePoint.CSOM.Business
                 };
             }
 
+            if (ActionForListItemCollectionBySelectType == null && ActionForListItemCollection != null)
+            {
+                ActionForListItemCollectionBySelectType = (web, list, items, selectType) =>
+                {
+                    ActionForListItemCollection(web, list, items);
+                };
+            }
+
             if (FuncGetListItemSelectType == null)
             {
                 FuncGetListItemSelectType = (web, list, item) =>
