@@ -112,7 +112,7 @@ namespace SharePointCom
                 LogFactory.LogInstance.WriteInfo($"Try deserialize rootSiteUrl failed, it should not TypeAndPID type {rootSiteUrl}");
             }
 
-            SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, "");
+            SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, userName.Split('@')[1], tempCertPath, certificatePassword, "ClientCertificate");
 
             rootObject = new SharePointObject();
             Web root = null;
@@ -712,7 +712,7 @@ namespace SharePointCom
                         string currentCatalogTempFolder = tmpFolder.GetCurrentCatalogTempFolder();
                         SharePointDbContextPool.InitPool(currentCatalogTempFolder);
 
-                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, "");
+                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, userName.Split('@')[1], tempCertPath, certificatePassword, "ClientCertificate");
 
                         FullBackupWorkFlow _fullBackup = new FullBackupWorkFlow(userName, "", localDestFolder);
                         _fullBackup.SelectedItems = Convert(backupItems);
@@ -737,7 +737,7 @@ namespace SharePointCom
                         string currentCatalogTempFolder = tmpFolder.GetCurrentCatalogTempFolder();
                         tmpFolder.CopyLastCatalogToTempFolder(localDestFolder);
                         SharePointDbContextPool.InitPool(currentCatalogTempFolder);
-                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, "");
+                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, userName.Split('@')[1], tempCertPath, certificatePassword, "ClientCertificate");
 
                         IncrementBackup _incrementBkp = new IncrementBackup(userName, "", localDestFolder);
                         _incrementBkp.SelectedItems = Convert(backupItems);
@@ -986,6 +986,8 @@ namespace SharePointCom
            string userName, string clientId, string certificateData, string certificatePassword, bool isFull, string localDestFolder, ISharePointObjectCollection backupItems)
         {
             int returnValue = 0;
+            string tempCertPath = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid().ToString() + ".pfx");
+            System.IO.File.WriteAllBytes(tempCertPath, System.Convert.FromBase64String(certificateData));
             try
             {
                 using (var context = ContextProtectUtil.Protect())
@@ -1005,7 +1007,7 @@ namespace SharePointCom
                         string currentCatalogTempFolder = tmpFolder.GetCurrentCatalogTempFolder();
                         SharePointDbContextPool.InitPool(currentCatalogTempFolder);
 
-                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, "");
+                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, userName.Split('@')[1], tempCertPath, certificatePassword, "ClientCertificate");
 
                         FullBackupWorkFlow _fullBackup = new FullBackupWorkFlow(userName, "", localDestFolder);
                         _fullBackup.SelectedItems = Convert(backupItems);
@@ -1030,7 +1032,7 @@ namespace SharePointCom
                         string currentCatalogTempFolder = tmpFolder.GetCurrentCatalogTempFolder();
                         tmpFolder.CopyLastCatalogToTempFolder(localDestFolder);
                         SharePointDbContextPool.InitPool(currentCatalogTempFolder);
-                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, "");
+                        SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, clientId, userName.Split('@')[1], tempCertPath, certificatePassword, "ClientCertificate");
 
                         IncrementBackup _incrementBkp = new IncrementBackup(userName, "", localDestFolder);
                         _incrementBkp.SelectedItems = Convert(backupItems);
@@ -1054,6 +1056,7 @@ namespace SharePointCom
                     returnValue = -1;
                 }
             }
+            if (System.IO.File.Exists(tempCertPath)) System.IO.File.Delete(tempCertPath);
             return returnValue;
         }
 
@@ -1183,7 +1186,7 @@ namespace SharePointCom
                     ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction),
                         System.Threading.Thread.CurrentThread.ManagedThreadId);
 
-                    SharePointContextPoolForThread.NewSharePointPool(userName, "");
+                    SharePointContextPoolForThread.NewSharePointPool(userName, clientId, userName.Split('@')[1], tempCertPath, certificatePassword, "ClientCertificate");
 
 
                     SelectedItemInUrlCollection sourceItem = ConvertForRestore(restoreItems);
@@ -1342,7 +1345,7 @@ namespace SharePointCom
                         LoadQueryExpression.InitProperties();
                         ProgressManager.InitProgressManager(new Action<ProgressParam>(ProgressAction),
                             System.Threading.Thread.CurrentThread.ManagedThreadId);
-                        SharePointContextPoolForThread.NewSharePointPool(userName, "");
+                        SharePointContextPoolForThread.NewSharePointPool(userName, clientId, userName.Split('@')[1], tempCertPath, certificatePassword, "ClientCertificate");
 
                         SelectedItemInUrlCollection sourceItem = ConvertForRestore(rootSiteUrlObject.SharePointObjectCollection);
                         RestoreWorkFlowEx _workFlow = new RestoreWorkFlowEx(userName, "", localSession, RestoreOption.GetFromString(restoreOptions),

@@ -53,6 +53,11 @@ namespace Backend.Tests.SharePointCom
             ISharePointObjectCollection children;
             Assert.Equal(0, Com.BrowseChildrenForBackup(root.Url, out children));
             Assert.Equal("Team", root.Title);
+            var generationA = new PellaraSharePoint();
+            generationA.SetDbVersion(0);
+            SharePointObject rootA;
+            Assert.Equal(0, generationA.BeginBrowseForBackupMFA(TeamUrl, Admin, AppId, Certificate, CertificatePassword, out rootA, Environment.UserName, "", "."));
+            Assert.Equal("Team", rootA.Title);
             Assert.Equal(byPassword.Keys.Where(k => k.Count(c => c == '/') == TeamUrl.Count(c => c == '/') + 1).Select(k => k.Substring(TeamUrl.Length + 1)).OrderBy(t => t),
                 Items(children).Select(c => c.Title).OrderBy(t => t));
 
