@@ -4,7 +4,11 @@ using System.IO;
 using System.Linq;
 using Backend.Tests.SignIn;
 using Newtonsoft.Json.Linq;
+using Pellara.Office365.SharePoint.Ex;
 using Pellara.Office365.SharePoint.Network;
+using Pellara.Office365.SharePoint.Network.Utils.File;
+using Pellara.Office365.SharePoint.Protect.Backup;
+using Pellara.Office365.Util;
 using SharePointCom;
 using Xunit;
 
@@ -111,6 +115,18 @@ namespace Backend.Tests.SharePointCom
             Assert.Equal(0, Com.RunBackupMultipleSiteMFA(Admin, AppId, Certificate, CertificatePassword, true, sites, Sites(SiteWith(TeamUrl, null), SiteWith(ProjectUrl, null)), false, new SharePointObjectCollection(), "PUBLIC"));
             Assert.Contains("sites/Project/Shared Documents/charter_1.0.txt", Files(sites));
             Assert.Equal(Files(sitesByPassword), Files(sites));
+        }
+
+        [Fact]
+        public void AFileVersionNoMoreOnTheServerFailsItsCertificateDownload()
+        {
+            SharePointObject root;
+            Assert.Equal(0, Com.BeginBrowseForBackupMFA(TeamUrl, Admin, AppId, Certificate, CertificatePassword, out root, Environment.UserName, "", "."));
+            var gone = new DefaultFileInfo { ServerUrl = "_vti_history/1536/Shared Documents/Plans/budget.txt", ServerVersionId = 1536, LocalFilePath = "budget_3.0.txt", ServerFileName = "budget.txt" };
+
+            SharePointContextPool.GetInstance(new UriEx(TeamUrl)).ExcuteQueryForFileDownloadAndUpload(TeamUrl, context =>
+                Assert.Throws<SharePointDownloadFileVersionException>(() => FileUploadAndDownloadService.DownloadFile_OneVersion(context, gone, Work, "Documents", Guid.Empty, Guid.Empty, 2)), "Download [{0}]", gone.ServerUrl);
+            Assert.False(File.Exists(Path.Combine(Work, "budget_3.0.txt")));
         }
 
         [Fact]

@@ -390,7 +390,7 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
                         cxt.Load(versions);
                         cxt.ExecuteQuery();
 
-                        var reqVersion = versions.FirstOrDefault(f => f.Url == fileRef);
+                        var reqVersion = versions.FirstOrDefault(f => f.Url == fileDownloading.ServerUrl);
 
                         if (null != reqVersion)
                         {
@@ -404,6 +404,10 @@ namespace Pellara.Office365.SharePoint.Network.Utils.File
                             }
                             stream.Close();
                             LogFactory.LogInstance.WriteInfo(string.Format("DownloadFile_OneVersion, Completed createFileStreamForBackup: fileRef: {0}", fileRef));
+                        }
+                        else
+                        {
+                            throw new FileNotFoundException(string.Format("The file has no version {0}", fileDownloading.ServerUrl), downloadTarget);
                         }
                     }
                     else
